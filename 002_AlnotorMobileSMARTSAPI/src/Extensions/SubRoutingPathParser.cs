@@ -1,0 +1,11 @@
+using Microsoft.OData.UriParser;
+
+namespace Alnotor.MobileSMARTS.API.Extensions
+{
+    public class SubRoutingPathParser : UriPathParser
+    {
+        public SubRoutingPathParser(ODataUriParserSettings settings) : base(settings)
+        {
+        }
+    }
+}

@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using Alnotor.MobileSMARTS.API.Extensions;
+using Alnotor.MobileSMARTS.API.V1.Saver;
+using Alnotor.Warehouse;
+using Alnotor.Warehouse.Main;
+using Alnotor.Warehouse.Plugins;
+using Alnotor.Warehouse.Plugins.APIExtender;
+using Microsoft.OData.Edm;
+using Microsoft.OData.UriParser;
+using System.Web.OData;
+using System.Web.OData.Builder;
+using System.Web.OData.Formatter.Deserialization;
+using System.Web.OData.Formatter.Serialization;
+using System.Web.OData.Routing;
+
+namespace Alnotor.MobileSMARTS.API.V1
+{
+    internal class ModelBuilder
+    {
+        private static bool _isModelCahnged = true;
+        private static IEdmModel _model;
+
+        public void Init()
+        {
+            Alnotor.Common.AssemblyCommonPathResolver.Register();
+
+            Warehouse.Environment.ConfigurationChanged -= Environment_ConfigurationChanged;
+            Warehouse.Environment.ConfigurationChanged += Environment_ConfigurationChanged;
+            Warehouse.Environment.OnEnvironmentUpdated -= Environment_ConfigurationChanged;
+            Warehouse.Environment.OnEnvironmentUpdated += Environment_ConfigurationChanged;
+        }
+
+        private static void Environment_ConfigurationChanged(object sender, EventArgs e)
+        {
+            _isModelCahnged = true;
+        }
+
+        /// <summary>
+        /// Generates a metadata model for Web API using OData V4 CBA.
+        /// </summary>
+        /// <returns>The metadata model.</returns>
+        public IEdmModel GetModelE(Action onChanged)
+        {
+            if (_isModelCahnged)
+            {
+                if (onChanged != null)
+                    onChanged();
+
+                ODataConventionModelBuilder builder = new ODataConventionModelBuilder();
+                builder.EntitySet<UserGroup>("UserGroups");
+
+                var users = builder.EntitySet<User>("Users").EntityType.HasKey(p => p.Id);
+                users.Ignore(p => p.Fields);
+                users.Ignore(p => p.WarehouseIdsString);
+
+                var wh = builder.EntitySet<Warehouse.Warehouse>("Warehouses").EntityType.HasKey(p => p.Id);
+
+                var devices = builder.EntitySet<DeviceInfo>("Devices").EntityType.HasKey(p => p.DeviceId);
+                devices.Ignore(p => p.Fields);
+                devices.Ignore(p => p.Document);
+
+                var licenses = builder.EntitySet<Licensing.LicensingInfo>("Licenses").EntityType.HasKey(p => p.FilePath);
+
+                var products = builder.EntitySet<Product>("Products").EntityType;
+                products.Ignore(p => p.Fields);
+                products.Collection.Action("BeginOverwrite");
+                products.Collection.Action("EndOverwrite");
+                products.Collection.Action("BeginUpdate");
+                products.Collection.Action("EndUpdate");
+
+                var tablesInfo = builder.EntitySet<DocumentTableInfo>("TablesInfo").EntityType;
+                tablesInfo.HasKey(p => p.Name).Ignore(p => p.Fields);
+
+                var tables = builder.EntitySet<Row>("Tables").EntityType;
+                tables.HasKey(p => p.Uid);
+                tables.Ignore(p => p.Fields);
+                tables.Ignore(p => p.DocumentTable);
+                tables.Collection.Action("BeginOverwrite");
+                tables.Collection.Action("EndOverwrite");
+                tables.Collection.Action("BeginUpdate");
+                tables.Collection.Action("EndUpdate");
+
+                foreach (var table in Warehouse.Environment.Tables)
+                    builder.EntitySet<Row>("Tables/" + table.Uni);
+
+                var docTypes =
+                    builder.EntitySet<DocumentType>("DocTypes").EntityType.HasKey(p => p.Uni);
+                docTypes.Ignore(p => p.DefaultMainButtonHeight);
+                docTypes.Ignore(p => p.Actions);
+                docTypes.Ignore(p => p.ItemFormat);
+
+                var docItems = builder.EntitySet<DocumentItem>("DocumentItem");
+                docItems.EntityType.Ignore(p => p.Fields);
+                docItems.EntityType.HasKey(p => p.Uid);
+                docItems.EntityType.Ignore(p => p.Lines);
+
+                var docs =
+                    builder.EntitySet<Document>("Docs").EntityType;
+                docs.Ignore(p => p.Fields);
+                docs.Action("EndUpdate");
+
+                foreach (DocumentType documentType in Warehouse.Environment.DocumentTypes)
+                {
+                    if (!documentType.Virtual)
+                    {
+                        try
+                        {
+                            builder.EntitySet<Document>("Docs/" + documentType.Uni).EntityType.Ignore(p => p.Fields);
+                        }
+                        catch (Exception e)
+                        {
+                            Log.Write("Ошибка добавления типа документа в Api!", e);
+                        }
+                    }
+                }
+
+                builder.EntityType<DocumentTable>().HasKey(p => p.Name);
+                builder.ComplexType<Packing>().Ignore(p => p.Fields);
+
+                var cell = builder.EntityType<Cell>();
+                cell.Ignore(p => p.Fields);
+                cell.HasKey(p => p.Id);
+
+                {
+                    // Add registered connector extensions
+                    System.Collections.IEnumerable list = BaseRuntimeContext.Current.PluginManager.AllPlugins;
+                    bool isBuild = false;
+                    foreach (object o in list)
+                    {
+                        if (o is IApiExtenderPlugin)
+                        {
+                            foreach (IApiGroup iApiGroup in ((IApiExtenderPlugin)o).ApiGroup)
+                            {
+                                try
+                                {
+                                    builder.EntitySet<ObjectWrapper>("Plugins/" + iApiGroup.Id);
+                                    isBuild = true;
+                                }
+                                catch (Exception e)
+                                {
+                                    Log.Write("Ошибка добавления расширения коннектора для api: " + o + " - " + iApiGroup.Id, e);
+                                }
+                            }
+                        }
+                    }
+
+                    if (isBuild)
+                    {
+                        var docsSw = builder.EntitySet<ObjectWrapper>("Plugins");
+                        docsSw.EntityType.HasKey(t => t.Id);
+                    }
+                }
+
+                builder.EnableLowerCamelCase();
+                _model = builder.GetEdmModel();
+                _isModelCahnged = false;
+            }
+
+            return _model;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Alnotor.Diagnostics
+{
+	public interface ICoreUtils
+	{
+		void PerformScan(string barcode);
+
+	    void PrintMemory(string addInfo);
+
+	    string GetDataBaseFolder();
+	}
+}

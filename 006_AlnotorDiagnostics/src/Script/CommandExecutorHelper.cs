@@ -1,0 +1,143 @@
+using System.Threading;
+using System.Runtime.InteropServices;
+
+namespace Alnotor.Diagnostics.Script
+{
+  class CommandExecutorHelper
+  {
+    private const string SCAN_ACTION_COMMAND = "scan";
+    private const string ENTER_STRING_ACTION_COMMAND = "enterstring";
+    private const string PRESS_KEY_ACTION_COMMAND = "presskey";
+    private const string SLEEP_ACTION_COMMAND = "sleep";
+
+    private static CommandExecutorHelper _instance;
+
+    private int _totalCallCounter;
+
+    public static CommandExecutorHelper Instance
+    {
+      get
+      {
+        if (_instance == null)
+          _instance = new CommandExecutorHelper();
+
+        return _instance;
+      }
+    }
+
+    private CommandExecutorHelper()
+    {
+    }
+
+    public void Run(string scriptCommand)
+    {
+      var splittedCommand = scriptCommand.Split(';');
+      
+      foreach(var cmd in splittedCommand)
+        RunCommand(cmd);
+
+      _totalCallCounter++;
+
+      if (_totalCallCounter % 5 == 1)
+      {
+        ExternalInterface.CoreUtils.PrintMemory("Command count: " + _totalCallCounter);
+      }
+    }
+
+    private void RunCommand(string commandStr)
+    {
+      var splittedParams = commandStr.Split(',');
+
+      string cmd = splittedParams[0].ToLower();
+
+      if (cmd == SCAN_ACTION_COMMAND)
+      {
+        RunSimpleScan(splittedParams);
+      }
+      else
+      if (cmd == ENTER_STRING_ACTION_COMMAND)
+      {
+        RunEnterString(splittedParams);
+      }
+      else
+      if (cmd == PRESS_KEY_ACTION_COMMAND)
+      {
+        RunPressKey(splittedParams);
+      }
+      else
+      if (cmd == SLEEP_ACTION_COMMAND)
+      {
+        RunSleep(splittedParams);
+      }
+    }
+
+    private void RunSimpleScan(string[] p)
+    {
+      if (ExternalInterface.CoreUtils == null)
+        return;
+
+      string barcode = "";
+      if (p.Length >= 2)
+        barcode = p[1];
+
+      if (string.IsNullOrEmpty(barcode))
+        barcode = BarcodesToScan.Instance.GetNextBarcode();
+      
+        ExternalInterface.CoreUtils.PerformScan(barcode);
+    }
+
+    private void RunEnterString(string[] p)
+    {
+      if (p.Length <= 1)
+        return;
+      string str = p[1];
+      if (string.IsNullOrEmpty(str))
+        return;
+
+      foreach (char c in str)
+      {
+        SendChar(c);
+      }
+    }
+
+    [DllImport("coredll.dll")]
+    public static extern void keybd_event(byte bVk, byte bScan, int dwFlags, int dwExtraInfo);
+
+    public const int KEYEVENTF_EXTENDEDKEY = 0x0001;
+    public const int KEYEVENTF_KEYUP = 0x0002; //Key up flag
+    public const int KEYEVENTF_UNICODE = 0x0004;
+    public const int KEYEVENTF_SCANCODE = 0x0008;
+
+    private void SendChar(char c)
+    {
+       keybd_event((byte)c, 0, 0, 0);
+      keybd_event((byte)c, 0, KEYEVENTF_KEYUP, 0);
+    }
+
+    private void RunPressKey(string[] p)
+    {
+      if (p.Length <= 1)
+        return;
+      string str = p[1];
+
+      if (string.IsNullOrEmpty(str))
+        return;
+
+      int code = int.Parse(str);
+
+      keybd_event((byte)code, 0, 0, 0); 
+      keybd_event((byte)code, 0, KEYEVENTF_KEYUP, 0); 
+    }
+
+    private void RunSleep(string[] p)
+    {
+      if (p.Length <= 1)
+        return;
+      string str = p[1];
+      if (string.IsNullOrEmpty(str))
+        return;
+
+      Thread.Sleep(int.Parse(str));
+    }
+  }
+}

@@ -1,0 +1,5 @@
+namespace MobileSMARTSUpdater {
+    public interface IMessagesController {
+        bool NeedUpdate { get; }
+    }
+}

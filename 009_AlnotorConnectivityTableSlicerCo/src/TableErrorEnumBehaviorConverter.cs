@@ -1,0 +1,12 @@
+using Alnotor.Warehouse.Design;
+
+namespace Alnotor.Connectivity.TableSlicerConnector
+{
+	class TableErrorEnumBehaviorConverter : StringEnumConverter
+	{
+		public TableErrorEnumBehaviorConverter()
+			: base(typeof(TableErrorEnumBehavior))
+		{
+		}
+	}
+}

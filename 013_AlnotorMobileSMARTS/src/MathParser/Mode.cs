@@ -1,0 +1,4 @@
+namespace MathParser
+{
+    public enum Mode { RAD, DEG, GRAD };
+}
