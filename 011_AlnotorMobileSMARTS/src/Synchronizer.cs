@@ -718,6 +718,7 @@ namespace Alnotor.MobileSMARTS
 		{
 			try
 			{
+				this.isBusy = true;
 				this.DownloadInternal(true);
 			}
 			catch (Exception result)
@@ -755,13 +756,13 @@ namespace Alnotor.MobileSMARTS
 			{
 				if (!this.CheckExchangeFolder())
 				{
-					return;
+					throw new SyncException(this.currentProgressInfo.Message);
 				}
 				this.isBusy = true;
 				Alnotor.Infrastructure.AppInstanceInfo appInfoForConnectedTerminal = this.GetAppInfoForConnectedTerminal();
 				if (appInfoForConnectedTerminal == null)
 				{
-					return;
+					throw new SyncException(this.currentProgressInfo.Message);
 				}
 				this.CheckLicenseForConnectedTerminal(appInfoForConnectedTerminal);
 				this.CloseTerminalSave();
@@ -1449,7 +1450,7 @@ namespace Alnotor.MobileSMARTS
 			bool result;
 			try
 			{
-				if (!this.terminal.DeviceDirectoryExists(strRemoteFile))
+				if (!this.terminal.DeviceFileExists(strRemoteFile))
 				{
 					result = true;
 				}
@@ -1504,7 +1505,7 @@ namespace Alnotor.MobileSMARTS
 				}
 				else
 				{
-					if (!this.terminal.DeviceDirectoryExists(strRemoteFile))
+					if (!this.terminal.DeviceFileExists(strRemoteFile))
 					{
 						result = true;
 					}

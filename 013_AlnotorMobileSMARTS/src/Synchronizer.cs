@@ -1160,15 +1160,4 @@ namespace Alnotor.MobileSMARTS
             return res;
         }
     }
-    public class SyncException : Exception
-    {
-        public SyncException(string message)
-            : base(message)
-        {
-        }
-        public SyncException(string message, Exception exc)
-            : base(message, exc)
-        {
-        }
-    }
 }

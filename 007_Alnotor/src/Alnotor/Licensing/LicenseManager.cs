@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.Xml;
+using System.Xml;
+
+namespace Alnotor.Licensing
+{
+    /// <summary>
+    /// Файлы лицензий (lic*.xml). Лицензия подписана производителем и принимается, только если её подпись
+    /// проверена открытым ключом производителя; в этой сборке ключа нет, поэтому любая лицензия отклоняется.
+    /// </summary>
+    public static class LicenseManager
+    {
+        public enum DeviceType
+        {
+            Terminal
+        }
+
+        /// <summary>Открытый ключ производителя для проверки подписи лицензий (в этой сборке отсутствует).</summary>
+        private static readonly System.Security.Cryptography.AsymmetricAlgorithm makerKey = null;
+
+        public static string[] GetLicenseFiles(string[] folders)
+        {
+            return folders.Where(f => !string.IsNullOrEmpty(f) && Directory.Exists(f))
+                .SelectMany(f => Directory.GetFiles(f, "lic*.xml")).ToArray();
+        }
+
+        public static LicensingInfo GetLicensingInfo(string file)
+        {
+            var document = new XmlDocument { PreserveWhitespace = true };
+            document.Load(file);
+            var signature = document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl).OfType<XmlElement>().FirstOrDefault();
+            var signedXml = new SignedXml(document);
+            if (signature != null)
+                signedXml.LoadXml(signature);
+            if (signature == null || makerKey == null || !signedXml.CheckSignature(makerKey))
+                throw new InvalidOperationException(string.Format("Подпись лицензии '{0}' не прошла проверку.", file));
+            return LicensingInfo.Load(document);
+        }
+    }
+}

@@ -1,0 +1,53 @@
+using System;
+using System.Linq;
+using System.Xml;
+
+namespace Alnotor.Licensing
+{
+    /// <summary>
+    /// Содержимое проверенной лицензии: приложение и устройства, на которые она выдана.
+    /// </summary>
+    public class LicensingInfo
+    {
+        private string appId;
+        private DeviceLicensingInfo[] devices;
+
+        internal static LicensingInfo Load(XmlDocument document)
+        {
+            XmlElement root = document.DocumentElement;
+            return new LicensingInfo
+            {
+                appId = root.GetAttribute("appId"),
+                devices = root.GetElementsByTagName("Device").OfType<XmlElement>()
+                    .Select(e => new DeviceLicensingInfo { DeviceId = e.GetAttribute("id") }).ToArray()
+            };
+        }
+
+        public DeviceLicensingInfo GetDevice(string deviceId, LicenseManager.DeviceType type)
+        {
+            return devices.FirstOrDefault(d => string.Equals(d.DeviceId, deviceId, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public bool IsCompatibleByAppId(string appId)
+        {
+            return string.Equals(this.appId, appId, StringComparison.OrdinalIgnoreCase);
+        }
+
+        public DeviceLicensingInfo[] GetSupportedDevices()
+        {
+            return devices;
+        }
+    }
+
+    public class DeviceLicensingInfo
+    {
+        public string DeviceId { get; set; }
+    }
+
+    /// <summary>
+    /// Для терминала нет кода устройства, на который выдана лицензия.
+    /// </summary>
+    public class MissingDeviceIdException : Exception
+    {
+    }
+}
