@@ -120,7 +120,7 @@ public class MainForm : System.Windows.Forms.Form
 
     private void GenerateBaseDataPath()
     {
-        string publicDocumentsFolder = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Alnotor");
+        string publicDocumentsFolder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "Alnotor");
 
         if (!Directory.Exists(publicDocumentsFolder))
         {
@@ -776,7 +776,7 @@ public class MainForm : System.Windows.Forms.Form
 		richTextBox.SelectionFont = new Font(richTextBox.Font, FontStyle.Bold);
 
 		richTextBox.AppendText(message);
-		message = Environment.NewLine + e.StackTrace;
+		message = System.Environment.NewLine + e.StackTrace;
 		for (Exception inner = e.InnerException; inner != null; inner = inner.InnerException) {
 			message += "inner 1: " + inner.Message + inner.StackTrace;
 		}
@@ -792,7 +792,7 @@ public class MainForm : System.Windows.Forms.Form
 
 	private void AddMessage(string text, bool error)
 	{
-		if (richTextBox.TextLength > 0) richTextBox.AppendText(Environment.NewLine);
+		if (richTextBox.TextLength > 0) richTextBox.AppendText(System.Environment.NewLine);
 		richTextBox.Select(richTextBox.TextLength, 0);
 		if (error) {
 			richTextBox.SelectionColor = Color.Red;

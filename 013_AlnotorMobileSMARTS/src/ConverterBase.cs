@@ -862,10 +862,10 @@ namespace Alnotor.MobileSMARTS
                     docTemplate = LoadDocTemplate(templateFilename);
                 }
 
-                TemplateFoundAndLoaded = true;
+                TemplateFoundAndLoaded = docTemplate != null && File.Exists(templateFilename);
 
                 if (docTemplate == null)
-                    TemplateFoundAndLoaded = false;
+                    docTemplate = CreateDefaultDownloadTemplate(docType);
 
                 if (!CheckEncoding(docTemplate))
                     throw new Exception("Неверная кодировка файла шаблона документа");
@@ -1032,10 +1032,9 @@ namespace Alnotor.MobileSMARTS
                 // Поиск файла шаблона
                 DocumentTemplateInfo docTemplate = SelectAndLoadTemplate(obj, "");
 
-                if (docTemplate != null)
-                {
-                    TemplateFoundAndLoaded = true;
-                }
+                if (docTemplate == null)
+                    throw new Exception(string.Format("Ни один шаблон '{0}*{1}' не подходит для объекта.", obj.GetType().Name, this.GetExtension()));
+                TemplateFoundAndLoaded = true;
                 string objName = obj.GetType().Name;
                 if (string.IsNullOrEmpty(fileName))
                     fileName = string.Format("{0} {1}", objName, DateTime.Now.ToString("dd.MM.yyyy HH.mm"));
@@ -1452,6 +1451,7 @@ namespace Alnotor.MobileSMARTS
                 if (list != null)
                 {
                     this.uploadTableProcessor.OnPostTable(this.uploadTableInfo, ref list);
+                    e.Rows = list;
                     e.Handled = true;
                 }
             }
@@ -1475,6 +1475,7 @@ namespace Alnotor.MobileSMARTS
                 if (row != null)
                 {
                     e.Handled = uploadTableProcessor.OnPostTableRow(this.uploadTableInfo, ref row);
+                    e.Row = row;
                     return;
                 }
             }
@@ -2215,14 +2216,14 @@ namespace Alnotor.MobileSMARTS
                                 HasUploaded = true;
                                 if (templates == null)
                                     templates = new List<string>(schema);
-                                barcodeNe = templates.IndexOf("Barcode");
+                                barcodeNe = Array.IndexOf(schema, "Barcode");
                                 if (skipFirstRow || templates == null)
                                 {
                                     ReadFirstStringAsData = false;
                                     continue;
                                 }
                             }
-                            if (array.Count > barcodeNe)
+                            if (barcodeNe >= 0 && array.Count > barcodeNe)
                             {
                                 string barcode = ConvertValues(array)[barcodeNe] as string;
                                 if (barcode != null)

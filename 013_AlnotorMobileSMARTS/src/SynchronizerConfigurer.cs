@@ -335,13 +335,13 @@ namespace Alnotor.MobileSMARTS
             }
 
             // задаем папки шаблонов для кодирования/декодирования документов 
-            string downloadTemplatesFolder = Path.Combine(exchangeFolder, @"Templates\Download");
+            string downloadTemplatesFolder = Path.Combine(exchangeFolder, "Templates", "Download");
             if (!Directory.Exists(downloadTemplatesFolder))
             {
                 Directory.CreateDirectory(downloadTemplatesFolder);
             }
 
-            string uploadTemplatesFolder = Path.Combine(exchangeFolder, @"Templates\Upload");
+            string uploadTemplatesFolder = Path.Combine(exchangeFolder, "Templates", "Upload");
             if (!Directory.Exists(uploadTemplatesFolder))
             {
                 Directory.CreateDirectory(uploadTemplatesFolder);
@@ -374,6 +374,7 @@ namespace Alnotor.MobileSMARTS
             xlsConverter.UploadFolder = uploadFolder;
             xlsConverter.DownloadFolder = downloadFolder;
             xlsConverter.IsGoodBad = IsGoodBad;
+            xlsConverter.IncorrectRowBehavior = incorrectRowBehavior;
             xlsConverter.CreateProductsNameLookup = createProductsNameLookup;
             xlsConverter.writeOutputSectionHeaders = writeOutputSectionHeaders;
             xlsConverter.WriteOutputSectionFields = writeOutputSectionFieldNames;
@@ -459,7 +460,7 @@ namespace Alnotor.MobileSMARTS
 			    throw new Exception("Не загружен файл настроек.");
             }
 
-            string exchangeFormat = cf.AppSettings["exchangeformat"];
+            string exchangeFormat = (cf.AppSettings["exchangeformat"] ?? "").ToLower();
             if (exchangeFormat == "" || exchangeFormat == "xlsx")
             {
                 formatSetter(ExchangeFormat.Xlsx);

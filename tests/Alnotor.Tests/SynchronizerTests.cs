@@ -48,7 +48,7 @@ namespace Alnotor.Tests
         private static void WriteDocument(string file, string id, bool finished, int rows, DateTime? modified = null)
         {
             var states = modified == null ? new XElement("States") : new XElement("States", new XElement("DocumentState", new XElement("Modified", "true"), new XElement("ModifiedDate", modified.Value.ToString("s"))));
-            var items = Enumerable.Range(1, rows).Select(i => new XElement("DocumentItem", new XElement("ProductId", "p" + i), new XElement("Quantity", i)));
+            var items = Enumerable.Range(1, rows).Select(i => new XElement("DocumentItem", new XElement("ProductId", "p" + i), new XElement("DeclaredQuantity", i)));
             new XElement("Document", new XElement("Id", id), new XElement("Finished", finished ? "true" : "false"), states,
                 new XElement("DeclaredItems", items), new XElement("CurrentItems")).Save(file);
         }

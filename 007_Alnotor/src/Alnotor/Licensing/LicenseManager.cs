@@ -26,6 +26,27 @@ namespace Alnotor.Licensing
                 .SelectMany(f => Directory.GetFiles(f, "lic*.xml")).ToArray();
         }
 
+        /// <summary>
+        /// Проверяет, что в папках есть действующая лицензия на устройство для базы; иначе исключение.
+        /// </summary>
+        public static void CheckLicense(string[] folders, string deviceId, Alnotor.Infrastructure.AppInstance appInstance, string externalSystem, string environmentId)
+        {
+            foreach (string file in GetLicenseFiles(folders))
+            {
+                try
+                {
+                    LicensingInfo info = GetLicensingInfo(file);
+                    if (info.IsCompatibleByAppId(appInstance.AppId) && info.GetDevice(deviceId, DeviceType.Terminal) != null)
+                        return;
+                }
+                catch (Exception ex)
+                {
+                    Log.Write(string.Format("Ошибка загрузки файла лицензии '{0}'", file), ex);
+                }
+            }
+            throw new InvalidOperationException(string.Format("Лицензия для терминала '{0}' не обнаружена.", deviceId));
+        }
+
         public static LicensingInfo GetLicensingInfo(string file)
         {
             var document = new XmlDocument { PreserveWhitespace = true };

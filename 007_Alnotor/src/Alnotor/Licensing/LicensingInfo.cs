@@ -45,6 +45,25 @@ namespace Alnotor.Licensing
     }
 
     /// <summary>
+    /// Внешняя система, которая работает с базой (для учёта лицензий).
+    /// </summary>
+    public class LicenseExternalSystem
+    {
+        public string Type { get; set; }
+
+        public bool RemoteCallsEnabled { get; set; }
+    }
+
+    /// <summary>
+    /// Состояние лицензии документа: DemoDocument - документ загружен в демо-режиме (не больше трёх строк).
+    /// </summary>
+    public enum LicenseStatus
+    {
+        Licensed,
+        DemoDocument
+    }
+
+    /// <summary>
     /// Для терминала нет кода устройства, на который выдана лицензия.
     /// </summary>
     public class MissingDeviceIdException : Exception

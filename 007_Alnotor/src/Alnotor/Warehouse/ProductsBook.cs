@@ -12,10 +12,15 @@ namespace Alnotor.Warehouse
     {
         public ProductsBook()
         {
-            Products = new List<Product>();
+            Products = new ProductCollection();
         }
 
-        public List<Product> Products { get; set; }
+        /// <summary>Включён ли поиск товаров (индекс справочника построен).</summary>
+        public static bool ProductsSearchAvaible { get; set; }
+
+        public string Version { get; set; }
+
+        public ProductCollection Products { get; set; }
 
         /// <summary>
         /// Пишет индекс: строка на товар "Id|Имя|Штрихкод&lt;TAB&gt;смещение в файле справочника".
@@ -30,12 +35,18 @@ namespace Alnotor.Warehouse
         }
     }
 
-    public class Product
+    public class Product : Alnotor.Data.Expandable
     {
         public string Id { get; set; }
 
         public string Name { get; set; }
 
         public string Barcode { get; set; }
+
+        public string BasePackingId { get; set; }
+    }
+
+    public class ProductCollection : List<Product>
+    {
     }
 }

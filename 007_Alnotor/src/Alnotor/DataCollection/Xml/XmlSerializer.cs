@@ -15,6 +15,7 @@ namespace Alnotor.DataCollection.Xml
     /// </summary>
     public class XmlSerializer
     {
+        private static readonly Dictionary<Type, System.Xml.Serialization.XmlSerializer> serializers = new Dictionary<Type, System.Xml.Serialization.XmlSerializer>();
         private static readonly System.Xml.Serialization.XmlSerializerNamespaces noNamespaces = new System.Xml.Serialization.XmlSerializerNamespaces(new[] { new System.Xml.XmlQualifiedName("", "") });
 
         public XmlSerializer()
@@ -29,7 +30,7 @@ namespace Alnotor.DataCollection.Xml
             var text = new StringWriter();
             var settings = new XmlWriterSettings { Indent = true, OmitXmlDeclaration = true };
             using (var writer = XmlWriter.Create(text, settings))
-                new System.Xml.Serialization.XmlSerializer(obj.GetType()).Serialize(writer, obj, noNamespaces);
+                For(obj.GetType()).Serialize(writer, obj, noNamespaces);
             return text.ToString();
         }
 
@@ -44,7 +45,7 @@ namespace Alnotor.DataCollection.Xml
             Type type = FindType(name);
             if (type == null)
                 throw new InvalidOperationException(string.Format("Неизвестный тип объекта '{0}'.", name));
-            return new System.Xml.Serialization.XmlSerializer(type).Deserialize(new StringReader(xml));
+            return For(type).Deserialize(new StringReader(xml));
         }
 
         /// <summary>
@@ -71,6 +72,18 @@ namespace Alnotor.DataCollection.Xml
                 }
             }
             return index;
+        }
+
+        /// <summary>Сериализатор типа с корневым элементом по имени типа (и для коллекций).</summary>
+        private static System.Xml.Serialization.XmlSerializer For(Type type)
+        {
+            lock (serializers)
+            {
+                System.Xml.Serialization.XmlSerializer serializer;
+                if (!serializers.TryGetValue(type, out serializer))
+                    serializers[type] = serializer = new System.Xml.Serialization.XmlSerializer(type, new System.Xml.Serialization.XmlRootAttribute(type.Name));
+                return serializer;
+            }
         }
 
         private Type FindType(string name)

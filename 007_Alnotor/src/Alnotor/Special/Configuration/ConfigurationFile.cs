@@ -24,20 +24,20 @@ namespace Special.Configuration
                 document.AppendChild(document.CreateElement("configuration"));
             foreach (XmlElement element in document.DocumentElement.ChildNodes.OfType<XmlElement>().Where(e => e.Name != "configSections"))
             {
-                var section = new ConfigurationSettingsSection(element.Name);
+                var section = element.Name == "appSettings" ? new AppSettingsSection() : new ConfigurationSettingsSection(element.Name);
                 foreach (XmlElement add in element.ChildNodes.OfType<XmlElement>().Where(e => e.Name == "add"))
                     section[add.GetAttribute("key")] = add.GetAttribute("value");
                 Sections[section.Name] = section;
             }
             if (!Sections.ContainsKey("appSettings"))
-                Sections.Add("appSettings", new ConfigurationSettingsSection("appSettings"));
+                Sections.Add("appSettings", new AppSettingsSection());
         }
 
         public IDictionary<string, ConfigurationSettingsSection> Sections { get; private set; }
 
-        public ConfigurationSettingsSection AppSettings
+        public AppSettingsSection AppSettings
         {
-            get { return Sections["appSettings"]; }
+            get { return (AppSettingsSection)Sections["appSettings"]; }
         }
 
         public void SaveDocument()
@@ -94,6 +94,24 @@ namespace Special.Configuration
             {
                 values.Remove(key);
             }
+        }
+    }
+
+    /// <summary>
+    /// Секция appSettings.
+    /// </summary>
+    public class AppSettingsSection : ConfigurationFile.ConfigurationSettingsSection
+    {
+        public AppSettingsSection()
+            : base("appSettings")
+        {
+        }
+
+        /// <summary>Логическое значение ключа; значение по умолчанию, если ключа нет или он не читается.</summary>
+        public bool GetBoolean(string key, bool defaultValue)
+        {
+            bool value;
+            return bool.TryParse(this[key], out value) ? value : defaultValue;
         }
     }
 }

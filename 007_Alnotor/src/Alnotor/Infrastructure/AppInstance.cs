@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Serialization;
+
+namespace Alnotor.Infrastructure
+{
+    /// <summary>
+    /// Зарегистрированная база Mobile SMARTS: папка базы, приложение (AppId) и её настройки.
+    /// </summary>
+    public class AppInstance
+    {
+        private AppInstanceSettings cacheSettings;
+
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+
+        public string Folder { get; set; }
+
+        public string AppId { get; set; }
+
+        [XmlIgnore]
+        public AppInstanceFolders Folders
+        {
+            get { return new AppInstanceFolders(Folder); }
+        }
+
+        /// <summary>Настройки базы, прочитанные один раз.</summary>
+        [XmlIgnore]
+        public AppInstanceSettings CacheSettings
+        {
+            get { return cacheSettings ?? (cacheSettings = GetSettings()); }
+        }
+
+        /// <summary>Настройки базы из файла Settings.xml в её папке (по умолчанию, если файла нет).</summary>
+        public AppInstanceSettings GetSettings()
+        {
+            string path = Path.Combine(Folder, AppInstanceSettings.FileName);
+            return File.Exists(path) ? (AppInstanceSettings)AppsManager.LoadObjectFromString(File.ReadAllText(path)) : new AppInstanceSettings();
+        }
+    }
+
+    /// <summary>
+    /// Папки базы.
+    /// </summary>
+    public class AppInstanceFolders
+    {
+        private readonly string folder;
+
+        public AppInstanceFolders(string folder)
+        {
+            this.folder = folder;
+        }
+
+        /// <summary>Папка обмена с Excel и CSV.</summary>
+        public string XlsCsvFolder
+        {
+            get { return Path.Combine(folder, "XlsCsv"); }
+        }
+
+        /// <summary>Лицензии базы.</summary>
+        public string LicenseFolder
+        {
+            get { return Path.Combine(folder, "Licenses"); }
+        }
+
+        /// <summary>Общие лицензии платформы (%ProgramData%\Alnotor\Licenses).</summary>
+        public string PlatformLicenseDir
+        {
+            get { return Path.Combine(AppsManager.CommonDataFolder, "Licenses"); }
+        }
+    }
+
+    public enum AppInstanceMode
+    {
+        Default,
+        Client,
+        Server,
+        Host
+    }
+
+    /// <summary>
+    /// Настройки базы: режим работы. Серверная база (Server, Host) лицензируется сервером, остальные - по терминалам.
+    /// </summary>
+    public class AppInstanceSettings
+    {
+        public const string FileName = "Settings.xml";
+
+        public AppInstanceMode Mode { get; set; }
+
+        [XmlIgnore]
+        public bool ServerMode
+        {
+            get { return Mode == AppInstanceMode.Server || Mode == AppInstanceMode.Host; }
+        }
+
+        [XmlIgnore]
+        public bool DeviceMode
+        {
+            get { return !ServerMode; }
+        }
+    }
+
+    public class AppInstanceCollection : List<AppInstance>
+    {
+        public AppInstance FindById(string id)
+        {
+            return this.FirstOrDefault(a => string.Equals(a.Id, id, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <param name="includeSubfolders">папка может лежать внутри папки базы</param>
+        public AppInstance FindByFolder(string folder, bool includeSubfolders)
+        {
+            if (string.IsNullOrEmpty(folder))
+                return null;
+            string path = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
+            return this.FirstOrDefault(a =>
+            {
+                string appFolder = Path.GetFullPath(a.Folder).TrimEnd(Path.DirectorySeparatorChar);
+                return string.Equals(path, appFolder, StringComparison.OrdinalIgnoreCase)
+                    || (includeSubfolders && path.StartsWith(appFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+            });
+        }
+    }
+
+    /// <summary>
+    /// Описание приложения в папке базы (AppDescription.xml).
+    /// </summary>
+    public class AppDescription
+    {
+        public const string FileName = "AppDescription.xml";
+
+        public string AppId { get; set; }
+
+        public static AppDescription LoadFromFolder(string folder)
+        {
+            return (AppDescription)AppsManager.LoadObjectFromString(File.ReadAllText(Path.Combine(folder, FileName)));
+        }
+    }
+}
