@@ -34,13 +34,19 @@ namespace Alnotor.Warehouse
     {
         public DocumentType()
         {
-            Uni = "";
             Fields = new FieldInfoCollection();
             Columns = new FieldInfoCollection();
             Tables = new DocumentTableInfoCollection();
         }
 
-        public string Uni { get; set; }
+        private string uni;
+
+        /// <summary>Универсальное (латинское) имя типа; если не задано - имя.</summary>
+        public string Uni
+        {
+            get { return string.IsNullOrEmpty(uni) ? Name : uni; }
+            set { uni = value; }
+        }
 
         public FieldInfoCollection Fields { get; set; }
 

@@ -5,13 +5,15 @@ namespace Alnotor.DataCollection.Common
     /// </summary>
     public class NamedItemDefinition
     {
-        public NamedItemDefinition()
-        {
-            Alias = "";
-        }
+        private string alias;
 
         public string Name { get; set; }
 
-        public string Alias { get; set; }
+        /// <summary>Отображаемое имя; если не задано - имя.</summary>
+        public string Alias
+        {
+            get { return string.IsNullOrEmpty(alias) ? Name : alias; }
+            set { alias = value; }
+        }
     }
 }
