@@ -21,7 +21,8 @@ namespace Alnotor.Infrastructure
             get { return Path.Combine(CommonDataFolder, "Common", "apps.xml"); }
         }
 
-        private static Alnotor.DataCollection.Xml.XmlSerializer Serializer
+        /// <summary>Сериализатор объектов продукта (всех типов этой сборки).</summary>
+        internal static Alnotor.DataCollection.Xml.XmlSerializer Serializer
         {
             get
             {

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml;
-using Alnotor.DataCollection.DataAccess;
 using Alnotor.Infrastructure;
 using Alnotor.Licensing;
 
@@ -26,7 +25,6 @@ namespace Alnotor.Warehouse
         public const string PalletsFileName = "Alnotor.Warehouse.PalletsBook.xml";
         public const string CellsFileName = "Alnotor.Warehouse.Cells.xml";
 
-        private static Alnotor.DataCollection.Xml.XmlSerializer serializer;
         private readonly bool remote;
         private AppInstance app;
         private LicenseExternalSystem externalSystem;
@@ -40,21 +38,6 @@ namespace Alnotor.Warehouse
         public StorageConnector(bool remote)
         {
             this.remote = remote;
-        }
-
-        internal static Alnotor.DataCollection.Xml.XmlSerializer Serializer
-        {
-            get
-            {
-                if (serializer == null)
-                {
-                    serializer = new Alnotor.DataCollection.Xml.XmlSerializer();
-                    serializer.TypeProvider.AddRange(typeof(WarehouseModelReference).Assembly.GetTypes());
-                    if (!SerializationContext.TryOutNamespaces.Contains("Alnotor.Warehouse"))
-                        SerializationContext.TryOutNamespaces.Add("Alnotor.Warehouse");
-                }
-                return serializer;
-            }
         }
 
         public string ModeFactoryInfo
@@ -169,7 +152,7 @@ namespace Alnotor.Warehouse
         public DocumentCollection GetDocuments(string documentTypeName)
         {
             var documents = new DocumentCollection();
-            documents.AddRange(DocumentFiles().Select(f => Serializer.Deserialize(File.ReadAllText(f)) as Document)
+            documents.AddRange(DocumentFiles().Select(f => AppsManager.Serializer.Deserialize(File.ReadAllText(f)) as Document)
                 .Where(d => d != null && (documentTypeName == null || d.DocumentTypeName == documentTypeName)));
             return documents;
         }
@@ -181,7 +164,7 @@ namespace Alnotor.Warehouse
 
         public void RemoveDocument(string id)
         {
-            foreach (string file in DocumentFiles().Where(f => (Serializer.Deserialize(File.ReadAllText(f)) as Document).Id == id))
+            foreach (string file in DocumentFiles().Where(f => (AppsManager.Serializer.Deserialize(File.ReadAllText(f)) as Document).Id == id))
                 File.Delete(file);
         }
 
@@ -212,7 +195,7 @@ namespace Alnotor.Warehouse
                 Save(products, ProductsFileName);
                 return;
             }
-            products.SaveProductsIndex(Serializer.SerializeWithIndex(products, PathOf(ProductsFileName)), PathOf("productsIndex.txt"));
+            products.SaveProductsIndex(AppsManager.Serializer.SerializeWithIndex(products, PathOf(ProductsFileName)), PathOf("productsIndex.txt"));
         }
 
         public void SaveTable(DocumentTable table, string fileName)
@@ -297,12 +280,12 @@ namespace Alnotor.Warehouse
         private T Load<T>(string fileName) where T : class
         {
             string path = PathOf(fileName);
-            return File.Exists(path) ? Serializer.Deserialize(File.ReadAllText(path)) as T : null;
+            return File.Exists(path) ? AppsManager.Serializer.Deserialize(File.ReadAllText(path)) as T : null;
         }
 
         private void Save(object obj, string fileName)
         {
-            File.WriteAllText(PathOf(fileName), Serializer.Serialize(obj), new System.Text.UTF8Encoding(false));
+            File.WriteAllText(PathOf(fileName), AppsManager.Serializer.Serialize(obj), new System.Text.UTF8Encoding(false));
         }
     }
 }
