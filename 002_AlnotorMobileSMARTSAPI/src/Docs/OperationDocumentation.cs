@@ -170,14 +170,14 @@ namespace Alnotor.MobileSMARTS.API.Docs
             switch (subrouting)
             {
                 case "Docs":
-                    var dts = Alnotor.Warehouse.Environment.DocumentTypes.FindByUni(entityName);
+                    var dts = Alnotor.Warehouse.Environment.Current.DocumentTypes.FindByUni(entityName);
                     if (null != dts && dts.Count > 0)
                     {
                         fields = dts[0].Fields;
                     }
                     break;
                 case "Tables":
-                    var dt = Alnotor.Warehouse.Environment.Tables.FindByUni(entityName);
+                    var dt = Alnotor.Warehouse.Environment.Current.Tables.FindByUni(entityName);
                     if (null != dt)
                     {
                         fields = dt.Fields;

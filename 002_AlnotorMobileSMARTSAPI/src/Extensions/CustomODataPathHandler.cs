@@ -1,7 +1,7 @@
 using System;
-using System.Web.OData;
-using System.Web.OData.Routing;
-using System.Web.OData.Routing.Template;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
+using Microsoft.AspNet.OData.Routing.Template;
 
 namespace Alnotor.MobileSMARTS.API.Extensions
 {

@@ -4,9 +4,10 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http.Controllers;
-using System.Web.OData;
-using System.Web.OData.Routing;
-using System.Web.OData.Routing.Conventions;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
+using ODataPath = Microsoft.AspNet.OData.Routing.ODataPath;
+using Microsoft.AspNet.OData.Routing.Conventions;
 
 namespace Alnotor.MobileSMARTS.API.Extensions
 {

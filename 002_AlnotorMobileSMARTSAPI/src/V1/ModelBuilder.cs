@@ -8,11 +8,11 @@ using Alnotor.Warehouse.Plugins;
 using Alnotor.Warehouse.Plugins.APIExtender;
 using Microsoft.OData.Edm;
 using Microsoft.OData.UriParser;
-using System.Web.OData;
-using System.Web.OData.Builder;
-using System.Web.OData.Formatter.Deserialization;
-using System.Web.OData.Formatter.Serialization;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Builder;
+using Microsoft.AspNet.OData.Formatter.Deserialization;
+using Microsoft.AspNet.OData.Formatter.Serialization;
+using Microsoft.AspNet.OData.Routing;
 
 namespace Alnotor.MobileSMARTS.API.V1
 {
@@ -81,7 +81,7 @@ namespace Alnotor.MobileSMARTS.API.V1
                 tables.Collection.Action("BeginUpdate");
                 tables.Collection.Action("EndUpdate");
 
-                foreach (var table in Warehouse.Environment.Tables)
+                foreach (var table in Warehouse.Environment.Current.Tables)
                     builder.EntitySet<Row>("Tables/" + table.Uni);
 
                 var docTypes =
@@ -100,7 +100,7 @@ namespace Alnotor.MobileSMARTS.API.V1
                 docs.Ignore(p => p.Fields);
                 docs.Action("EndUpdate");
 
-                foreach (DocumentType documentType in Warehouse.Environment.DocumentTypes)
+                foreach (DocumentType documentType in Warehouse.Environment.Current.DocumentTypes)
                 {
                     if (!documentType.Virtual)
                     {

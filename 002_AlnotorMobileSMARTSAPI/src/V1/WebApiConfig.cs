@@ -7,7 +7,7 @@ using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.Description;
 using System.Web.Http.Dispatcher;
-using System.Web.OData.Formatter;
+using Microsoft.AspNet.OData.Formatter;
 using System.Net.Http.Formatting;
 using System.Reflection;
 using Alnotor.MobileSMARTS.API.Docs;
@@ -23,13 +23,13 @@ using Newtonsoft.Json;
 using Swashbuckle.Application;
 using Swashbuckle.OData;
 using Swashbuckle.Swagger;
-using System.Web.OData;
-using System.Web.OData.Batch;
-using System.Web.OData.Extensions;
-using System.Web.OData.Formatter.Deserialization;
-using System.Web.OData.Formatter.Serialization;
-using System.Web.OData.Routing;
-using System.Web.OData.Routing.Conventions;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Batch;
+using Microsoft.AspNet.OData.Extensions;
+using Microsoft.AspNet.OData.Formatter.Deserialization;
+using Microsoft.AspNet.OData.Formatter.Serialization;
+using Microsoft.AspNet.OData.Routing;
+using Microsoft.AspNet.OData.Routing.Conventions;
 
 namespace Alnotor.MobileSMARTS.API.V1
 {

@@ -2,24 +2,25 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
 using Alnotor.Collections;
 using Alnotor.MobileSMARTS.API.Secutity;
 using Alnotor.Security;
 using Alnotor.Warehouse;
+using Authorization = Alnotor.Warehouse.Authorization;
 using Swashbuckle.Swagger.Annotations;
 
 namespace Alnotor.MobileSMARTS.API.V1.Controllers
 {
 	[ODataRoutePrefix("DocTypes")]
-	public class DocTypesV1Controller : System.Web.OData.ODataController
+	public class DocTypesV1Controller : Microsoft.AspNet.OData.ODataController
 	{
 
 		[EnableQuery]
 		public IQueryable<DocumentType> Get()
 		{
-			return Environment.DocumentTypes.AsQueryable();
+			return Environment.Current.DocumentTypes.AsQueryable();
 		}
 
 		[SwaggerResponse(HttpStatusCode.OK, type: typeof(DocumentType))]
@@ -110,7 +111,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 		{
 			var entity = GetDocType(key);
 			if (entity != null)
-				Environment.DocumentTypes.Remove(entity);
+				Environment.Current.DocumentTypes.Remove(entity);
 
 			Environment.UpdateEnvironmentVersion();
 
@@ -120,10 +121,10 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 		#region Supporting methods ----------
 		private DocumentType GetDocType(string key)
 		{
-			var entity = Environment.DocumentTypes.FindByName(key);
+			var entity = Environment.Current.DocumentTypes.FindByName(key);
 			if (entity == null)
 			{
-				var collection = Environment.DocumentTypes.FindByUni(key);
+				var collection = Environment.Current.DocumentTypes.FindByUni(key);
 				if (collection != null && collection.Count > 0)
 				{
 					entity = collection[0];

@@ -14,8 +14,8 @@ using Alnotor.Security;
 using Alnotor.Warehouse;
 using Swashbuckle.Swagger.Annotations;
 using Alnotor.Warehouse.History;
-using System.Web.OData;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
 
 namespace Alnotor.MobileSMARTS.API.V1.Controllers
 {
@@ -479,7 +479,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 
         private DocumentCollection GetDocsByTypeName(string doctypename)
         {
-            var documentTypeCollection = Alnotor.Warehouse.Environment.DocumentTypes.FindByUni(doctypename);
+            var documentTypeCollection = Alnotor.Warehouse.Environment.Current.DocumentTypes.FindByUni(doctypename);
             if (documentTypeCollection != null && documentTypeCollection.Count > 0)
             {
                 string docTypeName = documentTypeCollection[0].Name;

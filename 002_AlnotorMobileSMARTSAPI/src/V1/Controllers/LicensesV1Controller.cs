@@ -2,7 +2,6 @@ using Alnotor.Licensing;
 using Alnotor.MobileSMARTS.API.App;
 using Alnotor.Warehouse.Main;
 using Microsoft.OData.Edm;
-using Microsoft.OData.Edm.Library;
 using Newtonsoft.Json;
 using Swashbuckle.OData;
 using Swashbuckle.Swagger.Annotations;
@@ -12,8 +11,8 @@ using System.Linq;
 using System.Net;
 using System.Web.Http;
 using System.Web.Http.Description;
-using System.Web.OData;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
 
 namespace Alnotor.MobileSMARTS.API.V1.Controllers
 {

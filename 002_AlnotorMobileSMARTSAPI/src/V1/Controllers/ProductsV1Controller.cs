@@ -10,8 +10,8 @@ using System.Linq;
 using System.Web;
 using System.Web.Http;
 using System.Web.Management;
-using System.Web.OData;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
 using System.Net;
 using Alnotor.Mobile;
 using System.Web.Http.Controllers;
@@ -29,7 +29,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         [EnableQuery]
         public IQueryable<Product> Get()
         {
-            return ProductsBook.Products.AsQueryable();
+            return ProductsBook.Current.Products.AsQueryable();
         }
            
         [EnableQuery]
@@ -37,7 +37,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         [SwaggerResponseRemoveDefaults]
         public IHttpActionResult Get([FromODataUri]string key)
         {
-            var product = ProductsBook.Products.FindById(key);
+            var product = ProductsBook.Current.Products.FindById(key);
             if (product == null)
             {
                 return NotFound(); 
@@ -56,7 +56,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 return BadRequest(ModelState);
             }
 
-            bool hasNoRecords = ProductsBook.Products.FindById(entity.Id) != null ? true : false;
+            bool hasNoRecords = ProductsBook.Current.Products.FindById(entity.Id) != null ? true : false;
 
             var entityCollection = new ProductCollection();
             entityCollection.Add(entity);
@@ -103,7 +103,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 return BadRequest(ModelState);
             }
 
-            bool hasNoRecords = ProductsBook.Products.FindById(key) != null ? true : false;
+            bool hasNoRecords = ProductsBook.Current.Products.FindById(key) != null ? true : false;
 
             var entityCollection = new ProductCollection();
             entityCollection.Add(update);
@@ -126,9 +126,9 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         [SwaggerResponseRemoveDefaults]
         public IHttpActionResult Delete([FromODataUri] String key)
         {
-            if (ProductsBook.Products.FindById(key) != null)
+            if (ProductsBook.Current.Products.FindById(key) != null)
             {
-                ProductsBook.RemoveProductWithoutSaving(ProductsBook.Products.FindById(key));
+                ProductsBook.RemoveProductWithoutSaving(ProductsBook.Current.Products.FindById(key));
             }
             return StatusCode(HttpStatusCode.NoContent);
         }

@@ -10,8 +10,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
 
 namespace Alnotor.MobileSMARTS.API.V1.Controllers
 {
@@ -21,7 +21,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         [EnableQuery]
         public IQueryable<DocumentTableInfo> Get()
         {
-            return Warehouse.Environment.Tables.AsQueryable();
+            return Warehouse.Environment.Current.Tables.AsQueryable();
         }
 
         [EnableQuery]
@@ -54,7 +54,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             }
             else
             {
-                Warehouse.Environment.Tables.Add(entity);
+                Warehouse.Environment.Current.Tables.Add(entity);
             }
             Warehouse.Environment.UpdateEnvironmentVersion(true);
             return Created(entity);
@@ -89,7 +89,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             }
             else
             {
-                Warehouse.Environment.Tables.Add(update);
+                Warehouse.Environment.Current.Tables.Add(update);
             }
 
             Warehouse.Environment.UpdateEnvironmentVersion(true);
@@ -136,7 +136,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 }
                 catch { }
 
-                Warehouse.Environment.Tables.Remove(table);
+                Warehouse.Environment.Current.Tables.Remove(table);
                 Warehouse.Environment.UpdateEnvironmentVersion(true);
             }
             return StatusCode(HttpStatusCode.NoContent);
@@ -159,10 +159,10 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 
         private DocumentTableInfo FindTable(string key)
         {
-            var table = Warehouse.Environment.Tables.FindByName(key);
+            var table = Warehouse.Environment.Current.Tables.FindByName(key);
             if (table == null)
             {
-                table = Warehouse.Environment.Tables.FindByUni(key);
+                table = Warehouse.Environment.Current.Tables.FindByUni(key);
             }
             return table;
         }

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Routing;
 using Alnotor.MobileSMARTS.API.App;
 using Alnotor.MobileSMARTS.API.V1.Saver;
 using Alnotor.MobileSMARTS.API.V1.Saver.Providers;
@@ -251,7 +251,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 
         internal static DocumentTableInfo GetTableInfo(string name)
         {
-            return Warehouse.Environment.Tables.FindByUni(name);
+            return Warehouse.Environment.Current.Tables.FindByUni(name);
         }
     }
 }

@@ -1,5 +1,6 @@
 using Alnotor.Security;
 using Alnotor.Warehouse;
+using Authorization = Alnotor.Warehouse.Authorization;
 
 using System;
 using System.Collections;
@@ -7,9 +8,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Extensions;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Extensions;
+using Microsoft.AspNet.OData.Routing;
 
 
 namespace Alnotor.MobileSMARTS.API.V1.Controllers
@@ -21,7 +22,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         [EnableQuery]
         public IQueryable<UserGroup> Get()
         {
-            return Authorization.Groups.AsQueryable();
+            return Authorization.Current.Groups.AsQueryable();
         }
 
         [EnableQuery]
@@ -29,7 +30,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         [Swashbuckle.Swagger.Annotations.SwaggerResponseRemoveDefaults]
         public IHttpActionResult Get([FromODataUri] string key)
         {
-            var find = Authorization.Groups.FindById(key);
+            var find = Authorization.Current.Groups.FindById(key);
             if (find != null)
             {
                 return Ok(find);
@@ -47,7 +48,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         [Swashbuckle.Swagger.Annotations.SwaggerResponseRemoveDefaults]
         public IQueryable<User> GetUsers([FromODataUri] string key)
         {
-            var find = Authorization.Groups.FindById(key);
+            var find = Authorization.Current.Groups.FindById(key);
             if (find == null)
                 throw new Exception("Not Found");
 
@@ -85,10 +86,10 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 
         private void AddOrUpdate(UserGroup entity)
         {
-            var found = Authorization.Groups.FindById(entity.Id);
+            var found = Authorization.Current.Groups.FindById(entity.Id);
             if (found == null)
             {
-                Authorization.Groups.Add(entity);
+                Authorization.Current.Groups.Add(entity);
                 return;
             }
             UpdateEntity(found, entity);
@@ -105,10 +106,10 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 return BadRequest(ModelState);
             }
             update.Id = key;
-            var found = Authorization.Groups.FindById(key);
+            var found = Authorization.Current.Groups.FindById(key);
             if (found == null)
             {
-                Authorization.Groups.Add(update);
+                Authorization.Current.Groups.Add(update);
             }
             else
             {
@@ -128,7 +129,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 return BadRequest(ModelState);
             }
 
-            var entity = Authorization.Groups.FindById(key);
+            var entity = Authorization.Current.Groups.FindById(key);
 
             if (entity == null)
             {
@@ -147,7 +148,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         [Swashbuckle.Swagger.Annotations.SwaggerResponseRemoveDefaults]
         public IHttpActionResult Delete([FromODataUri] string key)
         {
-            Authorization.Groups.Remove(Authorization.Groups.FindById(key));
+            Authorization.Current.Groups.Remove(Authorization.Current.Groups.FindById(key));
             Authorization.Persist();
             return StatusCode(HttpStatusCode.NoContent);
         }

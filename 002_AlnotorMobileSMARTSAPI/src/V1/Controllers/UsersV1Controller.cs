@@ -2,6 +2,7 @@ using Alnotor.Collections;
 using Alnotor.MobileSMARTS.API.Extensions;
 using Alnotor.Security;
 using Alnotor.Warehouse;
+using Authorization = Alnotor.Warehouse.Authorization;
 
 using System;
 using System.Collections;
@@ -9,9 +10,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Extensions;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Extensions;
+using Microsoft.AspNet.OData.Routing;
 
 namespace Alnotor.MobileSMARTS.API.V1.Controllers
 {
@@ -22,7 +23,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         [EnableQuery]
         public IQueryable<User> Get()
         {
-            return Authorization.Users.AsQueryable();
+            return Authorization.Current.Users.AsQueryable();
         }
 
         [EnableQuery]
@@ -30,7 +31,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         [Swashbuckle.Swagger.Annotations.SwaggerResponseRemoveDefaults]
         public IHttpActionResult Get([FromODataUri] string key)
         {
-            var find = Authorization.Users.FindById(key);
+            var find = Authorization.Current.Users.FindById(key);
             if (find == null)
             {
                 return NotFound();
@@ -59,14 +60,14 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 
         private User AddOrUpdate(User entity)
         {
-            var found = Authorization.Users.FindById(entity.Id);
+            var found = Authorization.Current.Users.FindById(entity.Id);
             if (found != null)
             {
                 found.UpdateEntity(entity);
             }
             else
             {
-                Authorization.Users.Add(entity);
+                Authorization.Current.Users.Add(entity);
             found = entity;
             }
             NormalizeEntity(found);
@@ -100,14 +101,14 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             {
                 return BadRequest(ModelState);
             }
-            var found = Authorization.Users.FindById(key);
+            var found = Authorization.Current.Users.FindById(key);
             if (found != null)
             {
                 found.UpdateEntity(update);
             }
             else
             {
-                Authorization.Users.Add(update);
+                Authorization.Current.Users.Add(update);
                 found = update;
             }
             NormalizeEntity(found);
@@ -130,7 +131,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 return BadRequest(ModelState);
             }
 
-            var found = Authorization.Users.FindById(key);
+            var found = Authorization.Current.Users.FindById(key);
 
             if (found == null)
             {
@@ -153,7 +154,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         [Swashbuckle.Swagger.Annotations.SwaggerResponseRemoveDefaults]
         public IHttpActionResult Delete([FromODataUri] string key)
         {
-            Authorization.Users.Remove(Authorization.Users.FindById(key));
+            Authorization.Current.Users.Remove(Authorization.Current.Users.FindById(key));
             Authorization.Persist();
             return StatusCode(HttpStatusCode.NoContent);
         }

@@ -8,9 +8,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Web.Http;
-using System.Web.OData;
-using System.Web.OData.Extensions;
-using System.Web.OData.Routing;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Extensions;
+using Microsoft.AspNet.OData.Routing;
 
 
 namespace Alnotor.MobileSMARTS.API.V1.Controllers
@@ -25,7 +25,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         [EnableQuery]
         public IQueryable<Warehouse> Get()
         {
-            return Environment.Warehouses.AsQueryable();
+            return Environment.Current.Warehouses.AsQueryable();
         }
 
         [EnableQuery]
@@ -33,7 +33,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 		        [Swashbuckle.Swagger.Annotations.SwaggerResponseRemoveDefaults]
         public IHttpActionResult Get([FromODataUri] string key)
         {
-            var find = Environment.Warehouses.FindById(key);
+            var find = Environment.Current.Warehouses.FindById(key);
             if (find == null)
             {
                 return NotFound();
@@ -76,10 +76,10 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 
         private void AddOrUpdate(Warehouse entity)
         {
-            var found = Environment.Warehouses.FindById(entity.Id);
+            var found = Environment.Current.Warehouses.FindById(entity.Id);
             if (found == null)
             {
-                Environment.Warehouses.Add(entity);
+                Environment.Current.Warehouses.Add(entity);
                 return;
             }
             UpdateEntity(found, entity);
@@ -96,10 +96,10 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             {
                 return BadRequest(ModelState);
             }
-            var found = Environment.Warehouses.FindById(key);
+            var found = Environment.Current.Warehouses.FindById(key);
             if (found == null)
             {
-                Environment.Warehouses.Add(update);
+                Environment.Current.Warehouses.Add(update);
             }
             else
             {
@@ -119,7 +119,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 return BadRequest(ModelState);
             }
 
-            var entity = Environment.Warehouses.FindById(key);
+            var entity = Environment.Current.Warehouses.FindById(key);
 
             if (entity == null)
             {
@@ -138,7 +138,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 		        [Swashbuckle.Swagger.Annotations.SwaggerResponseRemoveDefaults]
         public IHttpActionResult Delete([FromODataUri] string key)
         {
-            Environment.Warehouses.Remove(Environment.Warehouses.FindById(key));
+            Environment.Current.Warehouses.Remove(Environment.Current.Warehouses.FindById(key));
             Environment.Persist();
             return StatusCode(HttpStatusCode.NoContent);
         }

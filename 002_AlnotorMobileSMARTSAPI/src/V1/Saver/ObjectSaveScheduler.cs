@@ -232,7 +232,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
         /// For an existing entry this only marks it changed, so overwrite reaches the provider only
         /// when a new entry is opened.
         /// </summary>
-        public void BeginUpdate(T entity, bool overwrite)
+        public void BeginUpdate(T entity, bool overwrite = false)
         {
             EnsureUncaptureTimerAlive();
             if (entity == null)
@@ -281,7 +281,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
         /// session ended outside _docLock. An entity with no entry has the provider's EndUpdate
         /// called directly.
         /// </summary>
-        public void EndUpdate(T entity, bool overwrite)
+        public void EndUpdate(T entity, bool overwrite = false)
         {
             if (entity == null)
                 return;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.Xml;
@@ -47,6 +48,26 @@ namespace Alnotor.Licensing
             throw new InvalidOperationException(string.Format("Лицензия для терминала '{0}' не обнаружена.", deviceId));
         }
 
+        /// <summary>
+        /// Проверенные лицензии из папки лицензий базы и папки лицензий платформы; непроверенные пропускаются (с записью в журнал).
+        /// </summary>
+        public static IEnumerable<LicensingInfo> LoadLicenses(string licenseFolder, string platformLicenseFolder)
+        {
+            var licenses = new List<LicensingInfo>();
+            foreach (string file in GetLicenseFiles(new[] { licenseFolder, platformLicenseFolder }).Distinct())
+            {
+                try
+                {
+                    licenses.Add(GetLicensingInfo(file));
+                }
+                catch (Exception ex)
+                {
+                    Log.Write(string.Format("Ошибка загрузки файла лицензии '{0}'", file), ex);
+                }
+            }
+            return licenses;
+        }
+
         public static LicensingInfo GetLicensingInfo(string file)
         {
             var document = new XmlDocument { PreserveWhitespace = true };
@@ -57,7 +78,9 @@ namespace Alnotor.Licensing
                 signedXml.LoadXml(signature);
             if (signature == null || makerKey == null || !signedXml.CheckSignature(makerKey))
                 throw new InvalidOperationException(string.Format("Подпись лицензии '{0}' не прошла проверку.", file));
-            return LicensingInfo.Load(document);
+            LicensingInfo info = LicensingInfo.Load(document);
+            info.FilePath = file;
+            return info;
         }
     }
 }

@@ -12,6 +12,9 @@ namespace Alnotor.Licensing
         private string appId;
         private DeviceLicensingInfo[] devices;
 
+        /// <summary>Файл лицензии.</summary>
+        public string FilePath { get; set; }
+
         internal static LicensingInfo Load(XmlDocument document)
         {
             XmlElement root = document.DocumentElement;

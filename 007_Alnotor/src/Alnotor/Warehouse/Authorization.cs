@@ -1,28 +1,45 @@
+using Alnotor.Security;
+using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
-using System.Text;
+using System.Linq;
+using Alnotor.Data;
 
 namespace Alnotor.Warehouse
 {
     /// <summary>
-    /// Пользователи базы (Alnotor.Warehouse.Authorization.xml).
+    /// Пользователи и группы пользователей базы (Alnotor.Warehouse.Authorization.xml).
+    /// Current - пользователи базы, открытой StorageManager.Open.
     /// </summary>
     public class Authorization
     {
         public Authorization()
         {
             Users = new UserCollection();
+            Groups = new UserGroupCollection();
         }
+
+        /// <summary>Пользователи открытой базы (null, пока база не открыта).</summary>
+        public static Authorization Current { get; internal set; }
 
         public string Version { get; set; }
 
         public UserCollection Users { get; set; }
+
+        public UserGroupCollection Groups { get; set; }
+
+        /// <summary>Записывает пользователей и группы открытой базы в их файл.</summary>
+        public static void Persist()
+        {
+            if (Current == null)
+                throw new InvalidOperationException("База не открыта.");
+            StorageManager.Save(Current, StorageConnector.AuthorizationFileName);
+        }
     }
 
     /// <summary>
-    /// Пользователь: пароль хранится только в виде хэша (Encrypt), склады пользователя перечислены через запятую.
+    /// Пользователь: пароль хранится только в виде MD5-хэша (Encrypt), склады пользователя перечислены через запятую.
     /// </summary>
-    public class User
+    public class User : Expandable
     {
         public User()
         {
@@ -36,9 +53,9 @@ namespace Alnotor.Warehouse
 
         public string Password { get; set; }
 
-        public Alnotor.Security.RoleUserGroup Group { get; set; }
+        public string Barcode { get; set; }
 
-        public bool PasswordEncrypted { get; set; }
+        public Alnotor.Security.RoleUserGroup Group { get; set; }
 
         public List<string> WarehouseIds { get; set; }
 
@@ -51,26 +68,73 @@ namespace Alnotor.Warehouse
 
         public void Encrypt()
         {
-            if (PasswordEncrypted || Password == null)
-                return;
-            Password = Hash(Password);
-            PasswordEncrypted = true;
+            if (Password != null && !MD5.IsMD5String(Password))
+                Password = MD5.ComputeMD5HashFromString(Password);
+        }
+
+        /// <summary>Переносит в пользователя все данные другого пользователя.</summary>
+        public void UpdateEntity(User user)
+        {
+            Id = user.Id;
+            Name = user.Name;
+            Password = user.Password;
+            Barcode = user.Barcode;
+            Group = user.Group;
+            WarehouseIds = new List<string>(user.WarehouseIds ?? new List<string>());
+            Fields = new FieldValueCollection();
+            if (user.Fields != null)
+                Fields.AddRange(user.Fields);
         }
 
         public bool CheckPassword(string password)
         {
-            return PasswordEncrypted ? Password == Hash(password ?? "") : (Password ?? "") == (password ?? "");
-        }
-
-        private static string Hash(string text)
-        {
-            using (var sha = SHA256.Create())
-                return System.Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(text)));
+            return MD5.IsMD5String(Password) ? string.Equals(Password, MD5.ComputeMD5HashFromString(password ?? ""), System.StringComparison.OrdinalIgnoreCase) : (Password ?? "") == (password ?? "");
         }
     }
 
     public class UserCollection : List<User>
     {
+        public User FindById(string id)
+        {
+            return this.FirstOrDefault(u => u.Id == id);
+        }
+    }
+
+    /// <summary>
+    /// Группа пользователей: роль, режим работы и обработчики начала и конца работы, её пользователи.
+    /// </summary>
+    public class UserGroup
+    {
+        public UserGroup()
+        {
+            Users = new UserCollection();
+        }
+
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+
+        /// <summary>Пакетный режим работы пользователей группы.</summary>
+        public bool BatchMode { get; set; }
+
+        public string OnFinishHandlerName { get; set; }
+
+        public string OnStartHandlerName { get; set; }
+
+        public Alnotor.Security.RoleUserGroup Role { get; set; }
+
+        /// <summary>Инвентаризация ведётся на сервере.</summary>
+        public bool ServerSideInventory { get; set; }
+
+        public UserCollection Users { get; set; }
+    }
+
+    public class UserGroupCollection : List<UserGroup>
+    {
+        public UserGroup FindById(string id)
+        {
+            return this.FirstOrDefault(g => g.Id == id);
+        }
     }
 
     /// <summary>

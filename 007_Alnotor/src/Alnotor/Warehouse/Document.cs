@@ -11,6 +11,8 @@ namespace Alnotor.Warehouse
     /// </summary>
     public class Document : Expandable
     {
+        private bool updating;
+
         public Document()
         {
             States = new List<DocumentState>();
@@ -68,6 +70,25 @@ namespace Alnotor.Warehouse
         }
 
         public DocumentTableCollection Tables { get; set; }
+
+        /// <summary>
+        /// Удаляет строку из строк плана или факта документа; null или чужая строка - ничего не меняется.
+        /// </summary>
+        public void DeleteItem(DocumentItem item)
+        {
+            if (item == null)
+                return;
+            if (!DeclaredItems.Remove(item))
+                CurrentItems.Remove(item);
+        }
+
+        /// <summary>
+        /// Отмечает, что документ сейчас изменяется (true) или изменение закончено (false).
+        /// </summary>
+        public void SetUpdatingState(bool updating)
+        {
+            this.updating = updating;
+        }
     }
 
     /// <summary>
@@ -85,6 +106,14 @@ namespace Alnotor.Warehouse
     /// </summary>
     public class DocumentItem : Expandable
     {
+        public DocumentItem()
+        {
+            Lines = new DocumentItemCollection();
+        }
+
+        /// <summary>Уникальный код строки.</summary>
+        public string Uid { get; set; }
+
         public string ProductId { get; set; }
 
         public string PackingId { get; set; }
@@ -95,6 +124,9 @@ namespace Alnotor.Warehouse
 
         [System.Xml.Serialization.XmlIgnore]
         public Product Product { get; set; }
+
+        /// <summary>Строки, из которых состоит эта строка.</summary>
+        public DocumentItemCollection Lines { get; set; }
     }
 
     public class DocumentItemCollection : List<DocumentItem>
@@ -113,7 +145,21 @@ namespace Alnotor.Warehouse
 
         public string Name { get; set; }
 
+        /// <summary>
+        /// Описание таблицы из конфигурации (в файл не пишется: при загрузке берётся из конфигурации по имени).
+        /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
+        public DocumentTableInfo Info { get; set; }
+
         public RowCollection Rows { get; set; }
+
+        /// <summary>Задаёт описание таблицы и ставит её строкам обратную ссылку на неё.</summary>
+        internal void Attach(DocumentTableInfo info)
+        {
+            Info = info;
+            foreach (Row row in Rows.Where(r => r != null))
+                row.DocumentTable = this;
+        }
     }
 
     public class DocumentTableCollection : List<DocumentTable>
@@ -129,14 +175,48 @@ namespace Alnotor.Warehouse
     /// </summary>
     public class Row : Expandable
     {
+        /// <summary>Уникальный код строки.</summary>
+        public string Uid { get; set; }
+
+        /// <summary>Таблица, которой принадлежит строка.</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        public DocumentTable DocumentTable { get; set; }
+
+        public void InternalSetUid(string uid)
+        {
+            Uid = uid;
+        }
     }
 
     public class RowCollection : List<Row>
     {
+        /// <summary>
+        /// Строки принадлежат таблице с описанием info: каждой строке ставится ссылка на таблицу с этим описанием и этими строками.
+        /// </summary>
+        public void SetDocumentTableInfo(DocumentTableInfo info)
+        {
+            new DocumentTable { Name = info == null ? null : info.Name, Rows = this }.Attach(info);
+        }
+
+        public Row FindByUid(string uid)
+        {
+            return this.FirstOrDefault(r => r.Uid == uid);
+        }
     }
 
     public class DocumentCollection : List<Document>
     {
+        public Document FindById(string id)
+        {
+            return this.FirstOrDefault(d => d.Id == id);
+        }
+
+        public DocumentCollection FindByDocumentTypeName(string documentTypeName)
+        {
+            var found = new DocumentCollection();
+            found.AddRange(this.Where(d => d.DocumentTypeName == documentTypeName));
+            return found;
+        }
     }
 
     public static class DocumentProductsHelper

@@ -1,15 +1,20 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Alnotor.Infrastructure;
 
 namespace Alnotor.Warehouse
 {
     /// <summary>
     /// Справочник товаров (Alnotor.Warehouse.ProductsBook.xml) и его индекс productsIndex.txt.
+    /// Current - справочник базы, открытой StorageManager.Open.
     /// </summary>
     public class ProductsBook
     {
+        internal const string IndexFileName = "productsIndex.txt";
+
         public ProductsBook()
         {
             Products = new ProductCollection();
@@ -17,6 +22,9 @@ namespace Alnotor.Warehouse
 
         /// <summary>Включён ли поиск товаров (индекс справочника построен).</summary>
         public static bool ProductsSearchAvaible { get; set; }
+
+        /// <summary>Справочник открытой базы (null, пока база не открыта).</summary>
+        public static ProductsBook Current { get; internal set; }
 
         public string Version { get; set; }
 
@@ -33,6 +41,40 @@ namespace Alnotor.Warehouse
                 return string.Join("|", product.Id, product.Name, product.Barcode) + "\t" + p.Value;
             }), Encoding.UTF8);
         }
+
+        /// <summary>Убирает товар из справочника открытой базы, не сохраняя справочник.</summary>
+        public static void RemoveProductWithoutSaving(Product product)
+        {
+            ProductsBook book = OpenedBook();
+            lock (book)
+                book.Products.Remove(product);
+        }
+
+        /// <summary>
+        /// Записывает справочник открытой базы в его файл (и индекс, если у базы он есть).
+        /// </summary>
+        public static void Persist()
+        {
+            ProductsBook book = OpenedBook();
+            lock (book)
+            {
+                string indexFile = StorageManager.PathOf(IndexFileName);
+                if (File.Exists(indexFile))
+                {
+                    lock (StorageManager.WriteSync)
+                        book.SaveProductsIndex(AppsManager.Serializer.SerializeWithIndex(book, StorageManager.PathOf(StorageConnector.ProductsFileName)), indexFile);
+                }
+                else
+                    StorageManager.Save(book, StorageConnector.ProductsFileName);
+            }
+        }
+
+        private static ProductsBook OpenedBook()
+        {
+            if (Current == null)
+                throw new InvalidOperationException("База не открыта.");
+            return Current;
+        }
     }
 
     public class Product : Alnotor.Data.Expandable
@@ -47,6 +89,17 @@ namespace Alnotor.Warehouse
     }
 
     public class ProductCollection : List<Product>
+    {
+        public Product FindById(string id)
+        {
+            return this.FirstOrDefault(p => p.Id == id);
+        }
+    }
+
+    /// <summary>
+    /// Упаковка товара: её дополнительные поля.
+    /// </summary>
+    public class Packing : Alnotor.Data.Expandable
     {
     }
 }

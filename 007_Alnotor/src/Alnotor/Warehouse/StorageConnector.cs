@@ -248,7 +248,7 @@ namespace Alnotor.Warehouse
             return Directory.GetFiles(app.Folder, "*.xml").Where(f => !Path.GetFileName(f).StartsWith("Alnotor.", StringComparison.OrdinalIgnoreCase) && RootName(f) == "Document");
         }
 
-        private static string RootName(string file)
+        internal static string RootName(string file)
         {
             try
             {

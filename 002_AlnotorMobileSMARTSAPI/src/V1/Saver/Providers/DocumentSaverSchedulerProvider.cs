@@ -3,7 +3,6 @@
  * merged into it at once. The document is flagged as updating while scheduled, and the scheduler
  * saves it through document storage after 10 s without further changes.
  */
-using Alnotor.MobileSMARTS.API.Saver;
 using Alnotor.Warehouse;
 using System;
 using System.Linq;

@@ -49,7 +49,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver.Providers
                 return;
 
             foreach (Product product in collection)
-                ProductsBook.RemoveProductWithoutSaving(ProductsBook.Products.FindById(product.Id));
+                ProductsBook.RemoveProductWithoutSaving(ProductsBook.Current.Products.FindById(product.Id));
 
             ProductsBook.Persist();
         }

@@ -1,0 +1,76 @@
+using System.Linq;
+using System.Net.Http;
+using Alnotor.MobileSMARTS.API.V1.Serializer;
+using Microsoft.AspNet.OData;
+using Microsoft.AspNet.OData.Formatter.Deserialization;
+using Microsoft.AspNet.OData.Formatter.Serialization;
+using Microsoft.OData;
+using NonSerializable = Alnotor.Common.API.ApiNonSerializableAttribute.ApiNonSerializableType;
+
+namespace Alnotor.MobileSMARTS.API.Extensions
+{
+    /// <summary>
+    /// Выдача сущностей: без свойств, закрытых для выдачи ([ApiNonSerializable(OUTPUT_DISABLED)]).
+    /// </summary>
+    public class MSODataResourceSerializer : ODataResourceSerializer
+    {
+        public MSODataResourceSerializer(ODataSerializerProvider serializerProvider)
+            : base(serializerProvider)
+        {
+        }
+
+        public override ODataResource CreateResource(SelectExpandNode selectExpandNode, ResourceContext resourceContext)
+        {
+            ODataResource resource = base.CreateResource(selectExpandNode, resourceContext);
+            if (resource != null && resourceContext.ResourceInstance != null)
+            {
+                var type = resourceContext.ResourceInstance.GetType();
+                resource.Properties = resource.Properties.Where(p => !ApiNonSerializable.Is(type, p.Name, NonSerializable.OUTPUT_DISABLED)).ToList();
+            }
+            return resource;
+        }
+    }
+
+    /// <summary>
+    /// Приём сущностей: свойства, закрытые для приёма ([ApiNonSerializable(INPUT_DISABLED)]), не заполняются.
+    /// </summary>
+    public class MSODataResourceDeserializer : ODataResourceDeserializer
+    {
+        public MSODataResourceDeserializer(ODataDeserializerProvider deserializerProvider)
+            : base(deserializerProvider)
+        {
+        }
+
+        public override void ApplyStructuralProperty(object resource, ODataProperty structuralProperty, Microsoft.OData.Edm.IEdmStructuredTypeReference structuredType, ODataDeserializerContext readContext)
+        {
+            object instance = resource is IDelta ? null : resource;
+            if (instance != null && ApiNonSerializable.Is(instance.GetType(), structuralProperty.Name, NonSerializable.INPUT_DISABLED))
+                return;
+            base.ApplyStructuralProperty(resource, structuralProperty, structuredType, readContext);
+        }
+    }
+
+    /// <summary>
+    /// Приём списков сущностей ({"value":[...]}) теми же правилами, что и одной сущности.
+    /// </summary>
+    public class MSODataResourceSetDeserializer : ODataResourceSetDeserializer
+    {
+        public MSODataResourceSetDeserializer(ODataDeserializerProvider deserializerProvider)
+            : base(deserializerProvider)
+        {
+        }
+    }
+
+    public static class ExpandableExtension
+    {
+        public const string OkReturnTypeKey = "Alnotor.OkReturnType";
+
+        /// <summary>
+        /// Запоминает в запросе тип, которым отвечает действие (для описания и выдачи динамических свойств).
+        /// </summary>
+        public static void SetOkReturnType(System.Type type, HttpRequestMessage request)
+        {
+            request.Properties[OkReturnTypeKey] = type;
+        }
+    }
+}
