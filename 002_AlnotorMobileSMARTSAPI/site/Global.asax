@@ -1,0 +1,1 @@
+<%@ Application Language="C#" Inherits="Alnotor.MobileSMARTS.API.App.WebApiApplication" %>
