@@ -8,7 +8,8 @@ namespace Alnotor.MobileSMARTS.API.Extensions
 {
     /// <summary>
     /// Выбор контроллера с учётом версии API: к имени контроллера OData-маршрута добавляется суффикс его версии
-    /// (маршрут "V1RouteVersioning" с суффиксом "V1": набор Docs обслуживает DocsV1Controller).
+    /// (маршрут "V1RouteVersioning" с суффиксом "V1": набор Docs обслуживает DocsV1Controller); общие контроллеры
+    /// OData без версии (метаданные) остаются как есть.
     /// </summary>
     public class ODataVersionControllerSelector : DefaultHttpControllerSelector
     {
@@ -25,7 +26,8 @@ namespace Alnotor.MobileSMARTS.API.Extensions
             string name = base.GetControllerName(request);
             string routeName = request.ODataProperties().RouteName;
             string suffix;
-            if (!string.IsNullOrEmpty(name) && routeName != null && RouteVersionSuffixMapping.TryGetValue(routeName, out suffix))
+            if (!string.IsNullOrEmpty(name) && routeName != null && RouteVersionSuffixMapping.TryGetValue(routeName, out suffix)
+                && GetControllerMapping().ContainsKey(name + suffix))
                 return name + suffix;
             return name;
         }

@@ -58,7 +58,8 @@ namespace Swashbuckle.OData
 
         public SwaggerDocument GetSwagger(string rootUrl, string apiVersion)
         {
-            var probes = _httpConfig.Routes.OfType<ODataRoute>()
+            // The generic enumeration: a hosted route collection enumerates its System.Web routes otherwise.
+            var probes = _httpConfig.Routes.Where(r => r is ODataRoute).Cast<ODataRoute>()
                 .Where(r => r.PathRouteConstraint?.RouteName != null)
                 .Select(r => new RouteProbe(_httpConfig, r))
                 .Where(p => p.Model != null)
