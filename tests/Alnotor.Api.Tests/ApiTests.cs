@@ -35,6 +35,8 @@ namespace Alnotor.Api.Tests
                 "<DeclaredItems><DocumentItem><Uid>i1</Uid><ProductId>p1</ProductId><DeclaredQuantity>5</DeclaredQuantity></DocumentItem></DeclaredItems></Document>");
 
             string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+            Directory.CreateDirectory(Path.Combine(db, "Plugins"));
+            File.Copy(Path.Combine(root, "002_AlnotorMobileSMARTSAPI", "ExamplePlugin", "bin", "Debug", "net48", "Alnotor.ExamplePlugin.dll"), Path.Combine(db, "Plugins", "Alnotor.ExamplePlugin.dll"));
             string site = Path.Combine(db, "site");
             Directory.CreateDirectory(Path.Combine(site, "bin"));
             foreach (string file in Directory.GetFiles(Path.Combine(root, "002_AlnotorMobileSMARTSAPI", "site"), "*", SearchOption.AllDirectories))
@@ -50,6 +52,7 @@ namespace Alnotor.Api.Tests
                 WorkingDirectory = site,
                 UseShellExecute = false
             });
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => host.Kill();
             AppDomain.CurrentDomain.ProcessExit += (sender, e) => host.Kill();
             var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port + "/"), Timeout = TimeSpan.FromSeconds(60) };
             for (int i = 0; i < 100; i++)
@@ -153,6 +156,15 @@ namespace Alnotor.Api.Tests
             Assert.Empty(Get("api/v1/Devices")["value"]);
             Assert.Empty(Get("api/v1/Licenses")["value"]);
             Assert.Empty(Get("api/v1/Tables/Prices")["value"]);
+        }
+
+        [Fact]
+        public void PluginEntitiesAreServed()
+        {
+            Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Post, "api/v1/Plugins/Notes", "{\"id\":\"5\",\"Text\":\"Проверить склад\"}").StatusCode);
+            Assert.Contains(Get("api/v1/Plugins")["value"], g => (string)g["id"] == "Notes");
+            Assert.Equal("Проверить склад", (string)Get("api/v1/Plugins/Notes('5')")["Text"]);
+            Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Delete, "api/v1/Plugins/Notes('5')").StatusCode);
         }
 
         [Fact]

@@ -24,9 +24,9 @@ namespace Alnotor.MobileSMARTS.API.Docs
         {
             if (!string.IsNullOrEmpty(operation?.operationId))
             {
-                if (operation.operationId.EndsWith("BeginUpdate") || operation.operationId.EndsWith("EndUpdate") ||
+                if ((operation.operationId.EndsWith("BeginUpdate") || operation.operationId.EndsWith("EndUpdate") ||
                     operation.operationId.EndsWith("BeginOverwrite") ||
-                    operation.operationId.EndsWith("EndOverwrite"))
+                    operation.operationId.EndsWith("EndOverwrite")) && operation.parameters != null)
                 {
 
                     foreach (var parameter in operation.parameters)

@@ -154,12 +154,6 @@ namespace Alnotor.MobileSMARTS.API.Extensions
                 var operationSegment = odataPath.Segments.Last() as OperationSegment;
                 if (null != operationSegment)
                 {
-                    if (odataPath.Segments[2] is KeySegment && ((KeySegment)odataPath.Segments[2]).Keys.Any())
-                    {
-                        var firstKey = ((KeySegment)odataPath.Segments[2]).Keys.ToArray()[0];
-                        controllerContext.RouteData.Values[ODataRouteConstants.Key] = firstKey.Value;
-                    }
-
                     controllerContext.RouteData.Values[ODataRouteConstants.Key] = odataPath.Segments[1].Identifier;
                     return operationSegment.Identifier;
                 }

@@ -112,7 +112,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 
 
         [HttpPut]
-        [SwaggerResponse(HttpStatusCode.OK, null, typeof(string))]
+        [SwaggerResponse(HttpStatusCode.OK, null, typeof(DeviceInfo))]
         [SwaggerResponseRemoveDefaults]
         public IHttpActionResult Put([FromODataUri] string key, DeviceInfo update)
         {

@@ -8,7 +8,6 @@ using Alnotor.Collections;
 using Alnotor.MobileSMARTS.API.Secutity;
 using Alnotor.Security;
 using Alnotor.Warehouse;
-using Authorization = Alnotor.Warehouse.Authorization;
 using Swashbuckle.Swagger.Annotations;
 
 namespace Alnotor.MobileSMARTS.API.V1.Controllers
@@ -79,8 +78,6 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 
 			product.Patch(entity);
 			Alnotor.Warehouse.Environment.SetDocumentType(entity, product.GetInstance().Name);
-
-			Authorization.Persist();
 
 			return Updated(entity);
 		}

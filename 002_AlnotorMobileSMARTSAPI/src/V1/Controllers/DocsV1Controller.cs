@@ -31,7 +31,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             return DocumentStorage.Documents.AsQueryable();
         }
 
-        [SwaggerResponse(HttpStatusCode.OK, type: typeof(Product))]
+        [SwaggerResponse(HttpStatusCode.OK, type: typeof(Document))]
         [SwaggerResponseRemoveDefaults]
         [EnableQuery]
         public IHttpActionResult Get([FromODataUri] string key)
@@ -207,6 +207,8 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         public IQueryable<Row> GetDynamicProperty(string key, string dynamicProperty)
         {
             var entity = DocumentStorage.Documents.FindById(key);
+            if (entity == null)
+                throw new HttpResponseException(HttpStatusCode.NotFound);
 
             var tableName = dynamicProperty;
             var table = TableStorage.GetTableByUni(dynamicProperty);
@@ -242,6 +244,8 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         public IQueryable<Row> GetDynamicProperty(string key, string relatedKey, string dynamicProperty)
         {
             var entity = GetDocsByTypeName(key).FindById(relatedKey);
+            if (entity == null)
+                throw new HttpResponseException(HttpStatusCode.NotFound);
 
             var tableName = dynamicProperty;
             var table = TableStorage.GetTableByUni(dynamicProperty);
@@ -372,7 +376,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         
         
         [HttpGet]
-        [SwaggerResponse(HttpStatusCode.OK, "OK", typeof(User))]
+        [SwaggerResponse(HttpStatusCode.OK, "OK", typeof(DocumentItem))]
         [SwaggerResponseRemoveDefaults]
         [EnableQuery]
         public IQueryable<DocumentItem> GetDeclaredItems([FromODataUri] string key)

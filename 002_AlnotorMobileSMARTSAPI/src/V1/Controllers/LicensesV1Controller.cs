@@ -67,7 +67,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             return Created(entity);
         }
 
-        public IHttpActionResult PostList(IEnumerable<Warehouse.Product> value)
+        public IHttpActionResult PostList(IEnumerable<LicensingInfo> value)
         {
             if (!ModelState.IsValid)
             {

@@ -126,9 +126,10 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         [SwaggerResponseRemoveDefaults]
         public IHttpActionResult Delete([FromODataUri] String key)
         {
-            if (ProductsBook.Current.Products.FindById(key) != null)
+            var product = ProductsBook.Current.Products.FindById(key);
+            if (product != null)
             {
-                ProductsBook.RemoveProductWithoutSaving(ProductsBook.Current.Products.FindById(key));
+                _scheduler.Remove(typeof(ProductsBook), new ProductCollection { product });
             }
             return StatusCode(HttpStatusCode.NoContent);
         }

@@ -110,6 +110,8 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             }
 
             var table = GetTable(key);
+            if (table == null)
+                return NotFound();
 
             var sourceRow = table.Rows.FindByUid(relatedKey);
             if (sourceRow == null)
@@ -127,7 +129,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             }
 
             var toUpdateCollection = new RowCollection();
-            toUpdateCollection.Add(row.GetInstance());
+            toUpdateCollection.Add(sourceRow);
             toUpdateCollection.SetDocumentTableInfo(GetTableInfo(key));
             _scheduler.Update(table, toUpdateCollection);
 
@@ -146,6 +148,8 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 
 
             var table = GetTable(key);
+            if (table == null)
+                return NotFound();
 
             var currentElement = table.Rows.FindByUid(relatedKey);
             if (currentElement != null)

@@ -81,6 +81,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             {
                 AddOrUpdate(item);
             }
+            Authorization.Persist();
             return Ok();
         }
 

@@ -85,6 +85,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             {
                 AddOrUpdate(item);
             }
+            Authorization.Persist();
             return Ok();
         }
 

@@ -70,6 +70,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             {
                 AddOrUpdate(item);
             }
+            Environment.Persist();
             return Ok();
         }
 

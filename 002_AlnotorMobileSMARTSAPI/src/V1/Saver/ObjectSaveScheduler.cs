@@ -130,7 +130,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
 
         /// <summary>
         /// Watchdog run by the public calls. When the timer counts as started, no scan is running
-        /// and more than timeOut * 2 seconds have passed since _lastStartTime, it rearms the timer
+        /// and more than timeOut * 2 milliseconds have passed since _lastStartTime, it rearms the timer
         /// for 500 ms. The inner check re-reads the flags under the timer lock. Errors are logged
         /// and swallowed so the caller's work goes on.
         /// </summary>
@@ -142,7 +142,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
                     return;
 
                 if (_timerStarted == true && inProcess == false &&
-                    (DateTime.Now - _lastStartTime).TotalSeconds > (timeOut * 2) || (_timerStarted == false && _docs.Count > 0))
+                    (DateTime.Now - _lastStartTime).TotalMilliseconds > (timeOut * 2) || (_timerStarted == false && _docs.Count > 0))
                 {
                     lock (_timer)
                     {
@@ -339,10 +339,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
                             lock (_docLock)
                                 info = _docs[i];
                             if (info == null)
-                            {
-                                i++;
                                 continue;
-                            }
 
                             var elapsedSpan = now - info.ChangeTime;
 
@@ -351,6 +348,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
                                 lock (_docLock)
                                     _docs.Remove(info);
                                 readyToSave.Add(info);
+                                i--; // the next entry has moved into slot i; the finally i++ brings the scan back to it
                             }
                             else
                             {
