@@ -32,7 +32,8 @@ namespace Alnotor.Api.Tests
                 "<User><Id>u1</Id><Name>admin</Name><Password>" + MD5.ComputeMD5HashFromString("secret") + "</Password><Group>Administrator</Group></User>" +
                 "<User><Id>u3</Id><Name>clerk</Name><Password>" + MD5.ComputeMD5HashFromString("secret") + "</Password><Group>Operator</Group></User></Users></Authorization>");
             File.WriteAllText(Path.Combine(db, "d1.xml"), "<Document><Id>d1</Id><Name>П1</Name><DocumentTypeName>Приход</DocumentTypeName>" +
-                "<DeclaredItems><DocumentItem><Uid>i1</Uid><ProductId>p1</ProductId><DeclaredQuantity>5</DeclaredQuantity></DocumentItem></DeclaredItems></Document>");
+                "<DeclaredItems><DocumentItem><Uid>i1</Uid><ProductId>p1</ProductId><DeclaredQuantity>5</DeclaredQuantity></DocumentItem></DeclaredItems>" +
+                "<Tables><DocumentTable><Name>Prices</Name><Rows><Row><Uid>r1</Uid><Fields><FieldValue><Name>Price</Name><Value xmlns:q=\"http://www.w3.org/2001/XMLSchema\" p:type=\"q:string\" xmlns:p=\"http://www.w3.org/2001/XMLSchema-instance\">12.5</Value></FieldValue></Fields></Row></Rows></DocumentTable></Tables></Document>");
 
             string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
             Directory.CreateDirectory(Path.Combine(db, "Plugins"));
@@ -110,6 +111,7 @@ namespace Alnotor.Api.Tests
             Assert.Equal("d1", (string)Get("api/v1/Docs/Incoming")["value"].Single()["id"]);
             Assert.Equal("d1", (string)Get("api/v1/Docs/Incoming('d1')")["id"]);
             Assert.Equal(5, (int)Get("api/v1/Docs('d1')/DeclaredItems")["value"].Single()["declaredQuantity"]);
+            Assert.Equal("12.5", (string)Get("api/v1/Docs('d1')/Prices")["value"].Single()["Price"]);
         }
 
         [Fact]
@@ -145,6 +147,15 @@ namespace Alnotor.Api.Tests
         {
             Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Post, "api/v1/Users", "{\"id\":\"u2\",\"name\":\"bob\",\"password\":\"pw\"}").StatusCode);
             Assert.Contains(MD5.ComputeMD5HashFromString("pw"), File.ReadAllText(Path.Combine(db, "Alnotor.Warehouse.Authorization.xml")));
+        }
+
+        [Fact]
+        public void ListPostIsSaved()
+        {
+            Assert.True(Send(HttpMethod.Post, "api/v1/Warehouses", "{\"value\":[{\"id\":\"w7\",\"name\":\"Седьмой\"},{\"id\":\"w8\",\"name\":\"Восьмой\"}]}").IsSuccessStatusCode);
+            string environment = File.ReadAllText(Path.Combine(db, "Alnotor.Warehouse.Environment.xml"));
+            Assert.Contains("Седьмой", environment);
+            Assert.Contains("Восьмой", environment);
         }
 
         [Fact]

@@ -1,3 +1,6 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using Alnotor.MobileSMARTS.API.V1.Serializer;
@@ -5,6 +8,7 @@ using Microsoft.AspNet.OData;
 using Microsoft.AspNet.OData.Formatter.Deserialization;
 using Microsoft.AspNet.OData.Formatter.Serialization;
 using Microsoft.OData;
+using Microsoft.OData.Edm;
 using NonSerializable = Alnotor.Common.API.ApiNonSerializableAttribute.ApiNonSerializableType;
 
 namespace Alnotor.MobileSMARTS.API.Extensions
@@ -51,13 +55,29 @@ namespace Alnotor.MobileSMARTS.API.Extensions
     }
 
     /// <summary>
-    /// Приём списков сущностей ({"value":[...]}) теми же правилами, что и одной сущности.
+    /// Приём списка сущностей ({"value":[...]}) в POST на набор (PostList): тип элементов берётся из параметра
+    /// действия, каждая сущность читается теми же правилами, что и одна.
     /// </summary>
     public class MSODataResourceSetDeserializer : ODataResourceSetDeserializer
     {
         public MSODataResourceSetDeserializer(ODataDeserializerProvider deserializerProvider)
             : base(deserializerProvider)
         {
+        }
+
+        public override object Read(ODataMessageReader messageReader, Type type, ODataDeserializerContext readContext)
+        {
+            Type elementType = type.IsArray ? type.GetElementType() : type.GetGenericArguments().FirstOrDefault();
+            var entityType = elementType == null ? null : readContext.Model.FindDeclaredType(elementType.FullName) as IEdmEntityType;
+            if (entityType == null)
+                return base.Read(messageReader, type, readContext);
+            ODataReader reader = messageReader.CreateODataResourceSetReader(readContext.Path.NavigationSource as IEdmEntitySetBase, entityType);
+            var resourceSet = (ODataResourceSetWrapper)reader.ReadResourceOrResourceSet();
+            var collectionType = new EdmCollectionTypeReference(new EdmCollectionType(new EdmEntityTypeReference(entityType, false)));
+            var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elementType));
+            foreach (object item in (IEnumerable)ReadInline(resourceSet, collectionType, readContext))
+                list.Add(item);
+            return list;
         }
     }
 

@@ -457,7 +457,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             declaredItem.Patch(oldDeclaredItem);
 
             var diCount = new DocumentItemCollection();
-            diCount.Add(declaredItem.GetInstance());
+            diCount.Add(oldDeclaredItem);
 
             _scheduler.Update(entity, diCount);
 
