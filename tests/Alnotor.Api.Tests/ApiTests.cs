@@ -150,6 +150,25 @@ namespace Alnotor.Api.Tests
         }
 
         [Fact]
+        public void NewDocumentTypeGetsItsSubSet()
+        {
+            Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Post, "api/v1/DocTypes", "{\"name\":\"Расход\",\"uni\":\"Outgoing\"}").StatusCode);
+            Assert.Empty(Get("api/v1/Docs/Outgoing")["value"]);
+        }
+
+        [Fact]
+        public void DeclaredItemsAndTableRowsAreSavedWhenUpdateEnds()
+        {
+            Assert.True(Send(HttpMethod.Post, "api/v1/Docs('d1')/DeclaredItems", "{\"uid\":\"i7\",\"productId\":\"p7\",\"declaredQuantity\":3}").IsSuccessStatusCode);
+            Assert.True(Send(HttpMethod.Post, "api/v1/Docs('d1')/EndUpdate", "").IsSuccessStatusCode);
+            Assert.Contains("<ProductId>p7</ProductId>", File.ReadAllText(Path.Combine(db, "d1.xml")));
+
+            Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Post, "api/v1/Tables/Prices", "{\"uid\":\"r5\",\"Price\":\"9.9\"}").StatusCode);
+            Assert.True(Send(HttpMethod.Post, "api/v1/Tables/Prices/EndUpdate", "").IsSuccessStatusCode);
+            Assert.Contains("r5", File.ReadAllText(Path.Combine(db, "Tables", "Prices.xml")));
+        }
+
+        [Fact]
         public void ListPostIsSaved()
         {
             Assert.True(Send(HttpMethod.Post, "api/v1/Warehouses", "{\"value\":[{\"id\":\"w7\",\"name\":\"Седьмой\"},{\"id\":\"w8\",\"name\":\"Восьмой\"}]}").IsSuccessStatusCode);

@@ -80,7 +80,7 @@ namespace Alnotor.MobileSMARTS.API.V1
             config.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always;
 
             // multiple API version
-            config.MapODataServiceRoute("V1RouteVersioning", ApiPrefix, builder => builder.AddService(ServiceLifetime.Transient, sp => _builder.GetModelE(OnModelChanged))
+            config.MapODataServiceRoute("V1RouteVersioning", ApiPrefix, builder => builder.AddService(ServiceLifetime.Scoped, sp => _builder.GetModelE(OnModelChanged))
                 .AddService<IEnumerable<IODataRoutingConvention>>(ServiceLifetime.Singleton, sp => routes)
                 .AddService<ODataResourceDeserializer, MSODataResourceDeserializer>(ServiceLifetime.Singleton)
                 .AddService<ODataResourceSetDeserializer, MSODataResourceSetDeserializer>(ServiceLifetime.Singleton)
