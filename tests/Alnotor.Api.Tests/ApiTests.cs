@@ -169,6 +169,13 @@ namespace Alnotor.Api.Tests
         }
 
         [Fact]
+        public void DocumentTablesAreEdited()
+        {
+            Assert.True(Send(HttpMethod.Post, "api/v1/Docs('d1')/Tables", "{\"name\":\"Notes\"}").IsSuccessStatusCode);
+            Assert.Contains(Get("api/v1/Docs('d1')/Tables")["value"], t => (string)t["name"] == "Notes");
+        }
+
+        [Fact]
         public void ListPostIsSaved()
         {
             Assert.True(Send(HttpMethod.Post, "api/v1/Warehouses", "{\"value\":[{\"id\":\"w7\",\"name\":\"Седьмой\"},{\"id\":\"w8\",\"name\":\"Восьмой\"}]}").IsSuccessStatusCode);
