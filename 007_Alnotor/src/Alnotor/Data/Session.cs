@@ -259,23 +259,6 @@ namespace Alnotor.Data
             }
         }
 
-        private static bool IsIntegral(object value)
-        {
-            switch (Type.GetTypeCode(value.GetType()))
-            {
-                case TypeCode.Byte:
-                case TypeCode.SByte:
-                case TypeCode.Int16:
-                case TypeCode.UInt16:
-                case TypeCode.Int32:
-                case TypeCode.UInt32:
-                case TypeCode.Int64:
-                    return true;
-                default:
-                    return false;
-            }
-        }
-
         private static bool IsFloating(object value)
         {
             return value is double || value is float;
@@ -428,82 +411,19 @@ namespace Alnotor.Data
             return string.CompareOrdinal(ToInvariantText(left), ToInvariantText(right));
         }
 
-        private static object Arithmetic(char op, object left, object right)
+        /// <summary>Сложение чисел или, если хоть одно значение не число, соединение текстов.</summary>
+        private static object Add(object left, object right)
         {
-            if (op == '+')
-            {
-                if (left == null && right == null)
-                    return null;
-                if (!IsNumber(left) || !IsNumber(right))
-                    return ToText(left) + ToText(right);
-            }
-            else
-            {
-                if (left == null || right == null)
-                    return null;
-                if (!IsNumeric(left) || !IsNumeric(right))
-                    throw new InvalidOperationException(string.Format("Операция '{0}' применима только к числам: '{1}', '{2}'.", op, left, right));
-            }
-
-            if (IsNumber(left) && IsNumber(right) && IsIntegral(left) && IsIntegral(right) && op != '/')
-            {
-                long l = Convert.ToInt64(left, CultureInfo.InvariantCulture);
-                long r = Convert.ToInt64(right, CultureInfo.InvariantCulture);
-                try
-                {
-                    checked
-                    {
-                        long res = op == '+' ? l + r : op == '-' ? l - r : l * r;
-                        if ((left is int || left is short || left is byte) && (right is int || right is short || right is byte)
-                            && res >= int.MinValue && res <= int.MaxValue)
-                            return (int)res;
-                        return res;
-                    }
-                }
-                catch (OverflowException)
-                {
-                }
-            }
-
-            if (IsFloating(left) || IsFloating(right))
-            {
-                double l = ToDouble(left);
-                double r = ToDouble(right);
-                switch (op)
-                {
-                    case '+': return l + r;
-                    case '-': return l - r;
-                    case '*': return l * r;
-                    default: return l / r;
-                }
-            }
-
-            decimal dl, dr;
-            if (!TryGetDecimal(left, out dl) || !TryGetDecimal(right, out dr))
-                throw new InvalidOperationException(string.Format("Не удалось выполнить '{0}' над '{1}' и '{2}'.", op, left, right));
-            switch (op)
-            {
-                case '+': return dl + dr;
-                case '-': return dl - dr;
-                case '*': return dl * dr;
-                default: return dl / dr;
-            }
-        }
-
-        private static object Negate(object value)
-        {
-            if (value == null)
+            if (left == null && right == null)
                 return null;
-            if (value is int)
-                return -(int)value;
-            if (value is long)
-                return -(long)value;
-            if (IsFloating(value))
-                return -ToDouble(value);
-            decimal d;
-            if (TryGetDecimal(value, out d))
-                return -d;
-            throw new InvalidOperationException(string.Format("Унарный минус неприменим к '{0}'.", value));
+            if (!IsNumber(left) || !IsNumber(right))
+                return ToText(left) + ToText(right);
+            if (IsFloating(left) || IsFloating(right))
+                return ToDouble(left) + ToDouble(right);
+            decimal dl, dr;
+            TryGetDecimal(left, out dl);
+            TryGetDecimal(right, out dr);
+            return dl + dr;
         }
 
         private static object CallMethod(object target, string name, object[] args)
@@ -512,11 +432,6 @@ namespace Alnotor.Data
             if (method == "tostring")
             {
                 if (args.Length == 0)
-                    return target == null ? null : ToText(target);
-                IFormattable formattable = target as IFormattable;
-                if (args.Length == 1 && formattable != null)
-                    return formattable.ToString(ToInvariantText(args[0]), CultureInfo.CurrentCulture);
-                if (args.Length == 1)
                     return target == null ? null : ToText(target);
             }
             else if (method == "contains" || method == "startswith" || method == "endswith")
@@ -532,18 +447,6 @@ namespace Alnotor.Data
                     if (method == "startswith")
                         return s.StartsWith(arg, StringComparison.Ordinal);
                     return s.EndsWith(arg, StringComparison.Ordinal);
-                }
-            }
-            else if (method == "trim" || method == "toupper" || method == "tolower")
-            {
-                if (args.Length == 0)
-                {
-                    if (target == null)
-                        return null;
-                    string s = ToText(target);
-                    if (method == "trim")
-                        return s.Trim();
-                    return method == "toupper" ? s.ToUpper() : s.ToLower();
                 }
             }
             throw new MissingMethodException(string.Format("Неизвестный метод '{0}' с числом аргументов {1}.", name, args.Length));
@@ -963,10 +866,7 @@ namespace Alnotor.Data
 
             public override object Eval(Session session)
             {
-                object v = operand.Eval(session);
-                if (op == "!")
-                    return !ToBool(v);
-                return Negate(v);
+                return !ToBool(operand.Eval(session));
             }
         }
 
@@ -1007,7 +907,7 @@ namespace Alnotor.Data
                     case ">=":
                         return l != null && r != null && Compare(l, r) >= 0;
                     default:
-                        return Arithmetic(op[0], l, r);
+                        return Add(l, r);
                 }
             }
         }
@@ -1036,8 +936,8 @@ namespace Alnotor.Data
         /// <summary>
         /// Рекурсивный спуск:
         /// assign := or ('=' assign)?; or := and ('||' and)*; and := cmp ('&amp;&amp;' cmp)*;
-        /// cmp := add (op add)*; add := mul (('+'|'-') mul)*; mul := unary (('*'|'/') unary)*;
-        /// unary := ('!'|'-') unary | postfix; postfix := primary ('.' name ('(' args ')')?)*;
+        /// cmp := add (op add)*; add := unary ('+' unary)*;
+        /// unary := '!' unary | postfix; postfix := primary ('.' name ('(' args ')')?)*;
         /// primary := number | string | true | false | null | name | '(' assign ')' | '{' assign '}'.
         /// </summary>
         private sealed class Parser
@@ -1045,7 +945,7 @@ namespace Alnotor.Data
             private static readonly string[] operators =
             {
                 "==", "!=", "<=", ">=", "&&", "||",
-                "=", "<", ">", "!", "+", "-", "*", "/", "(", ")", "{", "}", ".", ","
+                "=", "<", ">", "!", "+", "(", ")", "{", "}", ".", ","
             };
 
             private readonly string text;
@@ -1142,25 +1042,9 @@ namespace Alnotor.Data
 
             private Node ParseAdditive()
             {
-                Node left = ParseMultiplicative();
-                while (IsOperator("+") || IsOperator("-"))
-                {
-                    string op = Current.Text;
-                    index++;
-                    left = new BinaryNode(op, left, ParseMultiplicative());
-                }
-                return left;
-            }
-
-            private Node ParseMultiplicative()
-            {
                 Node left = ParseUnary();
-                while (IsOperator("*") || IsOperator("/"))
-                {
-                    string op = Current.Text;
-                    index++;
-                    left = new BinaryNode(op, left, ParseUnary());
-                }
+                while (Accept("+"))
+                    left = new BinaryNode("+", left, ParseUnary());
                 return left;
             }
 
@@ -1168,8 +1052,6 @@ namespace Alnotor.Data
             {
                 if (Accept("!"))
                     return new UnaryNode("!", ParseUnary());
-                if (Accept("-"))
-                    return new UnaryNode("-", ParseUnary());
                 return ParsePostfix();
             }
 
