@@ -140,6 +140,13 @@ namespace Alnotor.Api.Tests
             Assert.True(Send(HttpMethod.Post, "api/v1/Products/EndUpdate").IsSuccessStatusCode);
             Assert.Contains("Молоко", File.ReadAllText(Path.Combine(db, "Alnotor.Warehouse.ProductsBook.xml")));
             Assert.Equal("Молоко", (string)Get("api/v1/Products('p1')")["name"]);
+
+            Assert.True(Send(HttpMethod.Post, "api/v1/Products", "{\"id\":\"p2\",\"name\":\"Хлеб\"}").IsSuccessStatusCode);
+            Assert.True(Send(HttpMethod.Post, "api/v1/Products/EndUpdate", "").IsSuccessStatusCode);
+            Assert.True(Send(HttpMethod.Post, "api/v1/Products", "{\"id\":\"p2\",\"name\":\"Хлеб\"}").IsSuccessStatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Delete, "api/v1/Products('p2')").StatusCode);
+            Assert.True(Send(HttpMethod.Post, "api/v1/Products/EndUpdate", "").IsSuccessStatusCode);
+            Assert.DoesNotContain("Хлеб", File.ReadAllText(Path.Combine(db, "Alnotor.Warehouse.ProductsBook.xml")));
         }
 
         [Fact]

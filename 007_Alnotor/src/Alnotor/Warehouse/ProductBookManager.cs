@@ -53,6 +53,16 @@ namespace Alnotor.Warehouse
             }
         }
 
+        /// <summary>Убирает товар из начатых выгрузок, чтобы их окончание не вернуло удалённый товар.</summary>
+        internal void Forget(string productId)
+        {
+            lock (sessions)
+            {
+                foreach (UploadSession<Product> session in sessions.Values)
+                    session.Remove(productId);
+            }
+        }
+
         /// <summary>
         /// Заканчивает выгрузку: собранные товары заменяют справочник (overwrite при начале или здесь) или сливаются
         /// с ним по Id; при persist справочник сохраняется. Без начатой выгрузки ничего не делает.

@@ -48,6 +48,7 @@ namespace Alnotor.Warehouse
             ProductsBook book = OpenedBook();
             lock (book)
                 book.Products.Remove(product);
+            BaseRuntimeContext.Current.ProductBookManager.Forget(product.Id);
         }
 
         /// <summary>
