@@ -54,6 +54,12 @@ namespace Alnotor.Infrastructure
             this.folder = folder;
         }
 
+        /// <summary>Папка данных базы (сама папка базы).</summary>
+        public string MainDataFolder
+        {
+            get { return folder; }
+        }
+
         /// <summary>Папка обмена с Excel и CSV.</summary>
         public string XlsCsvFolder
         {
@@ -94,6 +100,21 @@ namespace Alnotor.Infrastructure
         public bool ServerMode
         {
             get { return Mode == AppInstanceMode.Server || Mode == AppInstanceMode.Host; }
+        }
+
+        /// <summary>Сервер базы работает на этом компьютере.</summary>
+        [XmlIgnore]
+        public bool LocalServerMode
+        {
+            get { return Mode == AppInstanceMode.Host; }
+        }
+
+        /// <summary>Адрес сервера данных (веб-сервиса DataStorage) серверной базы.</summary>
+        public string DataServerAddress { get; set; }
+
+        public string GetDataServerAddress()
+        {
+            return DataServerAddress;
         }
 
         [XmlIgnore]

@@ -45,6 +45,11 @@ namespace Alnotor.Infrastructure
             return instances;
         }
 
+        public AppInstance FindById(string id)
+        {
+            return GetAppInstances(false).FindById(id);
+        }
+
         public void AddInstance(AppInstance instance)
         {
             GetAppInstances(false).Add(instance);

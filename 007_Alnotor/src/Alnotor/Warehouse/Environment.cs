@@ -35,6 +35,14 @@ namespace Alnotor.Warehouse
 
         public long Version { get; set; }
 
+        /// <summary>Автор конфигурации.</summary>
+        public string OwnerUserName { get; set; }
+
+        /// <summary>Когда конфигурация последний раз изменена.</summary>
+        public System.DateTime LastUpdate { get; set; }
+
+        public string Comment { get; set; }
+
         public DocumentTypeCollection DocumentTypes { get; set; }
 
         public DocumentTableInfoCollection Tables { get; set; }

@@ -21,6 +21,7 @@ namespace Alnotor.PocketSetup
     Legacy = 0,
     Folder = 1,
     LocalServer = 2,
-    AppId = 3
+    AppId = 3,
+    WebServiceUrl = 4
   }
 }

@@ -222,6 +222,7 @@ namespace Alnotor.PocketSetup
 			section["domain"] = domainTextBox.Text;
 			section["proxy"] = proxyTextBox.Text;
 			section["checkConnectionInterval"] = checkConnectionBox.Text;
+			section["beginCheckConnectionDelay"] = delayConnectionBox.Value.ToString();
 			if (gzipBox.Checked)
 			{
 				section["useCompression"] = "true";
@@ -588,21 +589,18 @@ namespace Alnotor.PocketSetup
 			}
 			whdocsBox.Text = config.AppSettings["documentsPath"];
 			defaultPathButton.Checked = true;
-			if (!string.IsNullOrEmpty(config.AppSettings["osVersion"]))
+			string osVersion = config.AppSettings["osVersion"];
+			if (string.IsNullOrEmpty(osVersion))
 			{
-				string osVersion = config.AppSettings["osVersion"];
-				if (string.IsNullOrEmpty(osVersion))
-				{
-					versionBox.SelectedIndex = 0;
-				}
-				else if ((string.Compare(osVersion, "ce", true) == 0) || (string.Compare(osVersion, "wince", true) == 0))
-				{
-					versionBox.SelectedIndex = 2;
-				}
-				else
-				{
-					versionBox.SelectedIndex = 1;
-				}
+				versionBox.SelectedIndex = 0;
+			}
+			else if ((string.Compare(osVersion, "ce", true) == 0) || (string.Compare(osVersion, "wince", true) == 0))
+			{
+				versionBox.SelectedIndex = 2;
+			}
+			else
+			{
+				versionBox.SelectedIndex = 1;
 			}
 			if (!string.IsNullOrEmpty(config.AppSettings["playSounds"]))
 			{
@@ -810,7 +808,7 @@ namespace Alnotor.PocketSetup
 					return;
 				}
 				string remPath = null;
-				while (string.IsNullOrEmpty(remPath))
+				while (string.IsNullOrEmpty(remPath) || !rapi.DeviceFileExists(remPath))
 				{
 					remPath = GetRemoteAppPath(rapi);
 					if (string.IsNullOrEmpty(remPath) || !rapi.DeviceFileExists(remPath))
@@ -887,7 +885,7 @@ namespace Alnotor.PocketSetup
 							Type exceptionType = ex.GetBaseException().GetType();
 							if (exceptionType == typeof(System.Runtime.InteropServices.COMException))
 							{
-								System.Runtime.InteropServices.ExternalException cex = (System.Runtime.InteropServices.ExternalException)ex;
+								System.Runtime.InteropServices.ExternalException cex = (System.Runtime.InteropServices.ExternalException)ex.GetBaseException();
 								if (cex.ErrorCode != unchecked((int)0x80072745))
 								{
 									MessageBox.Show("Не удалось автоматически перегрузить терминал. Сделайте это вручную.",

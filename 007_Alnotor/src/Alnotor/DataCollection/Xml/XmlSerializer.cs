@@ -48,6 +48,11 @@ namespace Alnotor.DataCollection.Xml
             return For(type).Deserialize(new StringReader(xml));
         }
 
+        public object DeserializeFile(string fileName)
+        {
+            return Deserialize(File.ReadAllText(fileName));
+        }
+
         /// <summary>
         /// Записывает объект в файл и возвращает смещение (в байтах) элемента каждого объекта из его коллекций.
         /// </summary>

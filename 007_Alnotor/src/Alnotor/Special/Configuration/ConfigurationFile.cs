@@ -40,6 +40,12 @@ namespace Special.Configuration
             get { return (AppSettingsSection)Sections["appSettings"]; }
         }
 
+        /// <summary>Добавляет секцию в файл; секция с тем же именем заменяется.</summary>
+        public void Join(ConfigurationSettingsSection section)
+        {
+            Sections[section.Name] = section;
+        }
+
         public void SaveDocument()
         {
             XmlElement root = document.DocumentElement;
