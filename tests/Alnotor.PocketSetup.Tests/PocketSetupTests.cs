@@ -1,0 +1,143 @@
+using System;
+using System.Devices;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Alnotor.PocketSetup;
+using Xunit;
+
+namespace Alnotor.PocketSetup.Tests
+{
+    // The client installer's window and its install steps against a stand-in terminal (a folder named by RAPI_DEVICE_DIR).
+    public class PocketSetupTests : IDisposable
+    {
+        private readonly string root = Path.Combine(Path.GetTempPath(), "pocket-" + Guid.NewGuid().ToString("N"));
+        private readonly string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
+        private readonly MainForm form;
+
+        public PocketSetupTests()
+        {
+            Directory.CreateDirectory(Device);
+            Directory.CreateDirectory(Database);
+            File.WriteAllText(Path.Combine(Database, "Alnotor.Warehouse.Environment.xml"), "<Environment><OwnerUserName>Иванов</OwnerUserName><Comment>Склад 1</Comment></Environment>");
+            File.WriteAllText(Path.Combine(Database, "Alnotor.Warehouse.Authorization.xml"), "<Authorization />");
+            Environment.SetEnvironmentVariable("RAPI_DEVICE_DIR", Device);
+            form = new MainForm(Mode.Folder, Database);
+        }
+
+        private string Device { get { return Path.Combine(root, "device"); } }
+
+        private string Database { get { return Path.Combine(root, "db"); } }
+
+        public void Dispose()
+        {
+            form.Dispose();
+            Environment.SetEnvironmentVariable("RAPI_DEVICE_DIR", null);
+            Directory.Delete(root, true);
+        }
+
+        private object Call(string method, params object[] args)
+        {
+            return typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+        }
+
+        private T Field<T>(string name)
+        {
+            return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        private static RemoteDevice Terminal()
+        {
+            return new RemoteDeviceManager().Devices.FirstConnectedDevice;
+        }
+
+        [Fact]
+        public void FolderConfigurationIsListedWithItsDescription()
+        {
+            Call("FillConfigs");
+
+            var item = (ConfigItem)Field<ComboBox>("chooseConfigComboBox").SelectedItem;
+            Assert.Equal(Database, item.FullDirPath);
+            Assert.Equal("Иванов", Field<Label>("configAuthorLabel").Text);
+            Assert.Equal("Склад 1", Field<Label>("configDescrLabel").Text);
+        }
+
+        [Fact]
+        public void ClientSettingsAreLoadedFromConfig()
+        {
+            string config = Path.Combine(root, "MobileSMARTS.exe.config");
+            File.WriteAllText(config, "<configuration><appSettings><add key=\"osVersion\" value=\"WinCE\" /><add key=\"playSounds\" value=\"False\" /></appSettings></configuration>");
+
+            Call("LoadAppSettings", config, true);
+
+            Assert.Equal("WinCE", Field<ComboBox>("versionBox").Text);
+            Assert.False(Field<CheckBox>("soundsBox").Checked);
+
+            File.WriteAllText(config, "<configuration><appSettings /></configuration>");
+            Call("LoadAppSettings", config, true);
+            Assert.Equal(0, Field<ComboBox>("versionBox").SelectedIndex);
+        }
+
+        [Fact]
+        public void ActiveSyncInstallsClientWhereTheInstallerFindsIt()
+        {
+            string ini = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "install20.ini");
+            var activeSync = Process.Start(new ProcessStartInfo(Path.Combine(stubs, "CEAPPMGR.EXE"), "\"" + ini + "\"") { UseShellExecute = false });
+            activeSync.WaitForExit();
+
+            Assert.Equal(1, activeSync.ExitCode);
+            using (RemoteDevice rapi = Terminal())
+            {
+                string remPath = (string)Call("GetRemoteAppPath", rapi);
+                Assert.Equal("\\Application\\MobileSMARTS", remPath);
+                Assert.True(rapi.DeviceFileExists(remPath + "\\MobileSMARTS.exe"));
+            }
+        }
+
+        [Fact]
+        public void AddinConfigCopiesFilesAndRegistryToTerminal()
+        {
+            Directory.CreateDirectory(Path.Combine(Device, "Application", "MobileSMARTS"));
+            string file = Path.Combine(root, "scanner.dll");
+            File.WriteAllText(file, "driver");
+            string addin = Path.Combine(root, "addin.xml");
+            File.WriteAllText(addin, "<config><files><file from=\"" + file + "\" to=\"%install root%\\scanner.dll\" /></files>" +
+                "<registry><key key=\"HKEY_LOCAL_MACHINE\\SOFTWARE\\Scanner\"><item name=\"Path\" value=\"{%INSTALL ROOT%}\\scanner.dll\" /></key></registry></config>");
+
+            using (RemoteDevice rapi = Terminal())
+            {
+                Call("SetupAddinConfigXml", addin, rapi, "\\Application\\MobileSMARTS", Database, "\\Documents", null);
+
+                Assert.True(rapi.DeviceFileExists("\\Application\\MobileSMARTS\\scanner.dll"));
+                using (var key = rapi.DeviceRegistryLocalMachine.OpenSubKey("SOFTWARE\\Scanner"))
+                    Assert.EndsWith("scanner.dll", (string)key.GetValue("Path", null));
+            }
+        }
+
+        [Fact]
+        public void DeviceCodeComesFromTerminalRegistry()
+        {
+            using (RemoteDevice rapi = Terminal())
+            using (var key = rapi.DeviceRegistryLocalMachine.CreateSubKey("SOFTWARE\\Apps\\Alnotor MobileSMARTS"))
+                key.SetValue("DeviceId", "DEV-9");
+
+            Assert.Equal("DEV-9", Call("GetDeviceCode"));
+        }
+
+        [Fact]
+        public void SetupStaysOffWithoutPresetOrTerminal()
+        {
+            Call("FillConfigs");
+            Call("CheckSetupAvaibility");
+            Assert.False(Field<Button>("setupButton").Enabled);
+
+            Environment.SetEnvironmentVariable("RAPI_DEVICE_DIR", null);
+            Field<ComboBox>("presetsBox").Items.Add("Generic CE");
+            Field<ComboBox>("presetsBox").SelectedIndex = 0;
+            Call("CheckSetupAvaibility");
+            Assert.False(Field<Button>("setupButton").Enabled);
+        }
+    }
+}
