@@ -3,7 +3,7 @@ using System.Windows.Forms;
 namespace Alnotor.Infrastructure
 {
     /// <summary>
-    /// Выбор базы из списка зарегистрированных.
+    /// Выбор базы из списка зарегистрированных (по умолчанию - всех баз реестра).
     /// </summary>
     public class AppSelectForm : Form
     {
@@ -22,6 +22,7 @@ namespace Alnotor.Infrastructure
             Controls.AddRange(new Control[] { list, okButton, cancelButton });
             AcceptButton = okButton;
             CancelButton = cancelButton;
+            InstancesForShowing = new AppsManager().GetAppInstances(true);
         }
 
         public AppInstanceCollection InstancesForShowing

@@ -774,6 +774,7 @@ namespace Alnotor.PocketSetup
             }
             else if (item.Text == _strSelectConfiguration)
             {
+                SelectBaseFromList();
             }
             else
             {
