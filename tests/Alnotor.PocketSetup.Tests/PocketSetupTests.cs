@@ -127,6 +127,21 @@ namespace Alnotor.PocketSetup.Tests
         }
 
         [Fact]
+        public void SettingsEnableTheirDependentFields()
+        {
+            Field<Panel>("simplePropsPanel").Enabled = Field<Panel>("advPropsPanel").Enabled = true;
+            Field<CheckBox>("checkBox1").Checked = true;
+            Assert.False(Field<NumericUpDown>("syncOnlineBox").Enabled);
+            Field<CheckBox>("vibrateBox").Checked = true;
+            Assert.True(Field<NumericUpDown>("vibrateDeviceBox").Enabled);
+            Field<ComboBox>("versionBox").SelectedIndex = 2;
+            Assert.False(Field<TextBox>("networkNameBox").Enabled);
+            Field<ComboBox>("whdocsBox").Items.Add("\\Storage Card\\Documents");
+            Field<RadioButton>("modPathButton").Checked = true;
+            Assert.True(Field<ComboBox>("whdocsBox").Enabled);
+        }
+
+        [Fact]
         public void SetupStaysOffWithoutPresetOrTerminal()
         {
             Call("FillConfigs");
