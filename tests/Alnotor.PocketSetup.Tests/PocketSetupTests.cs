@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using Alnotor.Infrastructure;
 using Alnotor.PocketSetup;
 using Xunit;
 
@@ -65,6 +66,34 @@ namespace Alnotor.PocketSetup.Tests
         }
 
         [Fact]
+        public void LocalServerDatabaseOffersThisComputersAddresses()
+        {
+            File.WriteAllText(Path.Combine(Database, AppInstanceSettings.FileName), "<AppInstanceSettings><Mode>Host</Mode></AppInstanceSettings>");
+            var apps = new AppsManager();
+            apps.AddInstance(new AppInstance { Id = "pocket-test", Name = "db", Folder = Database });
+            apps.SaveAppInstances();
+            try
+            {
+                using (var appForm = new MainForm(Mode.AppId, "pocket-test"))
+                {
+                    var configs = (ComboBox)typeof(MainForm).GetField("chooseConfigComboBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(appForm);
+                    configs.Items.Add(new ConfigItem("db", ConfigSource.Folder, Database) { AppInstanceId = "pocket-test" });
+                    configs.SelectedIndex = 0;
+                    typeof(MainForm).GetMethod("FillAdressBox", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(appForm, new object[] { null });
+
+                    var addresses = ((ComboBox)typeof(MainForm).GetField("msServerIpBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(appForm)).Items.Cast<string>().ToList();
+                    Assert.Equal(NetworkAdapter.GetNetworkAdapters(true).Select(a => a.IPAddress).Where(a => !a.StartsWith("127.")).Distinct(), addresses);
+                    Assert.DoesNotContain("127.0.0.1", addresses);
+                }
+            }
+            finally
+            {
+                apps.GetAppInstances(true).RemoveAll(a => a.Id == "pocket-test");
+                apps.SaveAppInstances();
+            }
+        }
+
+        [Fact]
         public void ClientSettingsAreLoadedFromConfig()
         {
             string config = Path.Combine(root, "MobileSMARTS.exe.config");
@@ -93,6 +122,21 @@ namespace Alnotor.PocketSetup.Tests
                 string remPath = (string)Call("GetRemoteAppPath", rapi);
                 Assert.Equal("\\Application\\MobileSMARTS", remPath);
                 Assert.True(rapi.DeviceFileExists(remPath + "\\MobileSMARTS.exe"));
+            }
+        }
+
+        [Fact]
+        public void NetResourcesAreInstalledWhenTerminalLacksThem()
+        {
+            using (RemoteDevice rapi = Terminal())
+            {
+                Assert.Equal(2, Call("InstallNetResources", rapi, AppDomain.CurrentDomain.BaseDirectory, Path.Combine(stubs, "CEAPPMGR.EXE")));
+
+                using (var key = rapi.DeviceRegistryLocalMachine.CreateSubKey("Software\\Microsoft\\.NETCompactFramework"))
+                    key.SetValue("3.5.7283.0", 1);
+                Field<ComboBox>("versionBox").SelectedIndex = 2;
+                Assert.Equal(1, Call("InstallNetResources", rapi, AppDomain.CurrentDomain.BaseDirectory, Path.Combine(stubs, "CEAPPMGR.EXE")));
+                Assert.True(rapi.DeviceFileExists("\\Application\\MobileSMARTS\\System.SR.dll"));
             }
         }
 
