@@ -40,8 +40,11 @@ namespace Alnotor.Requirements
         /// WPF windows and MessageBox need a single-threaded apartment thread.
         /// </summary>
         [STAThread]
-        public static void Main(string[] args)
+        public static int Main(string[] args)
         {
+            // Exit code: 0 when the run succeeded, 1 when a console run failed or the arguments
+            // were wrong.
+            int exitCode = 0;
             s_options = CommandLineParser.Parse(args);
             if (s_options.Help)
             {
@@ -53,6 +56,7 @@ namespace Alnotor.Requirements
                 }
 
                 Console.WriteLine(CommandLineParser.GetHelp());
+                exitCode = s_options.Errors.Count > 0 ? 1 : 0;
             }
             else
             {
@@ -64,13 +68,14 @@ namespace Alnotor.Requirements
                         RunCertificate();
                         break;
                     case StartupType.Console:
-                        RunConsole();
+                        exitCode = RunConsole() ? 0 : 1;
                         break;
                     default:
                         applicationStartup();
                         break;
                 }
             }
+            return exitCode;
         }
 
         private static void RunCertificate()
@@ -107,7 +112,7 @@ namespace Alnotor.Requirements
             CertMainModule.ShowCertModule(id, int.Parse(appPort), null);
         }
 
-        private static void RunConsole()
+        private static bool RunConsole()
         {
             // The order of these tests sets their precedence: temp XML first, then the basic
             // folders, then a single folder, then a full check of one application.
@@ -128,25 +133,25 @@ namespace Alnotor.Requirements
 
                 }
 
-                ProcessProblems(ProblemsFactory.GetAppProblemsFromXmlApp(appXml), s_options.Silent);
+                return ProcessProblems(ProblemsFactory.GetAppProblemsFromXmlApp(appXml), s_options.Silent);
             }
             else if (s_options.ValidateProgramDataBasicFolders)
             {
-                RunBasicFolderProblems(s_options.Silent);
+                return RunBasicFolderProblems(s_options.Silent);
             }
             else if (s_options.FixFolder)
             {
                 string path = "";
                 s_options.Params.TryGetValue("path", out path);
                 // The folder to repair comes from the "path" parameter.
-                ProcessProblems(ProblemsFactory.Get1CFolderProblems(path), s_options.Silent);
+                return ProcessProblems(ProblemsFactory.Get1CFolderProblems(path), s_options.Silent);
             }
             else
             {
                 string appId = "";
                 s_options.Params.TryGetValue("app", out appId);
                 // The application id comes from the "app" parameter and may be empty or null.
-                RunProblems(appId, s_options.Silent);
+                return RunProblems(appId, s_options.Silent);
             }
         }
 
@@ -230,10 +235,19 @@ namespace Alnotor.Requirements
             }
             else if (hasErrors && !String.IsNullOrEmpty(criticalError))
             {
-                MessageBox.Show(criticalError);
+                ShowCritical(criticalError);
             }
 
             return !hasErrors;
+        }
+
+        /// <summary>
+        /// Kept apart from ProcessProblems so that a console run compiles without WPF
+        /// (PresentationFramework) where WPF is not installed, such as under Mono.
+        /// </summary>
+        private static void ShowCritical(string criticalError)
+        {
+            MessageBox.Show(criticalError);
         }
 
         /// <summary>

@@ -162,6 +162,8 @@ namespace Alnotor.Requirements.GUI
             Mouse.OverrideCursor = null;
             this.CheckCommand.Enable();
             this.FixCommand.Enable();
+            // The selected problem's result has changed, so the console may now show or hide.
+            this.OnPropertyChanged(() => IsConsoleVisible);
         }
 
         private void Invoke(Action action)

@@ -150,6 +150,8 @@ namespace Alnotor.Requirements.Problems
                 // True means only that regasm started. A start failure is recorded as an error
                 // naming the assembly.
                 regasm.Start();
+                regasm.StandardOutput.ReadToEnd();
+                regasm.WaitForExit();
             }
             catch (System.Exception ex)
             {

@@ -77,7 +77,7 @@ namespace Alnotor.Requirements.Problems
             AuthorizationRuleCollection rules1 = dirAC.GetAccessRules(true, true, typeof(NTAccount));
             // Windows evaluates an explicit deny before any allow, so the account loses write
             // access even if a group it belongs to is allowed.
-            dirAC.AddAccessRule(new FileSystemAccessRule("NETWORK SERVICE", FileSystemRights.Write, AccessControlType.Deny));
+            dirAC.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null), FileSystemRights.Write, AccessControlType.Deny));
             dirInfo.SetAccessControl(dirAC);
         }
 

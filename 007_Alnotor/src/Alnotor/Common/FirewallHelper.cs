@@ -36,6 +36,32 @@ namespace Alnotor.Common
             DeleteRule(PrintServerRule(port));
         }
 
+        /// <summary>
+        /// Есть ли входящее правило с этим именем для этого порта. "show rule" завершается с ненулевым кодом,
+        /// если правил с таким именем нет; порт ищется в выводе как отдельное число (одно имя может быть у правил
+        /// нескольких портов). Если netsh не запускается, бросает исключение.
+        /// </summary>
+        public static bool HasRule(string name, string port)
+        {
+            string output;
+            if (RunNetsh(string.Format("advfirewall firewall show rule name=\"{0}\" dir=in", name), out output) != 0)
+                return false;
+            // Строка вида "LocalPort:   10501" (или список "80,10501"); название строки зависит от языка Windows.
+            string pattern = @"^[^:\r\n]*:[ \t]*(\d+,)*" + System.Text.RegularExpressions.Regex.Escape(port.Trim()) + @"(,\d+)*[ \t]*\r?$";
+            return System.Text.RegularExpressions.Regex.IsMatch(output, pattern, System.Text.RegularExpressions.RegexOptions.Multiline);
+        }
+
+        /// <summary>
+        /// Добавляет разрешающее входящее TCP-правило с этим именем для порта, не трогая другие правила с тем же
+        /// именем. Бросает исключение, если netsh не запустился или вернул ошибку.
+        /// </summary>
+        public static void AllowPort(string name, string port)
+        {
+            string output;
+            if (RunNetsh(string.Format("advfirewall firewall add rule name=\"{0}\" dir=in action=allow protocol=TCP localport={1} enable=yes", name, port), out output) != 0)
+                throw new InvalidOperationException("netsh: " + output.Trim());
+        }
+
         private static string MainServerRule(string port)
         {
             return "MobileSMARTS_Main_" + port;
@@ -64,7 +90,7 @@ namespace Alnotor.Common
             Netsh(string.Format("advfirewall firewall delete rule name=\"{0}\"", name));
         }
 
-        private static void Netsh(string arguments)
+        private static int RunNetsh(string arguments, out string output)
         {
             var info = new ProcessStartInfo("netsh", arguments)
             {
@@ -72,13 +98,20 @@ namespace Alnotor.Common
                 CreateNoWindow = true,
                 RedirectStandardOutput = true
             };
+            using (var process = Process.Start(info))
+            {
+                output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        private static void Netsh(string arguments)
+        {
             try
             {
-                using (var process = Process.Start(info))
-                {
-                    process.StandardOutput.ReadToEnd();
-                    process.WaitForExit();
-                }
+                string output;
+                RunNetsh(arguments, out output);
             }
             catch (Exception ex)
             {

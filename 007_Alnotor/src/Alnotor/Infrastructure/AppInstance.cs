@@ -40,6 +40,13 @@ namespace Alnotor.Infrastructure
             string path = Path.Combine(Folder, AppInstanceSettings.FileName);
             return File.Exists(path) ? (AppInstanceSettings)AppsManager.LoadObjectFromString(File.ReadAllText(path)) : new AppInstanceSettings();
         }
+
+        /// <summary>Записывает настройки в Settings.xml папки базы; кэш настроек обновляется.</summary>
+        public void SaveSettings(AppInstanceSettings settings)
+        {
+            AppInstanceSettings.SaveSettings(settings, Folder);
+            cacheSettings = settings;
+        }
     }
 
     /// <summary>
@@ -84,7 +91,9 @@ namespace Alnotor.Infrastructure
         Default,
         Client,
         Server,
-        Host
+        Host,
+        /// <summary>Серверная база, сервер данных (и печати) которой работает на этом компьютере.</summary>
+        Enterprise
     }
 
     /// <summary>
@@ -99,14 +108,33 @@ namespace Alnotor.Infrastructure
         [XmlIgnore]
         public bool ServerMode
         {
-            get { return Mode == AppInstanceMode.Server || Mode == AppInstanceMode.Host; }
+            get { return Mode == AppInstanceMode.Server || Mode == AppInstanceMode.Host || Mode == AppInstanceMode.Enterprise; }
         }
 
         /// <summary>Сервер базы работает на этом компьютере.</summary>
         [XmlIgnore]
         public bool LocalServerMode
         {
-            get { return Mode == AppInstanceMode.Host; }
+            get { return Mode == AppInstanceMode.Host || Mode == AppInstanceMode.Enterprise; }
+        }
+
+        /// <summary>Идентификатор базы на сервере (для фильтра проверок и привязки сертификата).</summary>
+        public string ServerAppInstanceId { get; set; }
+
+        /// <summary>Настройки сервера данных и сервера печати; null, если база их не задаёт.</summary>
+        public AppInstanceServerSettings ServerSettings { get; set; }
+
+        [XmlIgnore]
+        public bool HasServerSettings
+        {
+            get { return ServerSettings != null; }
+        }
+
+        /// <summary>Записывает настройки в Settings.xml папки базы.</summary>
+        public static void SaveSettings(AppInstanceSettings settings, string folder)
+        {
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, FileName), AppsManager.SaveObjectToString(settings));
         }
 
         /// <summary>Адрес сервера данных (веб-сервиса DataStorage) серверной базы.</summary>
@@ -122,6 +150,38 @@ namespace Alnotor.Infrastructure
         {
             get { return !ServerMode; }
         }
+    }
+
+    /// <summary>
+    /// Порты и режимы сервера данных и сервера печати базы.
+    /// </summary>
+    public class AppInstanceServerSettings
+    {
+        public AppInstanceServerSettings()
+        {
+            DataService = new AppInstanceDataServiceSettings();
+            PrintService = new AppInstancePrintServiceSettings();
+        }
+
+        public AppInstanceDataServiceSettings DataService { get; set; }
+
+        public AppInstancePrintServiceSettings PrintService { get; set; }
+    }
+
+    public class AppInstanceDataServiceSettings
+    {
+        public ushort Port { get; set; }
+
+        public bool Enabled { get; set; }
+
+        public bool UseHttps { get; set; }
+    }
+
+    public class AppInstancePrintServiceSettings
+    {
+        public ushort Port { get; set; }
+
+        public bool Enabled { get; set; }
     }
 
     public class AppInstanceCollection : List<AppInstance>

@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+
+namespace Alnotor.Infrastructure
+{
+    /// <summary>
+    /// Настройки главного сервера (менеджера баз): порты HTTP и HTTPS.
+    /// Хранятся в %ProgramData%\Alnotor\Common\MainServerSettings.xml.
+    /// </summary>
+    public class MainServerSettings
+    {
+        public const int DefaultPort = 10501;
+        public const int DefaultHttpsPort = 10502;
+
+        public MainServerSettings()
+        {
+            Port = DefaultPort;
+            HttpsPort = DefaultHttpsPort;
+        }
+
+        public int Port { get; set; }
+
+        public int HttpsPort { get; set; }
+
+        public bool IsHttps { get; set; }
+
+        public static string FilePath
+        {
+            get { return Path.Combine(Path.Combine(AppsManager.CommonDataFolder, "Common"), "MainServerSettings.xml"); }
+        }
+
+        /// <summary>Настройки из файла при каждом обращении (по умолчанию, если файла нет или он не читается).</summary>
+        public static MainServerSettings Current
+        {
+            get
+            {
+                try
+                {
+                    if (File.Exists(FilePath))
+                        return (MainServerSettings)AppsManager.LoadObjectFromString(File.ReadAllText(FilePath)) ?? new MainServerSettings();
+                }
+                catch (Exception ex)
+                {
+                    Log.Write("Не удалось прочитать настройки главного сервера", ex);
+                }
+                return new MainServerSettings();
+            }
+        }
+
+        public void Save()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+            File.WriteAllText(FilePath, AppsManager.SaveObjectToString(this));
+        }
+
+        /// <summary>IPv4-адреса узла (не больше count); для IP-адреса - он сам.</summary>
+        public static IEnumerable<string> HostIpByName(string host, int count)
+        {
+            IPAddress ip;
+            if (IPAddress.TryParse(host, out ip))
+                return new[] { ip.ToString() };
+            return Dns.GetHostAddresses(host)
+                .Where(a => a.AddressFamily == AddressFamily.InterNetwork)
+                .Select(a => a.ToString())
+                .Take(count)
+                .ToList();
+        }
+    }
+}
