@@ -1,8 +1,8 @@
 /*
  * Stand-in for the Win32 functions that Mono cannot resolve on Linux (user32.dll FindWindow and
- * ShowWindow, shlwapi.dll PathIsNetworkPath). Built as libwin32stubs.so by Win32Stubs.targets;
- * a program maps the DLL names to it with <dllmap> in its App.config. Mono passes strings as
- * UTF-8 char* with the default CharSet.
+ * ShowWindow, shlwapi.dll PathIsNetworkPath, kernel32.dll AllocConsole). Built as libwin32stubs.so
+ * by Win32Stubs.targets; a program maps the DLL names to it with <dllmap> in its App.config.
+ * Mono passes strings as UTF-8 char* with the default CharSet.
  */
 
 /* There are no Win32 windows here, so no window is ever found. */
@@ -52,4 +52,11 @@ int PathIsNetworkPathW(const unsigned short *path)
     if (path == 0)
         return 0;
     return (path[0] == '\\' && path[1] == '\\') || (path[0] == '/' && path[1] == '/');
+}
+
+/* kernel32.dll AllocConsole: a Mono process already writes to the terminal it was started from,
+ * so there is nothing to allocate; nonzero means success. */
+int AllocConsole(void)
+{
+    return 1;
 }
