@@ -90,7 +90,8 @@ namespace Alnotor.Common
             Netsh(string.Format("advfirewall firewall delete rule name=\"{0}\"", name));
         }
 
-        private static int RunNetsh(string arguments, out string output)
+        // Also runs the http.sys SSL binding commands of CertMainModule.
+        internal static int RunNetsh(string arguments, out string output)
         {
             var info = new ProcessStartInfo("netsh", arguments)
             {

@@ -1,5 +1,5 @@
+using Alnotor.Common;
 using System;
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
@@ -45,7 +45,7 @@ namespace Alnotor.Infrastructure.CertManager
         public static bool HasBinding(int port)
         {
             string output;
-            return Netsh("http show sslcert ipport=" + IpPort(port), out output) == 0;
+            return FirewallHelper.RunNetsh("http show sslcert ipport=" + IpPort(port), out output) == 0;
         }
 
         /// <summary>
@@ -67,8 +67,8 @@ namespace Alnotor.Infrastructure.CertManager
             }
 
             string output;
-            Netsh("http delete sslcert ipport=" + IpPort(port), out output);
-            int code = Netsh(string.Format("http add sslcert ipport={0} certhash={1} appid={2}", IpPort(port), cert.Thumbprint, appId.ToString("B")), out output);
+            FirewallHelper.RunNetsh("http delete sslcert ipport=" + IpPort(port), out output);
+            int code = FirewallHelper.RunNetsh(string.Format("http add sslcert ipport={0} certhash={1} appid={2}", IpPort(port), cert.Thumbprint, appId.ToString("B")), out output);
             if (code != 0)
                 throw new InvalidOperationException("netsh http add sslcert: " + output.Trim());
             return cert;
@@ -102,22 +102,6 @@ namespace Alnotor.Infrastructure.CertManager
         private static MessageBoxResult ShowMessage(Window owner, string text, string caption, MessageBoxButton buttons, MessageBoxImage image)
         {
             return owner != null ? MessageBox.Show(owner, text, caption, buttons, image) : MessageBox.Show(text, caption, buttons, image);
-        }
-
-        private static int Netsh(string arguments, out string output)
-        {
-            var info = new ProcessStartInfo("netsh", arguments)
-            {
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                RedirectStandardOutput = true
-            };
-            using (var process = Process.Start(info))
-            {
-                output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return process.ExitCode;
-            }
         }
     }
 }
