@@ -507,7 +507,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
                                 // An instance whose settings are no longer in server mode also
                                 // causes a rebuild; otherwise the node takes the fresh instance
                                 // and refreshes its servers' status.
-                                if (instance.GetSettings().Mode != AppInstanceMode.Server)
+                                if (instance.GetSettings().Mode != AppInstanceMode.Enterprise)
                                 {
                                     UpdateServerTree(true);
                                 }
@@ -562,17 +562,17 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
         }
 
         /// <summary>
-        /// Sets the wait cursor at once and returns early if a previous operation is still running.
-        /// Otherwise the start runs on one background thread, and when it ends, with or without an
+        /// Returns early if a previous operation is still running. Otherwise the wait cursor is set and
+        /// the start runs on one background thread, and when it ends, with or without an
         /// error, the cursor and status properties are reset on the UI thread.
         /// </summary>
         public void ButtonStartWinService_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                Mouse.OverrideCursor = Cursors.Wait;
                 if (_pendingThread != null && !_pendingThread.Join(0))
                     return;
+                Mouse.OverrideCursor = Cursors.Wait;
                 NoPendingOperation = false;
                 _pendingThread = new Thread(new ThreadStart(() =>
                 {
@@ -618,9 +618,9 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
         {
             try
             {
-                Mouse.OverrideCursor = Cursors.Wait;
                 if (_pendingThread != null && !_pendingThread.Join(0))
                     return;
+                Mouse.OverrideCursor = Cursors.Wait;
                 NoPendingOperation = false;
                 _pendingThread = new Thread(new ThreadStart(() =>
                 {
@@ -660,10 +660,10 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
         /// </summary>
         public void ButtonRestartWinService_Click(object sender, RoutedEventArgs e)
         {
-            Mouse.OverrideCursor = Cursors.Wait;
-            NoPendingOperation = false;
             if (_pendingThread != null && !_pendingThread.Join(0))
                 return;
+            Mouse.OverrideCursor = Cursors.Wait;
+            NoPendingOperation = false;
             _pendingThread = new Thread(new ThreadStart(() =>
             {
                 try

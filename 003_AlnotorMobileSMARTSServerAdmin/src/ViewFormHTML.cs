@@ -111,7 +111,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin {
 
         public LoggerDebugSettings Settings {
             get { return _settings; }
-            set { _settings = value; }
+            set { _settings = value; UpdateValues(); }
         }
 
         public LoggerDebugSettings.DebugType LoggerDebugType {
@@ -162,7 +162,6 @@ namespace Alnotor.MobileSMARTS.ServerAdmin {
             settings.FilterExclude.Add(new LoggerFilterSettings() { FilterType = LoggerFilterType.RequestMethodsName, RegEx = "GetDocumentIdsForProcessing" });
             settings.FilterExclude.Add(new LoggerFilterSettings() { FilterType = LoggerFilterType.RequestMethodsName, RegEx = "GetDistributedDocumentsCountForTypes" });
             settings.FilterExclude.Add(new LoggerFilterSettings() { FilterType = LoggerFilterType.RequestMethodsName, RegEx = "SaveClientErrorLog" });
-            settings.FilterExclude.Add(new LoggerFilterSettings() { FilterType = LoggerFilterType.RequestMethodsName, RegEx = "EndGetProductsBookZip" });
         }
         public System.Collections.ObjectModel.ObservableCollection<LoggerFilterSettings> FilterExclude {
             get { return new System.Collections.ObjectModel.ObservableCollection<LoggerFilterSettings>(_settings.FilterExclude); }
@@ -209,8 +208,6 @@ namespace Alnotor.MobileSMARTS.ServerAdmin {
             if (_selectedInclude != null) {
                 _settings.FilterInclude.Remove(_selectedInclude);
             }
-
-            _settings.LogRequestHeader = false;
 
             UpdateValues();
         }

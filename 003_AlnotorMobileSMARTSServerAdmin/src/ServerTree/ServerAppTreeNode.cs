@@ -195,7 +195,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin.ServerTree
                     this._dataServerStatus.Code = Infrastructure.WebServerStatus.StatusCode.NOT_INSTALLED;
                     OnPropertyChanged("DataServerStatus");
                 }
-                else
+                else if (this.Settings.ServerSettings.DataService.Enabled)
                     Alnotor.MobileSMARTS.ServerAdmin.ServerTree.WebServiceCheckConnectionHelper.Instance.AddRequest(this.DataServerAddress, _getDataServerStatus, _dataServerStatus_OnStatusChanged);
             }
 
@@ -206,7 +206,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin.ServerTree
                     this._printServerStatus.Code = Infrastructure.WebServerStatus.StatusCode.NOT_INSTALLED;
                     OnPropertyChanged("PrintServerStatus");
                 }
-                else
+                else if (this.Settings.ServerSettings.PrintService.Enabled)
                     Alnotor.MobileSMARTS.ServerAdmin.ServerTree.WebServiceCheckConnectionHelper.Instance.AddRequest(this.PrintServerAddress, _getPrintServerStatus, _printServerStatus_OnStatusChanged); 
             }
         }

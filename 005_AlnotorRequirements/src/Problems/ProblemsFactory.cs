@@ -174,7 +174,7 @@ namespace Alnotor.Requirements.Problems
             return GetAppProblems(AppsManager.LoadObjectFromString(xml) as AppInstance);
         }
 
-        private static AppInstanceCollection GetServerApps(string filterAppId)
+        public static AppInstanceCollection GetServerApps(string filterAppId)
         {
             AppInstanceCollection result = new AppInstanceCollection();
 

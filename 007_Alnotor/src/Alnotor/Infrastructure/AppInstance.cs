@@ -47,6 +47,41 @@ namespace Alnotor.Infrastructure
             AppInstanceSettings.SaveSettings(settings, Folder);
             cacheSettings = settings;
         }
+
+        /// <summary>Копирует сервер данных платформы в папку базы: дальше он запускается оттуда.</summary>
+        public void BindDataServiceToDBFolder()
+        {
+            CopyFolder(FolderInfo.GetPlatformDataServiceDir(), Folders.DataServicePath);
+        }
+
+        public void UnbindDataServiceFromDBFolder()
+        {
+            if (Directory.Exists(Folders.DataServicePath))
+                Directory.Delete(Folders.DataServicePath, true);
+        }
+
+        /// <summary>Копирует сервер печати платформы в папку базы.</summary>
+        public void BindPrintServiceToDBFolder()
+        {
+            CopyFolder(FolderInfo.GetPlatformPrintServiceDir(), Folders.PrintServicePath);
+        }
+
+        public void UnbindPrintServiceFromDBFolder()
+        {
+            if (Directory.Exists(Folders.PrintServicePath))
+                Directory.Delete(Folders.PrintServicePath, true);
+        }
+
+        private static void CopyFolder(string source, string target)
+        {
+            if (!Directory.Exists(source))
+                throw new DirectoryNotFoundException("Не найдена папка " + source);
+            foreach (string dir in Directory.GetDirectories(source, "*", SearchOption.AllDirectories))
+                Directory.CreateDirectory(target + dir.Substring(source.Length));
+            Directory.CreateDirectory(target);
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+                File.Copy(file, target + file.Substring(source.Length), true);
+        }
     }
 
     /// <summary>
@@ -65,6 +100,27 @@ namespace Alnotor.Infrastructure
         public string MainDataFolder
         {
             get { return folder; }
+        }
+
+        /// <summary>Сервер данных, перенесённый в папку базы (BindDataServiceToDBFolder).</summary>
+        public string DataServicePath
+        {
+            get { return Path.Combine(folder, "DataService"); }
+        }
+
+        public string PrintServicePath
+        {
+            get { return Path.Combine(folder, "PrintService"); }
+        }
+
+        public bool IsDataServiceInCurrentFolder
+        {
+            get { return Directory.Exists(DataServicePath); }
+        }
+
+        public bool IsPrintServiceInCurrentFolder
+        {
+            get { return Directory.Exists(PrintServicePath); }
         }
 
         /// <summary>Папка обмена с Excel и CSV.</summary>
@@ -140,9 +196,17 @@ namespace Alnotor.Infrastructure
         /// <summary>Адрес сервера данных (веб-сервиса DataStorage) серверной базы.</summary>
         public string DataServerAddress { get; set; }
 
+        /// <summary>Заданный адрес, а для сервера на этом компьютере без заданного адреса - http://localhost:порт/.</summary>
         public string GetDataServerAddress()
         {
-            return DataServerAddress;
+            if (!string.IsNullOrEmpty(DataServerAddress) || !LocalServerMode || !HasServerSettings)
+                return DataServerAddress;
+            return string.Format("http://localhost:{0}/", ServerSettings.DataService.Port);
+        }
+
+        public string GetPrintServerAddress()
+        {
+            return Print.PrintServiceAddress.ForLocal(this);
         }
 
         [XmlIgnore]

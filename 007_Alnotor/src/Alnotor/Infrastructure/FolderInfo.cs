@@ -20,5 +20,16 @@ namespace Alnotor.Infrastructure
             }
             return Path.GetDirectoryName(typeof(FolderInfo).Assembly.Location);
         }
+
+        /// <summary>Сервер данных платформы (веб-приложение, общее для баз).</summary>
+        public static string GetPlatformDataServiceDir()
+        {
+            return Path.Combine(GetPlatformInstallDir(), "DataService");
+        }
+
+        public static string GetPlatformPrintServiceDir()
+        {
+            return Path.Combine(GetPlatformInstallDir(), "PrintService");
+        }
     }
 }

@@ -16,10 +16,17 @@ namespace Alnotor.Infrastructure
         public const int DefaultPort = 10501;
         public const int DefaultHttpsPort = 10502;
 
+        private static MainServerSettings current;
+
         public MainServerSettings()
         {
             Port = DefaultPort;
             HttpsPort = DefaultHttpsPort;
+            HostName = "localhost";
+            MaxWorkerThreads = 100;
+            MaxIoThreads = 100;
+            MinFreeThreads = 88;
+            MinLocalRequestFreeThreads = 76;
         }
 
         public int Port { get; set; }
@@ -28,27 +35,49 @@ namespace Alnotor.Infrastructure
 
         public bool IsHttps { get; set; }
 
+        /// <summary>Имя компьютера главного сервера, по которому к нему обращаются.</summary>
+        public string HostName { get; set; }
+
+        /// <summary>Параметры нагрузки (потоки ASP.NET): автоматические или заданные ниже.</summary>
+        public MainServerLoadParameters LoadParameters { get; set; }
+
+        [System.Xml.Serialization.XmlIgnore]
+        public bool IsCustomLoadParameters
+        {
+            get { return LoadParameters == MainServerLoadParameters.Custom; }
+        }
+
+        public int MaxWorkerThreads { get; set; }
+
+        public int MaxIoThreads { get; set; }
+
+        public int MinFreeThreads { get; set; }
+
+        public int MinLocalRequestFreeThreads { get; set; }
+
         public static string FilePath
         {
             get { return Path.Combine(Path.Combine(AppsManager.CommonDataFolder, "Common"), "MainServerSettings.xml"); }
         }
 
-        /// <summary>Настройки из файла при каждом обращении (по умолчанию, если файла нет или он не читается).</summary>
+        /// <summary>Общий объект настроек, прочитанный из файла при первом обращении (по умолчанию, если файла нет или он не читается).</summary>
         public static MainServerSettings Current
         {
-            get
+            get { return current ?? (current = Load()); }
+        }
+
+        private static MainServerSettings Load()
+        {
+            try
             {
-                try
-                {
-                    if (File.Exists(FilePath))
-                        return (MainServerSettings)AppsManager.LoadObjectFromString(File.ReadAllText(FilePath)) ?? new MainServerSettings();
-                }
-                catch (Exception ex)
-                {
-                    Log.Write("Не удалось прочитать настройки главного сервера", ex);
-                }
-                return new MainServerSettings();
+                if (File.Exists(FilePath))
+                    return (MainServerSettings)AppsManager.LoadObjectFromString(File.ReadAllText(FilePath)) ?? new MainServerSettings();
             }
+            catch (Exception ex)
+            {
+                Log.Write("Не удалось прочитать настройки главного сервера", ex);
+            }
+            return new MainServerSettings();
         }
 
         public void Save()
@@ -69,5 +98,11 @@ namespace Alnotor.Infrastructure
                 .Take(count)
                 .ToList();
         }
+    }
+
+    public enum MainServerLoadParameters
+    {
+        Auto,
+        Custom
     }
 }
