@@ -6,7 +6,6 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Controls;
-using Alnotor.ErrorReporter;
 using System.Diagnostics;
 using Alnotor.Common;
 using System.ServiceProcess;

@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Windows;
-using Alnotor.ErrorReporter;
 using System.Collections.Generic;
-using Alnotor.Infrastructure.Properties;
 using Alnotor.Common;
 
 namespace Alnotor.Infrastructure.Forms

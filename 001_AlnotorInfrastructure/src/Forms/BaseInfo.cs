@@ -4,7 +4,6 @@
  */
 using System.Windows;
 using System.Windows.Controls;
-using Alnotor.WarehouseTerminal.DefaultSettings;
 
 namespace Alnotor.Infrastructure.Forms
 {

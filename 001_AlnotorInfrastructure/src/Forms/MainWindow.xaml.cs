@@ -56,9 +56,19 @@ namespace Alnotor.Infrastructure.Forms
                 MessageBox.Show("Произошла ошибка при добавлении существующей базы: " + ex.Message, "Добавление существующей базы Mobile SMARTS", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
+            try
+            {
+                UpdateDBByTemplate();
+            }
+            catch (Exception ex)
+            {
+                Log.Write("Ошибка при обновлении базы Mobile SMARTS", ex, Log.LogType.Error);
+                MessageBox.Show("Произошла ошибка при обновлении базы: " + ex.Message, "Обновление базы Mobile SMARTS", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+
             if (App.StartupInfo.AfterInstall == App.AfterInstallAction.Exit)
             {
-                Close();
+                Dispatcher.BeginInvoke(new Action(Close));
             }
 
             DescriptionCommand = new Infrastructure.Forms.WPFControls.UserCommand(ShowDescription);
@@ -464,6 +474,9 @@ namespace Alnotor.Infrastructure.Forms
             }
                 
 
+            if (adtr == null)
+                adtr = new AppDescriptionTemplateReference(App.StartupInfo.TemplatePath);
+
             string resMessage = "";
             Mouse.OverrideCursor = Cursors.Wait;
             bool bOk = adtr.UpdateByTemplate(instance, true, false, null, out resMessage);
@@ -867,13 +880,16 @@ namespace Alnotor.Infrastructure.Forms
 
                 AppInstanceSettings currentSettings = SelectedInstance.Instance.CacheSettings;
 
-                bool needProcReq = false;
-                if (
+                if (settings == null)
+                    return;
+
+                bool needProcReq = currentSettings.HasServerSettings != settings.HasServerSettings;
+                if (settings.HasServerSettings && currentSettings.HasServerSettings && (
                     currentSettings.ServerSettings.PrintService.Enabled != settings.ServerSettings.PrintService.Enabled ||
                     currentSettings.ServerSettings.PrintService.Port != settings.ServerSettings.PrintService.Port ||
                     currentSettings.ServerSettings.DataService.UseHttps != settings.ServerSettings.DataService.UseHttps ||
                     currentSettings.ServerSettings.DataService.Port != settings.ServerSettings.DataService.Port
-                    )
+                    ))
                 {
                     needProcReq = true;
                 }
@@ -1385,7 +1401,7 @@ namespace Alnotor.Infrastructure.Forms
                         if (System.IO.Path.GetExtension(dform.DownloadPath) == ".mstmpl")
                         {                        
                             AppDescriptionTemplateReference newStringTemplate = new AppDescriptionTemplateReference(dform.DownloadPath);
-                            UpdateHelper.CopyTemplate(dform.DownloadPath, newStringTemplate.AppDescription.AppVersion, manager);
+                            newStringTemplate = new AppDescriptionTemplateReference(UpdateHelper.CopyTemplate(dform.DownloadPath, newStringTemplate.AppDescription.AppVersion, manager));
                             UpdateDB(inst, newStringTemplate);
                             inst.UpdateAvailable = false;
                         }

@@ -21,6 +21,69 @@ namespace Alnotor.Infrastructure
 
         public string AppId { get; set; }
 
+        public string Comment { get; set; }
+
+        /// <summary>Строка подключения терминалов: адрес сервера базы (для базы без сервера - её папка).</summary>
+        [XmlIgnore]
+        public string ConnectionString
+        {
+            get
+            {
+                AppInstanceSettings settings = CacheSettings;
+                if (!settings.ServerMode)
+                    return Folder;
+                if (settings.RemoteServerMode)
+                    return settings.MSServerAddress;
+                return settings.GetDataServerAddress().Replace("localhost", System.Environment.MachineName);
+            }
+        }
+
+        /// <summary>Строка подключения и её варианты с IPv4-адресами узла вместо имени.</summary>
+        public IEnumerable<string> GetAllConnectionStrings()
+        {
+            var result = new List<string> { ConnectionString };
+            Uri uri;
+            if (Uri.TryCreate(ConnectionString, UriKind.Absolute, out uri) && uri.Scheme.StartsWith("http"))
+            {
+                foreach (string ip in MainServerSettings.HostIpByName(uri.Host, 10))
+                    result.Add(new UriBuilder(uri) { Host = ip }.Uri.ToString());
+            }
+            return result.Distinct();
+        }
+
+        public AppDescription GetAppDescription()
+        {
+            return AppDescription.LoadFromFolder(Folder);
+        }
+
+        public AppInstance Clone()
+        {
+            return new AppInstance { Id = Id, AppId = AppId, Name = Name, Comment = Comment, Folder = Folder };
+        }
+
+        /// <summary>
+        /// Новая база по шаблону: новый Id, уникальное имя, папка в %ProgramData%\Alnotor\Bases; настройки по умолчанию.
+        /// </summary>
+        public static AppInstance CreateFromTemplate(AppsManager manager, AppDescriptionTemplateReference template, out AppInstanceSettings settings)
+        {
+            string name = manager.GenerateUniqueAppInstanceName(template.AppDescription.AppName);
+            settings = new AppInstanceSettings { Mode = AppInstanceMode.Default, ServerSettings = new AppInstanceServerSettings() };
+            return new AppInstance
+            {
+                Id = Guid.NewGuid().ToString(),
+                AppId = template.AppDescription.AppId,
+                Name = name,
+                Folder = Path.Combine(Path.Combine(AppsManager.CommonDataFolder, "Bases"), name)
+            };
+        }
+
+        /// <summary>Приложение работает на установленной платформе; иначе исключение.</summary>
+        public static void CheckRequirements(AppDescription app)
+        {
+            if (app != null && !app.IsPlatformSupported())
+                throw new InvalidOperationException(string.Format("Приложение '{0}' требует платформу версии {1} или выше.", app.AppName, app.MinPlatformVersion));
+        }
+
         [XmlIgnore]
         public AppInstanceFolders Folders
         {
@@ -123,6 +186,23 @@ namespace Alnotor.Infrastructure
             get { return Directory.Exists(PrintServicePath); }
         }
 
+        /// <summary>Панель управления базы (программа в её папке), если она есть.</summary>
+        public string FavoriteControlPanelExePath
+        {
+            get { return ExistingFile(Path.Combine(folder, "ControlPanel.exe")); }
+        }
+
+        /// <summary>Установка клиента на ТСД из платформы, если она установлена.</summary>
+        public string FavoriteClientInstallExePath
+        {
+            get { return ExistingFile(Path.Combine(FolderInfo.GetPlatformInstallDir(), "Alnotor.PocketSetup.exe")); }
+        }
+
+        private static string ExistingFile(string path)
+        {
+            return File.Exists(path) ? path : null;
+        }
+
         /// <summary>Папка обмена с Excel и CSV.</summary>
         public string XlsCsvFolder
         {
@@ -153,9 +233,9 @@ namespace Alnotor.Infrastructure
     }
 
     /// <summary>
-    /// Настройки базы: режим работы. Серверная база (Server, Host) лицензируется сервером, остальные - по терминалам.
+    /// Настройки базы: режим работы. Серверная база (Client, Server, Host, Enterprise) лицензируется сервером, остальные - по терминалам.
     /// </summary>
-    public class AppInstanceSettings
+    public class AppInstanceSettings : Alnotor.Common.SettingsValueBase
     {
         public const string FileName = "Settings.xml";
 
@@ -164,7 +244,14 @@ namespace Alnotor.Infrastructure
         [XmlIgnore]
         public bool ServerMode
         {
-            get { return Mode == AppInstanceMode.Server || Mode == AppInstanceMode.Host || Mode == AppInstanceMode.Enterprise; }
+            get { return LocalServerMode || RemoteServerMode; }
+        }
+
+        /// <summary>Сервер базы работает на другом компьютере (подключение к нему).</summary>
+        [XmlIgnore]
+        public bool RemoteServerMode
+        {
+            get { return Mode == AppInstanceMode.Client || Mode == AppInstanceMode.Server; }
         }
 
         /// <summary>Сервер базы работает на этом компьютере.</summary>
@@ -193,14 +280,14 @@ namespace Alnotor.Infrastructure
             File.WriteAllText(Path.Combine(folder, FileName), AppsManager.SaveObjectToString(settings));
         }
 
-        /// <summary>Адрес сервера данных (веб-сервиса DataStorage) серверной базы.</summary>
-        public string DataServerAddress { get; set; }
+        /// <summary>Адрес сервера Mobile SMARTS (веб-сервиса DataStorage) базы, подключённой к другому компьютеру.</summary>
+        public string MSServerAddress { get; set; }
 
         /// <summary>Заданный адрес, а для сервера на этом компьютере без заданного адреса - http://localhost:порт/.</summary>
         public string GetDataServerAddress()
         {
-            if (!string.IsNullOrEmpty(DataServerAddress) || !LocalServerMode || !HasServerSettings)
-                return DataServerAddress;
+            if (!string.IsNullOrEmpty(MSServerAddress) || !LocalServerMode || !HasServerSettings)
+                return MSServerAddress;
             return string.Format("http://localhost:{0}/", ServerSettings.DataService.Port);
         }
 
@@ -230,6 +317,45 @@ namespace Alnotor.Infrastructure
         public AppInstanceDataServiceSettings DataService { get; set; }
 
         public AppInstancePrintServiceSettings PrintService { get; set; }
+
+        public const ushort DefaultDataServicePort = 10503;
+
+        /// <summary>
+        /// Порты серверов данных и печати не совпадают с портами главного сервера и других баз: занятый порт
+        /// (или 0) заменяется следующим свободным.
+        /// </summary>
+        public void ValidateServersPorts()
+        {
+            var used = new HashSet<int> { MainServerSettings.Current.Port, MainServerSettings.Current.HttpsPort };
+            foreach (AppInstance instance in new AppsManager().GetAppInstances(true))
+            {
+                try
+                {
+                    AppInstanceSettings settings = instance.GetSettings();
+                    if (settings.HasServerSettings && settings.ServerSettings != this)
+                    {
+                        used.Add(settings.ServerSettings.DataService.Port);
+                        used.Add(settings.ServerSettings.PrintService.Port);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Write("Не удалось прочитать настройки базы " + instance.Name, ex);
+                }
+            }
+            DataService.Port = FreePort(DataService.Port, used);
+            used.Add(DataService.Port);
+            PrintService.Port = FreePort(PrintService.Port, used);
+        }
+
+        private static ushort FreePort(ushort port, HashSet<int> used)
+        {
+            if (port == 0)
+                port = DefaultDataServicePort;
+            while (used.Contains(port))
+                port++;
+            return port;
+        }
     }
 
     public class AppInstanceDataServiceSettings
@@ -250,6 +376,13 @@ namespace Alnotor.Infrastructure
 
     public class AppInstanceCollection : List<AppInstance>
     {
+        public AppInstanceCollection FindByName(string name)
+        {
+            var result = new AppInstanceCollection();
+            result.AddRange(this.Where(a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase)));
+            return result;
+        }
+
         public AppInstance FindById(string id)
         {
             return this.FirstOrDefault(a => string.Equals(a.Id, id, StringComparison.OrdinalIgnoreCase));
@@ -279,9 +412,59 @@ namespace Alnotor.Infrastructure
 
         public string AppId { get; set; }
 
+        public string AppName { get; set; }
+
+        [XmlIgnore]
+        public Version AppVersion { get; set; }
+
+        [XmlElement("AppVersion")]
+        public string AppVersionText
+        {
+            get { return AppVersion == null ? null : AppVersion.ToString(); }
+            set { AppVersion = string.IsNullOrEmpty(value) ? null : new Version(value); }
+        }
+
+        /// <summary>Программа приложения в папке базы (пусто - утилита платформы).</summary>
+        public string MainModule { get; set; }
+
+        /// <summary>Правило шаблона: наименьшая версия платформы, на которой приложение работает (пусто - любая).</summary>
+        public string MinPlatformVersion { get; set; }
+
+        public bool IsPlatformSupported()
+        {
+            if (string.IsNullOrEmpty(MinPlatformVersion))
+                return true;
+            try
+            {
+                return PlatformComponents.GetMsiPlatformVersion() >= new Version(MinPlatformVersion);
+            }
+            catch (Exception ex)
+            {
+                Log.Write("Не удалось определить версию платформы", ex);
+                return false;
+            }
+        }
+
+        public string GetDisplayString()
+        {
+            return string.Format("{0}, версия {1}", AppName, AppVersion);
+        }
+
         public static AppDescription LoadFromFolder(string folder)
         {
             return (AppDescription)AppsManager.LoadObjectFromString(File.ReadAllText(Path.Combine(folder, FileName)));
+        }
+
+        /// <summary>Описание приложения базы на сервере (GET &lt;адрес сервера&gt;/AppDescription.xml?id=...) записывается в папку.</summary>
+        public static void SaveFromServer(string folder, string serverAddress, string serverAppInstanceId)
+        {
+            string url = serverAddress.TrimEnd('/') + "/" + FileName + "?id=" + Uri.EscapeDataString(serverAppInstanceId ?? "");
+            using (var client = new System.Net.WebClient { Encoding = System.Text.Encoding.UTF8 })
+            {
+                string xml = client.DownloadString(url);
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, FileName), xml);
+            }
         }
     }
 }

@@ -25,4 +25,13 @@ namespace Alnotor.Infrastructure
 
         public string Id { get; private set; }
     }
+
+    /// <summary>Вид редакции (ключ -App установщика клиента).</summary>
+    public enum AppType
+    {
+        Mini,
+        Base,
+        Full,
+        Adv
+    }
 }

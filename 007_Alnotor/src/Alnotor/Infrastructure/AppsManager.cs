@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Alnotor.DataCollection.DataAccess;
 
 namespace Alnotor.Infrastructure
@@ -50,9 +53,62 @@ namespace Alnotor.Infrastructure
             return GetAppInstances(false).FindById(id);
         }
 
+        /// <summary>Базы приложений с этими AppId.</summary>
+        public AppInstanceCollection GetAppInstances(string[] appIds)
+        {
+            var result = new AppInstanceCollection();
+            result.AddRange(GetAppInstances(true).Where(a => appIds.Contains(a.AppId)));
+            return result;
+        }
+
+        /// <summary>Регистрирует базу и записывает реестр.</summary>
         public void AddInstance(AppInstance instance)
         {
             GetAppInstances(false).Add(instance);
+            SaveAppInstances();
+        }
+
+        /// <summary>Отключает базу (папка остаётся) и записывает реестр.</summary>
+        public void RemoveInstance(AppInstance instance)
+        {
+            GetAppInstances(false).RemoveAll(a => a.Id == instance.Id);
+            SaveAppInstances();
+        }
+
+        /// <summary>Имя, которого ещё нет среди баз: "имя", "имя (2)", "имя (3)"...</summary>
+        public string GenerateUniqueAppInstanceName(string name)
+        {
+            AppInstanceCollection instances = GetAppInstances(true);
+            string result = name;
+            for (int i = 2; instances.FindByName(result).Count > 0; i++)
+                result = string.Format("{0} ({1})", name, i);
+            return result;
+        }
+
+        /// <summary>Папка установленных шаблонов (*.mstmpl): %ProgramData%\Alnotor\Templates.</summary>
+        public string GetTemplatesPath()
+        {
+            string path = Path.Combine(CommonDataFolder, "Templates");
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        /// <summary>Установленные шаблоны; шаблон, который не читается, пропускается (с записью в журнал).</summary>
+        public List<AppDescriptionTemplateReference> GetAppTemplateList()
+        {
+            var result = new List<AppDescriptionTemplateReference>();
+            foreach (string file in Directory.GetFiles(GetTemplatesPath(), "*.mstmpl"))
+            {
+                try
+                {
+                    result.Add(new AppDescriptionTemplateReference(file));
+                }
+                catch (Exception ex)
+                {
+                    Log.Write("Не удалось прочитать шаблон " + file, ex);
+                }
+            }
+            return result;
         }
 
         public void SaveAppInstances()

@@ -86,7 +86,7 @@ namespace Alnotor.Infrastructure
             File.WriteAllText(FilePath, AppsManager.SaveObjectToString(this));
         }
 
-        /// <summary>IPv4-адреса узла (не больше count); для IP-адреса - он сам.</summary>
+        /// <summary>IPv4-адреса узла (не больше count, без 127.* и 169.*); для IP-адреса - он сам.</summary>
         public static IEnumerable<string> HostIpByName(string host, int count)
         {
             IPAddress ip;
@@ -95,6 +95,7 @@ namespace Alnotor.Infrastructure
             return Dns.GetHostAddresses(host)
                 .Where(a => a.AddressFamily == AddressFamily.InterNetwork)
                 .Select(a => a.ToString())
+                .Where(a => !a.StartsWith("127.") && !a.StartsWith("169."))
                 .Take(count)
                 .ToList();
         }

@@ -68,6 +68,18 @@ namespace Alnotor.Licensing
             return licenses;
         }
 
+        /// <summary>
+        /// Истёк ли срок поддержки базы: дата берётся из проверенных лицензий базы и платформы (самая поздняя);
+        /// без проверенной лицензии поддержка считается истёкшей.
+        /// </summary>
+        public static bool IsSupportDateExpired(Alnotor.Infrastructure.AppInstance appInstance, out DateTime supportedUntil)
+        {
+            supportedUntil = LoadLicenses(appInstance.Folders.LicenseFolder, appInstance.Folders.PlatformLicenseDir)
+                .Where(l => l.IsCompatibleByAppId(appInstance.AppId))
+                .Select(l => l.SupportUntil).DefaultIfEmpty(DateTime.MinValue).Max();
+            return supportedUntil < DateTime.Today;
+        }
+
         public static LicensingInfo GetLicensingInfo(string file)
         {
             var document = new XmlDocument { PreserveWhitespace = true };

@@ -15,12 +15,16 @@ namespace Alnotor.Licensing
         /// <summary>Файл лицензии.</summary>
         public string FilePath { get; set; }
 
+        /// <summary>Дата окончания технической поддержки (подписки на обновления).</summary>
+        public DateTime SupportUntil { get; private set; }
+
         internal static LicensingInfo Load(XmlDocument document)
         {
             XmlElement root = document.DocumentElement;
             return new LicensingInfo
             {
                 appId = root.GetAttribute("appId"),
+                SupportUntil = root.HasAttribute("supportUntil") ? XmlConvert.ToDateTime(root.GetAttribute("supportUntil"), XmlDateTimeSerializationMode.Local) : DateTime.MinValue,
                 devices = root.GetElementsByTagName("Device").OfType<XmlElement>()
                     .Select(e => new DeviceLicensingInfo { DeviceId = e.GetAttribute("id") }).ToArray()
             };

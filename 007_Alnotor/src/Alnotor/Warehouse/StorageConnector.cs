@@ -91,6 +91,32 @@ namespace Alnotor.Warehouse
             }
         }
 
+        /// <summary>
+        /// Выгружает базу на подключённый терминал (Windows Mobile): файлы модели и таблицы копируются в папку базы
+        /// клиента \Application\MobileSMARTS\Documents\&lt;Id базы&gt;.
+        /// </summary>
+        public void UploadBase()
+        {
+            if (app == null)
+                throw new InvalidOperationException("База не выбрана.");
+            if (!Terminal.CanConnect())
+                throw new InvalidOperationException("Терминал не подключён.");
+            using (var terminal = new Terminal())
+            {
+                terminal.Connect();
+                string remoteFolder = "\\Application\\MobileSMARTS\\Documents\\" + app.Id;
+                if (!terminal.DeviceDirectoryExists(remoteFolder))
+                    terminal.CreateDeviceDirectory(remoteFolder);
+                var files = new[] { EnvironmentFileName, ProductsFileName, AuthorizationFileName, PalletsFileName, CellsFileName }
+                    .Select(f => Path.Combine(app.Folder, f)).Where(File.Exists).ToList();
+                string tables = Path.Combine(app.Folder, TableStorage.TablesFolder);
+                if (Directory.Exists(tables))
+                    files.AddRange(Directory.GetFiles(tables, "*.xml"));
+                foreach (string file in files)
+                    terminal.CopyFileToDevice(file, remoteFolder + "\\" + Path.GetFileName(file), true);
+            }
+        }
+
         public Environment GetEnvironment()
         {
             var environment = Load<Environment>(EnvironmentFileName) ?? new Environment();

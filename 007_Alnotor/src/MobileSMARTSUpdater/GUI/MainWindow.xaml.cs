@@ -262,6 +262,10 @@ namespace MobileSMARTSUpdater.GUI
                                 this.Close();
                             }
                         }
+                        else
+                        {
+                            return;
+                        }
                     }
                     else
                     {

@@ -147,6 +147,10 @@ namespace Alnotor.Infrastructure.Forms {
             {
                 MessageBox.Show(string.Format("База данных Mobile SMARTS обновлена!\r\n{0}", err), "Обновление базы данных Mobile SMARTS", MessageBoxButton.OK, MessageBoxImage.Information);
             }
+            else
+            {
+                MessageBox.Show(string.Format("База данных Mobile SMARTS НЕ обновлена!\r\n{0}", err), "Обновление базы данных Mobile SMARTS", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
 
             Close();
         }
