@@ -73,7 +73,7 @@ namespace Alnotor.Opticon.PassthroughDriver
                 if (comObject!=null)
                 {
                     // somehow an type info sneaks in, thats not good.
-                    if(comObject is Tuple)
+                    if(comObject is Tuple<UCOMITypeInfo,object>)
                         comObject = ((Tuple<UCOMITypeInfo,object>) comObject).Item2;
                     if (comObject is IInitDone && comObject is ILanguageExtender)
                     {
@@ -152,6 +152,7 @@ namespace Alnotor.Opticon.PassthroughDriver
                 InnerIDispatch.GetTypeInfoCount(out pctinfo);                
                 log(string.Format("GetTypeInfoCount returning {0}", pctinfo));
             }
+            else
             pctinfo=0;
         }
 
@@ -163,6 +164,7 @@ namespace Alnotor.Opticon.PassthroughDriver
                 InnerIDispatch.GetTypeInfo(iTInfo, lcid, out info);
                 log(string.Format("GetTypeInfo returned info {0}", info));
             }
+            else
             info = null;
         }
 
@@ -170,8 +172,9 @@ namespace Alnotor.Opticon.PassthroughDriver
             Int32 dispIdMember
             , ref Guid riid, UInt32 lcid
             , System.Runtime.InteropServices.ComTypes.INVOKEKIND wFlags, ref System.Runtime.InteropServices.ComTypes.DISPPARAMS pDispParams
-            , object pvarResult, System.Runtime.InteropServices.ComTypes.EXCEPINFO pExcepInfo, IntPtr[] puArgErr)
+            , out object pvarResult, ref System.Runtime.InteropServices.ComTypes.EXCEPINFO pExcepInfo, IntPtr[] puArgErr)
         {
+            pvarResult = null;
             log(string.Format(" call Invoke"));
             if (InnerIDispatch != null)
             {
@@ -206,6 +209,7 @@ namespace Alnotor.Opticon.PassthroughDriver
 
         private void log(string text)
         {
+            logData += text + Environment.NewLine;
             Log.Write(text);
         }
 
@@ -290,6 +294,7 @@ namespace Alnotor.Opticon.PassthroughDriver
         public void FindProp(string bstrPropName, ref Int32 plPropNum)
         {
             InternalLanguageExtender.FindProp(bstrPropName, ref plPropNum);
+            brocker.StoreProperty(plPropNum, bstrPropName);
         }
 
         public void GetPropName(Int32 lPropNum, Int32 lPropAlias, ref string pbstrPropName)
@@ -337,6 +342,7 @@ namespace Alnotor.Opticon.PassthroughDriver
         public void FindMethod(string bstrMethodName, ref Int32 plMethodNum)
         {
             InternalLanguageExtender.FindMethod(bstrMethodName, ref plMethodNum);
+            brocker.StoreMethod(plMethodNum, bstrMethodName);
         }
 
         public void GetMethodName(Int32 lMethodNum, Int32 lMethodAlias, ref string pbstrMethodName)
@@ -406,15 +412,17 @@ namespace Alnotor.Opticon.PassthroughDriver
         #region IDirectDeviceAccesor 
         public void CallMethod(string methodname, object[] parameters)
         {
+            brocker.CallMethod(methodname, ref parameters);
         }
 
         public object GetProp(string propName)
         {
-            return null;
+            return brocker.GetProp(propName);
         }
 
         public void SetProp(string propName, object value)
         {
+            brocker.SetProp(propName, value);
         }
         #endregion
     }

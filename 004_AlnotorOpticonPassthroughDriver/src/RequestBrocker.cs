@@ -198,6 +198,7 @@ namespace Alnotor.Opticon.PassthroughDriver
         public void CallMethod(string methodName, ref object[] parameters)
         {
             Array ar = Array.CreateInstance(typeof(object), parameters.Length );
+            Array.Copy(parameters, ar, parameters.Length);
             object mobj = null;
             nativeDriver.CallAsFunc(methodIds[methodName], ref mobj, ref ar);
 

@@ -61,7 +61,7 @@ namespace Alnotor.Diagnostics
     {
       if (_logFileName == null)
       {
-        string assemblyPath = Assembly.GetExecutingAssembly().GetName().CodeBase;
+        string assemblyPath = Assembly.GetExecutingAssembly().Location;
         if (!string.IsNullOrEmpty(assemblyPath))
         {
           assemblyPath = Path.GetDirectoryName(assemblyPath);

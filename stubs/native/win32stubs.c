@@ -1,6 +1,7 @@
 /*
  * Stand-in for the Win32 functions that Mono cannot resolve on Linux (user32.dll FindWindow and
- * ShowWindow, shlwapi.dll PathIsNetworkPath, kernel32.dll AllocConsole). Built as libwin32stubs.so
+ * ShowWindow, shlwapi.dll PathIsNetworkPath, kernel32.dll AllocConsole, coredll.dll keybd_event of
+ * Windows CE). Built as libwin32stubs.so
  * by Win32Stubs.targets; a program maps the DLL names to it with <dllmap> in its App.config.
  * Mono passes strings as UTF-8 char* with the default CharSet.
  */
@@ -59,4 +60,21 @@ int PathIsNetworkPathW(const unsigned short *path)
 int AllocConsole(void)
 {
     return 1;
+}
+
+/* coredll.dll keybd_event: there is no keyboard to inject into; each key event is appended as
+ * "<virtual key> <flags>" to the file named by KEYBD_EVENT_LOG, when it is set. */
+#include <stdio.h>
+#include <stdlib.h>
+
+void keybd_event(unsigned char vk, unsigned char scan, int flags, int extraInfo)
+{
+    const char *path = getenv("KEYBD_EVENT_LOG");
+    FILE *file;
+    (void)scan;
+    (void)extraInfo;
+    if (path == 0 || (file = fopen(path, "a")) == 0)
+        return;
+    fprintf(file, "%u %d\n", vk, flags);
+    fclose(file);
 }

@@ -60,7 +60,7 @@ namespace Alnotor.Diagnostics.Script
     {
       if (_scriptFileName == null)
       {
-        string assemblyPath = Assembly.GetExecutingAssembly().GetName().CodeBase;
+        string assemblyPath = Assembly.GetExecutingAssembly().Location;
         if (!string.IsNullOrEmpty(assemblyPath))
         {
           assemblyPath = Path.GetDirectoryName(assemblyPath);

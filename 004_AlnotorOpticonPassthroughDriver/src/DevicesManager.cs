@@ -1,0 +1,26 @@
+using System;
+using Alnotor.Warehouse;
+
+namespace Alnotor.Opticon.PassthroughDriver
+{
+    /// <summary>
+    /// Whether a terminal of the product is connected (Windows Mobile through ActiveSync or Android with the client);
+    /// checked once, on the first call that needs it. While one is, the host's calls are served by the emulator.
+    /// </summary>
+    public class DevicesManager
+    {
+        public readonly Lazy<bool> gotMobileSmartsDevice;
+
+        public DevicesManager(RequestBrocker owner)
+        {
+            gotMobileSmartsDevice = new Lazy<bool>(() =>
+            {
+                bool found = Terminal.CanConnect() || AndroidDevice.DeviceWithMobileSMARTSConnected();
+                Log.Write(found ? "Mobile SMARTS terminal connected: emulation mode" : "no Mobile SMARTS terminal: transparent mode");
+                if (found)
+                    DeviceEmulator.Instance.NativeDriver = owner;
+                return found;
+            });
+        }
+    }
+}
