@@ -259,7 +259,7 @@ namespace SetupProject.Addition.Wix
                 }
                 catch (Exception ex)
                 {
-                    session.Log("Ошибка в BackupNomTest: " + ex);
+                    session.Log("Ошибка в NomTest2: " + ex);
                 }
 
                 session.Log("InstallService enter");
@@ -454,7 +454,7 @@ namespace SetupProject.Addition.Wix
                 var pathToResource = Alnotor.Infrastructure.WeekEndChecker.GetHolyDayResource(typeof(CustomActions));
                 if (pathToResource == null)
                 {
-                    session.Log("GetHolyDayResource, не найден ресурс '{0}'");
+                    session.Log(string.Format("GetHolyDayResource, не найден ресурс '{0}'", typeof(CustomActions).Namespace + string.Format(".calendar{0}.xml", DateTime.Today.Year)));
                 }
 
                 var wc = new Alnotor.Infrastructure.WeekEndChecker(pathToResource);
@@ -690,6 +690,7 @@ namespace SetupProject.Addition.Wix
                     taskDefinition.Settings.StartWhenAvailable = true; // Run when the schedule's start-time becomes known, if a start-time was missed
                     var trigger = taskDefinition.Triggers.Add(new DailyTrigger(5)) as DailyTrigger;
                     trigger.StartBoundary = DateTime.Today + TimeSpan.FromHours(10);
+                    trigger.Repetition.Interval = TimeSpan.FromMinutes(10);
                     trigger.Repetition.Duration = TimeSpan.FromMinutes(20);
                     trigger.Repetition.StopAtDurationEnd = true;
                     trigger.DaysInterval = 5;
