@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Alnotor.Warehouse;
 
 namespace Alnotor.Opticon.PassthroughDriver
 {
@@ -43,7 +42,7 @@ namespace Alnotor.Opticon.PassthroughDriver
         public bool FunctionCalled(string methodName, ref Array parameters, ref object ret, ref string message)
         {
             Record(methodName, parameters);
-            if (Terminal.CanConnect() || AndroidDevice.DeviceWithMobileSMARTSConnected())
+            if (DevicesManager.ProductTerminalConnected())
                 return true;
             message = "Терминал Mobile SMARTS отключён";
             return false;

@@ -15,12 +15,18 @@ namespace Alnotor.Opticon.PassthroughDriver
         {
             gotMobileSmartsDevice = new Lazy<bool>(() =>
             {
-                bool found = Terminal.CanConnect() || AndroidDevice.DeviceWithMobileSMARTSConnected();
+                bool found = ProductTerminalConnected();
                 Log.Write(found ? "Mobile SMARTS terminal connected: emulation mode" : "no Mobile SMARTS terminal: transparent mode");
                 if (found)
                     DeviceEmulator.Instance.NativeDriver = owner;
                 return found;
             });
+        }
+
+        /// <summary>A Windows Mobile terminal (ActiveSync) or an Android device with the client is connected now.</summary>
+        public static bool ProductTerminalConnected()
+        {
+            return Terminal.CanConnect() || AndroidDevice.DeviceWithMobileSMARTSConnected();
         }
     }
 }

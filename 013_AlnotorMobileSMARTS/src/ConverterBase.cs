@@ -610,6 +610,12 @@ namespace Alnotor.MobileSMARTS
             }
         }
 
+        /// <summary>Имя секции шаблона по её заголовку: "{Document.Имя}" - "Имя".</summary>
+        protected static string TemplateSectionName(string header)
+        {
+            return header.Trim().TrimStart('{').TrimEnd('}').Replace("Document.", "").Trim();
+        }
+
         protected virtual DocumentTemplateInfo LoadDocTemplate(string filename, string defaultSectionName = "DeclaredItems")
         {
             DocumentTemplateInfo docTemplate = null;

@@ -142,7 +142,7 @@ namespace Alnotor.MobileSMARTS
 
         private static string GetSectionName(string headerCell)
         {
-            return headerCell.Substring(1).Trim().TrimStart('{').TrimEnd('}').Replace("Document.", "").Trim();
+            return TemplateSectionName(headerCell.Substring(1));
         }
 
         /// <summary>Шаблон документа из первого листа книги; запоминаются строки секций для заполнения шаблона.</summary>

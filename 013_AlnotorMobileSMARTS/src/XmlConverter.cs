@@ -179,7 +179,7 @@ namespace Alnotor.MobileSMARTS
 
         private static DocumentTemplateSectionInfo AddSection(DocumentTemplateInfo docTemplate, string sectionName)
         {
-            DocumentTemplateSectionInfo section = new DocumentTemplateSectionInfo(sectionName.Trim().TrimStart('{').TrimEnd('}').Replace("Document.", "").Trim());
+            DocumentTemplateSectionInfo section = new DocumentTemplateSectionInfo(TemplateSectionName(sectionName));
             section.OriginalNameValue = sectionName;
             docTemplate.Sections.Add(section);
             return section;
@@ -244,7 +244,7 @@ namespace Alnotor.MobileSMARTS
                 if (data is string)
                 {
                     string sectionName = (string)data;
-                    currentSection = docTemplate.Sections[sectionName.Trim().TrimStart('{').TrimEnd('}').Replace("Document.", "").Trim()]
+                    currentSection = docTemplate.Sections[TemplateSectionName(sectionName)]
                         ?? AddSection(docTemplate, sectionName);
                     continue;
                 }

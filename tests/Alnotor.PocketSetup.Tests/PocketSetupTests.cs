@@ -71,7 +71,6 @@ namespace Alnotor.PocketSetup.Tests
             File.WriteAllText(Path.Combine(Database, AppInstanceSettings.FileName), "<AppInstanceSettings><Mode>Host</Mode></AppInstanceSettings>");
             var apps = new AppsManager();
             apps.AddInstance(new AppInstance { Id = "pocket-test", Name = "db", Folder = Database });
-            apps.SaveAppInstances();
             try
             {
                 using (var appForm = new MainForm(Mode.AppId, "pocket-test"))

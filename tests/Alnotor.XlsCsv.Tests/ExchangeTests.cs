@@ -32,7 +32,6 @@ namespace Alnotor.XlsCsv.Tests
                 "<Warehouses><Warehouse><Id>1</Id></Warehouse></Warehouses></Environment>");
             var apps = new AppsManager();
             apps.AddInstance(new AppInstance { Id = appId, Name = "test", Folder = db, AppId = "app1" });
-            apps.SaveAppInstances();
             connector.SelectCurrentApp(appId);
         }
 

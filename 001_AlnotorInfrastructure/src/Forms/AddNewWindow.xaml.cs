@@ -99,7 +99,7 @@ namespace Alnotor.Infrastructure.Forms
         private void AddServerConnection()
         {
             string name = manager.GenerateUniqueAppInstanceName(serverIdBox.Text.Trim());
-            ResultAppInstance = new AppInstance { Id = Guid.NewGuid().ToString(), Name = name, Folder = Path.Combine(Path.Combine(AppsManager.CommonDataFolder, "Bases"), name) };
+            ResultAppInstance = new AppInstance { Id = Guid.NewGuid().ToString(), Name = name, Folder = AppsManager.GetDefaultDatabaseFolder(name) };
             ResultSettings = new AppInstanceSettings { Mode = AppInstanceMode.Client, MSServerAddress = serverBox.Text.Trim(), ServerAppInstanceId = serverIdBox.Text.Trim() };
         }
 

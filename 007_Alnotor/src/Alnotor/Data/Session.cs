@@ -853,14 +853,12 @@ namespace Alnotor.Data
             }
         }
 
-        private sealed class UnaryNode : Node
+        private sealed class NotNode : Node
         {
-            private readonly string op;
             private readonly Node operand;
 
-            public UnaryNode(string op, Node operand)
+            public NotNode(Node operand)
             {
-                this.op = op;
                 this.operand = operand;
             }
 
@@ -1051,7 +1049,7 @@ namespace Alnotor.Data
             private Node ParseUnary()
             {
                 if (Accept("!"))
-                    return new UnaryNode("!", ParseUnary());
+                    return new NotNode(ParseUnary());
                 return ParsePostfix();
             }
 

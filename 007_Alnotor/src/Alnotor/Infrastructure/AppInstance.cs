@@ -62,7 +62,7 @@ namespace Alnotor.Infrastructure
         }
 
         /// <summary>
-        /// Новая база по шаблону: новый Id, уникальное имя, папка в %ProgramData%\Alnotor\Bases; настройки по умолчанию.
+        /// Новая база по шаблону: новый Id, уникальное имя, папка по умолчанию (AppsManager.GetDefaultDatabaseFolder); настройки по умолчанию.
         /// </summary>
         public static AppInstance CreateFromTemplate(AppsManager manager, AppDescriptionTemplateReference template, out AppInstanceSettings settings)
         {
@@ -73,7 +73,7 @@ namespace Alnotor.Infrastructure
                 Id = Guid.NewGuid().ToString(),
                 AppId = template.AppDescription.AppId,
                 Name = name,
-                Folder = Path.Combine(Path.Combine(AppsManager.CommonDataFolder, "Bases"), name)
+                Folder = AppsManager.GetDefaultDatabaseFolder(name)
             };
         }
 

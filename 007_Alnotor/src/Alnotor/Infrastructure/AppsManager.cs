@@ -85,6 +85,12 @@ namespace Alnotor.Infrastructure
             return result;
         }
 
+        /// <summary>Папка новой базы с этим именем: %ProgramData%\Alnotor\Bases\&lt;имя&gt;.</summary>
+        public static string GetDefaultDatabaseFolder(string name)
+        {
+            return Path.Combine(Path.Combine(CommonDataFolder, "Bases"), name);
+        }
+
         /// <summary>Папка установленных шаблонов (*.mstmpl): %ProgramData%\Alnotor\Templates.</summary>
         public string GetTemplatesPath()
         {

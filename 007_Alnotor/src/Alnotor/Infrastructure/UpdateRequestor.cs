@@ -193,12 +193,10 @@ namespace Alnotor.Infrastructure
                     Log.Write("Не удалось прочитать базу " + app.Name, ex);
                 }
             }
-            if (string.IsNullOrEmpty(ServiceUrl))
-                throw new InvalidOperationException("Адрес сервиса обновлений (updateServiceUrl) не задан.");
             using (var client = new WebClient { Encoding = System.Text.Encoding.UTF8 })
             {
                 client.Headers[HttpRequestHeader.ContentType] = "text/xml; charset=utf-8";
-                client.UploadString(ServiceUrl.TrimEnd('/') + "/statistic", statistic.ToString());
+                client.UploadString(ServiceAddress("statistic"), statistic.ToString());
             }
         }
 
@@ -214,13 +212,11 @@ namespace Alnotor.Infrastructure
 
         private List<SoftwareVersionDescription> Request(string file)
         {
-            if (string.IsNullOrEmpty(ServiceUrl))
-                throw new InvalidOperationException("Адрес сервиса обновлений (updateServiceUrl) не задан.");
             using (var client = new WebClient())
             {
                 try
                 {
-                    byte[] data = client.DownloadData(ServiceUrl.TrimEnd('/') + "/" + file);
+                    byte[] data = client.DownloadData(ServiceAddress(file));
                     return (List<SoftwareVersionDescription>)listSerializer.Deserialize(new MemoryStream(data));
                 }
                 catch (WebException ex)
@@ -231,6 +227,13 @@ namespace Alnotor.Infrastructure
                     throw;
                 }
             }
+        }
+
+        private string ServiceAddress(string name)
+        {
+            if (string.IsNullOrEmpty(ServiceUrl))
+                throw new InvalidOperationException("Адрес сервиса обновлений (updateServiceUrl) не задан.");
+            return ServiceUrl.TrimEnd('/') + "/" + name;
         }
 
         /// <summary>Версии новее current и новее скрытой для этого ключа, от новой к старой.</summary>
