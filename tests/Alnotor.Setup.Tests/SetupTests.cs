@@ -70,6 +70,14 @@ namespace Alnotor.Setup.Tests
                 return key != null;
         }
 
+        // The class a ProgId's CLSID is registered for.
+        private static string RegisteredClass(string progId)
+        {
+            using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(progId + "\\CLSID"))
+            using (RegistryKey server = key == null ? null : Registry.ClassesRoot.OpenSubKey("CLSID\\" + key.GetValue("") + "\\InprocServer32"))
+                return server == null ? null : (string)server.GetValue("Class");
+        }
+
         [Fact]
         public void ComRegistrationOfAnAssemblyAndOfAFolderIsIssuedAndTheProductsAreBackedUp()
         {
@@ -85,14 +93,17 @@ namespace Alnotor.Setup.Tests
             var app = new AppInstance { Id = "setup-" + Guid.NewGuid().ToString("N"), Name = "setup", Folder = db, AppId = "a" };
             apps.AddInstance(app);
             const string progId = "Microsoft.Deployment.WindowsInstaller.CustomActionAttribute";
+            // Two classes of the scanner-driver proxy without [Guid]: each gets a CLSID of its own.
+            string proxy = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Alnotor.Opticon.PassthroughDriver.dll");
+            const string thief = "Alnotor.Opticon.PassthroughDriver.ConfigThief", settings = "Alnotor.Opticon.PassthroughDriver.Settings";
             try
             {
-                Assert.Contains("InstallCOM: Success", Run("InstallCOM", dll, windir));
-                Assert.True(Eventually(() => ClassRegistered(progId)));
+                Assert.Contains("InstallCOM: Success", Run("InstallCOM", proxy, windir));
+                Assert.True(Eventually(() => RegisteredClass(thief) == thief && RegisteredClass(settings) == settings));
                 Assert.Single(Directory.GetFiles(Path.Combine(AppsManager.CommonDataFolder, "Backup", app.Id)));
 
-                Assert.Contains("UninstallCOM: Success", Run("UninstallCOM", dll, windir));
-                Assert.True(Eventually(() => !ClassRegistered(progId)));
+                Assert.Contains("UninstallCOM: Success", Run("UninstallCOM", proxy, windir));
+                Assert.True(Eventually(() => !ClassRegistered(thief)));
                 Assert.Contains("Install: Success", Run("Install", folder, windir));
                 Assert.True(Eventually(() => ClassRegistered(progId)));
                 Assert.Contains("Uninstall: Success", Run("Uninstall", folder, windir));
