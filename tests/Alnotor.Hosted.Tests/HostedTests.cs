@@ -162,7 +162,7 @@ namespace Alnotor.Hosted.Tests
             Directory.CreateDirectory(device);
             File.WriteAllText(Path.Combine(device, "productsIndex.txt"), "bad line\np1|Молоко|4600000000017\t0\n");
             File.WriteAllText(Path.Combine(folder, "TestScript.xml"), "<TestScript><Handlers><OnActionHandler><ActionIdOrName>Scan</ActionIdOrName>"
-                + "<SmartScript>scan;enterstring,OK</SmartScript><StopCounter>2</StopCounter><RunCounter>0</RunCounter></OnActionHandler></Handlers></TestScript>");
+                + "<SmartScript>scan;enterstring,Ok</SmartScript><StopCounter>2</StopCounter><RunCounter>0</RunCounter></OnActionHandler></Handlers></TestScript>");
             var utils = new CoreUtils { Folder = device };
             ExternalInterface.CoreUtils = utils;
             Environment.SetEnvironmentVariable("KEYBD_EVENT_LOG", keys);

@@ -110,6 +110,7 @@ namespace Alnotor.Diagnostics.Script
 
     private void SendChar(char c)
     {
+      c = char.ToUpperInvariant(c); // a letter's virtual key is its upper-case code
        keybd_event((byte)c, 0, 0, 0);
       keybd_event((byte)c, 0, KEYEVENTF_KEYUP, 0);
     }
