@@ -399,7 +399,7 @@ namespace Alnotor.Opticon.PassthroughDriver
                     sb.AppendFormat("{0},", paParam.GetValue(i));
                 }
                 var his = sb.ToString();
-                return his.Substring(0, his.Length - 1);
+                return his.Substring(0, Math.Max(his.Length - 1, 0));
             }
             catch (Exception ex)
             {

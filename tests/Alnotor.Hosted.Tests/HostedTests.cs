@@ -10,6 +10,7 @@ using System.ComponentModel;
 using System.Drawing.Design;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Alnotor.Connectivity.TableSlicerConnector;
 using Alnotor.Diagnostics;
 using Alnotor.Opticon.PassthroughDriver;
@@ -117,6 +118,23 @@ namespace Alnotor.Hosted.Tests
 
             Assert.EndsWith("Object null", driver.ProxyState());
             Assert.Contains("exception in constructor", driver.GetLog());
+        }
+
+        [Fact]
+        public void ProxyLogsACallWithoutParameters()
+        {
+            Directory.CreateDirectory(device);
+            Environment.SetEnvironmentVariable("RAPI_DEVICE_DIR", device);
+            var driver = new PassthroughDriver();
+            // The native driver, as FileLoader hands it in on Windows.
+            typeof(PassthroughDriver).GetField("comObject", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(driver, native);
+            int number = 0;
+            driver.FindMethod("Beep", ref number);
+            object ret = null;
+            Array parameters = new object[0];
+            driver.CallAsFunc(number, ref ret, ref parameters);
+
+            Assert.Contains("returning True from Beep, params " + Environment.NewLine, driver.GetLog());
         }
 
         [Fact]
