@@ -11,14 +11,15 @@ namespace MsiexecExample
     {
         public static int Main(string[] args)
         {
-            if (args.Length < 1)
+            var action = args.Length < 1 ? null
+                : (Func<Session, ActionResult>)Delegate.CreateDelegate(typeof(Func<Session, ActionResult>), typeof(CustomActions), args[0], false, false);
+            if (action == null)
             {
                 Console.Error.WriteLine("usage: mono MsiexecExample.exe <action> [source]");
                 return 2;
             }
             // Present on every Windows; Mono's registry starts without it (CheckWeekEnd reads it).
             Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall").Close();
-            var action = (Func<Session, ActionResult>)Delegate.CreateDelegate(typeof(Func<Session, ActionResult>), typeof(CustomActions), args[0]);
             ActionResult result = action(new Session("source=" + (args.Length > 1 ? args[1] : "")));
             Console.WriteLine(args[0] + ": " + result);
             return result == ActionResult.Success ? 0 : 1;
