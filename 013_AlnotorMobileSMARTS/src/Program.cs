@@ -18,10 +18,26 @@ namespace Alnotor.MobileSMARTS
             Log.Initialize(Path.Combine(AppsManager.CommonDataFolder, "Logs", "XlsCsv.log"));
             int idIndex = Array.IndexOf(args, "/id");
             string strId = idIndex >= 0 && idIndex + 1 < args.Length ? args[idIndex + 1] : "";
-            string path = args.Where((a, i) => a != "/id" && a != "/terminalid" && (idIndex < 0 || i != idIndex + 1)).FirstOrDefault() ?? Application.ExecutablePath;
+            string path = args.Where((a, i) => a != "/id" && a != "/terminalid" && (idIndex < 0 || i != idIndex + 1)).FirstOrDefault();
             bool failed = false;
             var synchronizer = new Synchronizer();
-            if (!new SynchronizerConfigurer().InitSynchronizer(synchronizer, strId, path,
+            var configurer = new SynchronizerConfigurer();
+            if (strId == "" && path != null)
+            {
+                // путь в папке базы: по нему база находится (незарегистрированная регистрируется), дальше - как с /id
+                try
+                {
+                    AppInstance app = configurer.SelectSyncingApplication(synchronizer, "", path);
+                    strId = app == null ? null : app.Id;
+                }
+                catch (Exception ex)
+                {
+                    Log.Write("Выбор базы по пути " + path, ex);
+                    strId = null;
+                }
+            }
+            // настройки - XlsCsv\<программа>.exe.config базы, в первый раз копируются с настроек программы
+            if (strId == null || !configurer.InitSynchronizer(synchronizer, strId, Application.ExecutablePath,
                 (sender, e) => Console.WriteLine((e.IsError ? "Ошибка: " : "") + e.Message),
                 (sender, e) =>
                 {

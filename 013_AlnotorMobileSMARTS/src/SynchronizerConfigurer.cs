@@ -183,6 +183,7 @@ namespace Alnotor.MobileSMARTS
                 string strConfigOld = initialPath + ".config";
                 if (File.Exists(strConfigOld))
                 {
+                    Directory.CreateDirectory(appSelected.Folders.XlsCsvFolder);
                     File.Copy(strConfigOld, strConfig);
                 }
             }

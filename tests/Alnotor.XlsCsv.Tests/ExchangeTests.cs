@@ -102,6 +102,29 @@ namespace Alnotor.XlsCsv.Tests
             Assert.Equal(new[] { 5m, 7m }, doc.DeclaredItems.Select(i => i.DeclaredQuantity));
         }
 
+        [Fact]
+        public void StartsByPathWithSettingsOfTheProgram()
+        {
+            Write(Path.Combine(db, "XlsCsv", Path.GetFileName(System.Windows.Forms.Application.ExecutablePath) + ".config"),
+                "<configuration><appSettings><add key=\"exchangeformat\" value=\"csv\" /></appSettings></configuration>");
+            Write(Path.Combine(UploadFolder, "products.csv"), "Id;Name\n1;Молоко\n");
+
+            Assert.Equal(0, Program.Main(new[] { Path.Combine(db, "XlsCsv") }));
+
+            Assert.Equal("Молоко", connector.GetProducts().Products.Single().Name);
+        }
+
+        [Fact]
+        public void FirstRunCreatesExchangeFolderForSettings()
+        {
+            Directory.Delete(Path.Combine(db, "XlsCsv"), true);
+            Write(Path.Combine(db, "prog.exe.config"), "<configuration><appSettings><add key=\"exchangeformat\" value=\"xml\" /></appSettings></configuration>");
+
+            Assert.True(new SynchronizerConfigurer().InitSynchronizer(sync, appId, Path.Combine(db, "prog.exe"), (s, e) => { }, (s, e) => { }));
+
+            Assert.True(File.Exists(Path.Combine(db, "XlsCsv", "prog.exe.config")));
+        }
+
         [Theory]
         [InlineData("xlsx")]
         [InlineData("xls")]
