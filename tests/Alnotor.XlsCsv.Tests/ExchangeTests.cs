@@ -100,6 +100,13 @@ namespace Alnotor.XlsCsv.Tests
             Assert.Equal("ООО Ромашка", doc.GetField("Supplier"));
             Assert.Equal("1", doc.WarehouseId);
             Assert.Equal(new[] { 5m, 7m }, doc.DeclaredItems.Select(i => i.DeclaredQuantity));
+            // each index offset is the start of its own product's element
+            byte[] book = File.ReadAllBytes(Path.Combine(db, StorageConnector.ProductsFileName));
+            Assert.Equal(new[] { "1", "2" }, File.ReadAllLines(Path.Combine(db, "productsIndex.txt")).Select(line =>
+            {
+                string element = Encoding.UTF8.GetString(book, int.Parse(line.Split('\t')[1]), book.Length - int.Parse(line.Split('\t')[1]));
+                return ((Product)AppsManager.LoadObjectFromString(element.Substring(0, element.IndexOf("</Product>") + "</Product>".Length))).Id;
+            }));
         }
 
         [Fact]

@@ -69,7 +69,7 @@ namespace Alnotor.DataCollection.Xml
                     continue;
                 foreach (object item in items)
                 {
-                    position = xml.IndexOf("<" + item.GetType().Name, position, StringComparison.Ordinal);
+                    position = ElementStart(xml, item.GetType().Name, position);
                     if (position < 0)
                         return index;
                     index[item] = (uint)Encoding.UTF8.GetByteCount(xml.Substring(0, position));
@@ -77,6 +77,23 @@ namespace Alnotor.DataCollection.Xml
                 }
             }
             return index;
+        }
+
+        /// <summary>
+        /// Начало следующего элемента с именем name: "&lt;Product" начинает и "&lt;ProductsBook&gt;", и "&lt;Products&gt;".
+        /// </summary>
+        private static int ElementStart(string xml, string name, int from)
+        {
+            string start = "<" + name;
+            int position = xml.IndexOf(start, from, StringComparison.Ordinal);
+            while (position >= 0 && position + start.Length < xml.Length && !IsNameEnd(xml[position + start.Length]))
+                position = xml.IndexOf(start, position + 1, StringComparison.Ordinal);
+            return position;
+        }
+
+        private static bool IsNameEnd(char c)
+        {
+            return c == '>' || c == '/' || char.IsWhiteSpace(c);
         }
 
         /// <summary>Сериализатор типа с корневым элементом по имени типа (и для коллекций).</summary>
