@@ -15,6 +15,7 @@ namespace Alnotor.Warehouse.DownloadingTask
             { "идентификатор|ид|код|ProductId|Id", "Id" },
             { "название|наименование|имя|ProductName|Name", "Name" },
             { "штрихкод|штрихкоды|шк|ProductBarcode|Barcode", "Barcode" },
+            { "артикул|ProductMarking|Marking", "Marking" },
             { "ИдУпаковки|Упаковка|PackingId|BasePackingId", "BasePackingId" }
         };
 

@@ -78,7 +78,7 @@ namespace Alnotor.XlsCsv.Tests
         [Fact]
         public void UploadsBooksTablesAndDocumentsFromCsv()
         {
-            Write(Path.Combine(UploadFolder, "products.csv"), "Id;Name;Barcode\n1;Молоко;4600000000001\n2;Хлеб;4600000000002\n");
+            Write(Path.Combine(UploadFolder, "products.csv"), "Id;Name;Barcode;BasePackingId\n1;Молоко;4600000000001;шт\n2;Хлеб;4600000000002;бух\n");
             Write(Path.Combine(UploadFolder, "Prices.csv"), "ProductId;Price\n1;55.5\n2;30\n");
             Write(Path.Combine(UploadFolder, "users.csv"), "Id;Name;Password\nu1;Иван;123\n");
             Write(Path.Combine(UploadFolder, "pallets.csv"), "Barcode\n00012345\n");
@@ -100,6 +100,7 @@ namespace Alnotor.XlsCsv.Tests
             Assert.Equal("ООО Ромашка", doc.GetField("Supplier"));
             Assert.Equal("1", doc.WarehouseId);
             Assert.Equal(new[] { 5m, 7m }, doc.DeclaredItems.Select(i => i.DeclaredQuantity));
+            Assert.Equal(new[] { "шт", "бух" }, doc.DeclaredItems.Select(i => i.PackingId));
             // each index offset is the start of its own product's element
             byte[] book = File.ReadAllBytes(Path.Combine(db, StorageConnector.ProductsFileName));
             Assert.Equal(new[] { "1", "2" }, File.ReadAllLines(Path.Combine(db, "productsIndex.txt")).Select(line =>
@@ -158,16 +159,19 @@ namespace Alnotor.XlsCsv.Tests
         public void DownloadFillsTemplateAndExportsMessages()
         {
             connector.SaveDocument(FinishedDocument());
+            var products = new ProductsBook();
+            products.Products.Add(new Product { Id = "p1", Name = "Молоко", Barcode = "4600001", Marking = "M-01" });
+            connector.SaveProducts(products, false);
             Write(Path.Combine(db, AppInstanceSettings.FileName), "<AppInstanceSettings><Mode>Server</Mode></AppInstanceSettings>");
             Write(Path.Combine(db, "Messages.clinternal.xml"), "<ArrayOfMessage><Message><Id>m1</Id><Text>Привет</Text></Message></ArrayOfMessage>");
-            Write(Path.Combine(Templates("Download"), "Приход.csv"), "#DeclaredItems\nProductId;DeclaredQuantity\n");
+            Write(Path.Combine(Templates("Download"), "Приход.csv"), "#DeclaredItems\nProductId;ProductName;ProductBarcode;ProductMarking;DeclaredQuantity\n");
             Write(Path.Combine(Templates("Download"), "Message.csv"), "#Message\nId;Text\n");
             Init("csv");
 
             sync.Download();
 
             Assert.Null(completed.Result);
-            Assert.Equal(new[] { "p1;5", "p2;7" }, File.ReadAllLines(Path.Combine(DownloadFolder, "П7.csv")).Select(l => l.Trim('\uFEFF')));
+            Assert.Equal(new[] { "p1;Молоко;4600001;M-01;5", "p2;;;;7" }, File.ReadAllLines(Path.Combine(DownloadFolder, "П7.csv")).Select(l => l.Trim('\uFEFF')));
             Assert.Contains("m1;Привет", File.ReadAllText(Path.Combine(DownloadFolder, "Message m1.csv")));
             Assert.Empty(connector.GetMessages("#clinternal").Cast<Message>());
         }

@@ -122,8 +122,39 @@ namespace Alnotor.Warehouse
 
         public decimal CurrentQuantity { get; set; }
 
+        private Product product;
+
+        /// <summary>Товар строки: заданный, иначе найденный по ProductId в справочнике базы (ProductsBook.FindProduct).</summary>
         [System.Xml.Serialization.XmlIgnore]
-        public Product Product { get; set; }
+        public Product Product
+        {
+            get { return product ?? ProductsBook.FindProduct(ProductId); }
+            set { product = value; }
+        }
+
+        /// <summary>Наименование товара строки; без товара - поле строки с этим именем.</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        public string ProductName
+        {
+            get { return Product != null ? Product.Name : GetField("ProductName") as string; }
+            set { SetField("ProductName", value); }
+        }
+
+        /// <summary>Штрихкод товара строки; без товара - поле строки с этим именем.</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        public string ProductBarcode
+        {
+            get { return Product != null ? Product.Barcode : GetField("ProductBarcode") as string; }
+            set { SetField("ProductBarcode", value); }
+        }
+
+        /// <summary>Артикул товара строки; без товара - поле строки с этим именем.</summary>
+        [System.Xml.Serialization.XmlIgnore]
+        public string ProductMarking
+        {
+            get { return Product != null ? Product.Marking : GetField("ProductMarking") as string; }
+            set { SetField("ProductMarking", value); }
+        }
 
         /// <summary>Строки, из которых состоит эта строка.</summary>
         public DocumentItemCollection Lines { get; set; }

@@ -20,8 +20,40 @@ namespace Alnotor.Warehouse
             Products = new ProductCollection();
         }
 
-        /// <summary>Включён ли поиск товаров (индекс справочника построен).</summary>
+        private static readonly object searchSync = new object();
+        private static StorageConnector searchConnector;
+        private static ProductsBook searchedBook;
+
+        /// <summary>Включён ли поиск товаров строк документов в справочнике базы (StorageConnector.EnableProductsSearch).</summary>
         public static bool ProductsSearchAvaible { get; set; }
+
+        /// <summary>База, в справочнике которой ищутся товары строк документов.</summary>
+        internal static void SearchIn(StorageConnector connector)
+        {
+            lock (searchSync)
+            {
+                searchConnector = connector;
+                searchedBook = null;
+            }
+        }
+
+        /// <summary>
+        /// Товар из справочника базы по Id (справочник перечитывается, когда его файл изменился); null, если поиск
+        /// не включён или товара нет.
+        /// </summary>
+        public static Product FindProduct(string id)
+        {
+            if (!ProductsSearchAvaible || string.IsNullOrEmpty(id))
+                return null;
+            lock (searchSync)
+            {
+                if (searchConnector == null)
+                    return null;
+                if (searchedBook == null || searchedBook.Version != searchConnector.GetProductsVersion())
+                    searchedBook = searchConnector.GetProducts();
+                return searchedBook.Products.FindById(id);
+            }
+        }
 
         /// <summary>Справочник открытой базы (null, пока база не открыта).</summary>
         public static ProductsBook Current { get; internal set; }
@@ -85,6 +117,9 @@ namespace Alnotor.Warehouse
         public string Name { get; set; }
 
         public string Barcode { get; set; }
+
+        /// <summary>Артикул.</summary>
+        public string Marking { get; set; }
 
         public string BasePackingId { get; set; }
     }

@@ -74,6 +74,8 @@ namespace Alnotor.Warehouse
         public void EnableProductsSearch()
         {
             ProductsBook.ProductsSearchAvaible = true;
+            if (app != null)
+                ProductsBook.SearchIn(this);
         }
 
         /// <summary>
