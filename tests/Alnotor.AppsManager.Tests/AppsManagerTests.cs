@@ -153,6 +153,8 @@ namespace Alnotor.AppsManager.Tests
 
                     UpdatePlatformInfo platform = requestor.GetPlatformUpdate();
                     Assert.Equal(new Version(1, 2, 5, 0), platform.UpdDescr.Version);
+                    // the description window shows the version description as its text
+                    Assert.Equal("Новая версия: 1.2.5.0", platform.UpdDescr.ToString());
                     Assert.True(platform.CanUpgrade);
                     Assert.Equal(new Version(1, 1, 0, 0), requestor.GetAppInstanceUpdate(instance).UpdDescr.Version);
 
@@ -170,6 +172,29 @@ namespace Alnotor.AppsManager.Tests
                     File.Delete(UpdateRequestor.HiddenUpdatesFile);
                 }
             }
+        }
+
+        [Fact]
+        public void MainWindowIsStoredWhereTheStartupUriPointsIt()
+        {
+            string appXaml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../001_AlnotorInfrastructure/src/Forms/App.xaml"));
+            string startupUri = System.Text.RegularExpressions.Regex.Match(appXaml, "StartupUri=\"([^\"]+)\"").Groups[1].Value;
+            var stored = new System.Collections.Generic.List<string>();
+            using (var reader = new System.Resources.ResourceReader(typeof(InstanceDisplay).Assembly.GetManifestResourceStream("AppsManager.g.resources")))
+                foreach (System.Collections.DictionaryEntry entry in reader)
+                    stored.Add((string)entry.Key);
+
+            Assert.Contains(Path.ChangeExtension(startupUri, ".baml").ToLowerInvariant(), stored);
+        }
+
+        [Fact]
+        public void ConnectionStringsOfARemoteDatabaseWithAnUnknownServerName()
+        {
+            string folder = Path.Combine(work, "remote");
+            AppInstanceSettings.SaveSettings(new AppInstanceSettings { Mode = AppInstanceMode.Client, MSServerAddress = "http://no-such-server.invalid:10503/" }, folder);
+            var instance = new AppInstance { Id = Guid.NewGuid().ToString(), AppId = appId, Name = "remote", Folder = folder };
+
+            Assert.Equal(new[] { "http://no-such-server.invalid:10503/" }, instance.GetAllConnectionStrings());
         }
 
         [Fact]

@@ -86,13 +86,22 @@ namespace Alnotor.Infrastructure
             File.WriteAllText(FilePath, AppsManager.SaveObjectToString(this));
         }
 
-        /// <summary>IPv4-адреса узла (не больше count, без 127.* и 169.*); для IP-адреса - он сам.</summary>
+        /// <summary>IPv4-адреса узла (не больше count, без 127.* и 169.*); для IP-адреса - он сам; для неизвестного имени - ни одного.</summary>
         public static IEnumerable<string> HostIpByName(string host, int count)
         {
             IPAddress ip;
             if (IPAddress.TryParse(host, out ip))
                 return new[] { ip.ToString() };
-            return Dns.GetHostAddresses(host)
+            IPAddress[] addresses;
+            try
+            {
+                addresses = Dns.GetHostAddresses(host);
+            }
+            catch (SocketException)
+            {
+                return new string[0];
+            }
+            return addresses
                 .Where(a => a.AddressFamily == AddressFamily.InterNetwork)
                 .Select(a => a.ToString())
                 .Where(a => !a.StartsWith("127.") && !a.StartsWith("169."))

@@ -32,6 +32,13 @@ namespace Alnotor.Infrastructure.CheckUpdate
 
         /// <summary>Показывать и тем, у кого истёк срок поддержки.</summary>
         public bool ShowForAll { get; set; }
+
+        /// <summary>Описание версии, как его показывает окно ShowDescriptionWindow: новая версия и страница с описанием.</summary>
+        public override string ToString()
+        {
+            string text = "Новая версия: " + VersionText;
+            return string.IsNullOrEmpty(InfoUrl) ? text : text + Environment.NewLine + "Подробнее: " + InfoUrl;
+        }
     }
 }
 
