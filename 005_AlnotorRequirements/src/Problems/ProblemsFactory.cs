@@ -138,7 +138,11 @@ namespace Alnotor.Requirements.Problems
             problems.Add(new ProblemWrapper(app.Name, "Доступ к рабочей папке базы", new FolderAccessProblem(new[] { app.Folder })));
 
 
-            if (app.CacheSettings.ServerSettings.DataService.UseHttps)
+            if (!app.CacheSettings.HasServerSettings)
+            {
+                //у новой базы (настройки ещё не сохранены) и у подключения к удалённому серверу своих портов нет
+            }
+            else if (app.CacheSettings.ServerSettings.DataService.UseHttps)
             {
                 problems.Add(new ProblemWrapper(app.Name, "Проверка порта(HTTPS):" + app.CacheSettings.ServerSettings.DataService.Port, new PortFreeProblem(app.CacheSettings.ServerSettings.DataService.Port)));
                 problems.Add(new ProblemWrapper(app.Name, "Настройки файрвола(HTTPS)", new FirewallProblem(fireWallAppKey, app.CacheSettings.ServerSettings.DataService.Port, FirewallProblem.PortType.DataServer)));
@@ -154,7 +158,7 @@ namespace Alnotor.Requirements.Problems
                 problems.Add(new ProblemWrapper(app.Name, "Разрешение прослушивания Acl адреса", new AclProblem(app.CacheSettings.ServerSettings.DataService.Port, false)));
             }
 
-            if (app.CacheSettings.ServerSettings.PrintService.Enabled)
+            if (app.CacheSettings.HasServerSettings && app.CacheSettings.ServerSettings.PrintService.Enabled)
             {
                 problems.Add(new ProblemWrapper(app.Name, "Проверка порта(сервер печати):" + app.CacheSettings.ServerSettings.PrintService.Port, new PortFreeProblem(app.CacheSettings.ServerSettings.PrintService.Port)));
                 problems.Add(new ProblemWrapper(app.Name, "Настройки файрвола(сервер печати)", new FirewallProblem(fireWallAppKey, app.CacheSettings.ServerSettings.PrintService.Port, FirewallProblem.PortType.PrintServer)));
