@@ -25,6 +25,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
         public event WinServerStatusChangedEventHandler WinServerStatusChanged;
 
         private string _webServiceAddress;
+        private string _settingsAddress;
         private Timer _statusTimer;
         private LocalServerStatus? _lastStatus;
 
@@ -35,11 +36,16 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
                 _statusTimer = new Timer(state => CheckStatusChanged(), null, 0, 3000);
         }
 
-        /// <summary>Адрес веб-сервиса главного сервера по текущим настройкам (после смены порта).</summary>
+        /// <summary>
+        /// Адрес веб-сервиса главного сервера по текущим настройкам (после смены порта). Пока служба отвечает по
+        /// прежнему адресу, она работает с прежним портом: новый адрес действует с её следующего запуска.
+        /// </summary>
         public void UpteWebServiceReference()
         {
             MainServerSettings settings = MainServerSettings.Current;
-            _webServiceAddress = string.Format("http://{0}:{1}/", settings.HostName, settings.Port);
+            _settingsAddress = string.Format("http://{0}:{1}/", settings.HostName, settings.Port);
+            if (_webServiceAddress == null || WebServerProbe.Probe(_webServiceAddress) != WebServerStatus.StatusCode.STARTED)
+                _webServiceAddress = _settingsAddress;
         }
 
         public LocalServerStatus WinServiceStatus
@@ -91,6 +97,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
                 service.Start();
                 service.WaitForStatus(ServiceControllerStatus.Running, ServiceTimeout);
             }
+            _webServiceAddress = _settingsAddress;
             CheckStatusChanged();
         }
 

@@ -106,6 +106,30 @@ namespace Alnotor.ServerAdmin.Tests
         }
 
         [Fact]
+        public void HttpsDataServerIsPolledOverHttps()
+        {
+            server.CacheSettings.ServerSettings.DataService.UseHttps = true;
+            var node = new ServerAppTreeNode(server);
+            var listener = new TcpListener(IPAddress.Loopback, dataPort);
+            listener.Start();
+            try
+            {
+                Task<int> firstByte = Task.Run(() =>
+                {
+                    using (TcpClient client = listener.AcceptTcpClient())
+                        return client.GetStream().ReadByte();
+                });
+                PolledDataStatus(node);
+
+                Assert.Equal(0x16, firstByte.Result); // TLS handshake record, not "GET"
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void DisabledDataServerIsNotPolled()
         {
             AppInstanceSettings settings = server.CacheSettings;
@@ -170,6 +194,35 @@ namespace Alnotor.ServerAdmin.Tests
                 manager.StopDataService(server);
 
                 Assert.Equal("POST /ServerAdmin/StopDataService?id=" + server.Id, received.Result);
+            }
+        }
+
+        [Fact]
+        public void RunningMainServerKeepsItsPortUntilRestarted()
+        {
+            int oldPort = FreePort();
+            MainServerSettings.Current.Port = oldPort;
+            var manager = new LocalServerManager(false);
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add("http://localhost:" + oldPort + "/");
+                listener.Start();
+                Task<string> received = Task.Run(() =>
+                {
+                    while (true)
+                    {
+                        var context = listener.GetContext();
+                        context.Response.Close();
+                        if (context.Request.HttpMethod == "POST")
+                            return context.Request.Url.PathAndQuery;
+                    }
+                });
+
+                MainServerSettings.Current.Port = FreePort();
+                manager.UpteWebServiceReference();
+                manager.StartDataService(server);
+
+                Assert.Equal("/ServerAdmin/StartDataService?id=" + server.Id, received.Result);
             }
         }
 

@@ -283,12 +283,12 @@ namespace Alnotor.Infrastructure
         /// <summary>Адрес сервера Mobile SMARTS (веб-сервиса DataStorage) базы, подключённой к другому компьютеру.</summary>
         public string MSServerAddress { get; set; }
 
-        /// <summary>Заданный адрес, а для сервера на этом компьютере без заданного адреса - http://localhost:порт/.</summary>
+        /// <summary>Заданный адрес, а для сервера на этом компьютере без заданного адреса - http(s)://localhost:порт/.</summary>
         public string GetDataServerAddress()
         {
             if (!string.IsNullOrEmpty(MSServerAddress) || !LocalServerMode || !HasServerSettings)
                 return MSServerAddress;
-            return string.Format("http://localhost:{0}/", ServerSettings.DataService.Port);
+            return string.Format("{0}://localhost:{1}/", ServerSettings.DataService.UseHttps ? "https" : "http", ServerSettings.DataService.Port);
         }
 
         public string GetPrintServerAddress()

@@ -17,7 +17,8 @@ namespace Alnotor.Infrastructure
         public enum LogFunction
         {
             AppManager,
-            Updater
+            Updater,
+            ServerAdmin
         }
 
         /// <summary>Журнал программы: %ProgramData%\Alnotor\Logs\&lt;уровень&gt;.&lt;программа&gt;.log.</summary>
