@@ -52,14 +52,17 @@ namespace AspNetHost
         }
     }
 
-    /// <summary>A request of HttpListener as ASP.NET sees it: method, path, headers and body in, status, headers and body out.</summary>
+    /// <summary>
+    /// A request of HttpListener as ASP.NET sees it: method, path (decoded, as a real host hands it), headers and body
+    /// in, status, headers and body out.
+    /// </summary>
     internal class ListenerWorkerRequest : SimpleWorkerRequest
     {
         private readonly HttpListenerContext context;
         private readonly byte[] body;
 
         public ListenerWorkerRequest(HttpListenerContext context)
-            : base(context.Request.Url.AbsolutePath.TrimStart('/'), context.Request.Url.Query.TrimStart('?'), TextWriter.Null)
+            : base(Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/'), context.Request.Url.Query.TrimStart('?'), TextWriter.Null)
         {
             this.context = context;
             using (var memory = new MemoryStream())

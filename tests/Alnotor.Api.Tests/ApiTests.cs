@@ -196,6 +196,7 @@ namespace Alnotor.Api.Tests
         {
             Assert.Equal("Prices", (string)Get("api/v1/TablesInfo")["value"].Single()["name"]);
             Assert.Equal("Incoming", (string)Get("api/v1/DocTypes")["value"].Single()["uni"]);
+            Assert.Equal("Incoming", (string)Get("api/v1/DocTypes('Приход')")["uni"]);
             Assert.Equal("Main", (string)Get("api/v1/Warehouses")["value"].Single()["name"]);
             Assert.Empty(Get("api/v1/Devices")["value"]);
             Assert.Empty(Get("api/v1/Licenses")["value"]);
