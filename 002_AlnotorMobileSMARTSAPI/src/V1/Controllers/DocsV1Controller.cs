@@ -316,6 +316,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 entity.Tables.Remove(old);
                 entity.Tables.Add(documentTable);
             }
+            DocumentStorage.ProcessDocumentFields(new[] { entity });
 
             return Ok(documentTable);
         }
@@ -338,6 +339,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 entity.Tables.Remove(old);
                 entity.Tables.Add(documentTable);
             }
+            DocumentStorage.ProcessDocumentFields(new[] { entity });
 
             return Ok(documentTable);
         }
@@ -357,6 +359,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             _scheduler.BeginUpdate(entity);
 
             documentTable.Patch(old);
+            DocumentStorage.ProcessDocumentFields(new[] { entity });
 
             return Ok(old);
         }
