@@ -26,7 +26,8 @@ namespace Alnotor.Api.Tests
         {
             Directory.CreateDirectory(db);
             File.WriteAllText(Path.Combine(db, "Alnotor.Warehouse.Environment.xml"),
-                "<Environment><Id>env1</Id><DocumentTypes><DocumentType><Name>Приход</Name><Uni>Incoming</Uni></DocumentType></DocumentTypes>" +
+                "<Environment><Id>env1</Id><DocumentTypes><DocumentType><Name>Приход</Name><Uni>Incoming</Uni></DocumentType>" +
+                "<DocumentType><Name>Перемещение</Name><Uni>Transfer</Uni><Tables><DocumentTableInfo><Name>Партии</Name><Uni>Lots</Uni></DocumentTableInfo></Tables></DocumentType></DocumentTypes>" +
                 "<Tables><DocumentTableInfo><Name>Prices</Name></DocumentTableInfo></Tables><Warehouses><Warehouse><Id>1</Id><Name>Main</Name></Warehouse></Warehouses></Environment>");
             File.WriteAllText(Path.Combine(db, "Alnotor.Warehouse.Authorization.xml"), "<Authorization><Users>" +
                 "<User><Id>u1</Id><Name>admin</Name><Password>" + MD5.ComputeMD5HashFromString("secret") + "</Password><Group>Administrator</Group></User>" +
@@ -34,6 +35,9 @@ namespace Alnotor.Api.Tests
             File.WriteAllText(Path.Combine(db, "d1.xml"), "<Document><Id>d1</Id><Name>П1</Name><DocumentTypeName>Приход</DocumentTypeName>" +
                 "<DeclaredItems><DocumentItem><Uid>i1</Uid><ProductId>p1</ProductId><DeclaredQuantity>5</DeclaredQuantity></DocumentItem></DeclaredItems>" +
                 "<Tables><DocumentTable><Name>Prices</Name><Rows><Row><Uid>r1</Uid><Fields><FieldValue><Name>Price</Name><Value xmlns:q=\"http://www.w3.org/2001/XMLSchema\" p:type=\"q:string\" xmlns:p=\"http://www.w3.org/2001/XMLSchema-instance\">12.5</Value></FieldValue></Fields></Row></Rows></DocumentTable></Tables></Document>");
+
+            File.WriteAllText(Path.Combine(db, "d2.xml"), "<Document><Id>d2</Id><DocumentTypeName>Перемещение</DocumentTypeName>" +
+                "<DeclaredItems><DocumentItem><Uid>i1</Uid><ProductId>p1</ProductId><DeclaredQuantity>2</DeclaredQuantity></DocumentItem></DeclaredItems></Document>");
 
             string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
             Directory.CreateDirectory(Path.Combine(db, "Plugins"));
@@ -180,6 +184,23 @@ namespace Alnotor.Api.Tests
         {
             Assert.True(Send(HttpMethod.Post, "api/v1/Docs('d1')/Tables", "{\"name\":\"Notes\"}").IsSuccessStatusCode);
             Assert.Contains(Get("api/v1/Docs('d1')/Tables")["value"], t => (string)t["name"] == "Notes");
+
+            Assert.True(Send(HttpMethod.Put, "api/v1/Docs('d2')/Tables", "{\"name\":\"Партии\",\"rows\":[{\"uid\":\"r2\"}]}").IsSuccessStatusCode);
+            Assert.Equal("r2", (string)Get("api/v1/Docs('d2')/Lots")["value"].Single()["uid"]);
+            Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Delete, "api/v1/Docs/Transfer('d2')/Tables('Партии')").StatusCode);
+            Assert.Empty(Get("api/v1/Docs('d2')/Tables")["value"]);
+        }
+
+        [Fact]
+        public void DeclaredItemsAreReplacedAndDeletedWithoutTouchingTheDocument()
+        {
+            Assert.True(Send(HttpMethod.Put, "api/v1/Docs/Transfer('d2')/DeclaredItems", "{\"uid\":\"i1\",\"productId\":\"p1\",\"declaredQuantity\":8}").IsSuccessStatusCode);
+            Assert.Equal(8, (int)Get("api/v1/Docs('d2')/DeclaredItems")["value"].Single()["declaredQuantity"]);
+            Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Delete, "api/v1/Docs('d2')/DeclaredItems('i1')").StatusCode);
+            Assert.Empty(Get("api/v1/Docs('d2')/DeclaredItems")["value"]);
+
+            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Delete, "api/v1/Docs/Transfer('d2')/CombinedItems").StatusCode);
+            Assert.Equal("d2", (string)Get("api/v1/Docs('d2')")["id"]);
         }
 
         [Fact]
@@ -195,7 +216,7 @@ namespace Alnotor.Api.Tests
         public void DefinitionSetsAreListed()
         {
             Assert.Equal("Prices", (string)Get("api/v1/TablesInfo")["value"].Single()["name"]);
-            Assert.Equal("Incoming", (string)Get("api/v1/DocTypes")["value"].Single()["uni"]);
+            Assert.Contains(Get("api/v1/DocTypes")["value"], t => (string)t["uni"] == "Incoming");
             Assert.Equal("Incoming", (string)Get("api/v1/DocTypes('Приход')")["uni"]);
             Assert.Equal("Main", (string)Get("api/v1/Warehouses")["value"].Single()["name"]);
             Assert.Empty(Get("api/v1/Devices")["value"]);

@@ -53,7 +53,12 @@ namespace Alnotor.MobileSMARTS.API.Extensions
                 }
 
             }
-            else if (odataPath.PathTemplate == "~/entityset/cast" || odataPath.PathTemplate == "~/entityset/cast/key" || odataPath.PathTemplate == "~/entityset/cast/key/navigation")
+            else if (odataPath.PathTemplate.EndsWith("/key/navigation", StringComparison.Ordinal) || odataPath.PathTemplate.EndsWith("/key/navigation/key", StringComparison.Ordinal))
+            {
+                // Коллекция сущности (Docs('id')/Tables, Docs/<uni>('id')/DeclaredItems('uid')): только действие коллекции, не самой сущности.
+                return SubNavigation(odataPath, controllerContext, actionMap);
+            }
+            else if (odataPath.PathTemplate == "~/entityset/cast" || odataPath.PathTemplate == "~/entityset/cast/key")
             {
                 if (odataPath.PathTemplate == "~/entityset/cast")
                 {
@@ -239,12 +244,6 @@ namespace Alnotor.MobileSMARTS.API.Extensions
                 return null;
             }
 
-            if (property.TargetMultiplicity() == EdmMultiplicity.Many && (controllerContext.Request.Method == HttpMethod.Put || controllerContext.Request.Method.Method.ToUpperInvariant() == "PATCH" || controllerContext.Request.Method == HttpMethod.Delete))
-            {
-                return null;
-            }
-
-
             if (odataPath.Segments.Last() is CountSegment && controllerContext.Request.Method != HttpMethod.Get)
             {
                 return null;
@@ -262,7 +261,8 @@ namespace Alnotor.MobileSMARTS.API.Extensions
                         controllerContext.RouteData.Values[ODataRouteConstants.Key] = firstKey;
 
 
-                        if (actions != null)
+                        // relatedKey у Get-действий подмножества - ключ сущности, у DeleteFrom… - ключ в коллекции.
+                        if (actions != null && controllerContext.Request.Method == HttpMethod.Get)
                         {
 
                             foreach (var a in actions)
@@ -279,7 +279,15 @@ namespace Alnotor.MobileSMARTS.API.Extensions
                         }
 
                     }
+                    else if (odataPath.Segments[1] is KeySegment keySegment)
+                    {
+                        controllerContext.RouteData.Values[ODataRouteConstants.Key] = keySegment.Keys.First().Value;
+                    }
 
+                    if (odataPath.Segments.Last() is KeySegment relatedKeySegment)
+                    {
+                        controllerContext.RouteData.Values[ODataRouteConstants.RelatedKey] = relatedKeySegment.Keys.First().Value;
+                    }
 
                     var subNavAction = actions?.FirstOrDefault()?.ActionName;
                     return subNavAction ?? prefixName;
