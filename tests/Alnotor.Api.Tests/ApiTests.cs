@@ -27,14 +27,16 @@ namespace Alnotor.Api.Tests
             Directory.CreateDirectory(db);
             File.WriteAllText(Path.Combine(db, "Alnotor.Warehouse.Environment.xml"),
                 "<Environment><Id>env1</Id><DocumentTypes><DocumentType><Name>Приход</Name><Uni>Incoming</Uni></DocumentType>" +
-                "<DocumentType><Name>Перемещение</Name><Uni>Transfer</Uni><Tables><DocumentTableInfo><Name>Партии</Name><Uni>Lots</Uni></DocumentTableInfo></Tables></DocumentType></DocumentTypes>" +
-                "<Tables><DocumentTableInfo><Name>Prices</Name></DocumentTableInfo></Tables><Warehouses><Warehouse><Id>1</Id><Name>Main</Name></Warehouse></Warehouses></Environment>");
+                "<DocumentType><Name>Перемещение</Name><Uni>Transfer</Uni><Fields><FieldInfo><FieldName>Поставщик</FieldName><Uni>Supplier</Uni></FieldInfo></Fields>" +
+                "<Columns><FieldInfo><FieldName>Цена</FieldName><Uni>Price</Uni></FieldInfo></Columns><Tables><DocumentTableInfo><Name>Партии</Name><Uni>Lots</Uni>" +
+                "<Fields><FieldInfo><FieldName>Номер</FieldName><Uni>Number</Uni></FieldInfo></Fields></DocumentTableInfo></Tables></DocumentType></DocumentTypes>" +
+                "<Tables><DocumentTableInfo><Name>Prices</Name><Fields><FieldInfo><FieldName>Цена</FieldName><Uni>Price</Uni></FieldInfo></Fields></DocumentTableInfo></Tables><Warehouses><Warehouse><Id>1</Id><Name>Main</Name></Warehouse></Warehouses></Environment>");
             File.WriteAllText(Path.Combine(db, "Alnotor.Warehouse.Authorization.xml"), "<Authorization><Users>" +
                 "<User><Id>u1</Id><Name>admin</Name><Password>" + MD5.ComputeMD5HashFromString("secret") + "</Password><Group>Administrator</Group></User>" +
                 "<User><Id>u3</Id><Name>clerk</Name><Password>" + MD5.ComputeMD5HashFromString("secret") + "</Password><Group>Operator</Group></User></Users></Authorization>");
             File.WriteAllText(Path.Combine(db, "d1.xml"), "<Document><Id>d1</Id><Name>П1</Name><DocumentTypeName>Приход</DocumentTypeName>" +
                 "<DeclaredItems><DocumentItem><Uid>i1</Uid><ProductId>p1</ProductId><DeclaredQuantity>5</DeclaredQuantity></DocumentItem></DeclaredItems>" +
-                "<Tables><DocumentTable><Name>Prices</Name><Rows><Row><Uid>r1</Uid><Fields><FieldValue><Name>Price</Name><Value xmlns:q=\"http://www.w3.org/2001/XMLSchema\" p:type=\"q:string\" xmlns:p=\"http://www.w3.org/2001/XMLSchema-instance\">12.5</Value></FieldValue></Fields></Row></Rows></DocumentTable></Tables></Document>");
+                "<Tables><DocumentTable><Name>Prices</Name><Rows><Row><Uid>r1</Uid><Fields><FieldValue><Name>Цена</Name><Value xmlns:q=\"http://www.w3.org/2001/XMLSchema\" p:type=\"q:string\" xmlns:p=\"http://www.w3.org/2001/XMLSchema-instance\">12.5</Value></FieldValue></Fields></Row></Rows></DocumentTable></Tables></Document>");
 
             File.WriteAllText(Path.Combine(db, "d2.xml"), "<Document><Id>d2</Id><DocumentTypeName>Перемещение</DocumentTypeName>" +
                 "<DeclaredItems><DocumentItem><Uid>i1</Uid><ProductId>p1</ProductId><DeclaredQuantity>2</DeclaredQuantity></DocumentItem></DeclaredItems></Document>");
@@ -115,7 +117,7 @@ namespace Alnotor.Api.Tests
             Assert.Equal("d1", (string)Get("api/v1/Docs/Incoming")["value"].Single()["id"]);
             Assert.Equal("d1", (string)Get("api/v1/Docs/Incoming('d1')")["id"]);
             Assert.Equal(5, (int)Get("api/v1/Docs('d1')/DeclaredItems")["value"].Single()["declaredQuantity"]);
-            Assert.Equal("12.5", (string)Get("api/v1/Docs('d1')/Prices")["value"].Single()["Price"]);
+            Assert.Equal("12.5", (string)Get("api/v1/Docs('d1')/Prices")["value"].Single()["price"]);
         }
 
         [Fact]
@@ -174,7 +176,7 @@ namespace Alnotor.Api.Tests
             Assert.True(Send(HttpMethod.Post, "api/v1/Docs('d1')/EndUpdate", "").IsSuccessStatusCode);
             Assert.Contains("<ProductId>p7</ProductId>", File.ReadAllText(Path.Combine(db, "d1.xml")));
 
-            Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Post, "api/v1/Tables/Prices", "{\"uid\":\"r5\",\"Price\":\"9.9\"}").StatusCode);
+            Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Post, "api/v1/Tables/Prices", "{\"uid\":\"r5\",\"price\":\"9.9\"}").StatusCode);
             Assert.True(Send(HttpMethod.Post, "api/v1/Tables/Prices/EndUpdate", "").IsSuccessStatusCode);
             Assert.Contains("r5", File.ReadAllText(Path.Combine(db, "Tables", "Prices.xml")));
         }
@@ -189,6 +191,23 @@ namespace Alnotor.Api.Tests
             Assert.Equal("r2", (string)Get("api/v1/Docs('d2')/Lots")["value"].Single()["uid"]);
             Assert.Equal(HttpStatusCode.NoContent, Send(HttpMethod.Delete, "api/v1/Docs/Transfer('d2')/Tables('Партии')").StatusCode);
             Assert.Empty(Get("api/v1/Docs('d2')/Tables")["value"]);
+        }
+
+        [Fact]
+        public void FieldsGoByTheNamesOfTheSwaggerDocumentAndAreStoredByFieldName()
+        {
+            Assert.NotNull(Get("swagger/docs/v1")["definitions"]["Document.Transfer"]["properties"]["supplier"]);
+            Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Post, "api/v1/Docs", "{\"id\":\"d7\",\"documentTypeName\":\"Перемещение\",\"supplier\":\"Склад 2\"," +
+                "\"declaredItems\":[{\"uid\":\"a\",\"price\":3}],\"tables\":[{\"name\":\"Партии\",\"rows\":[{\"uid\":\"x\",\"number\":\"N5\"}]}]}").StatusCode);
+            Assert.True(Send(HttpMethod.Post, "api/v1/Docs('d7')/EndUpdate", "").IsSuccessStatusCode);
+            string file = File.ReadAllText(Path.Combine(db, "d7.xml"));
+            Assert.Contains("<Name>Поставщик</Name>", file);
+            Assert.Contains("<Name>Цена</Name>", file);
+            Assert.Contains("<Name>Номер</Name>", file);
+
+            Assert.Equal("Склад 2", (string)Get("api/v1/Docs/Transfer('d7')")["supplier"]);
+            Assert.Equal(3, (int)Get("api/v1/Docs('d7')?$expand=declaredItems")["declaredItems"].Single()["price"]);
+            Assert.Equal("N5", (string)Get("api/v1/Docs('d7')/Lots")["value"].Single()["number"]);
         }
 
         [Fact]

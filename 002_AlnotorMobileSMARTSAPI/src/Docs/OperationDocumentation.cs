@@ -211,7 +211,7 @@ namespace Alnotor.MobileSMARTS.API.Docs
 
         }
 
-        string ToLowerFirstChar(string line)
+        internal static string ToLowerFirstChar(string line)
         {
             if (!string.IsNullOrEmpty(line))
             {

@@ -14,7 +14,7 @@ using NonSerializable = Alnotor.Common.API.ApiNonSerializableAttribute.ApiNonSer
 namespace Alnotor.MobileSMARTS.API.Extensions
 {
     /// <summary>
-    /// Выдача сущностей: без свойств, закрытых для выдачи ([ApiNonSerializable(OUTPUT_DISABLED)]).
+    /// Выдача сущностей: без свойств, закрытых для выдачи ([ApiNonSerializable(OUTPUT_DISABLED)]), поля - под именами API.
     /// </summary>
     public class MSODataResourceSerializer : ODataResourceSerializer
     {
@@ -30,13 +30,15 @@ namespace Alnotor.MobileSMARTS.API.Extensions
             {
                 var type = resourceContext.ResourceInstance.GetType();
                 resource.Properties = resource.Properties.Where(p => !ApiNonSerializable.Is(type, p.Name, NonSerializable.OUTPUT_DISABLED)).ToList();
+                ApiFieldNames.ToApi(resource, resourceContext);
             }
             return resource;
         }
     }
 
     /// <summary>
-    /// Приём сущностей: свойства, закрытые для приёма ([ApiNonSerializable(INPUT_DISABLED)]), не заполняются.
+    /// Приём сущностей: свойства, закрытые для приёма ([ApiNonSerializable(INPUT_DISABLED)]), не заполняются; поля,
+    /// названные именами API, хранятся под именами полей.
     /// </summary>
     public class MSODataResourceDeserializer : ODataResourceDeserializer
     {
@@ -51,6 +53,12 @@ namespace Alnotor.MobileSMARTS.API.Extensions
             if (instance != null && ApiNonSerializable.Is(instance.GetType(), structuralProperty.Name, NonSerializable.INPUT_DISABLED))
                 return;
             base.ApplyStructuralProperty(resource, structuralProperty, structuredType, readContext);
+        }
+
+        public override void ApplyStructuralProperties(object resource, ODataResourceWrapper resourceWrapper, IEdmStructuredTypeReference structuredType, ODataDeserializerContext readContext)
+        {
+            ApiFieldNames.FromApi(resourceWrapper.ResourceBase, structuredType.StructuredDefinition(), readContext);
+            base.ApplyStructuralProperties(resource, resourceWrapper, structuredType, readContext);
         }
     }
 
