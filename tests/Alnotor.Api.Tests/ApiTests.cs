@@ -107,6 +107,7 @@ namespace Alnotor.Api.Tests
             JToken swagger = Get("swagger/docs/v1");
             Assert.Equal("2.0", (string)swagger["swagger"]);
             Assert.Contains(((JObject)swagger["paths"]).Properties(), p => p.Name.StartsWith("/api/v1/Docs"));
+            Assert.NotEmpty((string)swagger["definitions"]["DocumentItem"]["properties"]["uid"]["description"]);
         }
 
         [Fact]
