@@ -2,37 +2,117 @@
  * Stand-in for the Win32 functions that Mono cannot resolve on Linux (user32.dll FindWindow and
  * ShowWindow, shlwapi.dll PathIsNetworkPath, kernel32.dll AllocConsole, coredll.dll keybd_event of
  * Windows CE, shell32.dll SHChangeNotify, fusion.dll CreateAssemblyCache). Built as libwin32stubs.so
- * by Win32Stubs.targets; a program maps the DLL names to it with <dllmap> in its App.config.
+ * (linked with libX11) by Win32Stubs.targets; a program maps the DLL names to it with <dllmap> in its App.config.
  * Mono passes strings as UTF-8 char* with the default CharSet.
  */
 
-/* There are no Win32 windows here, so no window is ever found. */
-int FindWindow(const char *cls, const char *title)
+/* user32.dll FindWindow and ShowWindow: the windows are the X11 top-level windows of the display named by
+ * DISPLAY (children of the root window, or their children under a reparenting window manager). The handle is the
+ * X window id; the class name is not looked at. */
+#include <X11/Xlib.h>
+#include <string.h>
+
+static void utf16_to_utf8(const unsigned short *text, char *out, size_t size);
+
+static int ignore_x_error(Display *display, XErrorEvent *error)
 {
-    (void)cls;
-    (void)title;
+    (void)display;
+    (void)error;
     return 0;
 }
 
-int FindWindowA(const char *cls, const char *title)
+/* 1 when the window's _NET_WM_NAME (UTF-8) or WM_NAME is the title. */
+static int has_title(Display *display, Window window, const char *title)
+{
+    Atom type;
+    int format, found = 0;
+    unsigned long count, after;
+    unsigned char *name = 0;
+    char *wmName = 0;
+    if (XGetWindowProperty(display, window, XInternAtom(display, "_NET_WM_NAME", False), 0, 1024, False,
+                           XInternAtom(display, "UTF8_STRING", False), &type, &format, &count, &after, &name) == Success && name != 0)
+    {
+        found = format == 8 && count == strlen(title) && memcmp(name, title, count) == 0;
+        XFree(name);
+    }
+    if (!found && XFetchName(display, window, &wmName) && wmName != 0)
+    {
+        found = strcmp(wmName, title) == 0;
+        XFree(wmName);
+    }
+    return found;
+}
+
+static Window find_child(Display *display, Window parent, const char *title, int depth)
+{
+    Window root, up, *children = 0, found = 0;
+    unsigned int count, i;
+    if (!XQueryTree(display, parent, &root, &up, &children, &count))
+        return 0;
+    for (i = 0; i < count && found == 0; i++)
+        if (has_title(display, children[i], title))
+            found = children[i];
+    for (i = 0; i < count && found == 0 && depth > 1; i++)
+        found = find_child(display, children[i], title, depth - 1);
+    if (children != 0)
+        XFree(children);
+    return found;
+}
+
+/* Returns the X window id of the top-level window with that title, 0 when there is none (or no display). */
+long FindWindow(const char *cls, const char *title)
+{
+    Display *display;
+    XErrorHandler previous;
+    Window found;
+    (void)cls;
+    if (title == 0 || (display = XOpenDisplay(0)) == 0)
+        return 0;
+    previous = XSetErrorHandler(ignore_x_error);
+    found = find_child(display, DefaultRootWindow(display), title, 2);
+    XSync(display, False);
+    XSetErrorHandler(previous);
+    XCloseDisplay(display);
+    return (long)found;
+}
+
+long FindWindowA(const char *cls, const char *title)
 {
     return FindWindow(cls, title);
 }
 
 /* The W forms get UTF-16 strings (CharSet.Unicode). */
-int FindWindowW(const unsigned short *cls, const unsigned short *title)
+long FindWindowW(const unsigned short *cls, const unsigned short *title)
 {
+    char text[1024];
     (void)cls;
-    (void)title;
-    return 0;
+    if (title == 0)
+        return 0;
+    utf16_to_utf8(title, text, sizeof text);
+    return FindWindow(0, text);
 }
 
-/* Returns the previous visibility: 0, the window was hidden. */
-int ShowWindow(int hWnd, int nCmdShow)
+/* SW_HIDE (0) unmaps the window; any other command maps it and raises it above its siblings. Returns the
+ * previous visibility: nonzero when the window was viewable. */
+int ShowWindow(unsigned int hWnd, int nCmdShow)
 {
-    (void)hWnd;
-    (void)nCmdShow;
-    return 0;
+    Display *display;
+    XErrorHandler previous;
+    XWindowAttributes attributes;
+    int visible = 0;
+    if ((display = XOpenDisplay(0)) == 0)
+        return 0;
+    previous = XSetErrorHandler(ignore_x_error);
+    if (XGetWindowAttributes(display, hWnd, &attributes))
+        visible = attributes.map_state == IsViewable;
+    if (nCmdShow == 0)
+        XUnmapWindow(display, hWnd);
+    else
+        XMapRaised(display, hWnd);
+    XSync(display, False);
+    XSetErrorHandler(previous);
+    XCloseDisplay(display);
+    return visible;
 }
 
 /* 1 for UNC paths (\\server\share or //server/share), else 0. */
