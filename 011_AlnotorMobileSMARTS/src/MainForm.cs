@@ -836,7 +836,7 @@ public class MainForm : System.Windows.Forms.Form
 				WorkCompleteInfo info = e;
 				Exception ex = info.Result as Exception;
 				if (ex != null) {
-					this.AddException(ex);
+					if (!this.richTextBox.Text.EndsWith(ex.Message)) this.AddException(ex); // не повторяем ошибку, уже выведенную синхронизатором
 					this.ShowInfoPanel(false, LR.Get("При синхронизации возникли ошибки"));
 					this.statusBar.Text = LR.Get("Ошибка");
 					
@@ -1035,17 +1035,14 @@ public class MainForm : System.Windows.Forms.Form
 	private void autorunMenuItem_Click(object sender, System.EventArgs e)
 	{
 		try {
-			using (RegistryKey regKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true))
+			using (RegistryKey regKey = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
 			{
 				string[] valueNames = regKey.GetValueNames();
 
 				if (Array.IndexOf(valueNames, ExecAppName) == -1)
 				{
 					// Делаем так, чтобы не совпадал регистр с тем, что прищелкнул пользователь
-					string assemblyFile = typeof(MainForm).Assembly.CodeBase;
-
-					if (assemblyFile.StartsWith("file:///"))
-						assemblyFile = assemblyFile.Substring("file:///".Length);
+					string assemblyFile = new Uri(typeof(MainForm).Assembly.CodeBase).LocalPath;
 
 					regKey.SetValue(ExecAppName, "\"" + assemblyFile + "\" /minimized", RegistryValueKind.String);
 				}

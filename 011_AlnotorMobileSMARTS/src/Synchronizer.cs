@@ -764,6 +764,10 @@ namespace Alnotor.MobileSMARTS
 				{
 					throw new SyncException(this.currentProgressInfo.Message);
 				}
+				if (this.TerminalDeviceId == "")
+				{
+					throw new Alnotor.Licensing.MissingDeviceIdException();
+				}
 				this.CheckLicenseForConnectedTerminal(appInfoForConnectedTerminal);
 				this.CloseTerminalSave();
 				this.Connect();
@@ -1574,6 +1578,7 @@ namespace Alnotor.MobileSMARTS
 			string text2 = Path.Combine(this.GetTempPath(), "productsDevice.ver");
 			try
 			{
+				File.Delete(text2);
 				this.TryCopyFileFromTerminal(text2, Path.Combine(docsFolder, "products.ver"));
 			}
 			catch

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -42,7 +43,13 @@ namespace Alnotor.Tests
 
         private void Click(string menuItem)
         {
-            Field<MenuItem>(menuItem).PerformClick();
+            // A message box the click opens would wait for a user: it is closed, so that the test goes on (and fails).
+            using (var timer = new System.Windows.Forms.Timer { Interval = 3000 })
+            {
+                timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(open => open != form).ToList().ForEach(open => open.Close());
+                timer.Start();
+                Field<MenuItem>(menuItem).PerformClick();
+            }
         }
 
         [Fact]
@@ -75,19 +82,40 @@ namespace Alnotor.Tests
         }
 
         [Fact]
-        public void AutorunTogglesRunValue()
+        public void AutorunTogglesRunValueOnFreshProfile()
         {
-            Registry.CurrentUser.CreateSubKey(RunKey).Dispose();
+            Registry.CurrentUser.DeleteSubKeyTree(RunKey, false);
             string name = Path.GetFileNameWithoutExtension(Application.ExecutablePath);
 
             Click("autorunMenuItem");
             using (var key = Registry.CurrentUser.OpenSubKey(RunKey))
-                Assert.EndsWith("\" /minimized", (string)key.GetValue(name));
+                Assert.Equal("\"" + typeof(MainForm).Assembly.Location + "\" /minimized", (string)key.GetValue(name));
             Assert.True(Field<MenuItem>("autorunMenuItem").Checked);
 
             Click("autorunMenuItem");
             using (var key = Registry.CurrentUser.OpenSubKey(RunKey))
                 Assert.Null(key.GetValue(name));
+        }
+
+        [Fact]
+        public void SynchronizeErrorIsPrintedOnce()
+        {
+            var synchronizer = Field<Synchronizer>("synchronizer");
+            synchronizer.DefaultFolder = null;
+            synchronizer.SetTerminalFolders(new Hashtable());
+            form.Show();
+
+            typeof(MainForm).GetMethod("Synchronize", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+            for (int i = 0; i < 100 && Field<StatusBar>("statusBar").Text != "Ошибка"; i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(50);
+            }
+
+            string text = Field<RichTextBox>("richTextBox").Text, message = "Не задана ни одна папка для обмена.";
+            Assert.Equal("Ошибка", Field<StatusBar>("statusBar").Text);
+            Assert.Contains(message, text);
+            Assert.Equal(text.IndexOf(message), text.LastIndexOf(message));
         }
 
         [Fact]

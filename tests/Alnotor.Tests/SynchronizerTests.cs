@@ -80,6 +80,29 @@ namespace Alnotor.Tests
         }
 
         [Fact]
+        public void SynchronizeSendsProductsBookWhenTerminalHoldsAnotherVersion()
+        {
+            foreach (string file in new[] { "Alnotor.Warehouse.ProductsBook.xml", "productsIndex.txt", "products.trie", "products.trie.1", "products.trie.2", "products.trie.3" })
+            {
+                File.WriteAllText(Path.Combine(Exchange, file), "new " + file);
+                File.WriteAllText(Path.Combine(DeviceDb, file), "old");
+                File.SetLastWriteTimeUtc(Path.Combine(DeviceDb, file), DateTime.UtcNow.AddDays(-1));
+            }
+            File.WriteAllText(Path.Combine(Exchange, "products.ver"), "42");
+            File.WriteAllText(Path.Combine(DeviceDb, "products.ver"), "41");
+            File.SetLastWriteTimeUtc(Path.Combine(DeviceDb, "products.ver"), DateTime.UtcNow.AddDays(-1));
+            // Another terminal synchronized before left its version in the temp folder.
+            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Synchronizer"));
+            File.WriteAllText(Path.Combine(Path.GetTempPath(), "Synchronizer", "productsDevice.ver"), "42");
+
+            sync.Synchronize();
+
+            Assert.Null(completed.Result);
+            Assert.Equal("42", File.ReadAllText(Path.Combine(DeviceDb, "products.ver")));
+            Assert.Equal("new productsIndex.txt", File.ReadAllText(Path.Combine(DeviceDb, "productsIndex.txt")));
+        }
+
+        [Fact]
         public void UploadKeepsDocumentChangedOnTerminal()
         {
             WriteDocument(Path.Combine(DeviceDb, "up1.xml"), "up1", false, 1, DateTime.UtcNow.AddYears(1));
@@ -114,6 +137,18 @@ namespace Alnotor.Tests
         {
             Assert.Equal("DEV1", sync.GetTerminalId());
             Assert.Equal("DEV1", completed.Result);
+        }
+
+        [Fact]
+        public void SynchronizeWithoutDeviceIdAsksForIt()
+        {
+            WriteDocument(Path.Combine(DeviceDb, "done1.xml"), "done1", true, 5);
+            File.Delete(Path.Combine(Device, ".registry"));
+
+            sync.Synchronize();
+
+            Assert.IsType<Alnotor.Licensing.MissingDeviceIdException>(completed.Result);
+            Assert.True(File.Exists(Path.Combine(DeviceDb, "done1.xml")));
         }
 
         [Theory]

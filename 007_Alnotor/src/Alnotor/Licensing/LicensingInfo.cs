@@ -75,5 +75,8 @@ namespace Alnotor.Licensing
     /// </summary>
     public class MissingDeviceIdException : Exception
     {
+        public MissingDeviceIdException() : base("В реестре терминала нет кода устройства.")
+        {
+        }
     }
 }
