@@ -40,10 +40,14 @@ namespace Special.Configuration
             get { return (AppSettingsSection)Sections["appSettings"]; }
         }
 
-        /// <summary>Добавляет секцию в файл; секция с тем же именем заменяется.</summary>
+        /// <summary>Добавляет в файл секцию или ключи секции, которых в нём нет; значения, уже заданные в файле, остаются.</summary>
         public void Join(ConfigurationSettingsSection section)
         {
-            Sections[section.Name] = section;
+            ConfigurationSettingsSection own;
+            if (!Sections.TryGetValue(section.Name, out own))
+                Sections[section.Name] = own = new ConfigurationSettingsSection(section.Name);
+            foreach (string key in section.Keys.Where(k => own[k] == null))
+                own[key] = section[key];
         }
 
         public void SaveDocument()
