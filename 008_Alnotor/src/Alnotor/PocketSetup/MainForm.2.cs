@@ -282,7 +282,7 @@ namespace Alnotor.PocketSetup
 
                         foreach (string fileItem in allfiles)
                         {
-                            string relativePath = fileItem.Substring(fileFrom.Length);
+                            string relativePath = fileItem.Substring(fileFrom.Length).Replace(Path.DirectorySeparatorChar, '\\');
                             if (relativePath.StartsWith(@"\"))
                                 relativePath = relativePath.Substring(1);
                             string destPath = Path.Combine(fileTo, relativePath);
@@ -457,7 +457,7 @@ namespace Alnotor.PocketSetup
                 {
                     try
                     {
-                        string dir = Path.GetDirectoryName(to);
+                        string dir = to.Substring(0, to.LastIndexOfAny(new[] { '\\', '/' }));
                         CreateAllDirectories(dir, rapi);
                         DateTime cTime = DateTime.Now;
                         rapi.CopyFileToDevice(from, to, true);
@@ -799,7 +799,7 @@ namespace Alnotor.PocketSetup
                             var settings = instance.GetSettings();
                             if (settings.ServerMode)
                             {
-                                LoadServerEnvironment(settings.GetDataServerAddress());
+                                LoadServerEnvironment(SetDataStorageAddress(settings));
                             }
                             else
                             {
@@ -862,7 +862,10 @@ namespace Alnotor.PocketSetup
             if (!present)
             {
                 chooseConfigComboBox.Items.Insert(chooseConfigComboBox.Items.Count - 1, item);
-                chooseConfigComboBox.SelectedItem = item;
+                if (chooseConfigComboBox.SelectedItem == item) // Mono: the selection stays on the index, now the new item, with no event
+                    chooseConfigComboBox_SelectedIndexChanged(chooseConfigComboBox, EventArgs.Empty);
+                else
+                    chooseConfigComboBox.SelectedItem = item;
             }
         }
 

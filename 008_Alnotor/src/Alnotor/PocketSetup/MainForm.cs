@@ -35,7 +35,7 @@ namespace Alnotor.PocketSetup
 				}
 				else
 				{
-					chooseConfigComboBox.Items.Add(new ConfigItem(instance.Name, ConfigSource.Server, settings.GetDataServerAddress())
+					chooseConfigComboBox.Items.Add(new ConfigItem(instance.Name, ConfigSource.Server, SetDataStorageAddress(settings))
 						{ AppInstanceId = instance.Id }
 					);
 				}
@@ -144,6 +144,22 @@ namespace Alnotor.PocketSetup
 				strAddress = "z" + strAddress;
 			}
 			return strAddress;
+		}
+
+		/// <summary>
+		/// Адрес DataStorage серверной базы (к адресу её сервера добавляется MobileSMARTS/DataStorage.asmx); он же
+		/// ставится в поле адреса, из которого берётся адрес для настроек клиента.
+		/// </summary>
+		private string SetDataStorageAddress(AppInstanceSettings settings)
+		{
+			string address = settings.GetDataServerAddress();
+			Uri uri;
+			if (Uri.TryCreate(address, UriKind.Absolute, out uri) && uri.AbsolutePath == "/")
+			{
+				address = new Uri(uri, "MobileSMARTS/DataStorage.asmx").ToString();
+			}
+			webServiceUrlTextBox.Text = address;
+			return FormatWebServiceAddress(false);
 		}
 		#endregion
 		#region Save configs
