@@ -41,12 +41,55 @@ namespace Alnotor.PocketSetup.Tests
 
         private object Call(string method, params object[] args)
         {
-            return typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+            return Call(form, method, args);
         }
 
         private T Field<T>(string name)
         {
-            return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            return Field<T>(form, name);
+        }
+
+        private static void SetField(MainForm target, string name, object value)
+        {
+            typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+        }
+
+        private static T Field<T>(MainForm target, string name)
+        {
+            return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
+        }
+
+        private static object Call(MainForm target, string method, params object[] args)
+        {
+            return typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
+        }
+
+        /// <summary>Registers the test database (settings written when given) for the action, then removes it.</summary>
+        private void WithDatabase(AppInstanceSettings settings, Action<string> action)
+        {
+            if (settings != null)
+                AppInstanceSettings.SaveSettings(settings, Database);
+            var apps = new AppsManager();
+            apps.AddInstance(new AppInstance { Id = "pocket-test", Name = "db", Folder = Database });
+            try
+            {
+                action("pocket-test");
+            }
+            finally
+            {
+                apps.GetAppInstances(true).RemoveAll(a => a.Id == "pocket-test");
+                apps.SaveAppInstances();
+            }
+        }
+
+        /// <summary>The client config template in the database's Client Installer folder, where SaveAppSettings writes.</summary>
+        private string ClientConfig()
+        {
+            string folder = Path.Combine(Database, "Client Installer");
+            Directory.CreateDirectory(folder);
+            string config = Path.Combine(folder, "MobileSMARTS.exe.config");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MobileSMARTS.exe.config"), config, true);
+            return config;
         }
 
         private static RemoteDevice Terminal()
@@ -68,28 +111,106 @@ namespace Alnotor.PocketSetup.Tests
         [Fact]
         public void LocalServerDatabaseOffersThisComputersAddresses()
         {
-            File.WriteAllText(Path.Combine(Database, AppInstanceSettings.FileName), "<AppInstanceSettings><Mode>Host</Mode></AppInstanceSettings>");
-            var apps = new AppsManager();
-            apps.AddInstance(new AppInstance { Id = "pocket-test", Name = "db", Folder = Database });
-            try
+            WithDatabase(new AppInstanceSettings { Mode = AppInstanceMode.Host }, id =>
             {
-                using (var appForm = new MainForm(Mode.AppId, "pocket-test"))
+                using (var appForm = new MainForm(Mode.AppId, id))
                 {
-                    var configs = (ComboBox)typeof(MainForm).GetField("chooseConfigComboBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(appForm);
-                    configs.Items.Add(new ConfigItem("db", ConfigSource.Folder, Database) { AppInstanceId = "pocket-test" });
+                    var configs = Field<ComboBox>(appForm, "chooseConfigComboBox");
+                    configs.Items.Add(new ConfigItem("db", ConfigSource.Folder, Database) { AppInstanceId = id });
                     configs.SelectedIndex = 0;
-                    typeof(MainForm).GetMethod("FillAdressBox", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(appForm, new object[] { null });
+                    Call(appForm, "FillAdressBox", new object[] { null });
 
-                    var addresses = ((ComboBox)typeof(MainForm).GetField("msServerIpBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(appForm)).Items.Cast<string>().ToList();
+                    var addresses = Field<ComboBox>(appForm, "msServerIpBox").Items.Cast<string>().ToList();
                     Assert.Equal(NetworkAdapter.GetNetworkAdapters(true).Select(a => a.IPAddress).Where(a => !a.StartsWith("127.")).Distinct(), addresses);
                     Assert.DoesNotContain("127.0.0.1", addresses);
                 }
+            });
+        }
+
+        [Fact]
+        public void ServerDatabaseConfigurationAndClientConfigUseItsDataStorage()
+        {
+            int port = FreePort();
+            var server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(stubs, "DataStorageServer/bin/Debug/net48/DataStorageServer.exe") + "\" \"" + Database + "\" http://127.0.0.1:" + port + "/")
+                { UseShellExecute = false, RedirectStandardOutput = true });
+            try
+            {
+                server.StandardOutput.ReadLine();
+                var settings = new AppInstanceSettings { Mode = AppInstanceMode.Client, MSServerAddress = "http://127.0.0.1:" + port + "/" };
+                WithDatabase(settings, id =>
+                {
+                    using (var appForm = new MainForm(Mode.AppId, id))
+                    {
+                        IntPtr handle = appForm.Handle;
+                        string config = ClientConfig();
+                        Call(appForm, "MainForm_Load", null, EventArgs.Empty);
+                        for (var wait = Stopwatch.StartNew(); !Field<ComboBox>(appForm, "chooseConfigComboBox").Enabled && wait.Elapsed.TotalSeconds < 30; )
+                            Application.DoEvents();
+
+                        Assert.Equal("Иванов", Field<Label>(appForm, "configAuthorLabel").Text);
+                        using (RemoteDevice rapi = Terminal())
+                            Assert.True((bool)Call(appForm, "SaveAppSettings", rapi));
+                        var written = new Special.Configuration.ConfigurationFile(config);
+                        Assert.Equal("http://127.0.0.1:" + port + "/MobileSMARTS/DataStorage.asmx", written.AppSettings["webService"]);
+                        Assert.Equal("pocket-test", written.AppSettings["applicationId"]);
+                    }
+                });
             }
             finally
             {
-                apps.GetAppInstances(true).RemoveAll(a => a.Id == "pocket-test");
-                apps.SaveAppInstances();
+                server.Kill();
+                server.WaitForExit();
             }
+        }
+
+        private static int FreePort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void DatabaseChosenFromTheListIsLoaded()
+        {
+            WithDatabase(null, id =>
+            {
+                Assert.Single(new AppsManager().GetAppInstances(true));
+                using (var legacyForm = new MainForm(Mode.Legacy, ""))
+                {
+                    Call(legacyForm, "MainForm_Load", null, EventArgs.Empty);
+                    var configs = Field<ComboBox>(legacyForm, "chooseConfigComboBox");
+                    configs.SelectedIndex = configs.Items.Count - 1;
+
+                    Assert.Equal(id, ((ConfigItem)configs.SelectedItem).AppInstanceId);
+                    Assert.Equal("Иванов", Field<Label>(legacyForm, "configAuthorLabel").Text);
+                }
+            });
+        }
+
+        [Fact]
+        public void FormSettingsReachTheClientConfig()
+        {
+            string config = ClientConfig();
+            SetField(form, "selectedInstance", new AppInstance { Folder = Database });
+            string preset = Path.Combine(root, "preset.config");
+            File.WriteAllText(preset, "<configuration><keys><add key=\"escapeKey\" value=\"Escape\" /><add key=\"scanKey\" value=\"F12\" /></keys></configuration>");
+            Call("LoadAppSettings", "", false);
+            Call("LoadAppSettings", preset, true);
+
+            Field<TextBox>("checkConnectionBox").Text = "45";
+            Field<ComboBox>("escComboBox").Text = "F1";
+            Field<TextBox>("userTextBox").Text = "sklad";
+            using (RemoteDevice rapi = Terminal())
+                Assert.True((bool)Call("SaveAppSettings", rapi));
+
+            var written = new Special.Configuration.ConfigurationFile(config);
+            Assert.Equal("45", written.Sections["network"]["checkConnectionInterval"]);
+            Assert.Equal("sklad", written.Sections["network"]["domainUser"]);
+            Assert.Equal("F1", written.Sections["keys"]["escapeKey"]);
+            Assert.Equal("F12", written.Sections["keys"]["scanKey"]);
         }
 
         [Fact]
@@ -135,7 +256,9 @@ namespace Alnotor.PocketSetup.Tests
                     key.SetValue("3.5.7283.0", 1);
                 Field<ComboBox>("versionBox").SelectedIndex = 2;
                 Assert.Equal(1, Call("InstallNetResources", rapi, AppDomain.CurrentDomain.BaseDirectory, Path.Combine(stubs, "CEAPPMGR.EXE")));
-                Assert.True(rapi.DeviceFileExists("\\Application\\MobileSMARTS\\System.SR.dll"));
+                Assert.True(rapi.DeviceFileExists("\\Windows\\System.SR.dll"));
+                Assert.Equal("", Call("GetRemoteAppPath", rapi));
+                Assert.Equal(2, Call("InstallNetResources", rapi, AppDomain.CurrentDomain.BaseDirectory, Path.Combine(stubs, "CEAPPMGR.EXE")));
             }
         }
 
@@ -156,6 +279,37 @@ namespace Alnotor.PocketSetup.Tests
                 Assert.True(rapi.DeviceFileExists("\\Application\\MobileSMARTS\\scanner.dll"));
                 using (var key = rapi.DeviceRegistryLocalMachine.OpenSubKey("SOFTWARE\\Scanner"))
                     Assert.EndsWith("scanner.dll", (string)key.GetValue("Path", null));
+            }
+        }
+
+        [Fact]
+        public void AddinFolderIsCopiedIntoItsDeviceFolder()
+        {
+            string folder = Path.Combine(root, "scanner");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "scan.dll"), "driver");
+            string addin = Path.Combine(root, "addin.xml");
+            File.WriteAllText(addin, "<config><files><file from=\"" + folder + "\" to=\"%install root%\\scanner\" /></files></config>");
+
+            using (RemoteDevice rapi = Terminal())
+            {
+                Call("SetupAddinConfigXml", addin, rapi, "\\Application\\MobileSMARTS", Database, "\\Documents", null);
+
+                Assert.True(rapi.DeviceFileExists("\\Application\\MobileSMARTS\\scanner\\scan.dll"));
+                Assert.False(rapi.DeviceFileExists("\\scan.dll"));
+            }
+        }
+
+        [Fact]
+        public void CopyMakesTheDeviceFolder()
+        {
+            string file = Path.Combine(root, "itsutils.dll");
+            File.WriteAllText(file, "reboot");
+
+            using (RemoteDevice rapi = Terminal())
+            {
+                Assert.True((bool)Call("Copy", file, "\\Windows\\Tools\\itsutils.dll", rapi, true));
+                Assert.True(rapi.DeviceFileExists("\\Windows\\Tools\\itsutils.dll"));
             }
         }
 
