@@ -181,7 +181,7 @@ namespace Alnotor.Opticon.PassthroughDriver
         {
             if(string.IsNullOrEmpty(pbstrMethodName))
             {
-                throw new ArgumentNullException("method name cannot be null", "pbstrMethodName");
+                throw new ArgumentNullException("pbstrMethodName", "method name cannot be null");
             }
             methods[lMethodNum] = pbstrMethodName;
             methodIds[pbstrMethodName] = lMethodNum;

@@ -11,6 +11,9 @@ using System.Drawing.Design;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using System.Runtime.InteropServices.ComTypes;
 using Alnotor.Connectivity.TableSlicerConnector;
 using Alnotor.Diagnostics;
 using Alnotor.Opticon.PassthroughDriver;
@@ -22,9 +25,17 @@ using Environment = System.Environment;
 
 namespace Alnotor.Hosted.Tests
 {
-    public class FakeDriver : ILanguageExtender
+    public class FakeDriver : ILanguageExtender, IDispatch
     {
         public readonly List<string> Calls = new List<string>();
+        public readonly ITypeInfo TypeInfo = (ITypeInfo)new NoCalls().GetTransparentProxy();
+
+        // A type info the proxy only passes on and logs (ToString).
+        private class NoCalls : RealProxy
+        {
+            public NoCalls() : base(typeof(ITypeInfo)) { }
+            public override IMessage Invoke(IMessage msg) { return new ReturnMessage("type info", null, 0, null, (IMethodCallMessage)msg); }
+        }
 
         public void RegisterExtensionAs(ref string name) { name = "Scanner"; }
         public void GetNProps(ref int count) { count = 1; }
@@ -45,6 +56,13 @@ namespace Alnotor.Hosted.Tests
         {
             Calls.Add("func " + number + "(" + string.Join(",", parameters.Cast<object>()) + ")");
             ret = "done";
+        }
+        public void GetTypeInfoCount(out int count) { count = 1; }
+        public void GetTypeInfo(uint index, int lcid, out ITypeInfo info) { info = TypeInfo; }
+        public void GetIDsOfNames(ref Guid iid, string[] names, int count, int lcid, int[] ids) { }
+        public void Invoke(int id, ref Guid iid, uint lcid, ushort flags, ref DISPPARAMS parameters, out object result, ref EXCEPINFO exception, IntPtr[] argErr)
+        {
+            result = "done";
         }
     }
 
@@ -135,6 +153,26 @@ namespace Alnotor.Hosted.Tests
             driver.CallAsFunc(number, ref ret, ref parameters);
 
             Assert.Contains("returning True from Beep, params " + Environment.NewLine, driver.GetLog());
+        }
+
+        [Fact]
+        public void ProxyHandsTheInnerObjectsIDispatchResultsToItsCaller()
+        {
+            var driver = new PassthroughDriver();
+            typeof(PassthroughDriver).GetField("comObject", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(driver, native);
+            int count;
+            driver.GetTypeInfoCount(out count);
+            ITypeInfo info;
+            driver.GetTypeInfo(0, 0, out info);
+            Guid iid = Guid.Empty;
+            var parameters = new DISPPARAMS();
+            var exception = new EXCEPINFO();
+            object result;
+            driver.Invoke(1, ref iid, 0, INVOKEKIND.INVOKE_FUNC, ref parameters, out result, ref exception, null);
+
+            Assert.Equal(1, count);
+            Assert.Same(native.TypeInfo, info);
+            Assert.Equal("done", result);
         }
 
         [Fact]
