@@ -98,7 +98,7 @@ namespace Alnotor.Diagnostics
       if (!_started)
         return false;
 
-      LastTime = Environment.TickCount - LastTime;
+      LastTime = Environment.TickCount - (int)LastTime; // int arithmetic stays right across the tick counter wrap
       TotalTime += LastTime;
       CallCount++;
       _started = false;

@@ -24,6 +24,7 @@ namespace Alnotor.Diagnostics
     }
 
     private StreamReader _sr = null;
+    private int _reopened;
     private static string _indexFileName;
     public static string GetIndexFileName()
     {
@@ -37,21 +38,26 @@ namespace Alnotor.Diagnostics
 
     public string GetNextBarcode()
     {
-      string s = GetNextNonEmptyLine();
-      var splitted = s.Split('\t');
-      if (splitted.Length != 2)
-        return GetNextBarcode();
+      _reopened = 0;
+      while (_reopened < 2) // reopened twice: the whole file was read without a barcode
+      {
+        string s = GetNextNonEmptyLine();
+        var splitted = s.Split('\t');
+        if (splitted.Length != 2)
+          continue;
 
-      var splittedBarcodes = splitted[0].Split('|');
-      if (splittedBarcodes.Length <= 1)
-        return GetNextBarcode();
+        var splittedBarcodes = splitted[0].Split('|');
+        if (splittedBarcodes.Length <= 1)
+          continue;
 
-      string b = splittedBarcodes[splittedBarcodes.Length - 1];
+        string b = splittedBarcodes[splittedBarcodes.Length - 1];
 
-      if (! IsValidBarcode(b))
-        return GetNextBarcode();
+        if (! IsValidBarcode(b))
+          continue;
      
-      return b;
+        return b;
+      }
+      return "";
     }
 
     private bool IsValidBarcode(string barcode)
@@ -91,6 +97,7 @@ namespace Alnotor.Diagnostics
       {
         _sr.Close();
         _sr = null;
+        _reopened++;
         line = GetStreamReader().ReadLine();
       }
 
@@ -103,9 +110,9 @@ namespace Alnotor.Diagnostics
       do
       {
         res = GetNextLine();
-      } while (string.IsNullOrEmpty(res));
+      } while (string.IsNullOrEmpty(res) && _reopened < 2);
       
-      return res;
+      return res ?? "";
     }
   }
 }

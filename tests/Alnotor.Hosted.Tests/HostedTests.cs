@@ -240,6 +240,29 @@ namespace Alnotor.Hosted.Tests
         }
 
         [Fact]
+        public void ProductIndexWithoutABarcodeGivesNone()
+        {
+            Directory.CreateDirectory(device);
+            File.WriteAllText(Path.Combine(device, "productsIndex.txt"), "bad line\n\np1|Молоко\t0\n");
+            ExternalInterface.CoreUtils = new CoreUtils { Folder = device };
+            // The index keeps its reader and file name once found: the test starts and ends without them.
+            var kept = new[] { typeof(ProductIndexData).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static),
+                typeof(ProductIndexData).GetField("_indexFileName", BindingFlags.NonPublic | BindingFlags.Static) };
+            try
+            {
+                foreach (var field in kept)
+                    field.SetValue(null, null);
+                Assert.Equal("", ProductIndexData.Instance.GetNextBarcode());
+            }
+            finally
+            {
+                foreach (var field in kept)
+                    field.SetValue(null, null);
+                ExternalInterface.CoreUtils = null;
+            }
+        }
+
+        [Fact]
         public void ConnectorPropertyIsEditedThroughItsConverterAndEditor()
         {
             var connector = new TableSlicerConnector();
