@@ -49,6 +49,17 @@ namespace SetupProject.Addition.Wix
             }
             catch (Exception ex)
             {
+                throw new InvalidOperationException(regasmPath + " " + args + ": " + ex.Message, ex);
+            }
+            using (proc)
+            {
+                var error = proc.StandardError.ReadToEndAsync();
+                string output = proc.StandardOutput.ReadToEnd();
+                proc.WaitForExit();
+                if (proc.ExitCode != 0)
+                {
+                    throw new InvalidOperationException(regasmPath + " " + args + " exited with " + proc.ExitCode + ": " + output + error.Result);
+                }
             }
         }
 

@@ -8,7 +8,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Alnotor.Infrastructure;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Win32;
@@ -57,13 +56,6 @@ namespace Alnotor.Setup.Tests
             }
         }
 
-        private static bool Eventually(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-                Thread.Sleep(100);
-            return condition();
-        }
-
         private static bool ClassRegistered(string progId)
         {
             using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(progId + "\\CLSID"))
@@ -79,13 +71,15 @@ namespace Alnotor.Setup.Tests
         }
 
         [Fact]
-        public void ComRegistrationOfAnAssemblyAndOfAFolderIsIssuedAndTheProductsAreBackedUp()
+        public void ComRegistrationOfAnAssemblyAndOfAFolderIsDoneWhenTheActionReturnsAndTheProductsAreBackedUp()
         {
             string windir = Path.Combine(Stubs, "RegAsm/bin/Debug/net48/windir");
             string folder = Path.Combine(work, "com");
             Directory.CreateDirectory(folder);
             string dll = Path.Combine(folder, "Microsoft.Deployment.WindowsInstaller.dll");
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Microsoft.Deployment.WindowsInstaller.dll"), dll);
+            string native = Path.Combine(folder, "native.dll"); // no assembly: regasm fails on it
+            File.WriteAllText(native, "MZ");
             string db = Path.Combine(work, "db");
             Directory.CreateDirectory(db);
             File.WriteAllText(Path.Combine(db, "Alnotor.Warehouse.ProductsBook.xml"), "<ProductsBook/>");
@@ -99,15 +93,16 @@ namespace Alnotor.Setup.Tests
             try
             {
                 Assert.Contains("InstallCOM: Success", Run("InstallCOM", proxy, windir));
-                Assert.True(Eventually(() => RegisteredClass(thief) == thief && RegisteredClass(settings) == settings));
+                Assert.True(RegisteredClass(thief) == thief && RegisteredClass(settings) == settings);
                 Assert.Single(Directory.GetFiles(Path.Combine(AppsManager.CommonDataFolder, "Backup", app.Id)));
 
                 Assert.Contains("UninstallCOM: Success", Run("UninstallCOM", proxy, windir));
-                Assert.True(Eventually(() => !ClassRegistered(thief)));
+                Assert.False(ClassRegistered(thief));
                 Assert.Contains("Install: Success", Run("Install", folder, windir));
-                Assert.True(Eventually(() => ClassRegistered(progId)));
+                Assert.True(ClassRegistered(progId));
                 Assert.Contains("Uninstall: Success", Run("Uninstall", folder, windir));
-                Assert.True(Eventually(() => !ClassRegistered(progId)));
+                Assert.False(ClassRegistered(progId));
+                Assert.Contains("UninstallCOM: Failure", Run("UninstallCOM", native, windir));
             }
             finally
             {
