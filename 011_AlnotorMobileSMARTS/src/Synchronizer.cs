@@ -1272,7 +1272,7 @@ namespace Alnotor.MobileSMARTS
 			{
 				if (!this.CheckExchangeFolder())
 				{
-					return;
+					throw new SyncException(this.currentProgressInfo.Message);
 				}
 				this.isUploading = true;
 				this.OnProgress(0, "Выгрузка документов...", false);
@@ -1284,7 +1284,7 @@ namespace Alnotor.MobileSMARTS
 				Alnotor.Infrastructure.AppInstanceInfo appInfoForConnectedTerminal = this.GetAppInfoForConnectedTerminal();
 				if (appInfoForConnectedTerminal == null)
 				{
-					return;
+					throw new SyncException(this.currentProgressInfo.Message);
 				}
 				if (checkLicense)
 				{
@@ -1884,7 +1884,7 @@ namespace Alnotor.MobileSMARTS
 			{
 				if (!this.CheckExchangeFolder())
 				{
-					return;
+					throw new SyncException(this.currentProgressInfo.Message);
 				}
 				this.isDownloading = true;
 				this.OnProgress(0, "Загрузка документов...", false);
@@ -1892,7 +1892,7 @@ namespace Alnotor.MobileSMARTS
 				Alnotor.Infrastructure.AppInstanceInfo appInfoForConnectedTerminal = this.GetAppInfoForConnectedTerminal();
 				if (appInfoForConnectedTerminal == null)
 				{
-					return;
+					throw new SyncException(this.currentProgressInfo.Message);
 				}
 				if (checkLicense)
 				{

@@ -152,10 +152,12 @@ namespace Alnotor.Tests
         }
 
         [Theory]
-        [InlineData("no folder", "Не задана ни одна папка для обмена.")]
-        [InlineData("no appInfo.xml", "Папка обмена для подключенного терминала не содержит файла appInfo.xml.")]
-        [InlineData("no terminal", "Ошибка определения папки обмена для подключенного ТСД.")]
-        public void SynchronizeReportsWhatIsMissing(string missing, string message)
+        [InlineData("no folder", "Не задана ни одна папка для обмена.", "Synchronize")]
+        [InlineData("no appInfo.xml", "Папка обмена для подключенного терминала не содержит файла appInfo.xml.", "Synchronize")]
+        [InlineData("no terminal", "Ошибка определения папки обмена для подключенного ТСД.", "Synchronize")]
+        [InlineData("no appInfo.xml", "Папка обмена для подключенного терминала не содержит файла appInfo.xml.", "Upload")]
+        [InlineData("no appInfo.xml", "Папка обмена для подключенного терминала не содержит файла appInfo.xml.", "Download")]
+        public void SynchronizeReportsWhatIsMissing(string missing, string message, string job)
         {
             if (missing == "no folder")
                 sync.DefaultFolder = null;
@@ -164,7 +166,7 @@ namespace Alnotor.Tests
             if (missing == "no terminal")
                 Environment.SetEnvironmentVariable("RAPI_DEVICE_DIR", null);
 
-            sync.Synchronize();
+            typeof(Synchronizer).GetMethod(job).Invoke(sync, null);
 
             Assert.StartsWith(message, Assert.IsType<SyncException>(completed.Result).Message);
             Assert.False(sync.IsBusy);
