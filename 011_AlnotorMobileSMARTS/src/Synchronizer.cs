@@ -1744,7 +1744,16 @@ namespace Alnotor.MobileSMARTS
 					throw;
 				}
 			}
-			object obj = this.LoadObjectFromFile(text);
+			object obj;
+			try
+			{
+				obj = this.LoadObjectFromFile(text);
+			}
+			catch
+			{
+				File.Delete(text);
+				throw;
+			}
 			if (obj != null && !(obj is Alnotor.Warehouse.Document))
 			{
 				File.Delete(text);
@@ -1822,6 +1831,10 @@ namespace Alnotor.MobileSMARTS
 			catch (Exception ex)
 			{
 				Log.Write("DownloadInternalDatabaseFolder", ex);
+				if (this.terminal.DeviceDirectoryExists(remoteDatabaseFolder))
+				{
+					throw;
+				}
 				this.OnProgress(1, string.Format("Папка терминала '{0}' не содержит базы данных Mobile SMARTS.", remoteDatabaseFolder), true);
 			}
 		}
