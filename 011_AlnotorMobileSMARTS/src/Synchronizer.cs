@@ -569,6 +569,7 @@ namespace Alnotor.MobileSMARTS
 				if (array2 == null)
 				{
 					this.OnProgress(0, "Список файлов = null", false);
+					return false;
 				}
 				string[] array3 = array2;
 				for (int i = 0; i < array3.Length; i++)
