@@ -241,10 +241,10 @@ public class MainForm : System.Windows.Forms.Form
 	{
 		if (this.synchronizer.IsDownloading) return;
 		
-		int counter = ++this.lastChange;
+		int counter = Interlocked.Increment(ref this.lastChange);
 		
 		Thread.Sleep(1500);
-		if (counter != this.lastChange) return;
+		if (counter != Thread.VolatileRead(ref this.lastChange)) return;
 		for (int i = 0; i < 10; i++) {
 			try {
 				using (System.IO.FileStream fs = new System.IO.FileStream(e.FullPath, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite, 8, System.IO.FileOptions.RandomAccess))
