@@ -65,6 +65,8 @@ public class MainForm : System.Windows.Forms.Form
 	private ExchangeFormat currentFormat;
 	private Image okImage;
 	private Image errorImage;
+	private Font boldFont;
+	private Font tinyFont;
 
 	private Synchronizer synchronizer;
 
@@ -773,14 +775,14 @@ public class MainForm : System.Windows.Forms.Form
 		
 		richTextBox.Select(richTextBox.TextLength, 0);
 		richTextBox.SelectionColor = Color.Red;
-		richTextBox.SelectionFont = new Font(richTextBox.Font, FontStyle.Bold);
+		richTextBox.SelectionFont = this.boldFont ?? (this.boldFont = new Font(richTextBox.Font, FontStyle.Bold));
 
 		richTextBox.AppendText(message);
 		message = System.Environment.NewLine + e.StackTrace;
 		for (Exception inner = e.InnerException; inner != null; inner = inner.InnerException) {
 			message += "inner 1: " + inner.Message + inner.StackTrace;
 		}
-		Font tiny = new Font(richTextBox.Font.FontFamily, richTextBox.Font.SizeInPoints - 1, FontStyle.Regular);
+		Font tiny = this.tinyFont ?? (this.tinyFont = new Font(richTextBox.Font.FontFamily, richTextBox.Font.SizeInPoints - 1, FontStyle.Regular));
 
 		richTextBox.Select(richTextBox.TextLength, 0);
 		richTextBox.SelectionColor = Color.DarkRed;
@@ -796,7 +798,7 @@ public class MainForm : System.Windows.Forms.Form
 		richTextBox.Select(richTextBox.TextLength, 0);
 		if (error) {
 			richTextBox.SelectionColor = Color.Red;
-			richTextBox.SelectionFont = new Font(richTextBox.Font, FontStyle.Bold);
+			richTextBox.SelectionFont = this.boldFont ?? (this.boldFont = new Font(richTextBox.Font, FontStyle.Bold));
 		} else {
 			richTextBox.SelectionColor = Color.Black;
 			richTextBox.SelectionFont = richTextBox.Font;
