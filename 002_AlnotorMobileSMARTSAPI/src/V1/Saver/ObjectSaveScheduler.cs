@@ -295,6 +295,8 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
                 {
                     if (info.Changed)
                         doc = info.InnerObject;
+                    else
+                        _provider.EndUpdate(info.InnerObject, overwrite);
                     _docs.Remove(info);
                 }
                 else
