@@ -106,7 +106,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
                         _timerStarted = false;
                     }
                     else
-                        if (time > 500)
+                        if (time >= 500)
                         {
                             _timer.Change(time + 500, -1);
                         }
