@@ -145,7 +145,7 @@ namespace Alnotor.MobileSMARTS.API.V1
             string uriScheme = GetHeaderValue(request, "X-Forwarded-Proto") ?? request.RequestUri.Scheme;
             string uriHost = forwardedHost ?? request.RequestUri.Host;
 
-            string headerPort = GetHeaderValue(request, "X-Forwarded-Port");
+            string headerPort = GetHeaderValue(request, "X-Forwarded-Port")?.Split(',')[0].Trim();
             if (headerPort == null)
                 headerPort = request.RequestUri.Port.ToString(CultureInfo.InvariantCulture);
             string uriPort = headerPort;
@@ -167,7 +167,7 @@ namespace Alnotor.MobileSMARTS.API.V1
             string uriPrefix = GetHeaderValue(request, "X-Forwarded-Prefix") ?? string.Empty;
             string virtualPathRoot = request.GetConfiguration().VirtualPathRoot;
 
-            var builder = new UriBuilder(uriScheme, uriHost, int.Parse(uriPort), uriPrefix + virtualPathRoot);
+            var builder = new UriBuilder(uriScheme, uriHost, int.TryParse(uriPort, out int port) ? port : request.RequestUri.Port, uriPrefix + virtualPathRoot);
             return builder.Uri.AbsoluteUri.TrimEnd('/');
         }
 
