@@ -126,7 +126,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             {
                 DeviceStorage.Devices.Remove(res_item);
             }
-            DeviceStorage.Devices.Add(update);
+            AddOrUpdateEntity(update);
 
             DeviceStorage.Persist();
 
