@@ -103,6 +103,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 return BadRequest(ModelState);
             }
 
+            update.Id = key;
             bool hasNoRecords = ProductsBook.Current.Products.FindById(key) != null ? true : false;
 
             var entityCollection = new ProductCollection();
