@@ -117,7 +117,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 UpdateEntity(found, update);
             }
             Authorization.Persist();
-            return Updated(update);
+            return Updated(found ?? update);
         }
         // PATCH: odata/UserGroups(5)
         [HttpPatch]

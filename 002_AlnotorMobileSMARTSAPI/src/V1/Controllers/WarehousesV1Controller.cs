@@ -97,6 +97,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             {
                 return BadRequest(ModelState);
             }
+            update.Id = key;
             var found = Environment.Current.Warehouses.FindById(key);
             if (found == null)
             {
@@ -107,7 +108,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 UpdateEntity(found, update);
             }
             Environment.Persist();
-            return Updated(update);
+            return Updated(found ?? update);
         }
         // PATCH: odata/Warehouses(5)
         [HttpPatch]
