@@ -176,10 +176,15 @@ namespace Alnotor.Api.Tests
             Assert.True(Send(HttpMethod.Post, "api/v1/Docs('d1')/DeclaredItems", "{\"uid\":\"i7\",\"productId\":\"p7\",\"declaredQuantity\":3}").IsSuccessStatusCode);
             Assert.True(Send(HttpMethod.Post, "api/v1/Docs('d1')/EndUpdate", "").IsSuccessStatusCode);
             Assert.Contains("<ProductId>p7</ProductId>", File.ReadAllText(Path.Combine(db, "d1.xml")));
+            Assert.True(Send(new HttpMethod("PATCH"), "api/v1/Docs('d1')/DeclaredItems", "{\"uid\":\"i7\",\"declaredQuantity\":4}").IsSuccessStatusCode);
+            Assert.Equal("p7", (string)Get("api/v1/Docs('d1')/DeclaredItems")["value"].Single(i => (string)i["uid"] == "i7")["productId"]);
 
             Assert.Equal(HttpStatusCode.Created, Send(HttpMethod.Post, "api/v1/Tables/Prices", "{\"uid\":\"r5\",\"price\":\"9.9\"}").StatusCode);
             Assert.True(Send(HttpMethod.Post, "api/v1/Tables/Prices/EndUpdate", "").IsSuccessStatusCode);
             Assert.Contains("r5", File.ReadAllText(Path.Combine(db, "Tables", "Prices.xml")));
+            Assert.True(Send(new HttpMethod("PATCH"), "api/v1/Tables/Prices('r5')", "{\"price\":\"8.8\"}").IsSuccessStatusCode);
+            Assert.True(Send(HttpMethod.Post, "api/v1/Tables/Prices/EndUpdate", "").IsSuccessStatusCode);
+            Assert.Equal("r5", (string)Get("api/v1/Tables/Prices")["value"].Single(r => (string)r["price"] == "8.8")["uid"]);
         }
 
         [Fact]
@@ -230,6 +235,11 @@ namespace Alnotor.Api.Tests
             string environment = File.ReadAllText(Path.Combine(db, "Alnotor.Warehouse.Environment.xml"));
             Assert.Contains("Седьмой", environment);
             Assert.Contains("Восьмой", environment);
+
+            Assert.True(Send(HttpMethod.Post, "api/v1/UserGroups", "{\"value\":[{\"id\":\"g7\",\"name\":\"Кладовщики\"}]}").IsSuccessStatusCode);
+            Assert.Contains("Кладовщики", File.ReadAllText(Path.Combine(db, "Alnotor.Warehouse.Authorization.xml")));
+            Assert.True(Send(HttpMethod.Post, "api/v1/Users", "{\"value\":[{\"id\":\"u7\",\"name\":\"carol\",\"password\":\"pw\"}]}").IsSuccessStatusCode);
+            Assert.Contains("carol", File.ReadAllText(Path.Combine(db, "Alnotor.Warehouse.Authorization.xml")));
         }
 
         [Fact]
@@ -257,6 +267,8 @@ namespace Alnotor.Api.Tests
         public void UnknownKeyMissingRoleAndBadBodyAreRefused()
         {
             Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "api/v1/Docs('nope')").StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "api/v1/Docs('nope')/Prices").StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, Send(HttpMethod.Get, "api/v1/Docs/Incoming('nope')/Prices").StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, Send(HttpMethod.Get, "api/v1/Docs", null, "clerk").StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, Send(HttpMethod.Post, "api/v1/Docs", "{\"id\":").StatusCode);
         }
