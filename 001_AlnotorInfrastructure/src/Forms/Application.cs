@@ -135,7 +135,7 @@ namespace Alnotor.Infrastructure.Forms
                 if (!_parameters.TryGetValue(paramName, out retVal))
                     return "";
 
-                return retVal.Trim();
+                return trimSpaces ? retVal.Trim() : retVal;
             }
 
             public void SetParameter(string paramName, string paramValue)

@@ -1422,7 +1422,7 @@ namespace Alnotor.Infrastructure.Forms
 
         private void CheckAppsUpdate()
         {
-            foreach (InstanceGroup group in treeContent)
+            foreach (InstanceGroup group in Application.Current.Dispatcher.Invoke(() => TreeContent.ToList()))
             {
                 foreach (InstanceDisplay instdisp in group.AppInstances)
                 {
@@ -1566,7 +1566,8 @@ namespace Alnotor.Infrastructure.Forms
 
             var encoder = new Gma.QrCodeNet.Encoding.QrEncoder(Gma.QrCodeNet.Encoding.ErrorCorrectionLevel.M);
             Gma.QrCodeNet.Encoding.QrCode qr;
-            encoder.TryEncode(QRConnectionString, out qr);
+            if (!encoder.TryEncode(QRConnectionString, out qr))
+                return;
 
             var renderer = new Gma.QrCodeNet.Encoding.Windows.Render.DrawingBrushRenderer(
                 new Gma.QrCodeNet.Encoding.Windows.Render.FixedModuleSize(
@@ -1580,6 +1581,7 @@ namespace Alnotor.Infrastructure.Forms
 
             System.IO.MemoryStream ms = new System.IO.MemoryStream();
             renderer.WriteToStream(qr.Matrix, Gma.QrCodeNet.Encoding.Windows.Render.ImageFormatEnum.PNG, ms, new Point(96, 96));
+            ms.Position = 0;
             
             System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(System.Drawing.Image.FromStream(ms), new System.Drawing.Size(new System.Drawing.Point(200, 200)));
 
