@@ -83,7 +83,11 @@ namespace MobileSMARTSUpdater.GUI
                         }
                     ));
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Log.Write("Не удалось получить список обновлений", ex);
+                    Application.Current.Dispatcher.BeginInvoke((System.Action)(() => MessageBox.Show("Ошибка получения списка обновлений - " + ex.Message)));
+                }
                 finally {
                     Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Background,
                         (System.Action)(() =>
@@ -382,6 +386,8 @@ namespace MobileSMARTSUpdater.GUI
             }
             catch
             {
+                // ошибку показывает вызывающий, окно не закрывается
+                throw;
             }
         }
     }

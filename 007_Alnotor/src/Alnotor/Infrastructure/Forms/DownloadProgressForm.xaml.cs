@@ -112,7 +112,7 @@ namespace Alnotor.Infrastructure.Forms {
 
             var userState = (DownloadFileType)e.UserState;
 
-            if (userState == DownloadFileType.MobileSmartsPlatform)
+            if (!e.Cancelled && userState == DownloadFileType.MobileSmartsPlatform)
             {
                 Dispatcher.BeginInvoke((Action)(() =>
                 {
