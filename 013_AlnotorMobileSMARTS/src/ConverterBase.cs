@@ -832,6 +832,7 @@ namespace Alnotor.MobileSMARTS
                 return;
             string filenameTemp = "";
             string newFilename = "";
+            bool written = false;
             try
             {
                 bool TemplateFoundAndLoaded = false;
@@ -1017,12 +1018,16 @@ namespace Alnotor.MobileSMARTS
                     }
                     if (processor != null)
                         processor.OnPostExport(docType, doc);
+                    written = true;
                 }
             }
             finally
             {
                 DisposeExchanger();
-                MoveFile(filenameTemp, newFilename);
+                if (written)
+                    MoveFile(filenameTemp, newFilename);
+                else if (File.Exists(filenameTemp))
+                    File.Delete(filenameTemp);
             }
         }
 
@@ -1031,6 +1036,7 @@ namespace Alnotor.MobileSMARTS
             if (obj == null) return;
             string filenameTemp = "";
             string newFilename = "";
+            bool written = false;
             try
             {
                 bool TemplateFoundAndLoaded = false;
@@ -1107,6 +1113,7 @@ namespace Alnotor.MobileSMARTS
                             IterateWriting(section, values);
                         }
                     }
+                    written = true;
                 }
             }
             catch (Exception ex)
@@ -1117,7 +1124,10 @@ namespace Alnotor.MobileSMARTS
             finally
             {
                 DisposeExchanger();
-                MoveFile(filenameTemp, newFilename);
+                if (written)
+                    MoveFile(filenameTemp, newFilename);
+                else if (File.Exists(filenameTemp))
+                    File.Delete(filenameTemp);
             }
         }
 

@@ -177,6 +177,20 @@ namespace Alnotor.XlsCsv.Tests
         }
 
         [Fact]
+        public void FailedDocumentExportLeavesNoFile()
+        {
+            connector.SaveDocument(FinishedDocument());
+            Write(Path.Combine(Templates("Download"), "Приход.csv"), "#Document\nName;Supplier\n#DeclaredItems\nProductId;{Item.CurrentQuantity / Item.DeclaredQuantity}\n");
+            Init("csv");
+
+            sync.Download();
+
+            Assert.Contains(progress, p => p.IsError && p.Message.Contains("не удалась"));
+            Assert.Empty(Directory.GetFiles(DownloadFolder));
+            Assert.Single(connector.GetDocuments(null));
+        }
+
+        [Fact]
         public void CsvTemplateIsFilledWithDocument()
         {
             Write(Path.Combine(Templates("Download"), "Приход.csv"), "Накладная;\n#{Document.DeclaredItems}\nКод;Заявлено\n");
