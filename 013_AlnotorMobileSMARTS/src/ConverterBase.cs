@@ -2378,7 +2378,7 @@ namespace Alnotor.MobileSMARTS
                         alias = alias.Trim();
                     }
                     if ((fileName.ToLower().Contains(type.Name.ToLower()))
-                        || (fileName.ToLower().Contains(alias))
+                        || (alias != "" && fileName.ToLower().Contains(alias))
                         || (fileName.ToLower().Contains(type.Uni.ToLower())))
                         return type;
                 }

@@ -278,6 +278,9 @@ namespace Alnotor.XlsCsv.Tests
             Write(Path.Combine(UploadFolder, "pallets.csv"), "Code\n00012345\n");
             Write(Path.Combine(UploadFolder, "Расход 1.csv"), "1;5\n");
             Write(Path.Combine(UploadFolder, "Приход 2.csv"), "1;5\n");
+            // a type whose alias is empty once its "<...>" part is cut takes no file
+            string env = Path.Combine(db, "Alnotor.Warehouse.Environment.xml");
+            File.WriteAllText(env, File.ReadAllText(env).Replace("<DocumentTypes>", "<DocumentTypes><DocumentType><Name>Служебный</Name><Alias> &lt;скрытый&gt;</Alias></DocumentType>"));
             Init("csv");
 
             sync.Upload();
