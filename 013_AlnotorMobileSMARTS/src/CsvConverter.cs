@@ -593,7 +593,7 @@ namespace Alnotor.MobileSMARTS
                                                     value = "";
                                                 }
 
-                                                strFields[i] = "\"" + value.ToString() + "\"";
+                                                strFields[i] = "\"" + value.ToString().Replace("\"", "\"\"") + "\"";
 
                                             }
 
@@ -656,7 +656,7 @@ namespace Alnotor.MobileSMARTS
                                                             }
 
                                                             string valueText = Convert.ToString(value);
-                                                            valueText = "\"" + valueText + "\"";
+                                                            valueText = "\"" + valueText.Replace("\"", "\"\"") + "\"";
 
                                                             strFields[i] = valueText;
                                                         }

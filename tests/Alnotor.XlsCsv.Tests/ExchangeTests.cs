@@ -193,13 +193,17 @@ namespace Alnotor.XlsCsv.Tests
         [Fact]
         public void CsvTemplateIsFilledWithDocument()
         {
-            Write(Path.Combine(Templates("Download"), "Приход.csv"), "Накладная;\n#{Document.DeclaredItems}\nКод;Заявлено\n");
+            Write(Path.Combine(Templates("Download"), "Приход.csv"), "Накладная;\n#{Document}\nName;Supplier\n#{Document.DeclaredItems}\nКод;Заявлено;Comment\n");
             Init("csv");
+            Document doc = FinishedDocument();
+            doc.SetField("Supplier", "ООО \"Лето\"");
+            doc.DeclaredItems[0].SetField("Comment", "ящик \"А\"");
 
-            sync.DataConverter.ConvertDocumentDownload(FinishedDocument());
+            sync.DataConverter.ConvertDocumentDownload(doc);
 
             string[] lines = File.ReadAllLines(Path.Combine(DownloadFolder, "П7.csv"));
-            Assert.Equal(new[] { "Накладная;", "Код;Заявлено", "\"p1\";\"5\"", "\"p2\";\"7\"" }, lines.Select(l => l.Trim('\uFEFF')));
+            Assert.Equal(new[] { "Накладная;", "Name;Supplier", "\"П7\";\"ООО \"\"Лето\"\"\"", "Код;Заявлено;Comment", "\"p1\";\"5\";\"ящик \"\"А\"\"\"", "\"p2\";\"7\";\"\"" },
+                lines.Select(l => l.Trim('\uFEFF')));
         }
 
         [Fact]
