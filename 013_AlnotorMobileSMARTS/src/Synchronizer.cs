@@ -849,7 +849,7 @@ namespace Alnotor.MobileSMARTS
                         if (!dataConverter.MoveToTemp(ref srcFileName))
                         {
                             OnProgress(0, string.Format("Ошибка при перемещении таблицы: '{0}'!", srcFileName), true);
-                            return;
+                            continue;
                         }
                         dataConverter.ImportTableAndUpload(srcFileName, tableInfo);
                         OnProgress(0, string.Format("Таблица успешно выгружена: \t'{0}'", tableInfo.Name), false);
@@ -962,7 +962,8 @@ namespace Alnotor.MobileSMARTS
                             if (!dataConverter.MoveToTemp(ref fileSrc))
                             {
                                 OnProgress(0, string.Format("Ошибка при перемещении таблицы: '{0}'.", src), true);
-                                return;
+                                hasErrors = true;
+                                continue;
                             }
 
                             dataConverter.ImportDocumentAndUpload(fileSrc);
