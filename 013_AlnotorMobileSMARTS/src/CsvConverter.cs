@@ -15,7 +15,7 @@ namespace Alnotor.MobileSMARTS
     {
         public static string Version { get { return "1.9.1.3"; } }
 
-        private char[] dangerousChars = new char[] { '"', ',', ';' };
+        private char[] dangerousChars = new char[] { '"', ',', ';', '\r', '\n' };
 
         public CsvConverter(IStorageAccessProvider exchangeProvider)
             : base(exchangeProvider)
@@ -334,7 +334,7 @@ namespace Alnotor.MobileSMARTS
                     s = String.Empty;
                 else
                     s = s.Replace("\"", "\"\"");
-                if (s.IndexOfAny(dangerousChars) >= 0)
+                if (s.IndexOfAny(dangerousChars) >= 0 || s.IndexOf(Separator) >= 0)
                     sb.Append("\"" + s + "\"");
                 else
                     sb.Append(s);
@@ -529,10 +529,8 @@ namespace Alnotor.MobileSMARTS
                                                     tables.Add(i);
                                                     colNames.Add(s);
                                                 }
-
-
-                                                lines.Add(s);
                                             }
+                                            lines.Add(s);
                                         }
 
                                     }
@@ -549,7 +547,7 @@ namespace Alnotor.MobileSMARTS
                                                 string val = currArray[currInd] as string;
                                                 if (val == null || val == "")
                                                 {
-                                                    strFields[i] = "\"\"";
+                                                    strFields[currInd] = "\"\"";
                                                     continue;
                                                 }
 
@@ -593,13 +591,14 @@ namespace Alnotor.MobileSMARTS
                                                     value = "";
                                                 }
 
-                                                strFields[i] = "\"" + value.ToString().Replace("\"", "\"\"") + "\"";
+                                                strFields[currInd] = "\"" + value.ToString().Replace("\"", "\"\"") + "\"";
 
                                             }
 
-                                            for (int i = tables.Count; i < strFields.Length; i++)
+                                            for (int i = 0; i < strFields.Length; i++)
                                             {
-                                                strFields[i] = "\"\"";
+                                                if (strFields[i] == null)
+                                                    strFields[i] = "\"\"";
                                             }
                     
                                             csv.WriteLine(string.Join(this.Separator.ToString(), strFields));
@@ -662,9 +661,10 @@ namespace Alnotor.MobileSMARTS
                                                         }
                                                     }
 
-                                                    for (int i = lines.Count; i < strFields.Length; i++)
+                                                    for (int i = 0; i < strFields.Length; i++)
                                                     {
-                                                        strFields[i] = "\"\"";
+                                                        if (strFields[i] == null)
+                                                            strFields[i] = "\"\"";
                                                     }
 
 
