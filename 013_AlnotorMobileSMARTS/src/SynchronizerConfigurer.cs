@@ -51,8 +51,9 @@ namespace Alnotor.MobileSMARTS
                 SetOutputFormat(cf, synchronizer);
                 return true;
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Write("InitSynchronizer", ex);
                 return false;
             }
         }
