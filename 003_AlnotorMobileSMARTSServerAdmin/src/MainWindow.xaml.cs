@@ -432,12 +432,19 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
         /// <summary>
         /// With true, starts the rebuild on a new background thread, unless the previous one is
         /// still running, in which case the request is dropped. With false, it rebuilds on the
-        /// calling thread, which the service buttons use from inside their own worker.
+        /// calling thread, which the service buttons use from inside their own worker. A request
+        /// from the polling pool thread is passed to the UI thread, where the buttons check and set
+        /// _pendingThread too, so no two of them start an operation at once.
         /// </summary>
         void UpdateServerTree(bool inThread = true)
         {
             if (inThread)
             {
+                if (!Dispatcher.CheckAccess())
+                {
+                    Dispatcher.Invoke(new Action(() => UpdateServerTree(true)));
+                    return;
+                }
                 // Join(0) does not wait: it returns false while the previous thread is still
                 // alive, which keeps the pending operations to one at a time.
                 if (_pendingThread != null && !_pendingThread.Join(0))
