@@ -290,7 +290,8 @@ namespace Alnotor.Requirements
             if (s_options.StartupType == StartupType.GUI || s_options.StartupType == StartupType.Certificate)
             {
                 MessageBox.Show(e.Message + " - " + message);
-                Application.Current.Shutdown();
+                if (Application.Current != null)
+                    Application.Current.Shutdown();
             }
             else
             {

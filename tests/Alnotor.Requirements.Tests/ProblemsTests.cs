@@ -1,12 +1,13 @@
 /*
- * The problem lists the fixer builds for a database and the firewall problem, with stubs/netsh on PATH
- * keeping the rules in a temporary file.
+ * The problem lists the fixer builds for a database, the firewall problem, with stubs/netsh on PATH
+ * keeping the rules in a temporary file, and the COM registration through the regasm stand-in.
  */
 using System;
 using System.IO;
 using System.Linq;
 using Alnotor.Infrastructure;
 using Alnotor.Requirements.Problems;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Alnotor.Requirements.Tests
@@ -65,6 +66,39 @@ namespace Alnotor.Requirements.Tests
             {
                 Environment.SetEnvironmentVariable("NETSH_RULES_FILE", null);
                 Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
+        [Fact]
+        public void ComConnectorsAreRegisteredWhenTheFixEnds()
+        {
+            // The connectors are looked for in Connectivity of the install folder; an assembly with one COM class stands in for them.
+            string bin = AppDomain.CurrentDomain.BaseDirectory, connectivity = Path.Combine(FolderInfo.GetPlatformInstallDir(), "Connectivity");
+            Directory.CreateDirectory(connectivity);
+            foreach (string name in new[] { "Alnotor.Infrastructure", "Alnotor.MobileSMARTS.ComConnector", "Alnotor.Warehouse.TerminalConnector" })
+                File.Copy(Path.Combine(bin, "System.Devices.dll"), Path.Combine(connectivity, name + ".dll"), true);
+            // The regasm stand-in as %windir%\Microsoft.NET\Framework\v4.0.30319\regasm.exe: found by that one file name,
+            // and started by Mono with the backslashes read as slashes.
+            string regasm = Path.Combine(bin, "../../../../../stubs/RegAsm/bin/Debug/net48/regasm.exe"), windir = Path.Combine(work, "windows");
+            Directory.CreateDirectory(Path.Combine(windir, "Microsoft.NET", "Framework", "v4.0.30319"));
+            File.Copy(regasm, Path.Combine(windir, "Microsoft.NET", "Framework", "v4.0.30319", "regasm.exe"));
+            File.Copy(regasm, windir + @"\Microsoft.NET\Framework\v4.0.30319\regasm.exe");
+            Environment.SetEnvironmentVariable("windir", windir);
+            try
+            {
+                new COMSmartsRegistrationProblem().Fix(null);
+
+                using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"System.Devices.RemoteDeviceManager\CLSID"))
+                    Assert.NotNull(key);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("windir", null);
+                Directory.Delete(connectivity, true);
+                using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"System.Devices.RemoteDeviceManager\CLSID"))
+                    if (key != null)
+                        Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + key.GetValue(""), false);
+                Registry.ClassesRoot.DeleteSubKeyTree("System.Devices.RemoteDeviceManager", false);
             }
         }
     }

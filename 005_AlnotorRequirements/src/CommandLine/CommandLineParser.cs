@@ -58,7 +58,7 @@ namespace Alnotor.Requirements.CommandLine
                             int eq = arg.IndexOf("=");
                             string key = arg.Substring(0, eq);
                             string value = arg.Substring(eq + 1, arg.Length - eq - 1);
-                            result.Params.Add(key, value);
+                            result.Params[key] = value;
                         }
                         break;
 

@@ -147,8 +147,8 @@ namespace Alnotor.Requirements.Problems
             //регестрация
             try
             {
-                // True means only that regasm started. A start failure is recorded as an error
-                // naming the assembly.
+                // True means only that regasm ran to its end; its exit code is not read. A start
+                // failure is recorded as an error naming the assembly.
                 regasm.Start();
                 regasm.StandardOutput.ReadToEnd();
                 regasm.WaitForExit();
@@ -158,6 +158,10 @@ namespace Alnotor.Requirements.Problems
                 // проблема какая то
                 res.ProcessMessage("Не удалось зарегистрировать библиотеку:" + dll + " - " + ex.Message, CheckResult.MessageType.Error);
                 return false;
+            }
+            finally
+            {
+                regasm.Dispose();
             }
             return true;
         }

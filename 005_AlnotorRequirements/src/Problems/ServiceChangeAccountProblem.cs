@@ -90,6 +90,10 @@ namespace Alnotor.Requirements.Problems
             catch
             {
             }
+            finally
+            {
+                sc.Dispose();
+            }
         }
 
         private void ChangeAccount(string serviceName)
@@ -136,6 +140,10 @@ namespace Alnotor.Requirements.Problems
             }
             catch
             {
+            }
+            finally
+            {
+                sc.Dispose();
             }
         }
 
