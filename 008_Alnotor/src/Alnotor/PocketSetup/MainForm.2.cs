@@ -55,7 +55,7 @@ namespace Alnotor.PocketSetup
                     return;
 
                 string deviceHomePath = GetRemoteAppPath(rapi);
-                foreach (XmlElement update in regUpdates.ChildNodes)
+                foreach (XmlElement update in regUpdates.SelectNodes("*"))
                 {
                     bool important = true;
 
@@ -108,7 +108,7 @@ namespace Alnotor.PocketSetup
                         }
 
                         //Добавляем его содержимое
-                        foreach (XmlElement itemNode in update.ChildNodes)
+                        foreach (XmlElement itemNode in update.SelectNodes("*"))
                         {
                             //имя параметра
                             XmlAttribute itemName = itemNode.Attributes["name"];
@@ -204,7 +204,7 @@ namespace Alnotor.PocketSetup
                 Application.DoEvents();
             }
             
-            foreach (XmlElement fileNode in filesNode.ChildNodes)
+            foreach (XmlElement fileNode in filesNode.SelectNodes("*"))
             {
                 //from
                 XmlAttribute attr_from = fileNode.Attributes["from"];
@@ -666,7 +666,7 @@ namespace Alnotor.PocketSetup
                         catch { }
                     }
 
-                    foreach (XmlElement pathItem in documentStorageNode.ChildNodes)
+                    foreach (XmlElement pathItem in documentStorageNode.SelectNodes("*"))
                     {
                         if (pathItem.Name == "path")
                         {
