@@ -214,6 +214,21 @@ namespace Alnotor.PocketSetup.Tests
         }
 
         [Fact]
+        public void StoredDocumentsPathIsSavedAgain()
+        {
+            string config = ClientConfig();
+            SetField(form, "selectedInstance", new AppInstance { Folder = Database });
+            File.WriteAllText(config, File.ReadAllText(config).Replace("<add key=\"documentsPath\" value=\"\" />", "<add key=\"documentsPath\" value=\"\\Storage Card\\Documents\" />"));
+            Directory.CreateDirectory(Path.Combine(Device, "Storage Card"));
+            Call("LoadAppSettings", "", false);
+
+            Assert.True(Field<RadioButton>("modPathButton").Checked);
+            using (RemoteDevice rapi = Terminal())
+                Assert.True((bool)Call("SaveAppSettings", rapi));
+            Assert.Equal("\\Storage Card\\Documents", new Special.Configuration.ConfigurationFile(config).AppSettings["documentsPath"]);
+        }
+
+        [Fact]
         public void ClientSettingsAreLoadedFromConfig()
         {
             string config = Path.Combine(root, "MobileSMARTS.exe.config");

@@ -604,7 +604,14 @@ namespace Alnotor.PocketSetup
 				}
 			}
 			whdocsBox.Text = config.AppSettings["documentsPath"];
-			defaultPathButton.Checked = true;
+			if (string.IsNullOrEmpty(whdocsBox.Text))
+			{
+				defaultPathButton.Checked = true;
+			}
+			else
+			{
+				modPathButton.Checked = true;
+			}
 			string osVersion = config.AppSettings["osVersion"];
 			if (string.IsNullOrEmpty(osVersion))
 			{
