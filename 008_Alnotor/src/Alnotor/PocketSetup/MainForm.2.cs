@@ -462,7 +462,7 @@ namespace Alnotor.PocketSetup
                         DateTime cTime = DateTime.Now;
                         rapi.CopyFileToDevice(from, to, true);
                         DateTime stopTime = DateTime.Now;
-                        double mSeconds = (double)(stopTime - cTime).TotalMilliseconds;
+                        double mSeconds = Math.Max((double)(stopTime - cTime).TotalMilliseconds, 1);
                         if (bytesInSec == 0)
                             bytesInSec = (int)(new FileInfo(from).Length / mSeconds * 1000);
                         else

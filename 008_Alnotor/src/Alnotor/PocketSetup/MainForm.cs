@@ -462,6 +462,7 @@ namespace Alnotor.PocketSetup
 			}
 			else
 			{
+				differentSections.Clear();
 				foreach (var section2 in config.Sections.Values)
 				{
 					if (section2 != config.AppSettings)
