@@ -284,8 +284,8 @@ namespace Alnotor.PocketSetup.Tests
             string file = Path.Combine(root, "scanner.dll");
             File.WriteAllText(file, "driver");
             string addin = Path.Combine(root, "addin.xml");
-            File.WriteAllText(addin, "<config><files><file from=\"" + file + "\" to=\"%install root%\\scanner.dll\" /></files>" +
-                "<registry><key key=\"HKEY_LOCAL_MACHINE\\SOFTWARE\\Scanner\"><item name=\"Path\" value=\"{%INSTALL ROOT%}\\scanner.dll\" /></key></registry></config>");
+            File.WriteAllText(addin, "<config><files><!-- driver --><file from=\"" + file + "\" to=\"%install root%\\scanner.dll\" /></files>" +
+                "<registry><!-- scanner --><key key=\"HKEY_LOCAL_MACHINE\\SOFTWARE\\Scanner\"><!-- path --><item name=\"Path\" value=\"{%INSTALL ROOT%}\\scanner.dll\" /></key></registry></config>");
 
             using (RemoteDevice rapi = Terminal())
             {
@@ -294,26 +294,6 @@ namespace Alnotor.PocketSetup.Tests
                 Assert.True(rapi.DeviceFileExists("\\Application\\MobileSMARTS\\scanner.dll"));
                 using (var key = rapi.DeviceRegistryLocalMachine.OpenSubKey("SOFTWARE\\Scanner"))
                     Assert.EndsWith("scanner.dll", (string)key.GetValue("Path", null));
-            }
-        }
-
-        [Fact]
-        public void AddinConfigCommentsAreSkipped()
-        {
-            Directory.CreateDirectory(Path.Combine(Device, "Application", "MobileSMARTS"));
-            string file = Path.Combine(root, "scanner.dll");
-            File.WriteAllText(file, "driver");
-            string addin = Path.Combine(root, "addin.xml");
-            File.WriteAllText(addin, "<config><files><!-- driver --><file from=\"" + file + "\" to=\"%install root%\\scanner.dll\" /></files>" +
-                "<registry><!-- scanner --><key key=\"HKEY_LOCAL_MACHINE\\SOFTWARE\\Scanner\"><!-- path --><item name=\"Path\" value=\"scanner.dll\" /></key></registry></config>");
-
-            using (RemoteDevice rapi = Terminal())
-            {
-                Call("SetupAddinConfigXml", addin, rapi, "\\Application\\MobileSMARTS", Database, "\\Documents", null);
-
-                Assert.True(rapi.DeviceFileExists("\\Application\\MobileSMARTS\\scanner.dll"));
-                using (var key = rapi.DeviceRegistryLocalMachine.OpenSubKey("SOFTWARE\\Scanner"))
-                    Assert.Equal("scanner.dll", (string)key.GetValue("Path", null));
             }
         }
 
