@@ -278,8 +278,8 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
 
         /// <summary>
         /// Closes the entry ahead of the timer. A changed entry is committed and its provider
-        /// session ended outside _docLock. An entity with no entry has the provider's EndUpdate
-        /// called directly.
+        /// session ended outside _docLock. An unchanged entry, or an entity with no entry, has the
+        /// provider's EndUpdate called directly.
         /// </summary>
         public void EndUpdate(T entity, bool overwrite = false)
         {
