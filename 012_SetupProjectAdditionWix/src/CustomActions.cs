@@ -167,8 +167,9 @@ namespace SetupProject.Addition.Wix
                             RunRegasm("/tlb /codebase \"" + file + "\"", true);
                         }
                     }
-                    catch (Exception ex)
+                    catch (InvalidOperationException ex) when (ex.InnerException == null)
                     {
+                        // regasm завершился с ошибкой на этом файле (например, не сборка .NET); незапустившийся regasm завершает действие с ошибкой
                         session.Log("!!! " + ex);
                     }
                 }
@@ -197,8 +198,9 @@ namespace SetupProject.Addition.Wix
                             RunRegasm("/u \"" + file + "\"", true);
                         }
                     }
-                    catch
+                    catch (InvalidOperationException ex) when (ex.InnerException == null)
                     {
+                        session.Log("!!! " + ex);
                     }
                 }
                 return ActionResult.Success;

@@ -103,6 +103,11 @@ namespace Alnotor.Setup.Tests
                 Assert.Contains("Uninstall: Success", Run("Uninstall", folder, windir));
                 Assert.False(ClassRegistered(progId));
                 Assert.Contains("UninstallCOM: Failure", Run("UninstallCOM", native, windir));
+                string broken = Path.Combine(work, "windir", "Microsoft.NET", "Framework", "v4.0.30319"); // a regasm that cannot start
+                Directory.CreateDirectory(broken);
+                File.WriteAllText(Path.Combine(broken, "regasm.exe"), "");
+                Assert.Contains("Install: Failure", Run("Install", folder, Path.Combine(work, "windir")));
+                Assert.Contains("Uninstall: Failure", Run("Uninstall", folder, Path.Combine(work, "windir")));
             }
             finally
             {
