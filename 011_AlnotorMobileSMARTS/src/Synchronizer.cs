@@ -1815,18 +1815,31 @@ namespace Alnotor.MobileSMARTS
 				this.DownloadInternalProductsBook(remoteDatabaseFolder);
 				this.DownloadInternalNewProducts(remoteDatabaseFolder);
 				string[] files = this.terminal.EnumFiles(remoteDatabaseFolder, "*.xml");
+				Exception documentError = null;
 				if (files != null)
 				{
 					string[] array = files;
 					for (int i = 0; i < array.Length; i++)
 					{
 						string remoteDocumentFileName = array[i];
-						this.DownloadInternalDocumentFile(remoteDatabaseFolder, remoteDocumentFileName);
+						try
+						{
+							this.DownloadInternalDocumentFile(remoteDatabaseFolder, remoteDocumentFileName);
+						}
+						catch (Exception ex)
+						{
+							Log.Write("DownloadInternalDocumentFile", ex);
+							documentError = documentError ?? ex;
+						}
 					}
 				}
 				if (checkLicense)
 				{
 					this.WriteUpdateFile(this.ExchangeFolder, remoteDatabaseFolder);
+				}
+				if (documentError != null)
+				{
+					throw documentError;
 				}
 			}
 			catch (Exception ex)

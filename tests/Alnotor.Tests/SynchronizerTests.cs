@@ -133,6 +133,20 @@ namespace Alnotor.Tests
         }
 
         [Fact]
+        public void DownloadOfADocumentThatFailsToLoadBringsTheOthersAndEndsInItsError()
+        {
+            File.WriteAllText(Path.Combine(DeviceDb, "a_broken.xml"), "<Document><Id>");
+            WriteDocument(Path.Combine(DeviceDb, "done1.xml"), "done1", true, 2);
+
+            sync.Download();
+
+            Assert.NotNull(completed.Result);
+            Assert.DoesNotContain(messages, m => m.Contains("не содержит базы данных"));
+            Assert.True(File.Exists(Path.Combine(Exchange, "done1.xml")));
+            Assert.True(File.Exists(Path.Combine(DeviceDb, "update.txt")));
+        }
+
+        [Fact]
         public void GetTerminalIdReadsDeviceCode()
         {
             Assert.Equal("DEV1", sync.GetTerminalId());
