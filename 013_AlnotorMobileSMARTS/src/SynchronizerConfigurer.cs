@@ -54,6 +54,7 @@ namespace Alnotor.MobileSMARTS
             catch (Exception ex)
             {
                 Log.Write("InitSynchronizer", ex);
+                progressEventHandler(synchronizer, new ProgressInfo(100, ex.Message, true));
                 return false;
             }
         }

@@ -131,6 +131,8 @@ namespace Alnotor.XlsCsv.Tests
             Assert.True(new SynchronizerConfigurer().InitSynchronizer(sync, appId, Path.Combine(db, "prog.exe"), (s, e) => { }, (s, e) => { }));
 
             Assert.True(File.Exists(Path.Combine(db, "XlsCsv", "prog.exe.config")));
+            Assert.False(new SynchronizerConfigurer().InitSynchronizer(sync, appId, Path.Combine(db, "none.exe"), (s, e) => progress.Add(e), (s, e) => { }));
+            Assert.Contains(progress, p => p.IsError && p.Message.Contains("none.exe.config"));
         }
 
         [Theory]
