@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Win32 functions that Mono cannot resolve on Linux (user32.dll FindWindow and
- * ShowWindow, shlwapi.dll PathIsNetworkPath, kernel32.dll AllocConsole, coredll.dll keybd_event of
- * Windows CE, shell32.dll SHChangeNotify, fusion.dll CreateAssemblyCache). Built as libwin32stubs.so
+ * ShowWindow, shlwapi.dll PathIsNetworkPath, kernel32.dll AllocConsole, coredll.dll keybd_event and
+ * VkKeyScan of Windows CE, shell32.dll SHChangeNotify, fusion.dll CreateAssemblyCache). Built as libwin32stubs.so
  * (linked with libX11) by Win32Stubs.targets; a program maps the DLL names to it with <dllmap> in its App.config.
  * Mono passes strings as UTF-8 char* with the default CharSet.
  */
@@ -159,6 +159,30 @@ void keybd_event(unsigned char vk, unsigned char scan, int flags, int extraInfo)
         return;
     fprintf(file, "%u %d\n", vk, flags);
     fclose(file);
+}
+
+/* coredll.dll VkKeyScan: the key that types a character on a US keyboard, in the low byte, with 0x100 when it
+ * takes Shift; -1 for a character no key types. */
+short VkKeyScan(unsigned short c)
+{
+    static const char digitsShifted[] = ")!@#$%^&*(", oem[] = ";=,-./`[\\]'", oemShifted[] = ":+<_>?~{|}\"";
+    static const unsigned char oemKeys[] = { 0xBA, 0xBB, 0xBC, 0xBD, 0xBE, 0xBF, 0xC0, 0xDB, 0xDC, 0xDD, 0xDE };
+    const char *p;
+    if (c >= 'a' && c <= 'z')
+        return c - 'a' + 'A';
+    if (c >= 'A' && c <= 'Z')
+        return c | 0x100;
+    if ((c >= '0' && c <= '9') || c == ' ')
+        return c;
+    if (c == 0 || c > 127)
+        return -1;
+    if ((p = strchr(digitsShifted, c)) != 0)
+        return ('0' + (p - digitsShifted)) | 0x100;
+    if ((p = strchr(oem, c)) != 0)
+        return oemKeys[p - oem];
+    if ((p = strchr(oemShifted, c)) != 0)
+        return oemKeys[p - oemShifted] | 0x100;
+    return -1;
 }
 
 /* shell32.dll SHChangeNotify: no shell here keeps file associations in memory, so there is nothing to tell. */

@@ -218,7 +218,7 @@ namespace Alnotor.Hosted.Tests
             Directory.CreateDirectory(device);
             File.WriteAllText(Path.Combine(device, "productsIndex.txt"), "bad line\np1|Молоко|4600000000017\t0\n");
             File.WriteAllText(Path.Combine(folder, "TestScript.xml"), "<TestScript><Handlers><OnActionHandler><ActionIdOrName>Scan</ActionIdOrName>"
-                + "<SmartScript>scan;enterstring,Ok</SmartScript><StopCounter>2</StopCounter><RunCounter>0</RunCounter></OnActionHandler></Handlers></TestScript>");
+                + "<SmartScript>scan;enterstring,Ok.</SmartScript><StopCounter>2</StopCounter><RunCounter>0</RunCounter></OnActionHandler></Handlers></TestScript>");
             var utils = new CoreUtils { Folder = device };
             ExternalInterface.CoreUtils = utils;
             Environment.SetEnvironmentVariable("KEYBD_EVENT_LOG", keys);
@@ -234,8 +234,8 @@ namespace Alnotor.Hosted.Tests
             }
 
             Assert.Equal(new[] { "4600000000017", "4600000000017" }, utils.Scans);
-            Assert.Equal(new[] { "79 0", "79 2", "75 0", "75 2" }, File.ReadAllLines(keys).Take(4));
-            Assert.Equal(8, File.ReadAllLines(keys).Length);
+            Assert.Equal(new[] { "16 0", "79 0", "79 2", "16 2", "75 0", "75 2", "190 0", "190 2" }, File.ReadAllLines(keys).Take(8));
+            Assert.Equal(16, File.ReadAllLines(keys).Length);
             File.Delete(keys);
         }
 

@@ -108,11 +108,21 @@ namespace Alnotor.Diagnostics.Script
     public const int KEYEVENTF_UNICODE = 0x0004;
     public const int KEYEVENTF_SCANCODE = 0x0008;
 
+    [DllImport("coredll.dll", CharSet = CharSet.Unicode)]
+    public static extern short VkKeyScan(char ch);
+
+    public const byte VK_SHIFT = 0x10;
+
     private void SendChar(char c)
     {
-      c = char.ToUpperInvariant(c); // a letter's virtual key is its upper-case code
-       keybd_event((byte)c, 0, 0, 0);
-      keybd_event((byte)c, 0, KEYEVENTF_KEYUP, 0);
+      short key = VkKeyScan(c); // virtual key in the low byte, 0x100: with Shift
+      bool shift = (key & 0x100) != 0;
+      if (shift)
+        keybd_event(VK_SHIFT, 0, 0, 0);
+       keybd_event((byte)key, 0, 0, 0);
+      keybd_event((byte)key, 0, KEYEVENTF_KEYUP, 0);
+      if (shift)
+        keybd_event(VK_SHIFT, 0, KEYEVENTF_KEYUP, 0);
     }
 
     private void RunPressKey(string[] p)
