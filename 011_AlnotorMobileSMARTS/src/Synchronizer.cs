@@ -1828,8 +1828,11 @@ namespace Alnotor.MobileSMARTS
 						}
 						catch (Exception ex)
 						{
-							Log.Write("DownloadInternalDocumentFile", ex);
-							documentError = documentError ?? ex;
+							if (documentError != null)
+							{
+								Log.Write("DownloadInternalDocumentFile", ex);
+							}
+							documentError = documentError ?? ex; // первая ошибка пишется в журнал ниже, при выходе
 						}
 					}
 				}
