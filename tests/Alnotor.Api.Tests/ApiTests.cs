@@ -43,11 +43,11 @@ namespace Alnotor.Api.Tests
 
             string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
             Directory.CreateDirectory(Path.Combine(db, "Plugins"));
-            File.Copy(Path.Combine(root, "002_AlnotorMobileSMARTSAPI", "ExamplePlugin", "bin", "Debug", "net48", "Alnotor.ExamplePlugin.dll"), Path.Combine(db, "Plugins", "Alnotor.ExamplePlugin.dll"));
+            File.Copy(Path.Combine(root, "src", "Alnotor.ExamplePlugin", "bin", "Debug", "net48", "Alnotor.ExamplePlugin.dll"), Path.Combine(db, "Plugins", "Alnotor.ExamplePlugin.dll"));
             string site = Path.Combine(db, "site");
             Directory.CreateDirectory(Path.Combine(site, "bin"));
-            foreach (string file in Directory.GetFiles(Path.Combine(root, "002_AlnotorMobileSMARTSAPI", "site"), "*", SearchOption.AllDirectories))
-                File.Copy(file, site + file.Substring(Path.Combine(root, "002_AlnotorMobileSMARTSAPI", "site").Length), true);
+            foreach (string file in Directory.GetFiles(Path.Combine(root, "src", "Alnotor.MobileSMARTS.API", "site"), "*", SearchOption.AllDirectories))
+                File.Copy(file, site + file.Substring(Path.Combine(root, "src", "Alnotor.MobileSMARTS.API", "site").Length), true);
             File.WriteAllText(Path.Combine(site, "Web.config"), File.ReadAllText(Path.Combine(site, "Web.config")).Replace("/srv/alnotor/db", db));
 
             var listener = new TcpListener(IPAddress.Loopback, 0);

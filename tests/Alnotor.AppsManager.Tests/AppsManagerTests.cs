@@ -177,7 +177,7 @@ namespace Alnotor.AppsManager.Tests
         [Fact]
         public void MainWindowIsStoredWhereTheStartupUriPointsIt()
         {
-            string appXaml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../001_AlnotorInfrastructure/src/Forms/App.xaml"));
+            string appXaml = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../src/AppsManager/Forms/App.xaml"));
             string startupUri = System.Text.RegularExpressions.Regex.Match(appXaml, "StartupUri=\"([^\"]+)\"").Groups[1].Value;
             var stored = new System.Collections.Generic.List<string>();
             using (var reader = new System.Resources.ResourceReader(typeof(InstanceDisplay).Assembly.GetManifestResourceStream("AppsManager.g.resources")))
