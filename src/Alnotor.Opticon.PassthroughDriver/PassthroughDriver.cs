@@ -398,8 +398,8 @@ namespace Alnotor.Opticon.PassthroughDriver
                 {
                     sb.AppendFormat("{0},", paParam.GetValue(i));
                 }
-                var his = sb.ToString();
-                return his.Substring(0, Math.Max(his.Length - 1, 0));
+                var list = sb.ToString();
+                return list.Substring(0, Math.Max(list.Length - 1, 0));
             }
             catch (Exception ex)
             {

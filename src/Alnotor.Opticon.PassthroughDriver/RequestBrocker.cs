@@ -158,8 +158,8 @@ namespace Alnotor.Opticon.PassthroughDriver
                     emulator.CallFunc(methods[methodId], ref parameters, ref ret,1);
                     if(!string.IsNullOrEmpty(message))
                     {
-                        object mobj = message;
-                        emulator.SetProperty("ResultDescription", ref mobj);
+                        object description = message;
+                        emulator.SetProperty(DeviceEmulator.ResultDescriptionProperty, ref description);
                     }
                 }
             }
@@ -197,14 +197,14 @@ namespace Alnotor.Opticon.PassthroughDriver
 
         public void CallMethod(string methodName, ref object[] parameters)
         {
-            Array ar = Array.CreateInstance(typeof(object), parameters.Length );
-            Array.Copy(parameters, ar, parameters.Length);
-            object mobj = null;
-            nativeDriver.CallAsFunc(methodIds[methodName], ref mobj, ref ar);
+            Array arguments = Array.CreateInstance(typeof(object), parameters.Length );
+            Array.Copy(parameters, arguments, parameters.Length);
+            object result = null;
+            nativeDriver.CallAsFunc(methodIds[methodName], ref result, ref arguments);
 
-            for (int i = 0; i < ar.Length; i++)
+            for (int i = 0; i < arguments.Length; i++)
             {
-                parameters[i] = ar.GetValue(i);
+                parameters[i] = arguments.GetValue(i);
             }
         }
 

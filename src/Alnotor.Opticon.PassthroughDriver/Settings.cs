@@ -47,9 +47,9 @@ namespace Alnotor.Opticon.PassthroughDriver
             try
             {
                 XmlSerializer xmlFormat = new XmlSerializer(typeof(Settings));
-                using (var reader = XmlWriter.Create(filename))
+                using (var writer = XmlWriter.Create(filename))
                 {
-                    xmlFormat.Serialize(reader, this);
+                    xmlFormat.Serialize(writer, this);
                 }
             }
             catch (Exception ex)

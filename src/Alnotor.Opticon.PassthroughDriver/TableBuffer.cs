@@ -21,8 +21,8 @@ namespace Alnotor.Opticon.PassthroughDriver
                     return null;
                 return 
                     myLastRow.Select(
-                    delegate(KeyValuePair<int, object> obj)
-                        { return obj.Value.ToString(); }).ToList();
+                    delegate(KeyValuePair<int, object> cell)
+                        { return cell.Value.ToString(); }).ToList();
             }
         }
         public  int RowCount
@@ -97,9 +97,9 @@ namespace Alnotor.Opticon.PassthroughDriver
             StringBuilder sb = new StringBuilder();
             foreach (var row in this.innerList)
             {
-                foreach (var m in row)
+                foreach (var cell in row)
                 {
-                    sb.Append(string.Format("{0}={1};",m.Key,m.Value) );
+                    sb.Append(string.Format("{0}={1};",cell.Key,cell.Value) );
 
                 }
                 sb.AppendLine();
