@@ -76,14 +76,14 @@ namespace Alnotor.Diagnostics
     private static void LogToCsvFile(ActionPerformanceInfo info)
     {
       bool createFile = !File.Exists(GetLogFileName());
-      using (StreamWriter fs = new StreamWriter(GetLogFileName(), true))
+      using (StreamWriter writer = new StreamWriter(GetLogFileName(), true))
       {
         if (createFile)
         {
-          fs.WriteLine(ActionPerformanceInfo.GetCsvHeader());
+          writer.WriteLine(ActionPerformanceInfo.GetCsvHeader());
         }
 
-        fs.WriteLine(info.GetCsvString());
+        writer.WriteLine(info.GetCsvString());
       }
     }
   }

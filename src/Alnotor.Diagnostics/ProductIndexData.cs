@@ -41,8 +41,8 @@ namespace Alnotor.Diagnostics
       _reopened = 0;
       while (_reopened < 2) // reopened twice: the whole file was read without a barcode
       {
-        string s = GetNextNonEmptyLine();
-        var splitted = s.Split('\t');
+        string line = GetNextNonEmptyLine();
+        var splitted = line.Split('\t');
         if (splitted.Length != 2)
           continue;
 
@@ -50,12 +50,12 @@ namespace Alnotor.Diagnostics
         if (splittedBarcodes.Length <= 1)
           continue;
 
-        string b = splittedBarcodes[splittedBarcodes.Length - 1];
+        string barcode = splittedBarcodes[splittedBarcodes.Length - 1];
 
-        if (! IsValidBarcode(b))
+        if (! IsValidBarcode(barcode))
           continue;
      
-        return b;
+        return barcode;
       }
       return "";
     }

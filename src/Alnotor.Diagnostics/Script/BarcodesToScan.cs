@@ -56,10 +56,10 @@ namespace Alnotor.Diagnostics.Script
 
       using (StreamReader sr = new StreamReader(GetBarcodeListFileName()))
       {
-        string s = null;
-        while ((s = sr.ReadLine()) != null)
+        string line = null;
+        while ((line = sr.ReadLine()) != null)
         {
-          _barcodeList.Add(s);
+          _barcodeList.Add(line);
         }
       }
 
@@ -78,9 +78,9 @@ namespace Alnotor.Diagnostics.Script
 
       if (_counter >= _barcodeList.Count)
         _counter = 0;
-      string b = _barcodeList[_counter];
+      string barcode = _barcodeList[_counter];
       _counter++;
-      return b;
+      return barcode;
     }
   }
 }

@@ -71,14 +71,14 @@ namespace Alnotor.Diagnostics.Script
       }
     }
 
-    private void RunSimpleScan(string[] p)
+    private void RunSimpleScan(string[] parameters)
     {
       if (ExternalInterface.CoreUtils == null)
         return;
 
       string barcode = "";
-      if (p.Length >= 2)
-        barcode = p[1];
+      if (parameters.Length >= 2)
+        barcode = parameters[1];
 
       if (string.IsNullOrEmpty(barcode))
         barcode = BarcodesToScan.Instance.GetNextBarcode();
@@ -86,11 +86,11 @@ namespace Alnotor.Diagnostics.Script
         ExternalInterface.CoreUtils.PerformScan(barcode);
     }
 
-    private void RunEnterString(string[] p)
+    private void RunEnterString(string[] parameters)
     {
-      if (p.Length <= 1)
+      if (parameters.Length <= 1)
         return;
-      string str = p[1];
+      string str = parameters[1];
       if (string.IsNullOrEmpty(str))
         return;
 
@@ -125,11 +125,11 @@ namespace Alnotor.Diagnostics.Script
         keybd_event(VK_SHIFT, 0, KEYEVENTF_KEYUP, 0);
     }
 
-    private void RunPressKey(string[] p)
+    private void RunPressKey(string[] parameters)
     {
-      if (p.Length <= 1)
+      if (parameters.Length <= 1)
         return;
-      string str = p[1];
+      string str = parameters[1];
 
       if (string.IsNullOrEmpty(str))
         return;
@@ -140,11 +140,11 @@ namespace Alnotor.Diagnostics.Script
       keybd_event((byte)code, 0, KEYEVENTF_KEYUP, 0); 
     }
 
-    private void RunSleep(string[] p)
+    private void RunSleep(string[] parameters)
     {
-      if (p.Length <= 1)
+      if (parameters.Length <= 1)
         return;
-      string str = p[1];
+      string str = parameters[1];
       if (string.IsNullOrEmpty(str))
         return;
 
