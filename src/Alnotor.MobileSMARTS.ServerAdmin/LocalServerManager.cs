@@ -31,16 +31,16 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
 
         public LocalServerManager(bool watchStatus)
         {
-            UpteWebServiceReference();
+            UpdateWebServiceReference();
             if (watchStatus)
-                _statusTimer = new Timer(state => CheckStatusChanged(), null, 0, 3000);
+                _statusTimer = new Timer(state => CheckStatusChanged(), null, 0, MainWindow.DEFAULT_UPDATE_STATUS_TIMEOUT);
         }
 
         /// <summary>
         /// Адрес веб-сервиса главного сервера по текущим настройкам (после смены порта). Пока служба отвечает по
         /// прежнему адресу, она работает с прежним портом: новый адрес действует с её следующего запуска.
         /// </summary>
-        public void UpteWebServiceReference()
+        public void UpdateWebServiceReference()
         {
             MainServerSettings settings = MainServerSettings.Current;
             _settingsAddress = string.Format("http://{0}:{1}/", settings.HostName, settings.Port);

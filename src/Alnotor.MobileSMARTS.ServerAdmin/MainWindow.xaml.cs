@@ -554,8 +554,8 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
                 OnPropertyChanged("SelectedAppTreeNode");
                 OnPropertyChanged("SelectedAppHasDataServer");
                 OnPropertyChanged("SelectedAppHasPrintServer");
-                _appInstanceEditor.InitDataServicePassword(((AppInstanceServiceConfig)SelectedAppTreeNode.DataConfig).ImpersonatePassword);
-                _appInstanceEditor.InitPrintServicePassword(((AppInstanceServiceConfig)SelectedAppTreeNode.PrintConfig).ImpersonatePassword);
+                _appInstanceEditor.InitDataServicePassword(SelectedAppTreeNode.DataConfig.ImpersonatePassword);
+                _appInstanceEditor.InitPrintServicePassword(SelectedAppTreeNode.PrintConfig.ImpersonatePassword);
             }
         }
 
@@ -710,7 +710,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin
                 FirewallHelper.AllowForMainServer(MainServerSettings.Current.Port.ToString());
                 FixProblems(null);
                 MainServerParametersUpdated = false;
-                _serverManager.UpteWebServiceReference();
+                _serverManager.UpdateWebServiceReference();
                 if (_serverManager.WinServiceStatus != LocalServerStatus.Started)
                     return;
                 if (MessageBox.Show("Изменения вступят только после перезапуска службы. Перезапустить службу?", "Изменение параметров службы.", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)

@@ -219,7 +219,7 @@ namespace Alnotor.ServerAdmin.Tests
                 });
 
                 MainServerSettings.Current.Port = FreePort();
-                manager.UpteWebServiceReference();
+                manager.UpdateWebServiceReference();
                 manager.StartDataService(server);
 
                 Assert.Equal("/ServerAdmin/StartDataService?id=" + server.Id, received.Result);

@@ -54,7 +54,6 @@ namespace Alnotor.MobileSMARTS.ServerAdmin.ServerTree
                     this._printConfig.Save();//сохранили конфиги веб-сервера для приложения
                 }
                 
-                AppsManager t = new Alnotor.Infrastructure.AppsManager();
                 Alnotor.Infrastructure.AppInstanceSettings.SaveSettings(this.Settings, this.Instance.Folder);//сохраняем настройки приложения
                 this.Instance.GetSettings();
 
@@ -159,8 +158,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin.ServerTree
             {
                 try
                 {
-                    var address = new Uri(this.Instance.CacheSettings.GetDataServerAddress()).GetLeftPart(UriPartial.Authority);
-                    return address;
+                    return new Uri(this.Instance.CacheSettings.GetDataServerAddress()).GetLeftPart(UriPartial.Authority);
                 }
                 catch
                 {
@@ -175,8 +173,7 @@ namespace Alnotor.MobileSMARTS.ServerAdmin.ServerTree
             {
                 try
                 {
-                    var address = new Uri(this.Instance.CacheSettings.GetPrintServerAddress()).GetLeftPart(UriPartial.Authority);
-                    return address; 
+                    return new Uri(this.Instance.CacheSettings.GetPrintServerAddress()).GetLeftPart(UriPartial.Authority);
                 }
                 catch
                 {

@@ -176,11 +176,8 @@ namespace Alnotor.MobileSMARTS.ServerAdmin {
         private void AddExclude_Click(object sender, RoutedEventArgs e) {
             LogSettingsFilterAddView window = new LogSettingsFilterAddView();
             window.Owner = this;
-            var r = window.ShowDialog();
-
-            if (r == true) {
-                LoggerFilterSettings s = window.Settings;
-                _settings.FilterExclude.Add(s);
+            if (window.ShowDialog() == true) {
+                _settings.FilterExclude.Add(window.Settings);
 
                 UpdateValues();
             }
@@ -195,11 +192,8 @@ namespace Alnotor.MobileSMARTS.ServerAdmin {
         private void AddInclude_Click(object sender, RoutedEventArgs e) {
             LogSettingsFilterAddView window = new LogSettingsFilterAddView();
             window.Owner = this;
-            var r = window.ShowDialog();
-
-            if (r == true) {
-                LoggerFilterSettings s = window.Settings;
-                _settings.FilterInclude.Add(s);
+            if (window.ShowDialog() == true) {
+                _settings.FilterInclude.Add(window.Settings);
 
                 UpdateValues();
             }
