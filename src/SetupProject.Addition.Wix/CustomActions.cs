@@ -225,8 +225,7 @@ namespace SetupProject.Addition.Wix
 
                 // Get handle to Assembly Cache
                 IAssemblyCache ac = AssemblyCache.CreateAssemblyCache();
-                string p = fileName;
-                ac.InstallAssembly(0, p, refs);
+                ac.InstallAssembly(0, fileName, refs);
                 session.Log("### Register in GAC:  " + fileName);
                 return ActionResult.Success;
             }
@@ -379,11 +378,11 @@ namespace SetupProject.Addition.Wix
             try
             {
                 String fileName = session.CustomActionData["source"];
-                RegistryKey softMs = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Alnotor Soft");
-                RegistryKey softMs2 = softMs.CreateSubKey("Mobile SMARTS");
-                softMs2.SetValue("InstallDir", fileName);
-                softMs2.Close();
-                softMs.Close();
+                RegistryKey companyKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Alnotor Soft");
+                RegistryKey productKey = companyKey.CreateSubKey("Mobile SMARTS");
+                productKey.SetValue("InstallDir", fileName);
+                productKey.Close();
+                companyKey.Close();
                 return ActionResult.Success;
             }
             catch (Exception ex)
@@ -701,7 +700,7 @@ namespace SetupProject.Addition.Wix
                     TaskDefinition taskDefinition = taskService.NewTask();
                     taskDefinition.Principal.UserId = "SYSTEM";
                     taskDefinition.Settings.StartWhenAvailable = true; // Run when the schedule's start-time becomes known, if a start-time was missed
-                    var trigger = taskDefinition.Triggers.Add(new DailyTrigger(5)) as DailyTrigger;
+                    var trigger = taskDefinition.Triggers.Add(new DailyTrigger(5));
                     trigger.StartBoundary = DateTime.Today + TimeSpan.FromHours(10);
                     trigger.Repetition.Interval = TimeSpan.FromMinutes(10);
                     trigger.Repetition.Duration = TimeSpan.FromMinutes(20);
@@ -761,7 +760,7 @@ namespace SetupProject.Addition.Wix
                     // Create a new task definition and assign properties
                     TaskDefinition task = taskService.NewTask();
 
-                    var trigger = task.Triggers.Add(new TimeTrigger()) as TimeTrigger;
+                    var trigger = task.Triggers.Add(new TimeTrigger());
                     trigger.StartBoundary = DateTime.Now + TimeSpan.FromMinutes(1);
                     trigger.Repetition.Interval = TimeSpan.FromHours(4);
 
