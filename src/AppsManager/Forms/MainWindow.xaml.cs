@@ -121,9 +121,9 @@ namespace Alnotor.Infrastructure.Forms
             }
         }
 
-        private void ShowDescription(object vrDesc)
+        private void ShowDescription(object parameter)
         {
-            var inst = vrDesc as InstanceDisplay;
+            var inst = parameter as InstanceDisplay;
             if (inst != null)
             {
                 var descriptionWind = new ShowDescriptionWindow();
@@ -1372,11 +1372,11 @@ namespace Alnotor.Infrastructure.Forms
             }
         }
 
-        private void InstallInstanceUpdate(object obj)
+        private void InstallInstanceUpdate(object parameter)
         {
             string path;
 
-            var inst = obj as InstanceDisplay;
+            var inst = parameter as InstanceDisplay;
             if (inst != null && inst.NewVersionInfo != null && !string.IsNullOrEmpty(inst.NewVersionInfo.FilePath))
             {
                 AppDescriptionTemplateReference setallinstalledRef = UpdateHelper.GetSameInstalledTemplate(inst.Instance.GetAppDescription().AppId, inst.NewVersionInfo.Version, manager, "");
@@ -1633,9 +1633,9 @@ namespace Alnotor.Infrastructure.Forms
             }
         }
 
-        private void DisableInstanceUpdate(object obj)
+        private void DisableInstanceUpdate(object parameter)
         {
-            var inst = obj as InstanceDisplay;
+            var inst = parameter as InstanceDisplay;
             if (inst != null && inst.NewVersionInfo != null && !string.IsNullOrEmpty(inst.NewVersionInfo.FilePath))
             {
                 var res = MessageBox.Show(string.Format("Больше никогда не показывать информацию об обновлениях для базы \"{0}\"?\r\n\r\nДа - информация об обновлении больше никогда не будет показана\r\nНет - будет скрыта информация только о текущем обновлении", inst.Instance.Name), "Обновление", MessageBoxButton.YesNoCancel);
