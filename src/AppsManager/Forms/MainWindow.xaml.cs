@@ -385,30 +385,30 @@ namespace Alnotor.Infrastructure.Forms
             //NewAppByTemplate
 
             AppDescriptionTemplateReference arInput = new AppDescriptionTemplateReference(App.StartupInfo.TemplatePath);
-            AppDescriptionTemplateReference setallinstalledRef = GetSameInstalledTemplate(arInput);
-            if (setallinstalledRef == null)
+            AppDescriptionTemplateReference installedTemplate = GetSameInstalledTemplate(arInput);
+            if (installedTemplate == null)
             {
                 arInput = new AppDescriptionTemplateReference(UpdateHelper.CopyTemplate(App.StartupInfo.TemplatePath, arInput.AppDescription.AppVersion, manager));
             }
 
             string typeGuid = arInput.AppDescription.AppId;
 
-            AppInstanceCollection baseColletion = manager.GetAppInstances(new string[] { typeGuid });
+            AppInstanceCollection sameAppInstances = manager.GetAppInstances(new string[] { typeGuid });
             int nbUpdates = 0;
-            if (baseColletion.Count > 0)
+            if (sameAppInstances.Count > 0)
             {
-                foreach (AppInstance nst in baseColletion)
+                foreach (AppInstance instance in sameAppInstances)
                 {
-                    if (nst.CacheSettings.RemoteServerMode)
+                    if (instance.CacheSettings.RemoteServerMode)
                         continue;
-                    Version curVersion = nst.GetAppDescription().AppVersion;
+                    Version curVersion = instance.GetAppDescription().AppVersion;
                     Version newVersion = arInput.AppDescription.AppVersion;
                     if (curVersion < newVersion)
                     {
-                        MessageBoxResult searchRes = MessageBox.Show(string.Format("Найдена база '{0}, версия {1}'! Обновить её до версии '{2}'?", nst.Name, curVersion, newVersion), "", MessageBoxButton.YesNo, MessageBoxImage.Information);
+                        MessageBoxResult searchRes = MessageBox.Show(string.Format("Найдена база '{0}, версия {1}'! Обновить её до версии '{2}'?", instance.Name, curVersion, newVersion), "", MessageBoxButton.YesNo, MessageBoxImage.Information);
                         if (searchRes == MessageBoxResult.Yes)
                         {
-                            UpdateDBByTemplate(arInput, nst);
+                            UpdateDBByTemplate(arInput, instance);
                             nbUpdates++;
                         }
                     }
@@ -417,7 +417,7 @@ namespace Alnotor.Infrastructure.Forms
 
             if (nbUpdates == 0)
             {
-                if (setallinstalledRef != null)
+                if (installedTemplate != null)
                 {
                     if (App.StartupInfo.IsSilentInstallTemplate == false)
                     {
@@ -427,7 +427,7 @@ namespace Alnotor.Infrastructure.Forms
                             return;
                         }
                     }
-                    arInput = setallinstalledRef;
+                    arInput = installedTemplate;
                 }
                 else
                 {
@@ -566,7 +566,7 @@ namespace Alnotor.Infrastructure.Forms
                     return "";
                 string result = SelectedInstance.Instance.ConnectionString;
                 SelectedInstance.Instance.GetAllConnectionStrings();
-                string resA = result;
+                string qrText = result;
                 try
                 {
                     if (!result.StartsWith("zhttp") && !result.StartsWith("http"))
@@ -574,23 +574,23 @@ namespace Alnotor.Infrastructure.Forms
                         result = "http://" + result;
                     }
                     var uri = new Uri(result);
-                    string past = String.Join(",", MainServerSettings.HostIpByName(uri.Host, 10).ToArray());
-                    if (!string.IsNullOrEmpty(past))
+                    string altIps = String.Join(",", MainServerSettings.HostIpByName(uri.Host, 10).ToArray());
+                    if (!string.IsNullOrEmpty(altIps))
                     {
-                        resA = resA + "?altip=" + past;
+                        qrText = qrText + "?altip=" + altIps;
                     }
                 }
                 catch
                 {
                 }
-                return resA;
+                return qrText;
             }
         }
 
         private string HostIpByName(string name)
         {
             int found = 0;
-            string r = "";
+            string result = "";
             try
             {
                 var hostEntry = System.Net.Dns.GetHostEntry(name);
@@ -599,14 +599,14 @@ namespace Alnotor.Infrastructure.Forms
                 {
                     foreach (var ip in hostEntry.AddressList.Where(ip => ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork))
                     {
-                        string ips = ip.ToString();
-                        if (name != ips)
+                        string address = ip.ToString();
+                        if (name != address)
                         {
-                            if (!string.IsNullOrEmpty(ips))
+                            if (!string.IsNullOrEmpty(address))
                             {
-                                if (!ips.StartsWith("127.") && !ips.StartsWith("169."))
+                                if (!address.StartsWith("127.") && !address.StartsWith("169."))
                                 {
-                                    r = r + "," + ips;
+                                    result = result + "," + address;
                                     found++;
                                     if (found > 10)
                                         break;
@@ -621,8 +621,8 @@ namespace Alnotor.Infrastructure.Forms
             }
             
             if (found <= 0)
-                return r;
-            return r.Substring(1);
+                return result;
+            return result.Substring(1);
         }
 
         private void SelectInstance(AppInstance inst)
@@ -858,7 +858,7 @@ namespace Alnotor.Infrastructure.Forms
         {
             try
             {
-                AppInstance dispInfo = SelectedInstance.Instance;
+                AppInstance editedInstance = SelectedInstance.Instance;
 
                 SettingsWindow wSet = new SettingsWindow();
                 AppInstance tempInst = SelectedInstance.Instance.Clone();
@@ -912,7 +912,7 @@ namespace Alnotor.Infrastructure.Forms
                 FillTree();
                 OnPropertyChanged("TreeContent");
 
-                SelectInstance(dispInfo);
+                SelectInstance(editedInstance);
             }
             catch (UnauthorizedAccessException uaex)
             {
@@ -1309,9 +1309,9 @@ namespace Alnotor.Infrastructure.Forms
             RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Alnotor Soft\Mobile SMARTS\");
             if (key != null)
             {
-                int valObj = (int)key.GetValue("HideAllUpdateInformation", 0);
+                int hideAll = (int)key.GetValue("HideAllUpdateInformation", 0);
                 key.Close();
-                if (valObj > 0)
+                if (hideAll > 0)
                 {
                     return;
                 }
@@ -1379,8 +1379,8 @@ namespace Alnotor.Infrastructure.Forms
             var inst = parameter as InstanceDisplay;
             if (inst != null && inst.NewVersionInfo != null && !string.IsNullOrEmpty(inst.NewVersionInfo.FilePath))
             {
-                AppDescriptionTemplateReference setallinstalledRef = UpdateHelper.GetSameInstalledTemplate(inst.Instance.GetAppDescription().AppId, inst.NewVersionInfo.Version, manager, "");
-                if (setallinstalledRef == null)
+                AppDescriptionTemplateReference installedTemplate = UpdateHelper.GetSameInstalledTemplate(inst.Instance.GetAppDescription().AppId, inst.NewVersionInfo.Version, manager, "");
+                if (installedTemplate == null)
                 {
                     DownloadProgressForm dform = new DownloadProgressForm();
                     if (inst.NewVersionInfo != null)
@@ -1400,9 +1400,9 @@ namespace Alnotor.Infrastructure.Forms
                     {
                         if (System.IO.Path.GetExtension(dform.DownloadPath) == ".mstmpl")
                         {                        
-                            AppDescriptionTemplateReference newStringTemplate = new AppDescriptionTemplateReference(dform.DownloadPath);
-                            newStringTemplate = new AppDescriptionTemplateReference(UpdateHelper.CopyTemplate(dform.DownloadPath, newStringTemplate.AppDescription.AppVersion, manager));
-                            UpdateDB(inst, newStringTemplate);
+                            AppDescriptionTemplateReference downloadedTemplate = new AppDescriptionTemplateReference(dform.DownloadPath);
+                            downloadedTemplate = new AppDescriptionTemplateReference(UpdateHelper.CopyTemplate(dform.DownloadPath, downloadedTemplate.AppDescription.AppVersion, manager));
+                            UpdateDB(inst, downloadedTemplate);
                             inst.UpdateAvailable = false;
                         }
                         else
@@ -1414,7 +1414,7 @@ namespace Alnotor.Infrastructure.Forms
                 }
                 else
                 {
-                    UpdateDB(inst, setallinstalledRef);
+                    UpdateDB(inst, installedTemplate);
                     inst.UpdateAvailable = false;
                 }
             }
