@@ -8,7 +8,7 @@ namespace Alnotor.Infrastructure.Forms
 {
     /// <summary>
     /// Добавление базы: новая по установленному шаблону, существующая папка или подключение к базе на сервере.
-    /// Результат - ResultAppInstance и ResultSettings (null при отмене); после установки по шаблону - Tic.
+    /// Результат - ResultAppInstance и ResultSettings (null при отмене); после установки по шаблону - InstallCallbacks.
     /// </summary>
     public partial class AddNewWindow : Window
     {
@@ -24,7 +24,7 @@ namespace Alnotor.Infrastructure.Forms
 
         public AppInstanceSettings ResultSettings { get; private set; }
 
-        public TemplateInstallCallbacks Tic { get; private set; }
+        public TemplateInstallCallbacks InstallCallbacks { get; private set; }
 
         private void Ok_Click(object sender, RoutedEventArgs e)
         {
@@ -73,7 +73,7 @@ namespace Alnotor.Infrastructure.Forms
                 MessageBox.Show("Установка отменена правилами шаблона.\r\nПодробнее см. в логе", "Установка базы MobileSMARTS", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            Tic = callbacks;
+            InstallCallbacks = callbacks;
             ResultAppInstance = instance;
             ResultSettings = settings;
         }

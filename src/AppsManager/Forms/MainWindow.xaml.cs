@@ -980,8 +980,8 @@ namespace Alnotor.Infrastructure.Forms
 
                 manager.AddInstance(resInstance);
 
-                if (wAdd.Tic != null)
-                    wAdd.Tic.OnAfterInstall(resInstance, settings, false);
+                if (wAdd.InstallCallbacks != null)
+                    wAdd.InstallCallbacks.OnAfterInstall(resInstance, settings, false);
 
                 treeContent = null;
                 FillTree();
