@@ -89,9 +89,9 @@ namespace Alnotor.Infrastructure.Forms
             if (!(e is KeyEventArgs))
                 return;
 
-            var e2 = e as KeyEventArgs;
+            var keyArgs = e as KeyEventArgs;
 
-            if (e2.Key == Key.Return || e2.Key == Key.Return)
+            if (keyArgs.Key == Key.Enter || keyArgs.Key == Key.Return)
             {
                 var element = e.OriginalSource as UIElement;
                 var textBox = element as TextBox;
@@ -111,8 +111,8 @@ namespace Alnotor.Infrastructure.Forms
                 if (textBox.AcceptsReturn || (textBox.VerticalScrollBarVisibility == ScrollBarVisibility.Visible && textBox.TextWrapping == TextWrapping.Wrap))
                     return;
 
-                var sen = sender as TextBox;
-                sen.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
+                var senderBox = sender as TextBox;
+                senderBox.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
             }
         }
 
