@@ -1026,8 +1026,7 @@ namespace Alnotor.Infrastructure.Forms
             try
             {
                 string tmpFile = System.IO.Path.Combine(FolderInfo.GetPlatformInfrastructureDir(), "tempApp.xml");
-                string resString = AppsManager.SaveObjectToString(resInstance);
-                System.IO.File.WriteAllText(tmpFile, resString);
+                System.IO.File.WriteAllText(tmpFile, AppsManager.SaveObjectToString(resInstance));
 
                 RunRequirementsApp("/temp path=\"" + tmpFile + "\" createCert=1");
             }
@@ -1199,8 +1198,7 @@ namespace Alnotor.Infrastructure.Forms
             {
                 Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
 
-                DateTime dt = DateTime.Today;
-                int year = dt.Year;
+                int year = DateTime.Today.Year;
 
                 string calFile = this.GetType().Namespace + String.Format(".calendar{0}.xml", year);
                 Stream manifestResourceStream = assembly.GetManifestResourceStream(calFile);
@@ -1287,8 +1285,7 @@ namespace Alnotor.Infrastructure.Forms
 
         private string GetWarningUpdate()
         {
-            DateTime dt = DateTime.Today;
-            return GetWarningUpdate(dt);
+            return GetWarningUpdate(DateTime.Today);
         }
 
         private void TestGetWarningUpdate()
