@@ -1648,7 +1648,7 @@ namespace Alnotor.Infrastructure.Forms
                         return;
                     case MessageBoxResult.No:
                         {
-                            ver = inst.NewVersionInfo.Version.ToString(); ;
+                            ver = inst.NewVersionInfo.Version.ToString();
                         }
                         break;
                 }
