@@ -20,9 +20,9 @@ namespace Alnotor.Infrastructure
         /// The string goes straight to HollyDays outside any try block, so anything HollyDays
         /// throws here leaves the constructor, unlike in CanUpdate.
         /// </summary>
-        public WeekEndChecker( string str )
+        public WeekEndChecker( string calendar )
         {
-            hollyDays = new HollyDays( str );
+            hollyDays = new HollyDays( calendar );
         }
 
         public bool CanUpdate()
@@ -63,8 +63,7 @@ namespace Alnotor.Infrastructure
 
         public string GetWarningUpdate()
         {
-            var toDay = System.DateTime.Today;
-            return GetWarningUpdate( toDay );
+            return GetWarningUpdate( System.DateTime.Today );
         }
 
         private void TestGetWarningUpdate()
@@ -76,19 +75,18 @@ namespace Alnotor.Infrastructure
 
         public static string GetHolyDayResource( Type type )
         {
-            var toDay = System.DateTime.Today;
-            return GetHolyDayResource( type, toDay );
+            return GetHolyDayResource( type, System.DateTime.Today );
         }
 
         public static string GetHolyDayResource( Type type, System.DateTime today )
         {
             try {
-                var av = type.Assembly;
-                var yy = today.Year;
+                var assembly = type.Assembly;
+                var year = today.Year;
                 // Builds the resource name from the type's namespace plus "calendar", the
                 // four-digit year and ".xml".
-                var resName = type.Namespace + string.Format( ".calendar{0}.xml", yy );
-                var stream = av.GetManifestResourceStream( resName );
+                var resName = type.Namespace + string.Format( ".calendar{0}.xml", year );
+                var stream = assembly.GetManifestResourceStream( resName );
                 // A year with no embedded calendar gives null, as does any exception below.
                 if ( stream == null )
                     return null;
