@@ -1055,7 +1055,7 @@ namespace Alnotor.Infrastructure.Forms
         }
 
         private Thread checkUpdateThread;
-        private HollyDays hd;
+        private HollyDays loadedHollyDays;
 
         private void Close_Click(object sender, RoutedEventArgs e)
         {
@@ -1227,12 +1227,12 @@ namespace Alnotor.Infrastructure.Forms
         {
             get
             {
-                if (hd == null)
+                if (loadedHollyDays == null)
                 {
                     string resource = GetHolyDayResource();
-                    hd = new HollyDays(resource);
+                    loadedHollyDays = new HollyDays(resource);
                 }
-                return hd;
+                return loadedHollyDays;
             }
         }
 
