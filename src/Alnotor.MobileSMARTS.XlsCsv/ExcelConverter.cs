@@ -126,7 +126,7 @@ namespace Alnotor.MobileSMARTS
                 case IncorrectRowBehaviorEnum.abort:
                     throw new Exception(message);
                 case IncorrectRowBehaviorEnum.warn:
-                    Log.Write(message, (Alnotor.Log.LogType)0);
+                    Log.Write(message, Alnotor.Log.LogType.Warning);
                     break;
             }
             if (this.IncorrectRowBehavior != IncorrectRowBehaviorEnum.silent)
