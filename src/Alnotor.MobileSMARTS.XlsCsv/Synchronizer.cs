@@ -320,11 +320,11 @@ namespace Alnotor.MobileSMARTS
 
         public string GetQuantityPoliciesFileName()
         {
-            string[] ss = quantityPoliciesFileName.Split('|');
+            string[] names = quantityPoliciesFileName.Split('|');
             string result = null;
-            foreach (var s in ss)
+            foreach (var name in names)
             {
-                string fileName = Path.Combine(uploadFolder, s + ".xml");
+                string fileName = Path.Combine(uploadFolder, name + ".xml");
                 if (File.Exists(fileName))
                 {
                     result = fileName;
@@ -826,7 +826,7 @@ namespace Alnotor.MobileSMARTS
                 if (environment == null)
                     UploadEnvironment();
 
-                bool TablesKakogoToTamAreFound = false;
+                bool tablesFound = false;
                 foreach (DocumentTableInfo tableInfo in environment.Tables)
                 {
                     srcFileName = dataConverter.GetTableFilename(tableInfo.Name);
@@ -840,10 +840,10 @@ namespace Alnotor.MobileSMARTS
                         {
                             continue;
                         }
-                        if (!TablesKakogoToTamAreFound)
+                        if (!tablesFound)
                         {
                             OnProgress(0, "Обработка таблиц", false);
-                            TablesKakogoToTamAreFound = true;
+                            tablesFound = true;
                         }
                         OnProgress(0, string.Format("Обработка таблицы: \t'{0}'", tableInfo.Name), false);
                         if (!dataConverter.MoveToTemp(ref srcFileName))
@@ -894,9 +894,9 @@ namespace Alnotor.MobileSMARTS
         {
             string res = string.Empty;
 
-            long l = _connector.GetEnvironmentVersion();
-            if (l != 0)
-                res = l.ToString();
+            long version = _connector.GetEnvironmentVersion();
+            if (version != 0)
+                res = version.ToString();
 
             return res;
         }
@@ -1111,10 +1111,10 @@ namespace Alnotor.MobileSMARTS
             }
             OnProgress(0, "Обработка сообщений", false);
 
-            var rows = _connector.GetMessages("#clinternal");
+            var messages = _connector.GetMessages("#clinternal");
 
             var removed = new List<string>();
-            foreach (Message message in rows)
+            foreach (Message message in messages)
             {
                 bool res = true;
                 if (outputDataConverters.Count == 0)
