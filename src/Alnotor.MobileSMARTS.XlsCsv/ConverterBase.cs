@@ -1514,17 +1514,17 @@ namespace Alnotor.MobileSMARTS
         public string GetPalletsFileName()
         {
             string[] Keys = palletsBookName.Split(new char[] { '|' });
-            string test = null;
-            foreach (String str in Keys)
+            string found = null;
+            foreach (String name in Keys)
             {
-                string sName = Path.Combine(this.uploadFolder, str + this.GetExtension());
+                string sName = Path.Combine(this.uploadFolder, name + this.GetExtension());
                 if (File.Exists(sName))
                 {
-                    test = sName;
+                    found = sName;
                     break;
                 }
             }
-            return test;
+            return found;
         }
         #endregion
 
@@ -1638,33 +1638,33 @@ namespace Alnotor.MobileSMARTS
         public string GetCellsFileName()
         {
             string[] Keys = cellsBookName.Split(new char[] { '|' });
-            string test = null;
-            foreach (String str in Keys)
+            string found = null;
+            foreach (String name in Keys)
             {
-                string sName = UploadFilename(str);
+                string sName = UploadFilename(name);
                 if (File.Exists(sName))
                 {
-                    test = sName;
+                    found = sName;
                     break;
                 }
             }
-            return test;
+            return found;
         }
 
         public string GetCellsFileName(string strFolder)
         {
             string[] Keys = cellsBookName.Split(new char[] { '|' });
-            string test = null;
-            foreach (String str in Keys)
+            string found = null;
+            foreach (String name in Keys)
             {
-                string sName = Path.Combine(strFolder, str + this.GetExtension());
+                string sName = Path.Combine(strFolder, name + this.GetExtension());
                 if (File.Exists(sName))
                 {
-                    test = sName;
+                    found = sName;
                     break;
                 }
             }
-            return test;
+            return found;
         }
 
         public string GetProductsFileName()
@@ -1680,34 +1680,34 @@ namespace Alnotor.MobileSMARTS
             else
             {
                 string[] Keys = productsBookName.Split(new char[] { '|' });
-                string test = null;
-                foreach (String str in Keys)
+                string found = null;
+                foreach (String name in Keys)
                 {
-                    string sName = UploadFilename(str);
+                    string sName = UploadFilename(name);
                     if (File.Exists(sName))
                     {
-                        test = sName;
+                        found = sName;
                         break;
                     }
                 }
-                return test;
+                return found;
             }
         }
 
         public string GetUsersFileName()
         {
             string[] Keys = usersBookName.Split(new char[] { '|' });
-            string test = "";
-            foreach(String str in Keys)
+            string found = "";
+            foreach(String name in Keys)
             {
-                string sName = UploadFilename(str);
+                string sName = UploadFilename(name);
                 if (File.Exists(sName))
                 {
-                    test = sName;
+                    found = sName;
                     break;
                 }
             }
-            return test;
+            return found;
         }
 
         public string GetTableFilename(string tableName)
