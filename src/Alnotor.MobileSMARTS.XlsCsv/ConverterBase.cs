@@ -484,29 +484,29 @@ namespace Alnotor.MobileSMARTS
 
         private string[] CheckAndReturnTableSchema(List<string> fieldNames, IList headers)
         {
-            bool ReadFirstAsData = false;
+            bool namesFromHeaders = false;
             if (fieldNames == null || fieldNames.Count == 0)
             {
                 if (headers != null && headers.Count > 0)
                 {
                     fieldNames = new List<string>();
-                    foreach (string str in ConvertValues(headers))
+                    foreach (string header in ConvertValues(headers))
                     {
                         string clearName = null;
-                        if (String.IsNullOrEmpty(str))
+                        if (String.IsNullOrEmpty(header))
                         {
                             clearName = "{empty}";
                         }
                         else
-                            clearName = ExchangeHelper.TrimBracesAndQuotes(str);
+                            clearName = ExchangeHelper.TrimBracesAndQuotes(header);
                         fieldNames.Add(clearName);
                     }
-                    ReadFirstAsData = true;
+                    namesFromHeaders = true;
                 }
             }
             if (fieldNames != null)
             {
-                if (!ReadFirstAsData)
+                if (!namesFromHeaders)
                 {
                     if (headers != null && headers.Count > 0 && fieldNames.Count > headers.Count)
                         throw new Exception("Кол-во полей в файле меньше количества полей в шаблоне");
@@ -1729,29 +1729,29 @@ namespace Alnotor.MobileSMARTS
 
         private string[] CheckAndReturnCellsSchema(List<string> fieldNames, IList headers)
         {
-            bool ReadFirstAsData = false;
+            bool namesFromHeaders = false;
             if (fieldNames == null || fieldNames.Count == 0)
             {
                 if (headers != null && headers.Count > 0)
                 {
                     fieldNames = new List<string>();
-                    foreach (string str in ConvertValues(headers))
+                    foreach (string header in ConvertValues(headers))
                     {
                         string clearName = null;
-                        if (String.IsNullOrEmpty(str))
+                        if (String.IsNullOrEmpty(header))
                         {
                             clearName = "{empty}";
                         }
                         else
-                            clearName = ExchangeHelper.TrimBracesAndQuotes(str);
+                            clearName = ExchangeHelper.TrimBracesAndQuotes(header);
                         fieldNames.Add(clearName);
                     }
-                    ReadFirstAsData = true;
+                    namesFromHeaders = true;
                 }
             }
             if (fieldNames != null)
             {
-                if (!ReadFirstAsData)
+                if (!namesFromHeaders)
                 {
                     if (headers != null && headers.Count > 0 && fieldNames.Count > headers.Count)
                         throw new Exception("Кол-во полей в файле меньше количества полей в шаблоне");
@@ -1835,29 +1835,29 @@ namespace Alnotor.MobileSMARTS
 
         private string[] CheckAndReturnProductsSchema(List<string> fieldNames, IList headers)
         {
-            bool ReadFirstAsData = false;
+            bool namesFromHeaders = false;
             if (fieldNames == null || fieldNames.Count == 0)
             {
                 if (headers != null && headers.Count > 0)
                 {
                     fieldNames = new List<string>();
-                    foreach (string str in ConvertValues(headers))
+                    foreach (string header in ConvertValues(headers))
                     {
                         string clearName = null;
-                        if (String.IsNullOrEmpty(str))
+                        if (String.IsNullOrEmpty(header))
                         {
                             clearName = "{empty}";
                         }
                         else
-                            clearName = ExchangeHelper.TrimBracesAndQuotes(str);
+                            clearName = ExchangeHelper.TrimBracesAndQuotes(header);
                         fieldNames.Add(clearName);
                     }
-                    ReadFirstAsData = true;
+                    namesFromHeaders = true;
                 }
             }
             if (fieldNames != null)
             {
-                if (!ReadFirstAsData)
+                if (!namesFromHeaders)
                 {
                     if (headers != null && headers.Count > 0 && fieldNames.Count > headers.Count)
                         throw new Exception("Кол-во полей в файле меньше количества полей в шаблоне");
