@@ -1412,7 +1412,7 @@ namespace Alnotor.MobileSMARTS
                         {
                             if (totRowCount == 0)
                             {
-                                bool ReadFirstStringAsData = NotReadFirstString || templates == null;
+                                bool skipFirstRow = NotReadFirstString || templates == null;
                                 schema = CheckAndReturnTableSchema(templates, templates != null ? null : array);
                                 schemaColumnsCt = (uint)schema.Length;
 
@@ -1420,7 +1420,7 @@ namespace Alnotor.MobileSMARTS
                                 storageAccessProvider.BeginUploadTableArr(schema, this.uploadTableInfo.Name, true);
                                 #endregion
                                 HasUploaded = true;
-                                if (ReadFirstStringAsData)
+                                if (skipFirstRow)
                                 {
                                     totRowCount++;
                                     continue;
@@ -1799,11 +1799,11 @@ namespace Alnotor.MobileSMARTS
                         {
                             if (rNo == 0)
                             {
-                                bool ReadFirstStringAsData = this.NotReadFirstString || templates == null;
+                                bool skipFirstRow = this.NotReadFirstString || templates == null;
                                 schema = CheckAndReturnCellsSchema(templates, (templates != null ? null : array));
                                 storageAccessProvider.BeginUploadCellsArr(schema, overwriteExisting);
                                 HasUploaded = true;
-                                if (ReadFirstStringAsData || templates == null)
+                                if (skipFirstRow || templates == null)
                                 {
                                     rNo++;
                                     continue;
@@ -2008,12 +2008,12 @@ namespace Alnotor.MobileSMARTS
                             {
                                 if (rowNe == 0)
                                 {
-                                    bool ReadFirstStringAsData = this.NotReadFirstString || templates == null;
+                                    bool skipFirstRow = this.NotReadFirstString || templates == null;
                                     schema = CheckAndReturnProductsSchema(templates, (templates != null ? null : array));
                                     storageAccessProvider.BeginUploadProductsArr(schema, true,
                                                 overwriteExisting, this.CreateProductsNameLookup, true);
                                     HasUploaded = true;
-                                    if (ReadFirstStringAsData)
+                                    if (skipFirstRow)
                                     {
                                         rowNe++;
                                         continue;
@@ -2108,11 +2108,11 @@ namespace Alnotor.MobileSMARTS
                             {
                                 if (rowNe == 0)
                                 {
-                                    bool ReadFirstStringAsData = this.NotReadFirstString || templates == null;
+                                    bool skipFirstRow = this.NotReadFirstString || templates == null;
                                     schema = CheckAndReturnProductsSchema(templates, (templates != null ? null : array));
                                     HasUploaded = true;
 
-                                    if (ReadFirstStringAsData)
+                                    if (skipFirstRow)
                                     {
                                         rowNe++;
                                         continue;
