@@ -241,14 +241,14 @@ namespace Alnotor.MobileSMARTS
             return name.StartsWith("Item.", StringComparison.InvariantCultureIgnoreCase);
         }
 
-        protected List<string> ReadAndFormatTemplate(object[] list)
+        protected List<string> ReadAndFormatTemplate(object[] values)
         {
-            if (list == null || list.Length == 0)
+            if (values == null || values.Length == 0)
                 return null;
             List<string> ret = new List<string>();
-            for (int i = 0; i < list.Length; i++)
+            for (int i = 0; i < values.Length; i++)
             {
-                string temp = list[i] as string;
+                string temp = values[i] as string;
                 if (!string.IsNullOrEmpty(temp))
                     temp = ExchangeHelper.TrimBracesAndQuotes(temp.Trim());
                 else
@@ -1243,17 +1243,17 @@ namespace Alnotor.MobileSMARTS
             get { return false; }
         }
 
-        protected virtual bool IsReadedValid(IList array)
+        protected virtual bool IsReadedValid(IList values)
         {
             bool valid = true;
-            if (array == null || array.Count == 0)
+            if (values == null || values.Count == 0)
             {
                 valid = false;
             }
             else
             {
                 bool allNull = true;
-                foreach (object value in array)
+                foreach (object value in values)
                 {
                     if (value != null)
                     {
@@ -1265,7 +1265,7 @@ namespace Alnotor.MobileSMARTS
                     valid = false;
                 if (valid)
                 {
-                    string first = array[0] as string;
+                    string first = values[0] as string;
                     if (!string.IsNullOrEmpty(first) && first.StartsWith("#"))
                         valid = false;
                 }
@@ -1379,7 +1379,7 @@ namespace Alnotor.MobileSMARTS
             int totRowCount = 0;
             uint schemaColumnsCt = 0;
             string[] schema = null;
-            IList array = null;
+            IList row = null;
 
             bool IsInit = false;
             try
@@ -1405,15 +1405,15 @@ namespace Alnotor.MobileSMARTS
                     while (!EndOfSource)
                     {
                         #region Read Row (GeneralReadNextRow)
-                        array = ReadNextRowForTable(this.uploadTableInfo, schema);
+                        row = ReadNextRowForTable(this.uploadTableInfo, schema);
                         #endregion
 
-                        if (IsReadedValid(array))
+                        if (IsReadedValid(row))
                         {
                             if (totRowCount == 0)
                             {
                                 bool skipFirstRow = NotReadFirstString || templates == null;
-                                schema = CheckAndReturnTableSchema(templates, templates != null ? null : array);
+                                schema = CheckAndReturnTableSchema(templates, templates != null ? null : row);
                                 schemaColumnsCt = (uint)schema.Length;
 
                                 #region BeginUploadTableArr
@@ -1430,14 +1430,14 @@ namespace Alnotor.MobileSMARTS
                             {
                                 return;
                             }
-                            if (array.Count > schemaColumnsCt)
+                            if (row.Count > schemaColumnsCt)
                             {
-                                List<Object> arrayList = new List<object>((int)schemaColumnsCt);
+                                List<Object> trimmedRow = new List<object>((int)schemaColumnsCt);
                                 for (int i = 0; i < schemaColumnsCt; i++)
-                                    arrayList.Add(array[i]);
-                                array = arrayList;
+                                    trimmedRow.Add(row[i]);
+                                row = trimmedRow;
                             }
-                            storageAccessProvider.AddRowToUploadTableArr(ConvertValues(array));
+                            storageAccessProvider.AddRowToUploadTableArr(ConvertValues(row));
                             if (totRowCount % 10000 == 0 && totRowCount != 0)
                                 this.OnProgress(1, string.Format("Обработано {0} строк исходного файла", totRowCount), false);
                             totRowCount++;
@@ -1463,11 +1463,11 @@ namespace Alnotor.MobileSMARTS
         {
             if (this.uploadTableProcessor != null)
             {
-                RowCollection list = e.Rows;
-                if (list != null)
+                RowCollection rows = e.Rows;
+                if (rows != null)
                 {
-                    this.uploadTableProcessor.OnPostTable(this.uploadTableInfo, ref list);
-                    e.Rows = list;
+                    this.uploadTableProcessor.OnPostTable(this.uploadTableInfo, ref rows);
+                    e.Rows = rows;
                     e.Handled = true;
                 }
             }
@@ -1767,13 +1767,13 @@ namespace Alnotor.MobileSMARTS
                 throw new Exception("Схема не может быть пустой.");
         }
 
-        protected virtual object[] ConvertValues(IList array)
+        protected virtual object[] ConvertValues(IList values)
         {
-            if (array != null)
+            if (values != null)
             {
-                object[] list = new object[array.Count];
-                array.CopyTo(list, 0);
-                return list;
+                object[] result = new object[values.Count];
+                values.CopyTo(result, 0);
+                return result;
             }
             return null;
         }
@@ -1794,13 +1794,13 @@ namespace Alnotor.MobileSMARTS
                     while (!EndOfSource)
                     {
                         int index;
-                        IList array = GeneralReadNextRow(out index);
-                        if (IsReadedValid(array))
+                        IList row = GeneralReadNextRow(out index);
+                        if (IsReadedValid(row))
                         {
                             if (rNo == 0)
                             {
                                 bool skipFirstRow = this.NotReadFirstString || templates == null;
-                                schema = CheckAndReturnCellsSchema(templates, (templates != null ? null : array));
+                                schema = CheckAndReturnCellsSchema(templates, (templates != null ? null : row));
                                 storageAccessProvider.BeginUploadCellsArr(schema, overwriteExisting);
                                 HasUploaded = true;
                                 if (skipFirstRow || templates == null)
@@ -1813,7 +1813,7 @@ namespace Alnotor.MobileSMARTS
                             {
                                 return;
                             }
-                            storageAccessProvider.AddCellToUploadArr(ConvertValues(array));
+                            storageAccessProvider.AddCellToUploadArr(ConvertValues(row));
                             rNo++;
                         }
                     }
@@ -1911,11 +1911,10 @@ namespace Alnotor.MobileSMARTS
                     return null;
                 while (!EndOfSource)
                 {
-                    IList array = null;
-                    array = GeneralReadNextRowSelectSeparator(out rowIndex, separator: ';');
-                    if (array != null)
+                    IList row = GeneralReadNextRowSelectSeparator(out rowIndex, separator: ';');
+                    if (row != null)
                     {
-                        List<string> ret = ReadAndFormatTemplate(ConvertValues(array));
+                        List<string> ret = ReadAndFormatTemplate(ConvertValues(row));
                         if (!CheckEncoding(ret))
                         {
                             Log.Write("ConverterBase::GeneralLoadTemplate неверная кодировка");
@@ -1992,14 +1991,14 @@ namespace Alnotor.MobileSMARTS
                         else
                         #endregion
                         {
-                            IList array = GeneralReadNextRow(out index);
+                            IList row = GeneralReadNextRow(out index);
 
-                            if (array == null || array.Count == 0)
+                            if (row == null || row.Count == 0)
                             {
                                 errorsCt++;
                                 errorRowNe = readRowNe;
                             }
-                            else if (!IsReadedValid(array))
+                            else if (!IsReadedValid(row))
                             {
                                 errorsCt++;
                                 errorRowNe = readRowNe;
@@ -2009,7 +2008,7 @@ namespace Alnotor.MobileSMARTS
                                 if (rowNe == 0)
                                 {
                                     bool skipFirstRow = this.NotReadFirstString || templates == null;
-                                    schema = CheckAndReturnProductsSchema(templates, (templates != null ? null : array));
+                                    schema = CheckAndReturnProductsSchema(templates, (templates != null ? null : row));
                                     storageAccessProvider.BeginUploadProductsArr(schema, true,
                                                 overwriteExisting, this.CreateProductsNameLookup, true);
                                     HasUploaded = true;
@@ -2025,10 +2024,10 @@ namespace Alnotor.MobileSMARTS
                                 }
 
                                 // Избавляемся от последней пустой колонки (DESKTOP-21619)
-                                while (array.Count > schema.Length && string.IsNullOrEmpty(array[array.Count - 1] as string))
-                                    array.RemoveAt(array.Count - 1);
+                                while (row.Count > schema.Length && string.IsNullOrEmpty(row[row.Count - 1] as string))
+                                    row.RemoveAt(row.Count - 1);
 
-                                storageAccessProvider.AddProductToUploadArr(ConvertValues(array));
+                                storageAccessProvider.AddProductToUploadArr(ConvertValues(row));
                                 if (rowNe % 10000 == 0 && rowNe != 0)
                                     this.OnProgress(1, string.Format("Обработано {0} строк исходного файла", rowNe), false);
                                 rowNe++;
@@ -2103,13 +2102,13 @@ namespace Alnotor.MobileSMARTS
                         else
                         #endregion
                         {
-                            IList array = GeneralReadNextRow(out index);
-                            if (IsReadedValid(array))
+                            IList row = GeneralReadNextRow(out index);
+                            if (IsReadedValid(row))
                             {
                                 if (rowNe == 0)
                                 {
                                     bool skipFirstRow = this.NotReadFirstString || templates == null;
-                                    schema = CheckAndReturnProductsSchema(templates, (templates != null ? null : array));
+                                    schema = CheckAndReturnProductsSchema(templates, (templates != null ? null : row));
                                     HasUploaded = true;
 
                                     if (skipFirstRow)
@@ -2126,7 +2125,7 @@ namespace Alnotor.MobileSMARTS
                                 User user = new User();
                                 try
                                 {
-                                    FillObjectByTemplates(user, schema, array);
+                                    FillObjectByTemplates(user, schema, row);
                                 }
                                 catch (Exception ex)
                                 {
@@ -2156,8 +2155,8 @@ namespace Alnotor.MobileSMARTS
 
                                 UploadedItems.Add(user);
                                 // Избавляемся от последней пустой колонки (DESKTOP-21619)
-                                if (array.Count - 1 == schema.Length && string.IsNullOrEmpty(array[array.Count - 1] as string))
-                                    array.RemoveAt(array.Count - 1);
+                                if (row.Count - 1 == schema.Length && string.IsNullOrEmpty(row[row.Count - 1] as string))
+                                    row.RemoveAt(row.Count - 1);
 
                                 rowNe++;
                             }
@@ -2220,15 +2219,15 @@ namespace Alnotor.MobileSMARTS
                     {
                         #region Read Row
                         int index;
-                        IList array = GeneralReadNextRow(out index);
+                        IList row = GeneralReadNextRow(out index);
                         #endregion
 
-                        if (IsReadedValid(array))
+                        if (IsReadedValid(row))
                         {
                             if (ReadFirstStringAsData)
                             {
                                 bool skipFirstRow = NotReadFirstString || templates == null;
-                                string[] schema = CheckAndReturnCellsSchema(templates, (templates != null ? null : array));
+                                string[] schema = CheckAndReturnCellsSchema(templates, (templates != null ? null : row));
                                 HasUploaded = true;
                                 if (templates == null)
                                     templates = new List<string>(schema);
@@ -2239,9 +2238,9 @@ namespace Alnotor.MobileSMARTS
                                     continue;
                                 }
                             }
-                            if (barcodeNe >= 0 && array.Count > barcodeNe)
+                            if (barcodeNe >= 0 && row.Count > barcodeNe)
                             {
-                                string barcode = ConvertValues(array)[barcodeNe] as string;
+                                string barcode = ConvertValues(row)[barcodeNe] as string;
                                 if (barcode != null)
                                 {
                                     barcode = barcode.Replace(" ", "");

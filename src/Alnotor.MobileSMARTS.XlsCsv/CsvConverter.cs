@@ -135,14 +135,14 @@ namespace Alnotor.MobileSMARTS
         }
 
 
-        protected override bool IsReadedValid(IList array)
+        protected override bool IsReadedValid(IList values)
         {
-            bool fResult = base.IsReadedValid(array);
+            bool fResult = base.IsReadedValid(values);
             if (!String.IsNullOrEmpty(this.CheckLine))
             {
                 if (fResult)
                 {
-                    string value = array[0] as String;
+                    string value = values[0] as String;
                     if (!string.IsNullOrEmpty(value))
                     {
                         if (value == this.CheckLine)
@@ -155,9 +155,9 @@ namespace Alnotor.MobileSMARTS
             return fResult;
         }
 
-        protected override object[] ConvertValues(IList array)
+        protected override object[] ConvertValues(IList values)
         {
-            return base.ConvertValues(array);
+            return base.ConvertValues(values);
         }
 
 
@@ -257,10 +257,10 @@ namespace Alnotor.MobileSMARTS
                         }
                         if (currentSection.Items.Count > 0)
                         {
-                            ArrayList array = this.ParseItems(currStr, currentSection.Items.Count);
-                            if (IsReadedValid(array) == false)
+                            ArrayList values = this.ParseItems(currStr, currentSection.Items.Count);
+                            if (IsReadedValid(values) == false)
                                 continue;
-                            this.SetDocumentValues(doc, docType, docImporter, currentSection, array);
+                            this.SetDocumentValues(doc, docType, docImporter, currentSection, values);
                         }
                         else // Если еще элементы не указаны - заполним их
                         {
@@ -287,11 +287,11 @@ namespace Alnotor.MobileSMARTS
                             }
                             else // Если названия полей уже получено из шаблона - запомним его количество для корректной обработки
                             {
-                                ArrayList array = this.ParseItems(currStr, currentSection.Items.Count);
-                                if (IsReadedValid(array) == false)
+                                ArrayList values = this.ParseItems(currStr, currentSection.Items.Count);
+                                if (IsReadedValid(values) == false)
                                     continue;
                                 DocumentTemplateSectionInfo templateSection = docTemplate.Sections[sectionIndex];
-                                if (templateSection != null && array.Count < templateSection.Items.Count)
+                                if (templateSection != null && values.Count < templateSection.Items.Count)
                                     throw new Exception(String.Format("В заголовке секции: {0} не хватает кол-ва полей", templateSection.Name));
                             }
                         }
@@ -322,14 +322,14 @@ namespace Alnotor.MobileSMARTS
 
         protected override void WriteDocElements(DocumentTemplateSectionInfo section, object value)
         {
-            ArrayList array = value as ArrayList;
-            if (array == null)
+            ArrayList values = value as ArrayList;
+            if (values == null)
                 throw new Exception("Данные для записи не должны отсутствовать");
 
             var sb = new StringBuilder();
-            for (int i = 0; i < array.Count; i++)
+            for (int i = 0; i < values.Count; i++)
             {
-                string s = Convertion.ToString(array[i]);
+                string s = Convertion.ToString(values[i]);
                 if (s == null)
                     s = String.Empty;
                 else
@@ -338,7 +338,7 @@ namespace Alnotor.MobileSMARTS
                     sb.Append("\"" + s + "\"");
                 else
                     sb.Append(s);
-                if (i < array.Count - 1)
+                if (i < values.Count - 1)
                     sb.Append(Separator);
             }
             this.WriteRow(sb.ToString());
