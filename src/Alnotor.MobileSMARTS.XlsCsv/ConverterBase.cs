@@ -1477,8 +1477,7 @@ namespace Alnotor.MobileSMARTS
         {
             if (this.uploadTableProcessor != null)
             {
-                Row row = this.uploadTableProcessor.OnPreTableRow(this.uploadTableInfo);
-                e.Row = row;
+                e.Row = this.uploadTableProcessor.OnPreTableRow(this.uploadTableInfo);
                 e.Handled = true;
             }
         }
@@ -1502,8 +1501,7 @@ namespace Alnotor.MobileSMARTS
         {
             if (this.uploadTableProcessor != null)
             {
-                RowCollection list = this.uploadTableProcessor.OnPreTable(this.uploadTableInfo);
-                e.Rows = list;
+                e.Rows = this.uploadTableProcessor.OnPreTable(this.uploadTableInfo);
                 e.Handled = true;
             }
         }
