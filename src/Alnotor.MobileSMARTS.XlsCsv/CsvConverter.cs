@@ -363,8 +363,8 @@ namespace Alnotor.MobileSMARTS
             }
 
             Session.ActiveSession.SetWithoutEvent("Document", doc);
-            ArrayList tables = new ArrayList();
-            ArrayList lines = new ArrayList();
+            ArrayList colIndexes = new ArrayList();
+            ArrayList colItemFields = new ArrayList();
             ArrayList colNames = new ArrayList();
             ArrayList colFieldNames = new ArrayList();
 
@@ -447,7 +447,7 @@ namespace Alnotor.MobileSMARTS
                                     }
                                     if (!copyHeaderFromTemplate)
                                     {
-                                        tables.Clear();
+                                        colIndexes.Clear();
                                         colNames.Clear();
                                         for (int i = 0; i < currArray.Count; i++)
                                         {
@@ -459,7 +459,7 @@ namespace Alnotor.MobileSMARTS
                                                 {
                                                     s = "Name";
                                                 }
-                                                tables.Add(i);
+                                                colIndexes.Add(i);
                                                 colNames.Add(s);
                                             }
                                         }
@@ -467,10 +467,10 @@ namespace Alnotor.MobileSMARTS
                                     }
                                     else
                                     {
-                                        tables.Clear();
+                                        colIndexes.Clear();
                                         colNames.Clear();
                                         colFieldNames.Clear();
-                                        lines.Clear();
+                                        colItemFields.Clear();
                                         for (int i = 0; i < currArray.Count; i++)
                                         {
                                             string s = currArray[i] as String;
@@ -526,11 +526,11 @@ namespace Alnotor.MobileSMARTS
                                                 }
                                                 else
                                                 {
-                                                    tables.Add(i);
+                                                    colIndexes.Add(i);
                                                     colNames.Add(s);
                                                 }
                                             }
-                                            lines.Add(s);
+                                            colItemFields.Add(s);
                                         }
 
                                     }
@@ -540,10 +540,10 @@ namespace Alnotor.MobileSMARTS
                                     {
                                             string[] strFields = new string[maxColsNum];
 
-                                            for (int i = 0; i < tables.Count; i++)
+                                            for (int i = 0; i < colIndexes.Count; i++)
                                             {
                                                 string currColName = (colNames[i] as String);
-                                                int currInd = (int)tables[i];
+                                                int currInd = (int)colIndexes[i];
                                                 string val = currArray[currInd] as string;
                                                 if (val == null || val == "")
                                                 {
@@ -614,9 +614,9 @@ namespace Alnotor.MobileSMARTS
                                                     Session.ActiveSession.SetWithoutEvent("Item", item);
                                                     string[] strFields = new string[maxColsNum];
 
-                                                    for (int i = 0; i < lines.Count; i++)
+                                                    for (int i = 0; i < colItemFields.Count; i++)
                                                     {
-                                                        string currColName = (lines[i] as String);
+                                                        string currColName = (colItemFields[i] as String);
                                                         if (currColName != null && currColName != String.Empty)
                                                         {
 
