@@ -2191,7 +2191,7 @@ namespace Alnotor.MobileSMARTS
                     Session.ActiveSession.SetWithoutEvent("value", val);
                     Session.ActiveSession.FindTemplateValue(itxValue, true);
                 }
-                catch (Exception exx) { Log.Write("ConverterBase::IterateSetExpandableValues: SetField failed", exx); }
+                catch (Exception ex) { Log.Write("ConverterBase::IterateSetExpandableValues: SetField failed", ex); }
                 finally { i++; }
             }
         }
