@@ -97,13 +97,13 @@ namespace Alnotor.MobileSMARTS
                         if (File.Exists(Path.Combine(searchDir, "AppDescription.xml")))
                         {
                             Alnotor.Infrastructure.AppDescription appDesc = Alnotor.Infrastructure.AppDescription.LoadFromFolder(searchDir);
-                            DirectoryInfo sub = new DirectoryInfo(searchDir);
+                            DirectoryInfo folder = new DirectoryInfo(searchDir);
 
                             Alnotor.Infrastructure.AppInstance newInstance = new Alnotor.Infrastructure.AppInstance();
                             newInstance.Id = System.Guid.NewGuid().ToString();
                             newInstance.Folder = searchDir;
                             newInstance.AppId = appDesc.AppId;
-                            newInstance.Name = sub.Name;
+                            newInstance.Name = folder.Name;
                             Alnotor.Infrastructure.AppsManager appsMan = new Alnotor.Infrastructure.AppsManager();
                             appsMan.AddInstance(newInstance);
                             appsMan.SaveAppInstances();
