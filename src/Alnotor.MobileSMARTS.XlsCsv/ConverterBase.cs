@@ -1075,12 +1075,12 @@ namespace Alnotor.MobileSMARTS
                         }
                         else if (section.Name == "FileName")
                         {
-                            string fileName1 = GetFileNameForDoc(obj, section);
+                            string sectionFileName = GetFileNameForDoc(obj, section);
 
-                            if (!string.IsNullOrEmpty(fileName1))
+                            if (!string.IsNullOrEmpty(sectionFileName))
                             {
-                                fileName1 = GetDocName(fileName1);
-                                newFilename = Path.Combine(this.downloadFolder, fileName1 + this.GetExtension());
+                                sectionFileName = GetDocName(sectionFileName);
+                                newFilename = Path.Combine(this.downloadFolder, sectionFileName + this.GetExtension());
                             }
                         }
                         else
