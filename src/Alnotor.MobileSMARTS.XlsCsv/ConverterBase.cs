@@ -2212,7 +2212,7 @@ namespace Alnotor.MobileSMARTS
                 if (InitReader(sourceFilePath))
                 {
                     int barcodeNe = -1;
-                    bool ReadFirstStringAsData = true;
+                    bool checkSchema = true;
                     while (!EndOfSource)
                     {
                         #region Read Row
@@ -2222,7 +2222,7 @@ namespace Alnotor.MobileSMARTS
 
                         if (IsReadedValid(row))
                         {
-                            if (ReadFirstStringAsData)
+                            if (checkSchema)
                             {
                                 bool skipFirstRow = NotReadFirstString || templates == null;
                                 string[] schema = CheckAndReturnCellsSchema(templates, (templates != null ? null : row));
@@ -2232,7 +2232,7 @@ namespace Alnotor.MobileSMARTS
                                 barcodeNe = Array.IndexOf(schema, "Barcode");
                                 if (skipFirstRow || templates == null)
                                 {
-                                    ReadFirstStringAsData = false;
+                                    checkSchema = false;
                                     continue;
                                 }
                             }
