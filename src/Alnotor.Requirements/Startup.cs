@@ -259,22 +259,22 @@ namespace Alnotor.Requirements
             // The handler marks every dispatcher exception as handled, so WPF does not end the
             // process by itself. ProcessException then shuts it down.
             app.DispatcherUnhandledException += new System.Windows.Threading
-                    .DispatcherUnhandledExceptionEventHandler(unhandledException);
+                    .DispatcherUnhandledExceptionEventHandler(DispatcherUnhandledException);
             MainWindow window = list == null ? new MainWindow() : new MainWindow(list);
             app.Run(window);
         }
 
-        private static void UnhandledException(object sender, UnhandledExceptionEventArgs ex)
+        private static void UnhandledException(object sender, UnhandledExceptionEventArgs args)
         {
             // Exception objects that are not of type Exception are ignored.
-            Exception e = ex.ExceptionObject as Exception;
+            Exception e = args.ExceptionObject as Exception;
             if (e != null)
             {
                 ProcessException(e);
             }
         }
 
-        private static void unhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs unhandledExceptionEvent)
+        private static void DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs unhandledExceptionEvent)
         {
             ProcessException(unhandledExceptionEvent.Exception);
             unhandledExceptionEvent.Handled = true;
