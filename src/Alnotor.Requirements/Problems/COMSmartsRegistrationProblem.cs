@@ -120,8 +120,6 @@ namespace Alnotor.Requirements.Problems
                 // проблема какая то
                 return false;
             }
-            string fullregisterparams = dll;
-
             System.Diagnostics.ProcessStartInfo processStartInfo = new System.Diagnostics.ProcessStartInfo();
             processStartInfo.FileName = regasmpath;
             var paramsCmd = "/codebase  /tlb ";
@@ -133,7 +131,7 @@ namespace Alnotor.Requirements.Problems
             }
 
             // The path is quoted so that a folder name containing spaces stays a single argument.
-            processStartInfo.Arguments = paramsCmd + "\"" + fullregisterparams + "\"";
+            processStartInfo.Arguments = paramsCmd + "\"" + dll + "\"";
 
             // Redirected output and no window keep regasm hidden from the user.
             processStartInfo.RedirectStandardOutput = true;

@@ -74,7 +74,7 @@ namespace Alnotor.Requirements.Problems
 
             DirectoryInfo dirInfo = new DirectoryInfo(path);
             DirectorySecurity dirAC = dirInfo.GetAccessControl();
-            AuthorizationRuleCollection rules1 = dirAC.GetAccessRules(true, true, typeof(NTAccount));
+            AuthorizationRuleCollection rules = dirAC.GetAccessRules(true, true, typeof(NTAccount));
             // Windows evaluates an explicit deny before any allow, so the account loses write
             // access even if a group it belongs to is allowed.
             dirAC.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null), FileSystemRights.Write, AccessControlType.Deny));
@@ -95,13 +95,13 @@ namespace Alnotor.Requirements.Problems
                     return true;
 
                 DirectoryInfo dirInfo = new DirectoryInfo(path);
-                AuthorizationRuleCollection rules1 = dirInfo.GetAccessControl().GetAccessRules(true, true, typeof(NTAccount));
+                AuthorizationRuleCollection rules = dirInfo.GetAccessControl().GetAccessRules(true, true, typeof(NTAccount));
 
                 bool result = false;
                 // Going through the well-known SID gives the account name as this Windows
                 // installation spells it, which is then compared against rules read as NTAccount.
                 SecurityIdentifier user = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
-                foreach (FileSystemAccessRule rule in rules1)
+                foreach (FileSystemAccessRule rule in rules)
                 {
                     if (rule.IdentityReference == user.Translate(typeof(NTAccount)) && rule.AccessControlType == AccessControlType.Deny)
                     {
