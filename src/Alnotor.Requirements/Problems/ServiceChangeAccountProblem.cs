@@ -35,8 +35,8 @@ namespace Alnotor.Requirements.Problems
                 // On earlier Windows versions nothing is changed and the result stays empty.
                 if (IsWin10())
                 {
-                    ChangService("RapiMgr", res);
-                    ChangService("WcesComm", res);
+                    ChangeService("RapiMgr", res);
+                    ChangeService("WcesComm", res);
                 }
             }
             catch (Exception ex)
@@ -48,7 +48,7 @@ namespace Alnotor.Requirements.Problems
         }
 
 
-        private void ChangService(string serviceName, CheckResult res)
+        private void ChangeService(string serviceName, CheckResult res)
         {
             try
             {
@@ -103,10 +103,10 @@ namespace Alnotor.Requirements.Problems
                 ManagementBaseObject inParams = null;
                 // The WMI object path names the service in quotes. Only StartName is set among the
                 // Change parameters.
-                ManagementObject ManagementObjectOptions = new ManagementObject("Win32_Service.Name='"+ serviceName + "'");
-                inParams = ManagementObjectOptions.GetMethodParameters("Change");
+                ManagementObject service = new ManagementObject("Win32_Service.Name='"+ serviceName + "'");
+                inParams = service.GetMethodParameters("Change");
                 inParams["StartName"] = @".\LocalSystem";
-                var outParams = ManagementObjectOptions.InvokeMethod("Change", inParams, null);
+                service.InvokeMethod("Change", inParams, null);
             }
             catch
             {
