@@ -73,7 +73,7 @@ namespace Alnotor.Requirements.GUI
             }
         }
 
-        private void ResetBuildResult()
+        private void ResetResults()
         {
             foreach (var p in this.Problems)
             {
@@ -95,7 +95,7 @@ namespace Alnotor.Requirements.GUI
             {
                 // Invoke is synchronous, so every result is cleared before the loop starts.
                 // Wrappers that are not ticked keep a null result afterwards.
-                Invoke(() => ResetBuildResult());
+                Invoke(() => ResetResults());
                 foreach (var p in this.Problems)
                 {
                     if (p.IsChecked)
@@ -130,7 +130,7 @@ namespace Alnotor.Requirements.GUI
         {
             try
             {
-                Invoke(() => ResetBuildResult());
+                Invoke(() => ResetResults());
 
                 foreach (var p in this.Problems)
                 {
