@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using System.Security.Principal;
 using System.Text;
 
 namespace Alnotor.Infrastructure.CertManager.SSLConfig.Security
@@ -53,7 +54,7 @@ namespace Alnotor.Infrastructure.CertManager.SSLConfig.Security
 
         public static SecurityIdentity SecurityIdentityFromWellKnownSid(WELL_KNOWN_SID_TYPE type)
         {
-            int size = 68; // SECURITY_MAX_SID_SIZE
+            int size = SecurityIdentifier.MaxBinaryLength; // SECURITY_MAX_SID_SIZE
             IntPtr sid = Marshal.AllocHGlobal(size);
             try
             {
