@@ -1,5 +1,5 @@
 /*
- * MainForm, third part: constructor, fields, controls (InitializeComponent), Load and timer handlers,
+ * MainForm, designer part: constructor, fields, controls (InitializeComponent), Load and timer handlers,
  * and the shared XML serializer of the product's object model.
  */
 using System;

@@ -1,3 +1,8 @@
+/*
+ * MainForm, device and configuration part: add-in and preset XML applied to the device (files, registry), copying
+ * to the device, .NET CF and its resources installed through ActiveSync, the server connection, the handlers of the
+ * client settings and terminal models, and loading the chosen configuration.
+ */
 using System;
 using System.Diagnostics;
 using System.Drawing;
