@@ -111,10 +111,10 @@ namespace Alnotor.PocketSetup
 				Log.Write("Ошибка при запуске установщика", ex);
 				MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
-			timer1.Start();
+			connectionTimer.Start();
 		}
 
-		private void timer1_Tick(object sender, EventArgs e)
+		private void connectionTimer_Tick(object sender, EventArgs e)
 		{
 			try
 			{
@@ -186,11 +186,11 @@ namespace Alnotor.PocketSetup
 			this.versionBox = new System.Windows.Forms.ComboBox();
 			this.networkNameLabel = new System.Windows.Forms.Label();
 			this.networkNameBox = new System.Windows.Forms.TextBox();
-			this.groupBox7 = new System.Windows.Forms.GroupBox();
+			this.documentsFolderBox = new System.Windows.Forms.GroupBox();
 			this.defaultPathButton = new System.Windows.Forms.RadioButton();
 			this.modPathButton = new System.Windows.Forms.RadioButton();
 			this.whdocsBox = new System.Windows.Forms.ComboBox();
-			this.checkBox1 = new System.Windows.Forms.CheckBox();
+			this.noOnlineSyncBox = new System.Windows.Forms.CheckBox();
 			this.syncOnlineBox = new System.Windows.Forms.NumericUpDown();
 			this.syncTimeBox = new System.Windows.Forms.CheckBox();
 			this.soundsBox = new System.Windows.Forms.CheckBox();
@@ -218,14 +218,14 @@ namespace Alnotor.PocketSetup
 			this.setupButton = new System.Windows.Forms.Button();
 			this.exitButton = new System.Windows.Forms.Button();
 			this.advOpsButton = new System.Windows.Forms.Button();
-			this.timer1 = new System.Windows.Forms.Timer(this.components);
+			this.connectionTimer = new System.Windows.Forms.Timer(this.components);
 			this.topPanel.SuspendLayout();
 			this.configSelectPanel.SuspendLayout();
 			((System.ComponentModel.ISupportInitialize)(this.tsdPictureBox)).BeginInit();
 			this.serverConfigBox.SuspendLayout();
 			this.advServerPropsPanel.SuspendLayout();
 			this.simplePropsPanel.SuspendLayout();
-			this.groupBox7.SuspendLayout();
+			this.documentsFolderBox.SuspendLayout();
 			((System.ComponentModel.ISupportInitialize)(this.syncOnlineBox)).BeginInit();
 			((System.ComponentModel.ISupportInitialize)(this.vibrateDeviceBox)).BeginInit();
 			this.advPropsPanel.SuspendLayout();
@@ -386,8 +386,8 @@ namespace Alnotor.PocketSetup
 			this.simplePropsPanel.Controls.Add(this.versionBox);
 			this.simplePropsPanel.Controls.Add(this.networkNameLabel);
 			this.simplePropsPanel.Controls.Add(this.networkNameBox);
-			this.simplePropsPanel.Controls.Add(this.groupBox7);
-			this.simplePropsPanel.Controls.Add(this.checkBox1);
+			this.simplePropsPanel.Controls.Add(this.documentsFolderBox);
+			this.simplePropsPanel.Controls.Add(this.noOnlineSyncBox);
 			this.simplePropsPanel.Controls.Add(this.syncOnlineBox);
 			this.simplePropsPanel.Controls.Add(this.syncTimeBox);
 			this.simplePropsPanel.Controls.Add(this.soundsBox);
@@ -412,13 +412,13 @@ namespace Alnotor.PocketSetup
 			this.networkNameBox.Location = new System.Drawing.Point(105, 32);
 			this.networkNameBox.Name = "networkNameBox";
 			this.networkNameBox.Size = new System.Drawing.Size(250, 20);
-			this.groupBox7.Controls.Add(this.defaultPathButton);
-			this.groupBox7.Controls.Add(this.modPathButton);
-			this.groupBox7.Controls.Add(this.whdocsBox);
-			this.groupBox7.Location = new System.Drawing.Point(0, 60);
-			this.groupBox7.Name = "groupBox7";
-			this.groupBox7.Size = new System.Drawing.Size(355, 95);
-			this.groupBox7.Text = "Папка документов на терминале";
+			this.documentsFolderBox.Controls.Add(this.defaultPathButton);
+			this.documentsFolderBox.Controls.Add(this.modPathButton);
+			this.documentsFolderBox.Controls.Add(this.whdocsBox);
+			this.documentsFolderBox.Location = new System.Drawing.Point(0, 60);
+			this.documentsFolderBox.Name = "documentsFolderBox";
+			this.documentsFolderBox.Size = new System.Drawing.Size(355, 95);
+			this.documentsFolderBox.Text = "Папка документов на терминале";
 			this.defaultPathButton.Checked = true;
 			this.defaultPathButton.Location = new System.Drawing.Point(8, 18);
 			this.defaultPathButton.Name = "defaultPathButton";
@@ -434,11 +434,11 @@ namespace Alnotor.PocketSetup
 			this.whdocsBox.Location = new System.Drawing.Point(26, 63);
 			this.whdocsBox.Name = "whdocsBox";
 			this.whdocsBox.Size = new System.Drawing.Size(318, 21);
-			this.checkBox1.Location = new System.Drawing.Point(0, 165);
-			this.checkBox1.Name = "checkBox1";
-			this.checkBox1.Size = new System.Drawing.Size(240, 20);
-			this.checkBox1.Text = "Без онлайн-обмена; интервал, сек:";
-			this.checkBox1.CheckedChanged += new System.EventHandler(this.checkBox1_CheckedChanged);
+			this.noOnlineSyncBox.Location = new System.Drawing.Point(0, 165);
+			this.noOnlineSyncBox.Name = "noOnlineSyncBox";
+			this.noOnlineSyncBox.Size = new System.Drawing.Size(240, 20);
+			this.noOnlineSyncBox.Text = "Без онлайн-обмена; интервал, сек:";
+			this.noOnlineSyncBox.CheckedChanged += new System.EventHandler(this.noOnlineSyncBox_CheckedChanged);
 			this.syncOnlineBox.Location = new System.Drawing.Point(255, 165);
 			this.syncOnlineBox.Maximum = new decimal(new int[] { 86400, 0, 0, 0 });
 			this.syncOnlineBox.Name = "syncOnlineBox";
@@ -567,18 +567,18 @@ namespace Alnotor.PocketSetup
 			this.setupButton.Name = "setupButton";
 			this.setupButton.Size = new System.Drawing.Size(110, 28);
 			this.setupButton.Text = "Установить";
-			this.setupButton.Click += new System.EventHandler(this.button1_Click);
+			this.setupButton.Click += new System.EventHandler(this.setupButton_Click);
 			this.exitButton.DialogResult = System.Windows.Forms.DialogResult.Cancel;
 			this.exitButton.Location = new System.Drawing.Point(635, 602);
 			this.exitButton.Name = "exitButton";
 			this.exitButton.Size = new System.Drawing.Size(110, 28);
 			this.exitButton.Text = "Закрыть";
-			this.exitButton.Click += new System.EventHandler(this.button2_Click);
+			this.exitButton.Click += new System.EventHandler(this.exitButton_Click);
 			//
-			// timer1: polls the terminal connection
+			// connectionTimer: polls the terminal connection
 			//
-			this.timer1.Interval = 1000;
-			this.timer1.Tick += new System.EventHandler(this.timer1_Tick);
+			this.connectionTimer.Interval = 1000;
+			this.connectionTimer.Tick += new System.EventHandler(this.connectionTimer_Tick);
 			//
 			// MainForm
 			//
@@ -608,7 +608,7 @@ namespace Alnotor.PocketSetup
 			this.advServerPropsPanel.PerformLayout();
 			this.simplePropsPanel.ResumeLayout(false);
 			this.simplePropsPanel.PerformLayout();
-			this.groupBox7.ResumeLayout(false);
+			this.documentsFolderBox.ResumeLayout(false);
 			((System.ComponentModel.ISupportInitialize)(this.syncOnlineBox)).EndInit();
 			((System.ComponentModel.ISupportInitialize)(this.vibrateDeviceBox)).EndInit();
 			this.advPropsPanel.ResumeLayout(false);
@@ -654,11 +654,11 @@ namespace Alnotor.PocketSetup
 		private System.Windows.Forms.ComboBox versionBox;
 		private System.Windows.Forms.Label networkNameLabel;
 		private System.Windows.Forms.TextBox networkNameBox;
-		private System.Windows.Forms.GroupBox groupBox7;
+		private System.Windows.Forms.GroupBox documentsFolderBox;
 		private System.Windows.Forms.RadioButton defaultPathButton;
 		private System.Windows.Forms.RadioButton modPathButton;
 		private System.Windows.Forms.ComboBox whdocsBox;
-		private System.Windows.Forms.CheckBox checkBox1;
+		private System.Windows.Forms.CheckBox noOnlineSyncBox;
 		private System.Windows.Forms.NumericUpDown syncOnlineBox;
 		private System.Windows.Forms.CheckBox syncTimeBox;
 		private System.Windows.Forms.CheckBox soundsBox;
@@ -686,7 +686,7 @@ namespace Alnotor.PocketSetup
 		private System.Windows.Forms.Button setupButton;
 		private System.Windows.Forms.Button exitButton;
 		private System.Windows.Forms.Button advOpsButton;
-		private System.Windows.Forms.Timer timer1;
+		private System.Windows.Forms.Timer connectionTimer;
 		#endregion
 	}
 }

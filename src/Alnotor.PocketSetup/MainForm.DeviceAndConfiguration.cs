@@ -577,9 +577,9 @@ namespace Alnotor.PocketSetup
             return service;
         }
 
-        void checkBox1_CheckedChanged(object sender, EventArgs e)
+        void noOnlineSyncBox_CheckedChanged(object sender, EventArgs e)
         {
-            if (checkBox1.Checked)
+            if (noOnlineSyncBox.Checked)
             {
                 syncOnlineBox.Enabled = false;
             }
@@ -699,7 +699,7 @@ namespace Alnotor.PocketSetup
                     whdocsBox.Items.Add(@"\Flash File Store\Documents");
                 }
 
-                groupBox7.Enabled = selectPathEnabled;
+                documentsFolderBox.Enabled = selectPathEnabled;
             }
 
             ShowHideServerPath(serverMode);

@@ -101,16 +101,16 @@ namespace Alnotor.PocketSetup
 		#endregion
 
 		#region EventHandlers
-		private void button2_Click(object sender, System.EventArgs e)
+		private void exitButton_Click(object sender, System.EventArgs e)
 		{
 			Close();
 		}
 
-		private void button1_Click(object sender, System.EventArgs e)
+		private void setupButton_Click(object sender, System.EventArgs e)
 		{
 			try
 			{
-				timer1.Enabled = false;
+				connectionTimer.Enabled = false;
 				Setup();
 				return;
 			}
@@ -123,7 +123,7 @@ namespace Alnotor.PocketSetup
 			}
 			finally
 			{
-				timer1.Enabled = true;
+				connectionTimer.Enabled = true;
 			}
 		}
 		#endregion
@@ -191,7 +191,7 @@ namespace Alnotor.PocketSetup
 				throw new Exception("Неверное число секунд для проверки соединения.");
 			}
 			string sync = "";
-			if (checkBox1.Checked == false)
+			if (noOnlineSyncBox.Checked == false)
 			{
 				sync = syncOnlineBox.Value.ToString();
 			}
@@ -566,11 +566,11 @@ namespace Alnotor.PocketSetup
 				try
 				{
 					syncOnlineBox.Value = Convert.ToDecimal(sOnlineSync);
-					checkBox1.Checked = false;
+					noOnlineSyncBox.Checked = false;
 				}
 				catch
 				{
-					checkBox1.Checked = true;
+					noOnlineSyncBox.Checked = true;
 				}
 			}
 			if (!string.IsNullOrEmpty(config.AppSettings["blockMode"]))

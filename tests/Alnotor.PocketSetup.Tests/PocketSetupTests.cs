@@ -342,7 +342,7 @@ namespace Alnotor.PocketSetup.Tests
         public void SettingsEnableTheirDependentFields()
         {
             Field<Panel>("simplePropsPanel").Enabled = Field<Panel>("advPropsPanel").Enabled = true;
-            Field<CheckBox>("checkBox1").Checked = true;
+            Field<CheckBox>("noOnlineSyncBox").Checked = true;
             Assert.False(Field<NumericUpDown>("syncOnlineBox").Enabled);
             Field<CheckBox>("vibrateBox").Checked = true;
             Assert.True(Field<NumericUpDown>("vibrateDeviceBox").Enabled);
