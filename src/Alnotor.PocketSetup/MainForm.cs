@@ -743,8 +743,7 @@ namespace Alnotor.PocketSetup
 					MessageBox.Show("Не выбран мобильный терминал.");
 					return;
 				}
-				string activeSync;
-				activeSync = FindActiveSync();
+				string activeSync = FindActiveSync();
 				
 				if (string.IsNullOrEmpty(activeSync))
 				{
@@ -770,19 +769,18 @@ namespace Alnotor.PocketSetup
 				{
 					return;
 				}
-				string xmlNodePath = GetCorrectActualPath(string.Format(@"Presets\{0}.xml",
+				string presetPath = GetCorrectActualPath(string.Format(@"Presets\{0}.xml",
 					presetsBox.Text));
-				string frmwrk = GetConfigAttr(xmlNodePath, "framework");
+				string frmwrk = GetConfigAttr(presetPath, "framework");
 				if (string.IsNullOrEmpty(frmwrk))
 					frmwrk = "2.0";
-				string cabName = GetConfigAttr(xmlNodePath, "ini");
+				string presetIni = GetConfigAttr(presetPath, "ini");
 				string curDir = Path.GetDirectoryName(Application.ExecutablePath);
 				string iniName;
-				string root;
-				root = "";
-				if (string.IsNullOrEmpty(cabName))
+				string root = "";
+				if (string.IsNullOrEmpty(presetIni))
 				{
-					root = GetConfigAttr(xmlNodePath, "root");
+					root = GetConfigAttr(presetPath, "root");
 					if (!string.IsNullOrEmpty(root))
 					{
 						iniName = "install20." + root.Replace(" ", "_") + ".ini";
@@ -802,13 +800,11 @@ namespace Alnotor.PocketSetup
 				}
 				else
 				{
-					iniName = cabName;
+					iniName = presetIni;
 				}
-				bool cr;
 				if (!string.IsNullOrEmpty(root))
 				{
-					cr = CreateNewCab("Other", root);
-					if (!cr)
+					if (!CreateNewCab("Other", root))
 					{
 						MessageBox.Show("Не удалось создать cab или ini файл " + iniName + " для установки. Установка невозможна!",
 							this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -855,13 +851,13 @@ namespace Alnotor.PocketSetup
 				ProcessForm processForm = new ProcessForm();
 				processForm.Show();
 				SetupCommonConfigXml(rapi, remPath, documents, configPath, processForm);
-				LoadConfigXml(xmlNodePath, rapi, remPath, documents, configPath, processForm);
+				LoadConfigXml(presetPath, rapi, remPath, documents, configPath, processForm);
 				SetupCommonAddins(rapi, remPath, documents, configPath, processForm);
 				processForm.Close();
 				UpdateDeviceCode(false);
 				//copy done
 				exitCode = 2;
-				bool installFramework = GetConfigBoolAttr(xmlNodePath, "installFramework", false);
+				bool installFramework = GetConfigBoolAttr(presetPath, "installFramework", false);
 				if (installFramework)
 				{
 					DialogResult dr = DialogResult.Yes;
@@ -886,13 +882,13 @@ namespace Alnotor.PocketSetup
 				}
 				else
 				{
-					bool installNetResources = GetConfigBoolAttr(xmlNodePath, "installNETResources", true);
+					bool installNetResources = GetConfigBoolAttr(presetPath, "installNETResources", true);
 					if (installNetResources)
 					{
 						exitCode = InstallNetResources(rapi, curDir, activeSync);
 					}
 				}
-				if (NeedReboot(xmlNodePath))
+				if (NeedReboot(presetPath))
 				{
 					DialogResult reboot = MessageBox.Show("Для завершения установки необходимо перезагрузить терминал.",
 						this.Text, MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
@@ -930,8 +926,8 @@ namespace Alnotor.PocketSetup
 				{
 					MessageBox.Show("Установка успешно завершена.", Text);
 				}
-				DialogResult result2 = MessageBox.Show("Запустить приложение?", this.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
-				if (result2 != DialogResult.Yes)
+				DialogResult startAnswer = MessageBox.Show("Запустить приложение?", this.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
+				if (startAnswer != DialogResult.Yes)
 				{
 					return;
 				}
