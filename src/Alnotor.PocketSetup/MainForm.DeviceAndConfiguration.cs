@@ -147,7 +147,6 @@ namespace Alnotor.PocketSetup
                                 item_value = Convert.ChangeType(item_text_value, item_type);
                             }
 
-                            Encoding unic = Encoding.GetEncoding("UTF-16");
                             if (item_value is string)
                             {
                                 string item_text = item_value as string;
@@ -464,10 +463,10 @@ namespace Alnotor.PocketSetup
                     {
                         string dir = to.Substring(0, to.LastIndexOfAny(new[] { '\\', '/' }));
                         CreateAllDirectories(dir, rapi);
-                        DateTime cTime = DateTime.Now;
+                        DateTime startTime = DateTime.Now;
                         rapi.CopyFileToDevice(from, to, true);
                         DateTime stopTime = DateTime.Now;
-                        double mSeconds = Math.Max((double)(stopTime - cTime).TotalMilliseconds, 1);
+                        double mSeconds = Math.Max((stopTime - startTime).TotalMilliseconds, 1);
                         if (bytesInSec == 0)
                             bytesInSec = (int)(new FileInfo(from).Length / mSeconds * 1000);
                         else
@@ -504,8 +503,8 @@ namespace Alnotor.PocketSetup
             if (String.IsNullOrEmpty(dir) || dir == "\\")
                 return true;
 
-            string dirDir = Path.GetDirectoryName(dir);
-            bool res = CreateAllDirectories(dirDir, rapi);
+            string parentDir = Path.GetDirectoryName(dir);
+            bool res = CreateAllDirectories(parentDir, rapi);
             if (!res)
                 return false;
 
