@@ -200,8 +200,8 @@ namespace Alnotor.PocketSetup
 			configFile.AppSettings["webService"] = ws;
 			try
 			{
-				int di = ws.LastIndexOf("/");
-				var updateService = ws.Substring(0, di) + "/UpdateService.asmx";
+				int slashIndex = ws.LastIndexOf("/");
+				var updateService = ws.Substring(0, slashIndex) + "/UpdateService.asmx";
 				configFile.AppSettings["updateService"] = updateService;
 			}
 			catch
@@ -295,7 +295,7 @@ namespace Alnotor.PocketSetup
 					string sDiskName = "\\" + strs[1];
 					if (!rapi.DeviceFileExists(sDiskName))
 					{
-						string message = string.Format("SD-карта памяти не установлена или корневой путь {0} не существует! Вставьте SD-карту или выберите другое место для хранения документов на ТСД.", sDiskName); ;
+						string message = string.Format("SD-карта памяти не установлена или корневой путь {0} не существует! Вставьте SD-карту или выберите другое место для хранения документов на ТСД.", sDiskName);
 						Log.Write(message);
 						MessageBox.Show(message, "", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 						return false;
@@ -311,14 +311,14 @@ namespace Alnotor.PocketSetup
 			if (versionBox.SelectedIndex == 0)
 			{
 				configFile.AppSettings["osVersion"] = "";
-				configFile.AppSettings["networkName"] = this.networkNameBox.Text; ;
+				configFile.AppSettings["networkName"] = this.networkNameBox.Text;
 			}
 			else
 			{
 				configFile.AppSettings["osVersion"] = versionBox.SelectedItem.ToString();
 				if (versionBox.SelectedIndex == 1)
 				{
-					configFile.AppSettings["networkName"] = this.networkNameBox.Text; ;
+					configFile.AppSettings["networkName"] = this.networkNameBox.Text;
 				}
 				else configFile.AppSettings["networkName"] = "";
 			}
@@ -358,13 +358,13 @@ namespace Alnotor.PocketSetup
 			{
 				configFile.AppSettings["askAboutAutorun"] = askAboutAutorun;
 			}
-			foreach (var section2 in differentSections)
+			foreach (var otherSection in differentSections)
 			{
-				configFile.Join(section2);
+				configFile.Join(otherSection);
 			}
-			foreach (var section2 in differentDeviceSections)
+			foreach (var otherSection in differentDeviceSections)
 			{
-				configFile.Join(section2);
+				configFile.Join(otherSection);
 			}
 			configFile.SaveDocument();
 			return true;
@@ -413,14 +413,14 @@ namespace Alnotor.PocketSetup
 					{
 						if (!msServerIpBox.Items.Contains(adapter.IPAddress))
 						{
-							int ii = msServerIpBox.Items.Add(adapter.IPAddress);
+							int itemIndex = msServerIpBox.Items.Add(adapter.IPAddress);
 							if (index < 0)
 							{
 								if (adapter.IPAddress.StartsWith("192.168.")
 									|| adapter.IPAddress.StartsWith("10.")
 									|| adapter.IPAddress.StartsWith("172."))
 								{
-									index = ii;
+									index = itemIndex;
 								}
 							}
 						}
@@ -452,22 +452,22 @@ namespace Alnotor.PocketSetup
 			if (forDevice)
 			{
 				differentDeviceSections.Clear();
-				foreach (var section2 in config.Sections.Values)
+				foreach (var otherSection in config.Sections.Values)
 				{
-					if (section2 != config.AppSettings)
+					if (otherSection != config.AppSettings)
 					{
-						differentDeviceSections.Add(section2);
+						differentDeviceSections.Add(otherSection);
 					}
 				}
 			}
 			else
 			{
 				differentSections.Clear();
-				foreach (var section2 in config.Sections.Values)
+				foreach (var otherSection in config.Sections.Values)
 				{
-					if (section2 != config.AppSettings)
+					if (otherSection != config.AppSettings)
 					{
-						differentSections.Add(section2);
+						differentSections.Add(otherSection);
 					}
 				}
 			}
