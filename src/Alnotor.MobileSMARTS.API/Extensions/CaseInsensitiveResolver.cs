@@ -16,17 +16,17 @@ namespace Alnotor.MobileSMARTS.API.Extensions
                 //Для Upload надо получить Upload.Fields
                 foreach (var item in model.EntityContainer.Elements)
                 {
-                    var es = (EdmEntitySet)item;
-                    if (es.Name.Contains('/'))
+                    var entitySet = (EdmEntitySet)item;
+                    if (entitySet.Name.Contains('/'))
                     {
                         try
                         {
-                            string[] spSS = es.Name.Split('/');
-                            if (spSS.Length > 1)
+                            string[] nameParts = entitySet.Name.Split('/');
+                            if (nameParts.Length > 1)
                             {
-                                if (spSS[1] == typeName)
+                                if (nameParts[1] == typeName)
                                 {
-                                    find = base.ResolveType(model, es.Type.AsElementType().FullTypeName());
+                                    find = base.ResolveType(model, entitySet.Type.AsElementType().FullTypeName());
                                 }
                             }
 

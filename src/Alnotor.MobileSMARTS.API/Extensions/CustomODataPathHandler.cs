@@ -20,9 +20,9 @@ namespace Alnotor.MobileSMARTS.API.Extensions
                 return WithSubSet(base.Parse(serviceRoot, odataPath, requestContainer), subSet);
             }catch (Exception)
             {
-                var tmp = odataPath.Split('$');
-                var  prepatch = tmp[0].Replace("(", "('").Replace(")","')").Replace("(''", "('").Replace("'')", "')" );
-                return WithSubSet(base.Parse(serviceRoot, odataPath.Replace(tmp[0], prepatch), requestContainer), subSet);
+                var parts = odataPath.Split('$');
+                var  prepatch = parts[0].Replace("(", "('").Replace(")","')").Replace("(''", "('").Replace("'')", "')" );
+                return WithSubSet(base.Parse(serviceRoot, odataPath.Replace(parts[0], prepatch), requestContainer), subSet);
             }
         }
 

@@ -181,7 +181,7 @@ namespace Alnotor.MobileSMARTS.API.Extensions
             return null;
         }
 
-        private string EntitySetAction(ODataPath odataPath, HttpControllerContext controllerContext, string def = null)
+        private string EntitySetAction(ODataPath odataPath, HttpControllerContext controllerContext, string defaultAction = null)
         {
             if (controllerContext.Request.Method == HttpMethod.Post)
             {
@@ -191,8 +191,8 @@ namespace Alnotor.MobileSMARTS.API.Extensions
                     {
                         if (controllerContext.Request.Content != null)
                         {
-                            var str = controllerContext.Request.Content.ReadAsStringAsync().Result;
-                            if (!string.IsNullOrEmpty(str) && str.Substring(0, Math.Min(100,str.Length)).Replace("\r", "").Replace("\n", "").Replace(" ", "")
+                            var content = controllerContext.Request.Content.ReadAsStringAsync().Result;
+                            if (!string.IsNullOrEmpty(content) && content.Substring(0, Math.Min(100,content.Length)).Replace("\r", "").Replace("\n", "").Replace(" ", "")
                                     .Replace("\t", "")
                                     .StartsWith("{\"value\":["))
                             {
@@ -202,13 +202,13 @@ namespace Alnotor.MobileSMARTS.API.Extensions
                     }
                     catch
                     {
-                        return def;
+                        return defaultAction;
                     }
 
                 }
             }
 
-            return def;
+            return defaultAction;
         }
 
 
@@ -265,9 +265,9 @@ namespace Alnotor.MobileSMARTS.API.Extensions
                         if (actions != null && controllerContext.Request.Method == HttpMethod.Get)
                         {
 
-                            foreach (var a in actions)
+                            foreach (var action in actions)
                             {
-                                foreach (var parameter in a.GetParameters())
+                                foreach (var parameter in action.GetParameters())
                                 {
                                     if ("relatedKey" == parameter.ParameterName)
                                     {
