@@ -27,12 +27,12 @@ namespace Alnotor.MobileSMARTS.API.Docs
             var properties = type.GetProperties();
             foreach (var prop in properties)
             {
-                var nonSerializableType = prop.GetCustomAttributes(typeof(ApiNonSerializableAttribute), true);
-                if (nonSerializableType != null)
+                var attributes = prop.GetCustomAttributes(typeof(ApiNonSerializableAttribute), true);
+                if (attributes != null)
                 {
-                    foreach (var attribute in nonSerializableType)
+                    foreach (var attribute in attributes)
                     {
-                        if (nonSerializableType[0] is ApiNonSerializableAttribute att)
+                        if (attributes[0] is ApiNonSerializableAttribute att)
                         {
                             var property = schema.properties.FirstOrDefault(x =>
                                 x.Key.Equals(prop.Name, StringComparison.OrdinalIgnoreCase));

@@ -35,18 +35,18 @@ namespace Alnotor.MobileSMARTS.API.Docs
                     }
                 }
             }
-            foreach (var sr in subroutingList)
+            foreach (var subrouting in subroutingList)
             {
-                if (null != operation.tags && operation.tags.Count > 0 && operation.tags[0].StartsWith(sr.Key + "/", StringComparison.OrdinalIgnoreCase))
+                if (null != operation.tags && operation.tags.Count > 0 && operation.tags[0].StartsWith(subrouting.Key + "/", StringComparison.OrdinalIgnoreCase))
                 {
-                    var entity = operation.tags[0].Substring(sr.Key.Length + 1);
+                    var entity = operation.tags[0].Substring(subrouting.Key.Length + 1);
 
 
                     if (null != operation.responses)
                     {
                         foreach (var response in operation.responses)
                         {
-                            ProcessResponse(schemaRegistry, response.Value, entity, sr.Value, sr.Key);
+                            ProcessResponse(schemaRegistry, response.Value, entity, subrouting.Value, subrouting.Key);
                         }
 
                     }
@@ -62,7 +62,7 @@ namespace Alnotor.MobileSMARTS.API.Docs
                             }
                             else
                             {
-                                ProcessParams(schemaRegistry, parameter, entity, sr.Value, sr.Key);
+                                ProcessParams(schemaRegistry, parameter, entity, subrouting.Value, subrouting.Key);
                                 i++;
                             }
                         }
@@ -145,12 +145,12 @@ namespace Alnotor.MobileSMARTS.API.Docs
         {
             if (_schemas.ContainsKey(oldName + "." + entityName))
             {
-                var registry = _schemas[oldName + "." + entityName];
+                var cached = _schemas[oldName + "." + entityName];
                 if (!schemaRegistry.Definitions.ContainsKey(oldName + "." + entityName))
                 {
-                    schemaRegistry.Definitions.Add(oldName + "." + entityName, registry);
+                    schemaRegistry.Definitions.Add(oldName + "." + entityName, cached);
                 }
-                return registry;
+                return cached;
             }
             if (_schemas.ContainsKey(oldName + "." + entityName))
             {
@@ -170,35 +170,35 @@ namespace Alnotor.MobileSMARTS.API.Docs
             switch (subrouting)
             {
                 case "Docs":
-                    var dts = Alnotor.Warehouse.Environment.Current.DocumentTypes.FindByUni(entityName);
-                    if (null != dts && dts.Count > 0)
+                    var documentTypes = Alnotor.Warehouse.Environment.Current.DocumentTypes.FindByUni(entityName);
+                    if (null != documentTypes && documentTypes.Count > 0)
                     {
-                        fields = dts[0].Fields;
+                        fields = documentTypes[0].Fields;
                     }
                     break;
                 case "Tables":
-                    var dt = Alnotor.Warehouse.Environment.Current.Tables.FindByUni(entityName);
-                    if (null != dt)
+                    var tableInfo = Alnotor.Warehouse.Environment.Current.Tables.FindByUni(entityName);
+                    if (null != tableInfo)
                     {
-                        fields = dt.Fields;
+                        fields = tableInfo.Fields;
                     }
                     break;
             }
 
             if (null != fields)
             {
-                foreach (var f in fields)
+                foreach (var field in fields)
                 {
-                    if (null != f)
+                    if (null != field)
                     {
-                        if (string.IsNullOrEmpty(f.ValueTemplate))
+                        if (string.IsNullOrEmpty(field.ValueTemplate))
                         {
-                            var name = ToLowerFirstChar(f.Uni);
+                            var name = ToLowerFirstChar(field.Uni);
                             if (!schema.properties.ContainsKey(name))
                             {
-                                var s = schemaRegistry.GetOrRegister(f.FieldNativeType);
-                                s.description = f.Comment;
-                                schema.properties.Add(name, s);
+                                var fieldSchema = schemaRegistry.GetOrRegister(field.FieldNativeType);
+                                fieldSchema.description = field.Comment;
+                                schema.properties.Add(name, fieldSchema);
                             }
                         }
                     }

@@ -14,12 +14,12 @@ namespace Alnotor.MobileSMARTS.API.Secutity
 
         public AuthorizationPermitAttribute(params RoleUserGroup[] roleNames)
 		{
-			string s = string.Empty;
+			string roleList = string.Empty;
 			foreach (var roleName in roleNames)
 			{
-				s += roleName + ",";
+				roleList += roleName + ",";
 			}
-			Roles = s;
+			Roles = roleList;
             FillRolesPermit();
         }
 
@@ -40,9 +40,9 @@ namespace Alnotor.MobileSMARTS.API.Secutity
             {
 				return false;
 			}
-			foreach (string _role in _rolesPermit)
+			foreach (string role in _rolesPermit)
 			{
-				if (principal.IsInRole(_role))
+				if (principal.IsInRole(role))
 				{
 					return true;
 				}
