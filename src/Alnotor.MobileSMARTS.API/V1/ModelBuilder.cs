@@ -40,7 +40,7 @@ namespace Alnotor.MobileSMARTS.API.V1
         /// Generates a metadata model for Web API using OData V4 CBA.
         /// </summary>
         /// <returns>The metadata model.</returns>
-        public IEdmModel GetModelE(Action onChanged)
+        public IEdmModel GetModel(Action onChanged)
         {
             if (_isModelCahnged)
             {
@@ -54,7 +54,7 @@ namespace Alnotor.MobileSMARTS.API.V1
                 users.Ignore(p => p.Fields);
                 users.Ignore(p => p.WarehouseIdsString);
 
-                var wh = builder.EntitySet<Warehouse.Warehouse>("Warehouses").EntityType.HasKey(p => p.Id);
+                var warehouses = builder.EntitySet<Warehouse.Warehouse>("Warehouses").EntityType.HasKey(p => p.Id);
 
                 var devices = builder.EntitySet<DeviceInfo>("Devices").EntityType.HasKey(p => p.DeviceId);
                 devices.Ignore(p => p.Fields);
@@ -124,31 +124,30 @@ namespace Alnotor.MobileSMARTS.API.V1
 
                 {
                     // Add registered connector extensions
-                    System.Collections.IEnumerable list = BaseRuntimeContext.Current.PluginManager.AllPlugins;
-                    bool isBuild = false;
-                    foreach (object o in list)
+                    bool hasApiGroups = false;
+                    foreach (object plugin in BaseRuntimeContext.Current.PluginManager.AllPlugins)
                     {
-                        if (o is IApiExtenderPlugin)
+                        if (plugin is IApiExtenderPlugin)
                         {
-                            foreach (IApiGroup iApiGroup in ((IApiExtenderPlugin)o).ApiGroup)
+                            foreach (IApiGroup apiGroup in ((IApiExtenderPlugin)plugin).ApiGroup)
                             {
                                 try
                                 {
-                                    builder.EntitySet<ObjectWrapper>("Plugins/" + iApiGroup.Id);
-                                    isBuild = true;
+                                    builder.EntitySet<ObjectWrapper>("Plugins/" + apiGroup.Id);
+                                    hasApiGroups = true;
                                 }
                                 catch (Exception e)
                                 {
-                                    Log.Write("Ошибка добавления расширения коннектора для api: " + o + " - " + iApiGroup.Id, e);
+                                    Log.Write("Ошибка добавления расширения коннектора для api: " + plugin + " - " + apiGroup.Id, e);
                                 }
                             }
                         }
                     }
 
-                    if (isBuild)
+                    if (hasApiGroups)
                     {
-                        var docsSw = builder.EntitySet<ObjectWrapper>("Plugins");
-                        docsSw.EntityType.HasKey(t => t.Id);
+                        var plugins = builder.EntitySet<ObjectWrapper>("Plugins");
+                        plugins.EntityType.HasKey(t => t.Id);
                     }
                 }
 

@@ -80,7 +80,7 @@ namespace Alnotor.MobileSMARTS.API.V1
             config.IncludeErrorDetailPolicy = IncludeErrorDetailPolicy.Always;
 
             // multiple API version
-            config.MapODataServiceRoute("V1RouteVersioning", ApiPrefix, builder => builder.AddService(ServiceLifetime.Scoped, sp => _builder.GetModelE(OnModelChanged))
+            config.MapODataServiceRoute("V1RouteVersioning", ApiPrefix, builder => builder.AddService(ServiceLifetime.Scoped, sp => _builder.GetModel(OnModelChanged))
                 .AddService<IEnumerable<IODataRoutingConvention>>(ServiceLifetime.Singleton, sp => routes)
                 .AddService<ODataResourceDeserializer, MSODataResourceDeserializer>(ServiceLifetime.Singleton)
                 .AddService<ODataResourceSetDeserializer, MSODataResourceSetDeserializer>(ServiceLifetime.Singleton)
@@ -93,18 +93,18 @@ namespace Alnotor.MobileSMARTS.API.V1
 
             config.Count().Filter().OrderBy().Expand().Select().MaxTop(null);
 
-            var apiConfig = config.Services.GetService(typeof(IHttpControllerSelector)) as Extensions.ODataVersionControllerSelector;
-            if (apiConfig != null)
-                apiConfig.RouteVersionSuffixMapping.Add("V1RouteVersioning", "V1");
+            var controllerSelector = config.Services.GetService(typeof(IHttpControllerSelector)) as Extensions.ODataVersionControllerSelector;
+            if (controllerSelector != null)
+                controllerSelector.RouteVersionSuffixMapping.Add("V1RouteVersioning", "V1");
 
-            string evelopeNameApp = Warehouse.Main.AppInstance.AppName;
+            string appName = Warehouse.Main.AppInstance.AppName;
             
             config.EnableSwagger(c =>
             {
                 c.MultipleApiVersions((apiDesc, targetApiVersion) => ResolveVersionSupportByRouteConstraint(apiDesc, targetApiVersion),
                     (vc) =>
                     {
-                        vc.Version("v1", evelopeNameApp + " API");
+                        vc.Version("v1", appName + " API");
                     });
 
                 string rootFolder = AppDomain.CurrentDomain.BaseDirectory;
@@ -155,11 +155,11 @@ namespace Alnotor.MobileSMARTS.API.V1
                 string hostHeadervalue = request.Headers.Host;
                 if (!string.IsNullOrEmpty(hostHeadervalue) && hostHeadervalue.Contains(":"))
                 {
-                    string[] arr = hostHeadervalue.Split(':');
-                    if (arr.Length == 2)
+                    string[] hostParts = hostHeadervalue.Split(':');
+                    if (hostParts.Length == 2)
                     {
-                        uriHost = arr[0];
-                        uriPort = arr[1];
+                        uriHost = hostParts[0];
+                        uriPort = hostParts[1];
                     }
                 }
 
@@ -173,10 +173,10 @@ namespace Alnotor.MobileSMARTS.API.V1
 
         private static void InitFormatter(HttpConfiguration config)
         {
-            var odataFormatter = config.Formatters.JsonFormatter;
-            if (odataFormatter != null)
+            var jsonFormatter = config.Formatters.JsonFormatter;
+            if (jsonFormatter != null)
             {
-                var jsonSerializerSettings = odataFormatter.SerializerSettings;
+                var jsonSerializerSettings = jsonFormatter.SerializerSettings;
                 if (jsonSerializerSettings != null)
                 {
                     var jsonContractResolver = jsonSerializerSettings.ContractResolver as JsonContractResolver;
@@ -211,9 +211,9 @@ namespace Alnotor.MobileSMARTS.API.V1
                     value = description.RelativePath.Substring(offset);
                     if (value.EndsWith("EndUpdate") || value.EndsWith("BeginUpdate") || value.EndsWith("BeginOverwrite") || value.EndsWith("EndOverwrite"))
                     {
-                        int ind = value.LastIndexOf("/");
-                        if (ind > 0)
-                            value = value.Substring(0, ind);
+                        int slashIndex = value.LastIndexOf("/");
+                        if (slashIndex > 0)
+                            value = value.Substring(0, slashIndex);
                     }
                 }
             }
