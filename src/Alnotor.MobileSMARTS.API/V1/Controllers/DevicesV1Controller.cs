@@ -81,10 +81,10 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 
         private void AddOrUpdateEntity(DeviceInfo entity)
         {
-            var res_item = DeviceStorage.Devices.FindByDeviceId(entity.DeviceId);
-            if (res_item != null)
+            var existing = DeviceStorage.Devices.FindByDeviceId(entity.DeviceId);
+            if (existing != null)
             {
-                DeviceStorage.Devices.Remove(res_item);
+                DeviceStorage.Devices.Remove(existing);
             }
             DeviceStorage.Devices.Add(entity);
         }
@@ -97,17 +97,17 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             if (!ModelState.IsValid)
                 return BadRequest(ModelState);
 
-            var course = DeviceStorage.Devices.FindByDeviceId(key);
-            if (course == null)
+            var device = DeviceStorage.Devices.FindByDeviceId(key);
+            if (device == null)
                 return NotFound();
 
             // Only the properties sent in the request change on the stored device, which is
             // updated in place.
-            product.Patch(course);
+            product.Patch(device);
 
             DeviceStorage.Persist();
 
-            return Updated(course);
+            return Updated(device);
         }
 
 
@@ -121,10 +121,10 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 
             // Works as an upsert: an unknown key simply adds the body. The body's own DeviceId is
             // stored as sent, not checked against key.
-            var res_item = DeviceStorage.Devices.FindByDeviceId(key);
-            if (res_item != null)
+            var existing = DeviceStorage.Devices.FindByDeviceId(key);
+            if (existing != null)
             {
-                DeviceStorage.Devices.Remove(res_item);
+                DeviceStorage.Devices.Remove(existing);
             }
             AddOrUpdateEntity(update);
 
@@ -140,10 +140,10 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
         {
             // Returns 204 even for an unknown key. Storage is persisted only when something was
             // removed.
-            var res_item = DeviceStorage.Devices.FindByDeviceId(key);
-            if (res_item != null)
+            var existing = DeviceStorage.Devices.FindByDeviceId(key);
+            if (existing != null)
             {
-                DeviceStorage.Devices.Remove(res_item);
+                DeviceStorage.Devices.Remove(existing);
                 DeviceStorage.Persist();
             }
 

@@ -217,14 +217,14 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 tableName = table.Name;
             }
 
-            var tables = entity.Tables.FindByName(tableName);
-            if (tables == null)
+            var documentTable = entity.Tables.FindByName(tableName);
+            if (documentTable == null)
             {
                 foreach (DocumentTable tableItem in entity.Tables)
                 {
                     if (tableItem != null && tableItem.Info != null && tableItem.Info.Uni == dynamicProperty)
                     {
-                        tables = tableItem;
+                        documentTable = tableItem;
                         break;
                     }
                 }
@@ -232,12 +232,12 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 
             ExpandableExtension.SetOkReturnType(typeof(RowCollection), this.Request);
 
-            if (tables == null)
+            if (documentTable == null)
             {
                 return (new RowCollection()).AsQueryable();
             }
 
-            return tables.Rows.AsQueryable();
+            return documentTable.Rows.AsQueryable();
         }
 
         [EnableQuery]
@@ -254,14 +254,14 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 tableName = table.Name;
             }
 
-            var tables = entity.Tables.FindByName(tableName);
-            if (tables == null)
+            var documentTable = entity.Tables.FindByName(tableName);
+            if (documentTable == null)
             {
                 foreach (DocumentTable tableItem in entity.Tables)
                 {
                     if (tableItem != null && tableItem.Info != null && tableItem.Info.Uni == dynamicProperty)
                     {
-                        tables = tableItem;
+                        documentTable = tableItem;
                         break;
                     }
                 }
@@ -269,12 +269,12 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 
             ExpandableExtension.SetOkReturnType(typeof(RowCollection), this.Request);
 
-            if (tables == null)
+            if (documentTable == null)
             {
                 return (new RowCollection()).AsQueryable();
             }
 
-            return tables.Rows.AsQueryable();
+            return documentTable.Rows.AsQueryable();
         }
 
         [EnableQuery]
@@ -416,12 +416,12 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             if (entity == null)
                 return StatusCode(HttpStatusCode.NotFound);
 
-            var diCount = new DocumentItemCollection();
-            diCount.Add(declaredItem);
+            var items = new DocumentItemCollection();
+            items.Add(declaredItem);
 
             _scheduler.BeginUpdate(entity);
 
-            _scheduler.Update(entity, diCount);
+            _scheduler.Update(entity, items);
 
             return Ok(declaredItem);
         }
@@ -432,12 +432,12 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             if (entity == null)
                 return StatusCode(HttpStatusCode.NotFound);
 
-            var diCount = new DocumentItemCollection();
-            diCount.Add(declaredItem);
+            var items = new DocumentItemCollection();
+            items.Add(declaredItem);
 
             _scheduler.BeginUpdate(entity);
 
-            _scheduler.Update(entity, diCount);
+            _scheduler.Update(entity, items);
 
             return Ok(declaredItem);
         }
@@ -459,10 +459,10 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
 
             declaredItem.Patch(oldDeclaredItem);
 
-            var diCount = new DocumentItemCollection();
-            diCount.Add(oldDeclaredItem);
+            var items = new DocumentItemCollection();
+            items.Add(oldDeclaredItem);
 
-            _scheduler.Update(entity, diCount);
+            _scheduler.Update(entity, items);
 
             return Ok(oldDeclaredItem);
         }
@@ -484,9 +484,9 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             return StatusCode(HttpStatusCode.NoContent);
         }
 
-        private DocumentCollection GetDocsByTypeName(string doctypename)
+        private DocumentCollection GetDocsByTypeName(string typeUni)
         {
-            var documentTypeCollection = Alnotor.Warehouse.Environment.Current.DocumentTypes.FindByUni(doctypename);
+            var documentTypeCollection = Alnotor.Warehouse.Environment.Current.DocumentTypes.FindByUni(typeUni);
             if (documentTypeCollection != null && documentTypeCollection.Count > 0)
             {
                 string docTypeName = documentTypeCollection[0].Name;

@@ -56,7 +56,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
                 return BadRequest(ModelState);
             }
 
-            bool hasNoRecords = ProductsBook.Current.Products.FindById(entity.Id) != null ? true : false;
+            bool exists = ProductsBook.Current.Products.FindById(entity.Id) != null;
 
             var entityCollection = new ProductCollection();
             entityCollection.Add(entity);
@@ -64,7 +64,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             _scheduler.BeginUpdate(typeof(ProductsBook), false);            
             _scheduler.Update(typeof(ProductsBook), entityCollection);
 
-            if (hasNoRecords)
+            if (exists)
             {
                 return Updated(entity);
             }
@@ -104,7 +104,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             }
 
             update.Id = key;
-            bool hasNoRecords = ProductsBook.Current.Products.FindById(key) != null ? true : false;
+            bool exists = ProductsBook.Current.Products.FindById(key) != null;
 
             var entityCollection = new ProductCollection();
             entityCollection.Add(update);
@@ -112,7 +112,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Controllers
             _scheduler.BeginUpdate(typeof(ProductsBook), false);
             _scheduler.Update(typeof(ProductsBook), entityCollection);
 
-            if (hasNoRecords)
+            if (exists)
             {
                 return Updated(update);
             }

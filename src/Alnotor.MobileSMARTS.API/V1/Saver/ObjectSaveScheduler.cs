@@ -64,7 +64,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
 
 
         /// <summary>
-        /// Arms the timer only when it is not running. Period -1 makes it fire once, so each
+        /// Arms the timer only when it is not running. Period Timeout.Infinite makes it fire once, so each
         /// ProcessDocuments pass must rearm it through RestartTimer.
         /// </summary>
         private void StartTimer()
@@ -77,7 +77,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
                 if (_timerStarted == false)
                 {
                     timeOut = GetTimeOut();
-                    _timer.Change(timeOut, -1);
+                    _timer.Change(timeOut, Timeout.Infinite);
                     _timerStarted = true;
                     _lastStartTime = DateTime.Now;
                 }
@@ -102,18 +102,18 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
                 {
                     if (time == int.MinValue && _docs.Count == 0)
                     {
-                        _timer.Change(-1, -1);
+                        _timer.Change(Timeout.Infinite, Timeout.Infinite);
                         _timerStarted = false;
                     }
                     else
                         if (time >= 500)
                         {
-                            _timer.Change(time + 500, -1);
+                            _timer.Change(time + 500, Timeout.Infinite);
                         }
                         else
                             if (time < 500)
                             {
-                                _timer.Change(500, -1);
+                                _timer.Change(500, Timeout.Infinite);
                             }
                 }
                 catch (Exception)
@@ -149,7 +149,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
                         if (_timer != null && _timerStarted == true && inProcess == false)
                         {
                             _lastStartTime = DateTime.Now;
-                            _timer.Change(500, -1);
+                            _timer.Change(500, Timeout.Infinite);
                         }
                     }
                 }
@@ -316,7 +316,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
         /// tracks the smallest remaining wait for RestartTimer. The finally block clears inProcess
         /// and rearms the timer even if the scan throws.
         /// </summary>
-        private void ProcessDocuments(object obj)
+        private void ProcessDocuments(object state)
         {
             if (_timer == null)
                 return;
@@ -325,7 +325,7 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
             lock (_timer)
             {
                 inProcess = true;
-                _timer.Change(-1, -1);
+                _timer.Change(Timeout.Infinite, Timeout.Infinite);
                 int minBoundTime = int.MinValue;
                 try
                 {
@@ -354,9 +354,9 @@ namespace Alnotor.MobileSMARTS.API.V1.Saver
                             }
                             else
                             {
-                                var extT = timeOut - elapsedSpan.TotalMilliseconds;
-                                if (minBoundTime == int.MinValue || extT < minBoundTime)
-                                    minBoundTime = (int)extT;
+                                var remaining = timeOut - elapsedSpan.TotalMilliseconds;
+                                if (minBoundTime == int.MinValue || remaining < minBoundTime)
+                                    minBoundTime = (int)remaining;
                             }
                         }
                         catch
