@@ -44,9 +44,9 @@ namespace MobileSMARTSUpdater.GUI
             this.DataContext = this;
         }
 
-        private void Window_Loaded(object sender, RoutedEventArgs en)
+        private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            ThreadPool.QueueUserWorkItem((e) =>
+            ThreadPool.QueueUserWorkItem((state) =>
             {
                 manager = new AppsManager();
 
@@ -67,8 +67,8 @@ namespace MobileSMARTSUpdater.GUI
                         UpdateRequestor.Instance.RefreshApps();
                     }
 
-                    var crcs = UpdateRequestor.Instance.Updates
-                        .GroupBy((test) => (test is UpdatePlatformInfo) ? "Platform" : test.AppInstance.AppId)
+                    var firstUpdates = UpdateRequestor.Instance.Updates
+                        .GroupBy((update) => (update is UpdatePlatformInfo) ? "Platform" : update.AppInstance.AppId)
                         .Select(grp => grp.First())
                         ;
                    
@@ -76,7 +76,7 @@ namespace MobileSMARTSUpdater.GUI
                     (System.Action)(
                         () =>
                         {
-                            foreach(var upd in crcs)
+                            foreach(var upd in firstUpdates)
                             {
                                 Updates.Add(upd);
                             }
@@ -164,10 +164,10 @@ namespace MobileSMARTSUpdater.GUI
             {
                 DownloadProgressForm frm = new Alnotor.Infrastructure.Forms.DownloadProgressForm();
 
-                UpdatePlatformInfo pl = e.Parameter as UpdatePlatformInfo;
+                UpdatePlatformInfo platformUpdate = e.Parameter as UpdatePlatformInfo;
 
-                if (pl != null) {
-                    frm.ServerPath = pl.UpdDescrUpgr.FilePath;
+                if (platformUpdate != null) {
+                    frm.ServerPath = platformUpdate.UpdDescrUpgr.FilePath;
                 }
                 else { return; }
 
@@ -198,10 +198,10 @@ namespace MobileSMARTSUpdater.GUI
                 {
                     DownloadProgressForm frm = new Alnotor.Infrastructure.Forms.DownloadProgressForm();
 
-                    UpdatePlatformInfo pl = e.Parameter as UpdatePlatformInfo;
+                    UpdatePlatformInfo platformUpdate = e.Parameter as UpdatePlatformInfo;
 
-                    if (pl != null) {
-                        frm.ServerPath = pl.UpdDescr.FilePath;
+                    if (platformUpdate != null) {
+                        frm.ServerPath = platformUpdate.UpdDescr.FilePath;
                     }
                     else { return; }
 
@@ -295,13 +295,13 @@ namespace MobileSMARTSUpdater.GUI
         private void UpdateDB(UpdateInfo instance, AppDescriptionTemplateReference adtr)
         {
             // запускаем AppsManager
-            string updaterPath = Path.Combine(FolderInfo.GetPlatformAppsManagerPath(), "AppsManager.exe");
+            string appsManagerPath = Path.Combine(FolderInfo.GetPlatformAppsManagerPath(), "AppsManager.exe");
             StringBuilder args = new StringBuilder();
             args.Append(" ");
 
             args.AppendFormat("\"{0}\"", adtr.TemplateFileName);
 
-            System.Diagnostics.Process.Start(updaterPath, args.ToString());
+            System.Diagnostics.Process.Start(appsManagerPath, args.ToString());
             return;
         }
 
