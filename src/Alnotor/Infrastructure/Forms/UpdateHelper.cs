@@ -42,9 +42,9 @@ namespace Alnotor.Infrastructure.Forms {
             var templatesPath = manager.GetTemplatesPath();
             var destFileName = string.Format("{0}_{1}.mstmpl", Path.GetFileNameWithoutExtension(templatePath),
                 version.ToString());
-            var templP = Path.Combine(templatesPath, destFileName);
-            File.Copy(templatePath, templP, true);
-            return templP;
+            var copyPath = Path.Combine(templatesPath, destFileName);
+            File.Copy(templatePath, copyPath, true);
+            return copyPath;
         }
 
         /// <summary>
@@ -60,17 +60,17 @@ namespace Alnotor.Infrastructure.Forms {
             var isTypeconnect = false;
 
             //формируем параметры настроек для присвоения при запуске
-            object obj = ((Alnotor.Common.SettingsValueBase)settings).GetValue("OneCconfigId") ?? "";
-            if (!string.IsNullOrEmpty(obj.ToString()))
+            object value = settings.GetValue("OneCconfigId") ?? "";
+            if (!string.IsNullOrEmpty(value.ToString()))
             {
-                options += " -OneCconfigId " + obj;
+                options += " -OneCconfigId " + value;
                 isConfig = true;
             }
 
-            obj = ((Alnotor.Common.SettingsValueBase)settings).GetValue("TsdConnectionType") ?? "";
-            if (!string.IsNullOrEmpty(obj.ToString()))
+            value = settings.GetValue("TsdConnectionType") ?? "";
+            if (!string.IsNullOrEmpty(value.ToString()))
             {
-                options += " -TsdConnectionType " + obj;
+                options += " -TsdConnectionType " + value;
                 isTypeconnect = true;
             }
 
@@ -117,17 +117,16 @@ namespace Alnotor.Infrastructure.Forms {
         /// <param name="isTypeconnect">Параметры соединения</param>
         public static string CheckDefaultStringParam(string line, bool isConfig, bool isTypeconnect)
         {
-            string line1 = line;
             if (!isConfig)
             {
-                line1 += " -OneCconfigId " + 0;
+                line += " -OneCconfigId " + 0;
             }
             if (!isTypeconnect)
             {
-                line1 += " -TsdConnectionType " + "NoWireOffline";
+                line += " -TsdConnectionType " + "NoWireOffline";
             }
 
-            return line1;
+            return line;
         }
 
     }
