@@ -135,8 +135,7 @@ namespace Alnotor.Infrastructure
 
         public string GetWarningUpdate()
         {
-            DateTime toDay = DateTime.Today;
-            return GetWarningUpdate(toDay);
+            return GetWarningUpdate(DateTime.Today);
         }
 
         private void TestGetWarningUpdate()
@@ -148,8 +147,7 @@ namespace Alnotor.Infrastructure
 
         public static string GetHolyDayResource(Type type)
         {
-            DateTime today = DateTime.Today;
-            return GetHolyDayResource(type, today);
+            return GetHolyDayResource(type, DateTime.Today);
         }
 
         public static string GetHolyDayResource(Type type, DateTime today)
@@ -157,16 +155,15 @@ namespace Alnotor.Infrastructure
             try
             {
                 var assembly = type.Assembly;
-                int year = today.Year;
-                string resourceId = type.Namespace + String.Format(".calendar{0}.xml", year);
+                string resourceId = type.Namespace + String.Format(".calendar{0}.xml", today.Year);
 
-                var strm = assembly.GetManifestResourceStream(resourceId);
-                if (strm == null)
+                var stream = assembly.GetManifestResourceStream(resourceId);
+                if (stream == null)
                     return null;
-                    strm.Position = 0;
-                using (System.IO.StreamReader sr1 = new System.IO.StreamReader(strm))
+                    stream.Position = 0;
+                using (System.IO.StreamReader reader = new System.IO.StreamReader(stream))
                 {
-                    return sr1.ReadToEnd();
+                    return reader.ReadToEnd();
                 }
             }
             catch (Exception)
