@@ -23,8 +23,7 @@ namespace Alnotor.Infrastructure.Forms {
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            var inst = Instance;
-            string dispStr = inst.GetAppDescription().GetDisplayString();
+            string dispStr = Instance.GetAppDescription().GetDisplayString();
         }
 
         private void cancel_Click(object sender, RoutedEventArgs e)
@@ -127,7 +126,7 @@ namespace Alnotor.Infrastructure.Forms {
                 }
             }
 
-            if (((this.backupCheck.IsChecked == (bool?)false)) && (MessageBox.Show("ВНИМАНИЕ! Вы отключили бэкап базы данных перед обновлением!\r\nЭто может привести к потере данных в случае неудачного обновления!", "Обновление базы данных Mobile SMARTS", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK))
+            if (((this.backupCheck.IsChecked == false)) && (MessageBox.Show("ВНИМАНИЕ! Вы отключили бэкап базы данных перед обновлением!\r\nЭто может привести к потере данных в случае неудачного обновления!", "Обновление базы данных Mobile SMARTS", MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK))
             {
                 return;
             }
