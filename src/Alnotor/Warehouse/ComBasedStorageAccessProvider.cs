@@ -81,7 +81,7 @@ namespace Alnotor.Warehouse
         {
             var args = new TableExchangeEventArgs { Rows = rows };
             Raise(UploadingTableEnding, args);
-            connector.SaveTable(new DocumentTable { Name = tableName, Rows = args.Rows ?? rows }, System.IO.Path.Combine("Tables", tableName + ".xml"));
+            connector.SaveTable(new DocumentTable { Name = tableName, Rows = args.Rows ?? rows }, System.IO.Path.Combine(TableStorage.TablesFolder, tableName + ".xml"));
         }
 
         public void BeginUploadCellsArr(string[] schema, bool overwrite)

@@ -144,7 +144,7 @@ namespace Alnotor.Warehouse
 
         public string GetTableVersion(string tableName)
         {
-            return FileVersion(Path.Combine("Tables", tableName + ".xml"));
+            return FileVersion(Path.Combine(TableStorage.TablesFolder, tableName + ".xml"));
         }
 
         public ProductsBook GetProducts()
@@ -168,7 +168,7 @@ namespace Alnotor.Warehouse
 
         public DocumentTable GetTable(string tableName)
         {
-            return Load<DocumentTable>(Path.Combine("Tables", tableName + ".xml")) ?? new DocumentTable { Name = tableName };
+            return Load<DocumentTable>(Path.Combine(TableStorage.TablesFolder, tableName + ".xml")) ?? new DocumentTable { Name = tableName };
         }
 
         public DocumentTable GetCells()
@@ -223,7 +223,7 @@ namespace Alnotor.Warehouse
                 Save(products, ProductsFileName);
                 return;
             }
-            products.SaveProductsIndex(AppsManager.Serializer.SerializeWithIndex(products, PathOf(ProductsFileName)), PathOf("productsIndex.txt"));
+            products.SaveProductsIndex(AppsManager.Serializer.SerializeWithIndex(products, PathOf(ProductsFileName)), PathOf(ProductsBook.IndexFileName));
         }
 
         public void SaveTable(DocumentTable table, string fileName)
