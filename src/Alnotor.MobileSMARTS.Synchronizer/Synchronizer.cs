@@ -924,21 +924,21 @@ namespace Alnotor.MobileSMARTS
 		}
 		private void UploadFile(string sourceFileName, string destFolder)
 		{
-			string path = Path.Combine(this.ExchangeFolder, sourceFileName);
-			string text = Path.Combine(destFolder, sourceFileName);
-			if (!File.Exists(path))
+			string localFile = Path.Combine(this.ExchangeFolder, sourceFileName);
+			string remoteFile = Path.Combine(destFolder, sourceFileName);
+			if (!File.Exists(localFile))
 			{
 				return;
 			}
-			if (this.IsNeedCopyToTerminal(path, text))
+			if (this.IsNeedCopyToTerminal(localFile, remoteFile))
 			{
 				try
 				{
-					this.TryCopyFileToTerminal(path, text);
+					this.TryCopyFileToTerminal(localFile, remoteFile);
 				}
 				catch
 				{
-					this.OnProgress(1, string.Format("Ошибка при копировании '{0}' в '{1}'.", path, text), false);
+					this.OnProgress(1, string.Format("Ошибка при копировании '{0}' в '{1}'.", localFile, remoteFile), false);
 					throw;
 				}
 			}
@@ -1031,25 +1031,25 @@ namespace Alnotor.MobileSMARTS
 			string[] files = Directory.GetFiles(this.ExchangeFolder, "*.xml");
 			for (int i = 0; i < files.Length; i++)
 			{
-				string text = files[i];
-				string fileName = Path.GetFileName(text);
+				string localFile = files[i];
+				string fileName = Path.GetFileName(localFile);
 				if (!fileName.StartsWith("Alnotor.", StringComparison.InvariantCultureIgnoreCase) && string.Compare(fileName, "NewProducts.xml", true) != 0)
 				{
-					Alnotor.Warehouse.Document document = this.LoadLocalDocumentSafe(text);
+					Alnotor.Warehouse.Document document = this.LoadLocalDocumentSafe(localFile);
 					if (document != null && !document.Finished)
 					{
-						string text2 = Path.Combine(remoteDatabasePath, fileName);
-						if (this.IsNeedCopyToTerminal(text, text2))
+						string remoteFile = Path.Combine(remoteDatabasePath, fileName);
+						if (this.IsNeedCopyToTerminal(localFile, remoteFile))
 						{
-							if (this.IsNeedCopyDocumentToTerminal(text2))
+							if (this.IsNeedCopyDocumentToTerminal(remoteFile))
 							{
 								try
 								{
-									this.terminal.CopyFileToDevice(text, text2, true);
+									this.terminal.CopyFileToDevice(localFile, remoteFile, true);
 								}
 								catch
 								{
-									this.OnProgress(1, string.Format("Ошибка при копировании '{0}' в '{1}'.", text, text2), false);
+									this.OnProgress(1, string.Format("Ошибка при копировании '{0}' в '{1}'.", localFile, remoteFile), false);
 									throw;
 								}
 								this.OnProgress(1, string.Format("Файл '{0}' скопирован на терминал.", fileName), false);
@@ -1064,50 +1064,50 @@ namespace Alnotor.MobileSMARTS
 							this.OnProgress(1, string.Format("Файл '{0}' не требует обновления.", fileName), false);
 						}
 						string documentProductsDir = Synchronizer.GetDocumentProductsDir(document.Id);
-						string path = Path.Combine(Path.GetDirectoryName(text), documentProductsDir);
-						if (Directory.Exists(path))
+						string productsFolder = Path.Combine(Path.GetDirectoryName(localFile), documentProductsDir);
+						if (Directory.Exists(productsFolder))
 						{
-							string[] files2 = Directory.GetFiles(path, "*.zip");
-							if (files2 != null && files2.Length != 0)
+							string[] zipFiles = Directory.GetFiles(productsFolder, "*.zip");
+							if (zipFiles != null && zipFiles.Length != 0)
 							{
-								string text3 = files2[0];
-								string fileName2 = Path.GetFileName(text3);
-								string path2 = Path.Combine(remoteDatabasePath, documentProductsDir);
-								string text4 = Path.Combine(path2, fileName2);
-								if (this.IsNeedCopyToTerminal(text3, text4))
+								string zipFile = zipFiles[0];
+								string zipFileName = Path.GetFileName(zipFile);
+								string remoteProductsFolder = Path.Combine(remoteDatabasePath, documentProductsDir);
+								string remoteZipFile = Path.Combine(remoteProductsFolder, zipFileName);
+								if (this.IsNeedCopyToTerminal(zipFile, remoteZipFile))
 								{
 									try
 									{
 										try
 										{
-											if (!this.terminal.DeviceDirectoryExists(path2))
+											if (!this.terminal.DeviceDirectoryExists(remoteProductsFolder))
 											{
-												this.terminal.CreateDeviceDirectory(path2);
+												this.terminal.CreateDeviceDirectory(remoteProductsFolder);
 											}
 										}
 										catch
 										{
-											this.OnProgress(1, string.Format("Ошибка при создании директории '{0}' справочника товаров документа '{1}'.", path2, fileName), false);
+											this.OnProgress(1, string.Format("Ошибка при создании директории '{0}' справочника товаров документа '{1}'.", remoteProductsFolder, fileName), false);
 											throw;
 										}
-										this.terminal.CopyFileToDevice(text3, text4, true);
+										this.terminal.CopyFileToDevice(zipFile, remoteZipFile, true);
 									}
 									catch
 									{
-										this.OnProgress(1, string.Format("Ошибка при копировании справочника товаров документа, '{0}' в '{1}'.", fileName2, text4), false);
+										this.OnProgress(1, string.Format("Ошибка при копировании справочника товаров документа, '{0}' в '{1}'.", zipFileName, remoteZipFile), false);
 										throw;
 									}
-									this.OnProgress(1, string.Format("Файл '{0}' справочника товаров документа '{1}' скопирован на терминал.", fileName2, fileName), false);
+									this.OnProgress(1, string.Format("Файл '{0}' справочника товаров документа '{1}' скопирован на терминал.", zipFileName, fileName), false);
 								}
 								else
 								{
-									this.OnProgress(1, string.Format("Файл '{0}' справочника товаров документа '{1}' не требует обновления.", fileName2, fileName), false);
+									this.OnProgress(1, string.Format("Файл '{0}' справочника товаров документа '{1}' не требует обновления.", zipFileName, fileName), false);
 								}
 							}
 						}
 						if (this.sustainArchive)
 						{
-							this.BackupUpload(text);
+							this.BackupUpload(localFile);
 						}
 					}
 				}
@@ -1118,18 +1118,18 @@ namespace Alnotor.MobileSMARTS
 			string[] files = Directory.GetFiles(this.ExchangeFolder, "d_*.xml");
 			for (int i = 0; i < files.Length; i++)
 			{
-				string text = files[i];
-				string fileName = Path.GetFileName(text);
-				string text2 = Path.Combine(remoteDatabasePath, fileName);
-				if (this.IsNeedCopyToTerminal(text, text2))
+				string localFile = files[i];
+				string fileName = Path.GetFileName(localFile);
+				string remoteFile = Path.Combine(remoteDatabasePath, fileName);
+				if (this.IsNeedCopyToTerminal(localFile, remoteFile))
 				{
 					try
 					{
-						this.terminal.CopyFileToDevice(text, text2, true);
+						this.terminal.CopyFileToDevice(localFile, remoteFile, true);
 					}
 					catch
 					{
-						this.OnProgress(1, string.Format("Ошибка при копировании файла описания документа '{0}' в '{1}'.", text, text2), false);
+						this.OnProgress(1, string.Format("Ошибка при копировании файла описания документа '{0}' в '{1}'.", localFile, remoteFile), false);
 						throw;
 					}
 					this.OnProgress(1, string.Format("Файл описания документа '{0}' скопирован на терминал.", fileName), false);
@@ -1142,33 +1142,32 @@ namespace Alnotor.MobileSMARTS
 		}
 		private void UploadTables(string remoteDatabasePath)
 		{
-			string text = Path.Combine(this.ExchangeFolder, "Tables");
-			if (!Directory.Exists(text))
+			string tablesFolder = Path.Combine(this.ExchangeFolder, "Tables");
+			if (!Directory.Exists(tablesFolder))
 			{
 				return;
 			}
-			IEnumerable<string> enumerable = Directory.GetFiles(text, "*.xml").Union(from t in Directory.GetFiles(text, "*.sqlite")
-			                                                                         select t);
-			string text2 = Path.Combine(remoteDatabasePath, "Tables");
+			IEnumerable<string> files = Directory.GetFiles(tablesFolder, "*.xml").Union(Directory.GetFiles(tablesFolder, "*.sqlite"));
+			string remoteTablesFolder = Path.Combine(remoteDatabasePath, "Tables");
 			this.VerifyTerminalFolders(new string[]
 			{
-				text2
+				remoteTablesFolder
 			});
-			foreach (string text3 in enumerable)
+			foreach (string file in files)
 			{
-				string fileName = Path.GetFileName(text3);
-				if (string.Compare(Path.GetExtension(text3), ".sqlite") == 0 || this.CheckLocalFileIsXMLTableFile(text3))
+				string fileName = Path.GetFileName(file);
+				if (string.Compare(Path.GetExtension(file), ".sqlite") == 0 || this.CheckLocalFileIsXMLTableFile(file))
 				{
-					string text4 = Path.Combine(text2, fileName);
-					if (this.IsNeedCopyToTerminal(text3, text4))
+					string remoteFile = Path.Combine(remoteTablesFolder, fileName);
+					if (this.IsNeedCopyToTerminal(file, remoteFile))
 					{
 						try
 						{
-							this.terminal.CopyFileToDevice(text3, text4, true);
+							this.terminal.CopyFileToDevice(file, remoteFile, true);
 						}
 						catch
 						{
-							this.OnProgress(1, string.Format("Ошибка при копировании файла таблицы '{0}' в '{1}'.", text3, text4), false);
+							this.OnProgress(1, string.Format("Ошибка при копировании файла таблицы '{0}' в '{1}'.", file, remoteFile), false);
 							throw;
 						}
 						this.OnProgress(1, string.Format("Файл таблицы '{0}' скопирован на терминал.", fileName), false);
@@ -1242,21 +1241,21 @@ namespace Alnotor.MobileSMARTS
 		}
 		private void UploadCommonFiles(string remoteDatabasePath)
 		{
-			List<string> list = Directory.GetFiles(this.ExchangeFolder, "*.resources").ToList<string>();
-			list.Add(Path.Combine(this.ExchangeFolder, "appInfo.xml"));
-			foreach (string text in list)
+			List<string> files = Directory.GetFiles(this.ExchangeFolder, "*.resources").ToList<string>();
+			files.Add(Path.Combine(this.ExchangeFolder, "appInfo.xml"));
+			foreach (string localFile in files)
 			{
-				string fileName = Path.GetFileName(text);
-				string text2 = Path.Combine(remoteDatabasePath, fileName);
-				if (this.IsNeedCopyToTerminal(text, text2))
+				string fileName = Path.GetFileName(localFile);
+				string remoteFile = Path.Combine(remoteDatabasePath, fileName);
+				if (this.IsNeedCopyToTerminal(localFile, remoteFile))
 				{
 					try
 					{
-						this.terminal.CopyFileToDevice(text, text2, true);
+						this.terminal.CopyFileToDevice(localFile, remoteFile, true);
 					}
 					catch
 					{
-						this.OnProgress(1, string.Format("Ошибка при копировании файла '{0}' в '{1}'.", text, text2), false);
+						this.OnProgress(1, string.Format("Ошибка при копировании файла '{0}' в '{1}'.", localFile, remoteFile), false);
 						throw;
 					}
 					this.OnProgress(1, string.Format("Файл '{0}' скопирован на терминал.", fileName), false);
@@ -1297,24 +1296,24 @@ namespace Alnotor.MobileSMARTS
 					throw new SyncException("Не найдена папка MobileSMARTS на терминале.");
 				}
 				string terminalDocumentsFolder = this.GetTerminalDocumentsFolder(remoteAppPath);
-				string text = Path.Combine(terminalDocumentsFolder, appInfoForConnectedTerminal.Id);
+				string remoteDatabaseFolder = Path.Combine(terminalDocumentsFolder, appInfoForConnectedTerminal.Id);
 				this.VerifyTerminalFolders(new string[]
 				{
 					terminalDocumentsFolder,
-					text
+					remoteDatabaseFolder
 				});
-				this.UploadFile("Alnotor.Warehouse.Environment.xml", text);
-				this.UploadFile("Alnotor.Warehouse.PalletsBook.xml", text);
-				this.UploadFile("Alnotor.Warehouse.ClassificatorsBook.xml", text);
-				this.UploadFile("Alnotor.Warehouse.Authorization.xml", text);
-				this.UploadFile("Alnotor.Warehouse.Cells.sqlite", text);
-				this.UploadProductsBook(text);
-				this.UploadDocuments(text);
-				this.UploadDocumentDescriptions(text);
-				this.UploadTables(text);
-				this.UploadCommonFiles(text);
+				this.UploadFile("Alnotor.Warehouse.Environment.xml", remoteDatabaseFolder);
+				this.UploadFile("Alnotor.Warehouse.PalletsBook.xml", remoteDatabaseFolder);
+				this.UploadFile("Alnotor.Warehouse.ClassificatorsBook.xml", remoteDatabaseFolder);
+				this.UploadFile("Alnotor.Warehouse.Authorization.xml", remoteDatabaseFolder);
+				this.UploadFile("Alnotor.Warehouse.Cells.sqlite", remoteDatabaseFolder);
+				this.UploadProductsBook(remoteDatabaseFolder);
+				this.UploadDocuments(remoteDatabaseFolder);
+				this.UploadDocumentDescriptions(remoteDatabaseFolder);
+				this.UploadTables(remoteDatabaseFolder);
+				this.UploadCommonFiles(remoteDatabaseFolder);
 				this.UploadLicenses(remoteAppPath, appInfoForConnectedTerminal);
-				this.WriteUpdateFile(this.ExchangeFolder, text);
+				this.WriteUpdateFile(this.ExchangeFolder, remoteDatabaseFolder);
 				if (this.RunClient(remoteAppPath))
 				{
 					this.OnProgress(10, "Запуск клиента.", false);
