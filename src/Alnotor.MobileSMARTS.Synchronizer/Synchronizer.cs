@@ -869,36 +869,36 @@ namespace Alnotor.MobileSMARTS
 			{
 				throw new Exception("Файл настроек не найден на терминале по пути: " + deviceFilePath);
 			}
-			string text = this.ExchangeFolder;
-			if (string.IsNullOrEmpty(text) || !Directory.Exists(text))
+			string localFolder = this.ExchangeFolder;
+			if (string.IsNullOrEmpty(localFolder) || !Directory.Exists(localFolder))
 			{
-				text = Path.Combine(this.GetTempPath(), "MsDownloadDocuments");
+				localFolder = Path.Combine(this.GetTempPath(), "MsDownloadDocuments");
 			}
-			if (!Directory.Exists(text))
+			if (!Directory.Exists(localFolder))
 			{
-				Directory.CreateDirectory(text);
+				Directory.CreateDirectory(localFolder);
 			}
-			string text2 = Path.Combine(text, "MobileSMARTS.exe.config");
-			this.terminal.CopyFileFromDevice(text2, deviceFilePath, true);
-			string text3;
+			string localConfigFile = Path.Combine(localFolder, "MobileSMARTS.exe.config");
+			this.terminal.CopyFileFromDevice(localConfigFile, deviceFilePath, true);
+			string documentsPath;
 			try
 			{
-				Special.Configuration.ConfigurationFile configurationFile = new Special.Configuration.ConfigurationFile(text2);
-				text3 = configurationFile.AppSettings["documentsPath"];
-				if (string.IsNullOrEmpty(text3))
+				Special.Configuration.ConfigurationFile configurationFile = new Special.Configuration.ConfigurationFile(localConfigFile);
+				documentsPath = configurationFile.AppSettings["documentsPath"];
+				if (string.IsNullOrEmpty(documentsPath))
 				{
-					text3 = Path.Combine(appPath, "Documents");
+					documentsPath = Path.Combine(appPath, "Documents");
 				}
 			}
 			finally
 			{
-				File.Delete(text2);
+				File.Delete(localConfigFile);
 			}
-			if (!this.terminal.DeviceFileExists(text3))
+			if (!this.terminal.DeviceFileExists(documentsPath))
 			{
-				this.terminal.CreateDeviceDirectory(text3);
+				this.terminal.CreateDeviceDirectory(documentsPath);
 			}
-			return text3;
+			return documentsPath;
 		}
 		private void TryCopyFileToTerminal(string sourceFileName, string destFileName)
 		{
@@ -1450,7 +1450,7 @@ namespace Alnotor.MobileSMARTS
 		}
 		private bool IsNeedCopyDocumentToTerminal(string strRemoteFile)
 		{
-			string text = null;
+			string tempFile = null;
 			bool result;
 			try
 			{
@@ -1460,9 +1460,9 @@ namespace Alnotor.MobileSMARTS
 				}
 				else
 				{
-					text = Path.GetTempFileName();
-					this.terminal.CopyFileFromDevice(text, strRemoteFile, true);
-					Alnotor.Warehouse.Document document = this.LoadLocalDocumentSafe(text);
+					tempFile = Path.GetTempFileName();
+					this.terminal.CopyFileFromDevice(tempFile, strRemoteFile, true);
+					Alnotor.Warehouse.Document document = this.LoadLocalDocumentSafe(tempFile);
 					if (document == null)
 					{
 						result = true;
@@ -1491,9 +1491,9 @@ namespace Alnotor.MobileSMARTS
 			}
 			finally
 			{
-				if (!string.IsNullOrEmpty(text))
+				if (!string.IsNullOrEmpty(tempFile))
 				{
-					File.Delete(text);
+					File.Delete(tempFile);
 				}
 			}
 			return result;
@@ -1574,12 +1574,12 @@ namespace Alnotor.MobileSMARTS
 			{
 				return true;
 			}
-			string text = Path.Combine(this.GetTempPath(), "productsLocal.ver");
-			string text2 = Path.Combine(this.GetTempPath(), "productsDevice.ver");
+			string localVersionFile = Path.Combine(this.GetTempPath(), "productsLocal.ver");
+			string deviceVersionFile = Path.Combine(this.GetTempPath(), "productsDevice.ver");
 			try
 			{
-				File.Delete(text2);
-				this.TryCopyFileFromTerminal(text2, Path.Combine(docsFolder, "products.ver"));
+				File.Delete(deviceVersionFile);
+				this.TryCopyFileFromTerminal(deviceVersionFile, Path.Combine(docsFolder, "products.ver"));
 			}
 			catch
 			{
@@ -1590,7 +1590,7 @@ namespace Alnotor.MobileSMARTS
 			{
 				try
 				{
-					File.Copy(Path.Combine(this.ExchangeFolder, "products.ver"), text, true);
+					File.Copy(Path.Combine(this.ExchangeFolder, "products.ver"), localVersionFile, true);
 				}
 				catch
 				{
@@ -1604,25 +1604,25 @@ namespace Alnotor.MobileSMARTS
 				}
 				break;
 			}
-			string text3 = "";
-			string text4 = "";
-			using (StreamReader streamReader = File.OpenText(text))
+			string localVersion = "";
+			string deviceVersion = "";
+			using (StreamReader streamReader = File.OpenText(localVersionFile))
 			{
-				text3 = streamReader.ReadLine();
-				if (text3 == null)
+				localVersion = streamReader.ReadLine();
+				if (localVersion == null)
 				{
-					text3 = "";
+					localVersion = "";
 				}
 			}
-			using (StreamReader streamReader2 = File.OpenText(text2))
+			using (StreamReader streamReader2 = File.OpenText(deviceVersionFile))
 			{
-				text4 = streamReader2.ReadLine();
-				if (text4 == null)
+				deviceVersion = streamReader2.ReadLine();
+				if (deviceVersion == null)
 				{
-					text4 = "";
+					deviceVersion = "";
 				}
 			}
-			if (text3.Trim() == text4.Trim() && text3.Trim() != "")
+			if (localVersion.Trim() == deviceVersion.Trim() && localVersion.Trim() != "")
 			{
 				return false;
 			}
@@ -1677,31 +1677,31 @@ namespace Alnotor.MobileSMARTS
 			{
 				return;
 			}
-			string text = "";
+			string productsFolder = "";
 			if (Synchronizer.PathIsNetworkPath(exchangeFolder))
 			{
-				text = this.GetTempPath();
+				productsFolder = this.GetTempPath();
 				this.CopyProductsFromTerminal(remoteDatabaseFolder, this.GetTempPath());
 			}
 			else
 			{
-				text = exchangeFolder;
+				productsFolder = exchangeFolder;
 				this.CopyProductsFromTerminal(remoteDatabaseFolder, exchangeFolder);
 			}
-			this.PackProductsToZip(text, exchangeFolder);
+			this.PackProductsToZip(productsFolder, exchangeFolder);
 		}
 		private void DownloadInternalNewProducts(string remoteDatabaseFolder)
 		{
 			string exchangeFolder = this.ExchangeFolder;
 			this.VerifyLocalFolder(exchangeFolder);
-			string text = Path.Combine(exchangeFolder, "NewProducts.xml");
-			string text2 = Path.Combine(remoteDatabaseFolder, "NewProducts.xml");
-			if (!this.IsNeedCopyFromTerminal(text, text2))
+			string localFile = Path.Combine(exchangeFolder, "NewProducts.xml");
+			string remoteFile = Path.Combine(remoteDatabaseFolder, "NewProducts.xml");
+			if (!this.IsNeedCopyFromTerminal(localFile, remoteFile))
 			{
 				return;
 			}
-			this.TryCopyFileFromTerminal(text, text2);
-			this.terminal.DeleteDeviceFile(text2);
+			this.TryCopyFileFromTerminal(localFile, remoteFile);
+			this.terminal.DeleteDeviceFile(remoteFile);
 		}
 		private void MakeDemoDocument(Alnotor.Warehouse.Document document, string fileName)
 		{
@@ -1731,16 +1731,16 @@ namespace Alnotor.MobileSMARTS
 			string exchangeFolder = this.ExchangeFolder;
 			this.VerifyLocalFolder(exchangeFolder);
 			string text = Path.Combine(exchangeFolder, Guid.NewGuid().ToString() + ".xml");
-			string text2 = Path.Combine(remoteDatabaseFolder, fileName);
-			if (this.IsNeedCopyFromTerminal(text, text2))
+			string remoteFile = Path.Combine(remoteDatabaseFolder, fileName);
+			if (this.IsNeedCopyFromTerminal(text, remoteFile))
 			{
 				try
 				{
-					this.TryCopyFileFromTerminal(text, text2);
+					this.TryCopyFileFromTerminal(text, remoteFile);
 				}
 				catch
 				{
-					this.OnProgress(1, string.Format("Ошибка при копировании '{0}' в '{1}'.", text2, text), false);
+					this.OnProgress(1, string.Format("Ошибка при копировании '{0}' в '{1}'.", remoteFile, text), false);
 					throw;
 				}
 			}
@@ -1787,17 +1787,17 @@ namespace Alnotor.MobileSMARTS
 			}
 			if (!this.notDeleteDocs)
 			{
-				this.terminal.DeleteDeviceFile(text2);
-				string text3 = "d_" + fileName;
-				text3 = Path.Combine(remoteDatabaseFolder, text3);
-				if (this.terminal.DeviceFileExists(text3))
+				this.terminal.DeleteDeviceFile(remoteFile);
+				string remoteDescriptionFile = "d_" + fileName;
+				remoteDescriptionFile = Path.Combine(remoteDatabaseFolder, remoteDescriptionFile);
+				if (this.terminal.DeviceFileExists(remoteDescriptionFile))
 				{
-					this.terminal.DeleteDeviceFile(text3);
+					this.terminal.DeleteDeviceFile(remoteDescriptionFile);
 				}
-				string path2 = Path.Combine(remoteDatabaseFolder, Path.GetFileNameWithoutExtension(fileName) + ".ftrack");
-				if (this.terminal.DeviceFileExists(path2))
+				string remoteTrackFile = Path.Combine(remoteDatabaseFolder, Path.GetFileNameWithoutExtension(fileName) + ".ftrack");
+				if (this.terminal.DeviceFileExists(remoteTrackFile))
 				{
-					this.terminal.DeleteDeviceFile(path2);
+					this.terminal.DeleteDeviceFile(remoteTrackFile);
 				}
 				string remoteDirectory = Path.Combine(remoteDatabaseFolder, Alnotor.Warehouse.DocumentProductsHelper.GetDocumentProductsDir(document));
 				if (this.terminal.DeviceDirectoryExists(remoteDirectory))
@@ -1817,10 +1817,9 @@ namespace Alnotor.MobileSMARTS
 				Exception documentError = null;
 				if (files != null)
 				{
-					string[] array = files;
-					for (int i = 0; i < array.Length; i++)
+					for (int i = 0; i < files.Length; i++)
 					{
-						string remoteDocumentFileName = array[i];
+						string remoteDocumentFileName = files[i];
 						try
 						{
 							this.DownloadInternalDocumentFile(remoteDatabaseFolder, remoteDocumentFileName);
