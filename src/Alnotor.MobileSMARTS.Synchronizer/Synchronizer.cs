@@ -200,10 +200,10 @@ namespace Alnotor.MobileSMARTS
 		}
 		private static void SaveProducts(Alnotor.Warehouse.ProductsBook products, string folder)
 		{
-			string text = Path.Combine(folder, "Alnotor.Warehouse.ProductsBook.xml");
-			IDictionary<object, uint> dictionary = Synchronizer.Serializer.SerializeWithIndex(products, text);
+			string productsFile = Path.Combine(folder, "Alnotor.Warehouse.ProductsBook.xml");
+			IDictionary<object, uint> index = Synchronizer.Serializer.SerializeWithIndex(products, productsFile);
 			string filename = Path.Combine(folder, "productsIndex.txt");
-			products.SaveProductsIndex(dictionary, filename);
+			products.SaveProductsIndex(index, filename);
 		}
 		private string TerminalDeviceId
 		{
@@ -302,8 +302,7 @@ namespace Alnotor.MobileSMARTS
 					if (i == 2)
 					{
 						Log.Write(string.Format("Ошибка копирования {0} в {1}. Возможно, выполняется чтение из файла или он захвачен другим процессом.", from, to), ex);
-						bool result = false;
-						return result;
+						return false;
 					}
 					System.Threading.Thread.Sleep(2000);
 					continue;
@@ -554,41 +553,38 @@ namespace Alnotor.MobileSMARTS
 				{
 					return false;
 				}
-				Alnotor.Warehouse.ProcessInfo[] processInfo = terminal.GetProcessInfo();
-				Alnotor.Warehouse.ProcessInfo[] array = processInfo;
-				for (int i = 0; i < array.Length; i++)
+				Alnotor.Warehouse.ProcessInfo[] processes = terminal.GetProcessInfo();
+				for (int i = 0; i < processes.Length; i++)
 				{
-					Alnotor.Warehouse.ProcessInfo processInfo2 = array[i];
-					if (processInfo2.ExeFile == "WHClient.exe" || processInfo2.ExeFile == "MobileSMARTS.exe")
+					Alnotor.Warehouse.ProcessInfo process = processes[i];
+					if (process.ExeFile == "WHClient.exe" || process.ExeFile == "MobileSMARTS.exe")
 					{
 						return false;
 					}
 				}
-				string text = null;
-				string[] array2 = terminal.EnumFiles(clientDir, "*.exe");
-				if (array2 == null)
+				string clientExe = null;
+				string[] files = terminal.EnumFiles(clientDir, "*.exe");
+				if (files == null)
 				{
 					this.OnProgress(0, "Список файлов = null", false);
 					return false;
 				}
-				string[] array3 = array2;
-				for (int i = 0; i < array3.Length; i++)
+				for (int i = 0; i < files.Length; i++)
 				{
-					string path = array3[i];
+					string path = files[i];
 					string fileName = Path.GetFileName(path);
 					if (fileName == "WHClient.exe" || fileName == "MobileSMARTS.exe")
 					{
-						text = fileName;
+						clientExe = fileName;
 						break;
 					}
 				}
-				if (text == null)
+				if (clientExe == null)
 				{
 					return false;
 				}
-				terminal.RunProcess(Path.Combine(clientDir, text), "");
-				bool result = true;
-				return result;
+				terminal.RunProcess(Path.Combine(clientDir, clientExe), "");
+				return true;
 			}
 			catch (Exception ex)
 			{
@@ -699,16 +695,15 @@ namespace Alnotor.MobileSMARTS
 		}
 		public static bool CheckName(string names, string testName)
 		{
-			string[] array = names.Split(new char[]
+			string[] nameList = names.Split(new char[]
 			{
 				'|'
 			});
 			testName = testName.ToLower();
-			string[] array2 = array;
-			for (int i = 0; i < array2.Length; i++)
+			for (int i = 0; i < nameList.Length; i++)
 			{
-				string text = array2[i];
-				if (text.ToLower() == testName)
+				string name = nameList[i];
+				if (name.ToLower() == testName)
 				{
 					return true;
 				}
@@ -859,8 +854,8 @@ namespace Alnotor.MobileSMARTS
 		private Alnotor.Infrastructure.AppInstanceInfo GetDatabaseInfo(string databaseFolder)
 		{
 			string deviceFilePath = Path.Combine(databaseFolder, "appInfo.xml");
-			string text = this.LoadDeviceTextFile(deviceFilePath);
-			return Alnotor.Infrastructure.AppInstanceInfo.Deserialize(text);
+			string xml = this.LoadDeviceTextFile(deviceFilePath);
+			return Alnotor.Infrastructure.AppInstanceInfo.Deserialize(xml);
 		}
 		private string GetTerminalDocumentsFolder(string appPath)
 		{
@@ -945,21 +940,21 @@ namespace Alnotor.MobileSMARTS
 		}
 		private void VerifyTerminalFolders(string[] folders)
 		{
-			string text = "";
+			string folder = "";
 			try
 			{
-				foreach (string text2 in folders)
+				foreach (string nextFolder in folders)
 				{
-					text = text2;
-					if (!this.terminal.DeviceDirectoryExists(text))
+					folder = nextFolder;
+					if (!this.terminal.DeviceDirectoryExists(folder))
 					{
-						this.terminal.CreateDeviceDirectory(text);
+						this.terminal.CreateDeviceDirectory(folder);
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				this.OnProgress(1, "Ошибка при создании папки на терминале. Путь: '" + text + "'. Ошибка: " + ex.Message, true);
+				this.OnProgress(1, "Ошибка при создании папки на терминале. Путь: '" + folder + "'. Ошибка: " + ex.Message, true);
 				throw;
 			}
 		}
@@ -1336,33 +1331,33 @@ namespace Alnotor.MobileSMARTS
 		}
 		private string UnpackProductsFromZip()
 		{
-			string text;
+			string folder;
 			if (Synchronizer.PathIsNetworkPath(this.ExchangeFolder))
 			{
-				text = this.GetTempPath();
-				this.SafeCopy(Path.Combine(this.ExchangeFolder, "ProductsBook.zip"), Path.Combine(text, "ProductsBook.zip"));
+				folder = this.GetTempPath();
+				this.SafeCopy(Path.Combine(this.ExchangeFolder, "ProductsBook.zip"), Path.Combine(folder, "ProductsBook.zip"));
 			}
 			else
 			{
-				text = this.ExchangeFolder;
+				folder = this.ExchangeFolder;
 			}
-			new ICSharpCode.SharpZipLib.Zip.FastZip().ExtractZip(Path.Combine(text, "ProductsBook.zip"), text, ICSharpCode.SharpZipLib.Zip.FastZip.Overwrite.Always, null, "", "", true);
-			return text;
+			new ICSharpCode.SharpZipLib.Zip.FastZip().ExtractZip(Path.Combine(folder, "ProductsBook.zip"), folder, ICSharpCode.SharpZipLib.Zip.FastZip.Overwrite.Always, null, "", "", true);
+			return folder;
 		}
 		private void PackProductsToZip(string from, string to)
 		{
-			bool flag = Synchronizer.PathIsNetworkPath(to);
+			bool isNetworkPath = Synchronizer.PathIsNetworkPath(to);
 			string names = string.Join(";", this._productsBookZipFiles);
-			if (!flag)
+			if (!isNetworkPath)
 			{
-				string text = Path.Combine(to, "ProductsBook.zip");
-				new ICSharpCode.SharpZipLib.Zip.FastZip().CreateZip(text, from, false, names);
+				string zipFile = Path.Combine(to, "ProductsBook.zip");
+				new ICSharpCode.SharpZipLib.Zip.FastZip().CreateZip(zipFile, from, false, names);
 			}
 			else
 			{
-				string text2 = Path.Combine(from, "ProductsBook.zip");
-				new ICSharpCode.SharpZipLib.Zip.FastZip().CreateZip(text2, from, false, names);
-				this.SafeCopy(text2, Path.Combine(to, "ProductsBook.zip"));
+				string zipFile = Path.Combine(from, "ProductsBook.zip");
+				new ICSharpCode.SharpZipLib.Zip.FastZip().CreateZip(zipFile, from, false, names);
+				this.SafeCopy(zipFile, Path.Combine(to, "ProductsBook.zip"));
 			}
 			if (from != to)
 			{
