@@ -187,9 +187,9 @@ public class MainForm : System.Windows.Forms.Form
 		}
 
 		this.synchronizer.TerminalFolders.Clear();
-		foreach(string disk in this.cf.AppSettings.Keys) {
-			if (disk.StartsWith("pda:")) {
-				this.synchronizer.TerminalFolders[disk.Substring("pda:".Length)] = this.cf.AppSettings[disk];
+		foreach(string key in this.cf.AppSettings.Keys) {
+			if (key.StartsWith("pda:")) {
+				this.synchronizer.TerminalFolders[key.Substring("pda:".Length)] = this.cf.AppSettings[key];
 			}
 		}
 
@@ -636,7 +636,7 @@ public class MainForm : System.Windows.Forms.Form
 
 		int hWnd = FindWindow(null, LR.Get("Mobile SMARTS: Терминальный обмен данными с ТСД"));
 		if (hWnd != 0) {
-			ShowWindow((int)hWnd, SW_SHOW); // Подбрасываем окно наверх.
+			ShowWindow(hWnd, SW_SHOW); // Подбрасываем окно наверх.
 			return;
 		}
 
@@ -835,8 +835,7 @@ public class MainForm : System.Windows.Forms.Form
 				this.downloadButton.Enabled = true;
 				this.progressBar.Value = 100;
 				
-				WorkCompleteInfo info = e;
-				Exception ex = info.Result as Exception;
+				Exception ex = e.Result as Exception;
 				if (ex != null) {
 					if (!this.richTextBox.Text.EndsWith(ex.Message)) this.AddException(ex); // не повторяем ошибку, уже выведенную синхронизатором
 					this.ShowInfoPanel(false, LR.Get("При синхронизации возникли ошибки"));
