@@ -1024,10 +1024,7 @@ namespace Alnotor.MobileSMARTS
             finally
             {
                 DisposeExchanger();
-                if (written)
-                    MoveFile(filenameTemp, newFilename);
-                else if (File.Exists(filenameTemp))
-                    File.Delete(filenameTemp);
+                FinishExportFile(filenameTemp, newFilename, written);
             }
         }
 
@@ -1124,10 +1121,7 @@ namespace Alnotor.MobileSMARTS
             finally
             {
                 DisposeExchanger();
-                if (written)
-                    MoveFile(filenameTemp, newFilename);
-                else if (File.Exists(filenameTemp))
-                    File.Delete(filenameTemp);
+                FinishExportFile(filenameTemp, newFilename, written);
             }
         }
 
@@ -1202,6 +1196,15 @@ namespace Alnotor.MobileSMARTS
                 Log.Write("GetFileNameForDoc ", ex);
             }
             return retFileName;
+        }
+
+        /// <summary>Записанный до конца файл выгрузки переносится под своё имя, недописанный удаляется.</summary>
+        private static void FinishExportFile(string filenameTemp, string newFilename, bool written)
+        {
+            if (written)
+                MoveFile(filenameTemp, newFilename);
+            else if (File.Exists(filenameTemp))
+                File.Delete(filenameTemp);
         }
 
         public static void MoveFile(string sourceFileName, string destFileName)
