@@ -67,6 +67,7 @@ public class MainForm : System.Windows.Forms.Form
 	private Image errorImage;
 	private Font boldFont;
 	private Font tinyFont;
+	private Font BoldFont { get { return this.boldFont ?? (this.boldFont = new Font(richTextBox.Font, FontStyle.Bold)); } }
 
 	private Synchronizer synchronizer;
 
@@ -775,7 +776,7 @@ public class MainForm : System.Windows.Forms.Form
 		
 		richTextBox.Select(richTextBox.TextLength, 0);
 		richTextBox.SelectionColor = Color.Red;
-		richTextBox.SelectionFont = this.boldFont ?? (this.boldFont = new Font(richTextBox.Font, FontStyle.Bold));
+		richTextBox.SelectionFont = this.BoldFont;
 
 		richTextBox.AppendText(message);
 		message = System.Environment.NewLine + e.StackTrace;
@@ -798,7 +799,7 @@ public class MainForm : System.Windows.Forms.Form
 		richTextBox.Select(richTextBox.TextLength, 0);
 		if (error) {
 			richTextBox.SelectionColor = Color.Red;
-			richTextBox.SelectionFont = this.boldFont ?? (this.boldFont = new Font(richTextBox.Font, FontStyle.Bold));
+			richTextBox.SelectionFont = this.BoldFont;
 		} else {
 			richTextBox.SelectionColor = Color.Black;
 			richTextBox.SelectionFont = richTextBox.Font;
